@@ -1,0 +1,9 @@
+namespace Pelnevik.Legacy.Journey;
+
+using Pelnevik.Legacy.Contracts;
+using Pelnevik.Rules;
+
+/// <summary>
+/// Immutable result of one journey change; records compare by value, not reference.
+/// </summary>
+public sealed record JourneyEdit(LegacyJourney Journey, bool Ok, string Said);

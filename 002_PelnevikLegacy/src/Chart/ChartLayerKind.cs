@@ -1,0 +1,4 @@
+namespace Pelnevik.Legacy.Chart;
+
+/// <summary>Which outline a chart layer is drawn with.</summary>
+public enum ChartLayerKind : byte { Land, Lake, Coast, River, Border, State }
