@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Pelnevik.Rules.Vocabulary;
 
 namespace Pelnevik.Legacy.Contracts;
 

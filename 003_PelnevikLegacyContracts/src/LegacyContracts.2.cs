@@ -1,4 +1,3 @@
-using Pelnevik.Rules;
 
 namespace Pelnevik.Legacy.Contracts;
 

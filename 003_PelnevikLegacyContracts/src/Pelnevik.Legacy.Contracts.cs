@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Pelnevik.Rules;
 
 // Wire types for the Legacy surface: the request and answer of the untargeted ask and search
 // verbs, and the outcome of the change/query verbs with the restoration read-back.

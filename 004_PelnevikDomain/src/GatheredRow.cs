@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
-using Pelnevik.Rules;
 
 namespace Pelnevik.Domain;
 

@@ -276,7 +276,7 @@ public static class HolderRules
             ? []
             : lineage
                 .Select(x => Facts(c, "person", x.Id, x.Name, x.LastTouchedAt)
-                    .Threads.Select(t => t.Name).ToHashSet())
+                    .Threads.Select(t => t.Title).ToHashSet())
                 .SelectMany(s => s)
                 .GroupBy(n => n)
                 .Where(g => g.Count() >= Math.Min(3, lineage.Count))

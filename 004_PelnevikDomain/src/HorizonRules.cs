@@ -85,7 +85,7 @@ namespace Pelnevik.Domain
                         .ToList();
                     // A letter is ready once 180 whole days have passed since it was written; at
                     // 179 days 23 hours it stays closed.
-                    return new FutureLetterView(w, since, ReadyToOpen: now - w.At >= TimeSpan.FromDays(LetterReadyDays));
+                    return new FutureLetterView(w, since, Ready: now - w.At >= TimeSpan.FromDays(LetterReadyDays));
                 }).ToList();
 
             var fade = summaries.Where(s => s.Thread.Acknowledged && Lifecycle.InKnot(s.Thread.State))
@@ -158,11 +158,11 @@ namespace Pelnevik.Domain
                 Section: section,
                 Layer: layer,
                 Summary: HorizonRules.Summarize(s, years),
-                Connected: connected,
+                ConnectedTo: connected,
                 Signals: signals,
-                Years: years,
+                SignalYears: years,
                 Worlds: worlds,
-                Evidence: HorizonRules.Evidence(activeConnected, lessonLinks, s.People, openQLinked, s.Mentions),
+                WhyThisMatters: HorizonRules.Evidence(activeConnected, lessonLinks, s.People, openQLinked, s.Mentions),
                 Reflection: t.Reflection ?? Reflections.For(t.Name),
                 Resting: t.RestUntil is { } u && u > now,
                 LastActive: HorizonRules.LastActive(t, now));

@@ -21,6 +21,9 @@ public sealed record JourneyPlacing(
     /// Compares each slot directly, so a null argument matches any empty slot.
     /// </summary>
     public bool On(string branch) => Branch == branch || Branch2 == branch || Branch3 == branch;
+
+    /// <summary>The keys of the curated themes that hold one of the hero's slots.</summary>
+    public string[] Themes => ExploreMap.Themes.Where(t => t.Branches.Any(On)).Select(t => t.Key).ToArray();
 }
 
 /// <summary>The local facts a suggestion's worth is read from.</summary>

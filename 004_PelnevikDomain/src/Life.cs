@@ -62,6 +62,9 @@ public sealed record LifeRows(
         Array.Empty<WritingRow>());
 }
 
+// The row records below repeat ThreadRow.cs, GatheredRow.cs, LinkRow.cs, PersonRow.cs, PlaceRow.cs,
+// QuestionRow.cs, WritingRow.cs and MentionRow.cs, whose fuller copies the callers fit; they stay out of the build.
+#if LIFE_ROW_REPEATS
 /// <summary>
 /// One thread as the door gate and the ledger read it: identity, kind, the tender kinds,
 /// status, and its label.
@@ -177,6 +180,7 @@ public sealed record MentionRow(
     double Confidence,
     bool Implicit_,
     DateTimeOffset CreatedAt);
+#endif
 
 /// <summary>
 /// One lesson as the doer wrote it: its text and kind, whether it was worth passing on,

@@ -6,7 +6,7 @@ public sealed record ThreadView(
 		IReadOnlyList<GatheredRow> Gathered,
 		IReadOnlyList<PersonRow> People,
 		IReadOnlyList<PlaceRow> Places,
-		IReadOnlyList<(ThreadRow Thread, LinkRow Link)> Connections,
+		IReadOnlyList<(ThreadRow Other, LinkRow Link)> Connections,
 		IReadOnlySet<string> InWorlds,
 		IReadOnlyList<QuestionRow> Questions,
 		int Stories,

@@ -33,7 +33,7 @@ public static class Links
     /// "A is connected to B". An unknown kind reads as "is connected to".
     /// </summary>
     public static string Describe(string kind) =>
-        ThreadKinds.FirstOrDefault(k => k.Key == kind).Verb ?? "is connected to";
+        ThreadKinds.FirstOrDefault(k => k.Kind == kind).Verb ?? "is connected to";
 
     public const string In = "in";
 
@@ -56,7 +56,7 @@ public static class Links
     // The forms a line between two Threads can take.
     //
     // Each reads as "From <verb> To"
-    public static readonly (string Key, string Verb)[] ThreadKinds =
+    public static readonly (string Kind, string Verb)[] ThreadKinds =
     {
         (Influenced, "shaped"),
         (Inherited,  "was inherited by"),

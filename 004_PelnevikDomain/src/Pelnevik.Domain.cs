@@ -5,7 +5,7 @@ public sealed record ThinPeriod(string Label, string Note, int? From, int? To)
     public string Question => $"What comes to mind first when you think about {Label}?";
 }
 
-public sealed record LooseThread(ThreadRow Thread, string? Note, string? Question)
+public sealed record LooseThread(ThreadRow Thread, string? Note, string? Question = null)
 {
     /// <summary>
     /// A non-null Question wins even when empty; only null falls back to the name prompt.

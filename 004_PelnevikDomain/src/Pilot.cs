@@ -137,7 +137,7 @@ public static class PilotRules
         var answers = rows.Writing.Where(w => w.Thread == thread && w.Kind is not null and not "step")
             .OrderByDescending(w => w.At).ToList();
         var questions = NavigatorRules.PilotQuestions.Select(q => new NavigatorQuestion(
-            q.Kind, q.Heading,
+            q.Kind, q.Question,
             answers.Where(a => a.Kind == q.Kind)
                 .Select(a => new NavigatorAnswer(a.Text, a.At)).ToList())).ToList();
 

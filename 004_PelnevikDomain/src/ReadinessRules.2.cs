@@ -241,7 +241,7 @@ public static class ReadinessRules
                 return (true,
                     f.Holders.Count == 0
                         ? "Only its Founder looks after it."
-                        : string.Join(", ", f.Holders.Select(h => h.Person + " (" + JourneyRoles.Name(h.Name) + ")")),
+                        : string.Join(", ", f.Holders.Select(h => h.Person + " (" + JourneyRoles.Name(h.Capacity) + ")")),
                     null, f.LastRoleAt);
 
             case "model":

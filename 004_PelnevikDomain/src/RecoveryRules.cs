@@ -166,5 +166,5 @@ public static class RecoveryRules
     // mention "matches" as well as "football" without us hard-coding a dictionary of
     // everything. Just the theme itself when it is not a known one.
     public static IReadOnlyList<string> WordsOf(string theme)
-        => Mentions.Themes.FirstOrDefault(t => t.Name.Equals(theme, StringComparison.OrdinalIgnoreCase)).Words ?? [theme];
+        => Mentions.Themes.FirstOrDefault(t => t.Theme.Equals(theme, StringComparison.OrdinalIgnoreCase)).Words ?? [theme];
 }

@@ -83,3 +83,11 @@ public static class LifeFacts
         };
     }
 }
+
+public sealed partial record ThreadFacts
+{
+    /// <summary>What the lifecycle reasons from: the thread's own state and times, with the counts above.</summary>
+    public Lifecycle.Facts Facts => new(Thread.State, Thread.Acknowledged, Thread.CreatedAt, Thread.PulledAt,
+        Thread.LastWorkedAt, Thread.StateSince, Mentions, MentionYears, CoMentioned, Artifacts, Connections, Lessons,
+        FirstYear, LastYear, Thread.EnduredAt is not null);
+}
