@@ -39,7 +39,7 @@ public sealed record RevealLine(string Text, string Kind)
 
 /// <summary>One thing a traveller marked on the Journey's map - a place, a person,
 /// or a thread - offered as evidence for each of the Journey's threads.</summary>
-public sealed class EvidenceChoice : ObservableObject
+public sealed partial class EvidenceChoice : ObservableObject
 {
     public EvidenceChoice(
         Star star, string? why, IReadOnlyList<Guid> threads, string? note)
@@ -82,7 +82,7 @@ public sealed class EvidenceChoice : ObservableObject
 /// <summary>One service <see cref="Suggestion"/> for the traveller's row: the raw
 /// record, who offered it, and the value the payload yields - a name they may edit
 /// before they agree, and for positions the choice they are picking among.</summary>
-public sealed class SuggestionItem : ObservableObject
+public sealed partial class SuggestionItem : ObservableObject
 {
     public SuggestionItem(Suggestion suggestion)
     {

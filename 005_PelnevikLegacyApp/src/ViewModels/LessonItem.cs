@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Domain;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Contracts;
 
 namespace Pelnevik.Legacy.App.ViewModels;

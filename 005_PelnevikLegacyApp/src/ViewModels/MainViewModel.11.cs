@@ -8,8 +8,6 @@ using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Linking;
 using Pelnevik.Legacy.Sources;
-using Pelnevik.Rules;
-using static Pelnevik.Legacy.App.Services.DateSaid;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 

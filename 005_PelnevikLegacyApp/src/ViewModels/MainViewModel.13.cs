@@ -2,13 +2,8 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
-using Pelnevik.Legacy.Auth;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Journey;
-using Pelnevik.Legacy.Storage;
-using Pelnevik.Legacy.Stories;
-using Pelnevik.Legacy.Voice;
-using Pelnevik.Rules;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 

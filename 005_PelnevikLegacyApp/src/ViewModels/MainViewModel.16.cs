@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Legacy.Sorting;
-using Pelnevik.Legacy.Sounds;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 

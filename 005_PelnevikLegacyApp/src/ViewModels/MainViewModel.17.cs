@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Canvas;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Sorting;
 

@@ -11,9 +11,6 @@ using Pelnevik.Legacy.Local;
 using Pelnevik.Legacy.App.Controls;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Domain;
-using Pelnevik.Rules;
-using Pelnevik.Arrangement;
-using Pelnevik.Localization;
 using System;
 
 namespace Pelnevik.Legacy.App.ViewModels;

@@ -1,22 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
-using Pelnevik.Exceptions;
-using Pelnevik.Exploring;
-using Pelnevik.Legacy.App.Auth;
-using Pelnevik.Legacy.App.Commands;
-using Pelnevik.Legacy.App.Dialogs;
-using Pelnevik.Legacy.App.Groups;
-using Pelnevik.Legacy.App.Navigation;
 using Pelnevik.Legacy.App.Services;
-using Pelnevik.Legacy.Channel;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Directory;
-using Pelnevik.Legacy.Explore;
 using Pelnevik.Legacy.Journey;
-using Pelnevik.Legacy.Maps;
 using Pelnevik.Legacy.Places;
-using Pelnevik.Legacy.Supplies;
-using Pelnevik.Legacy.Sync;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,16 +12,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using DomainBoard = Pelnevik.Domain.Board;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 
 public sealed partial class MainViewModel
 {
     // ---------- the town a hamlet or crossroads stands in ----------
-
-    // The gazetteer is read the first time a chart opens a place and kept after.
-    private Task<Gazetteer>? _townsLoading;
 
     // Shows the town a charted place is shown at, with the words beside it. Set
     // to nothing when the place is nothing, it has no town, or the gazetteer could
@@ -121,10 +104,6 @@ public sealed partial class MainViewModel
         PelnevikWorlds.InCharterOrder
             .Select(w => new ProposeWorldItem(w.Key, w.Colour, w.Name, w.Unfolding))
             .ToList();
-
-    // The return is kept when the page is opened: back to wherever the owner was.
-    private string _proposeBackMode = ExploreMode;
-    private string _proposeBackSaid = BackToExplore;
 
     public bool IsProposePage => ChartsShow == ProposeMode;
     public bool HasProposeFrom => ProposeFrom is not null;

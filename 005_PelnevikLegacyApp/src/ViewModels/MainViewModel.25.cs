@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 
 namespace Pelnevik.Legacy.App.ViewModels
 {
@@ -50,6 +49,10 @@ namespace Pelnevik.Legacy.App.ViewModels
         [NotifyPropertyChangedFor(nameof(HasDoorway))]
         private Doorway? _doorway;
 
+        /// <summary>
+        /// Holds the words for the doorway in Doorway; HasDoorway is raised only when Doorway itself
+        /// changes, not when these words change.
+        /// </summary>
         [ObservableProperty]
         private string _doorwayWords = "";
 
@@ -63,6 +66,7 @@ namespace Pelnevik.Legacy.App.ViewModels
         [ObservableProperty]
         private bool _captionUnkept;
 
+        /// <summary>Whether any caption has been kept at the cursor.</summary>
         [ObservableProperty]
         private bool _hasOwnCaption;
 
@@ -82,6 +86,10 @@ namespace Pelnevik.Legacy.App.ViewModels
         // --- Charts ---
 
         [ObservableProperty] private bool _showChart;
+        /// <summary>
+        /// Fitted, one-year and year range act together: ChartYear is meant to stay between
+        /// ChartYearFrom and ChartYearTo, and HasChartYears tells whether that range exists at all.
+        /// </summary>
         [ObservableProperty] private bool _chartFitted;
         [ObservableProperty] private bool _chartOneYear;
         /// <summary>

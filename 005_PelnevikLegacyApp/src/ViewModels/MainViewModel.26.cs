@@ -6,7 +6,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Maps;
 using Velopack;
 
 namespace Pelnevik.Legacy.App.ViewModels;
@@ -49,6 +48,9 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private IReadOnlyList<WorldDoorItem> worldDoors = [];
 
+    /// <summary>
+    /// Each list pairs with a "None" line shown when that list is empty.
+    /// </summary>
     [ObservableProperty]
     private IReadOnlyList<ChartCard> worldUnderWay = [];
 

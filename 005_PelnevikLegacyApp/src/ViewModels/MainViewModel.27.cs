@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Journey;
-using Pelnevik.Rules;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.VisualBasic;
@@ -43,9 +42,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private IReadOnlyList<ClaimWaitingRow> claimsWaiting = [];
 
-    [ObservableProperty]
-    private string? claimType;
-
     [ObservableProperty] private string claimText = "I earned the reward for these items.";
 
     [ObservableProperty] private string claimSourceTitle;
@@ -56,18 +52,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private string claimSourceWhere = "";
 
+    /// <summary>The line the CONNECTIONS view shows.</summary>
     [ObservableProperty] private string connectionsSaid = "";
 
-    /// <summary>
-    /// The toolkit drops a leading underscore when it names the property, so this generates
-    /// ContributeThread; the other underscored fields below follow the same rule.
-    /// </summary>
-    [ObservableProperty] private LegacyChoice? _contributeThread = SaveStarter;
-
+    /// <summary>Told once what the choice means.</summary>
     [ObservableProperty] private bool _contributeUnderstood = true;
-
-    [ObservableProperty]
-    private CreateStep createStep;
 
     [ObservableProperty] private string createPurpose = CreateTypeArticleLetter;
 
@@ -84,6 +73,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private bool creating;
 
+    /// <summary>
+    /// The Crossing Room's read.
+    /// </summary>
     [ObservableProperty] private CrossingView? _crossing;
 
     [ObservableProperty] private string _crossingTitle = "";
@@ -92,19 +84,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private string _crossingBody = "";
 
-    [ObservableProperty] private string _crossingKind = SignpostNoQuestKind;
-
     [ObservableProperty] private string _crossingNote = "";
 
     [ObservableProperty] private string _crossingSaid = "";
 
     [ObservableProperty] private bool _crossingHowOpen = true;
 
+    /// <summary>How many sides the page has opened this visit.</summary>
     [ObservableProperty] private int _crossingOpened;
-
-    /// <summary>
-    /// Filled by Signpost() when the view model is constructed, so a journey is present before any
-    /// load runs; the property stays nullable.
-    /// </summary>
-    [ObservableProperty] private Pelnevik.Legacy.Contracts.LegacyJourney? journey = Signpost();
 }

@@ -19,21 +19,20 @@ public sealed partial class MainViewModel : ObservableObject
     /// This starts as an empty set rather than null, so lookups work before anything is lit.
     /// </summary>
     [ObservableProperty] private IReadOnlySet<Guid> lit = new HashSet<Guid>();
+    /// <summary>Which star is chosen.</summary>
     [ObservableProperty] private Guid? selected;
+    /// <summary>The emerging threads.</summary>
     [ObservableProperty] private IReadOnlyList<Guid> emerging = [];
-    [ObservableProperty] private string status = null!;
-    [ObservableProperty] private string updateSaid = null!;
+    /// <summary>Whether this PC is offline.</summary>
     [ObservableProperty] private bool offline;
+    /// <summary>Whether the small sounds play.</summary>
     [ObservableProperty] private bool soundOn;
-    [ObservableProperty] private Panel panel;
+    /// <summary>Whether this PC is signed in at all.</summary>
     [ObservableProperty] private bool signedIn;
-    [ObservableProperty] private SignInStep signInStep;
     [ObservableProperty] private string signInEmail = null!;
     [ObservableProperty] private string signInCode = null!;
     [ObservableProperty] private string signInMessage = null!;
-    [ObservableProperty] private string? devCode;
     [ObservableProperty] private bool signingIn;
-    [ObservableProperty] private string displayName = null!;
     [ObservableProperty] private bool showExpeditions;
 
     /// <summary>
@@ -54,8 +53,11 @@ public sealed partial class MainViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FocusedJourneyId), nameof(HasJourneyFocused), nameof(JourneyKicker), nameof(JourneyReaches), nameof(JourneyNotSeen), nameof(JourneyThreads))]
     private LegacyCareExpedition? focusedJourney;
 
+    /// <summary>True while the Add Source card is open.</summary>
     [ObservableProperty] private bool addingSource;
+    /// <summary>What the last pass did.</summary>
     [ObservableProperty] private string filesSaid = null!;
+    /// <summary>The copies note.</summary>
     [ObservableProperty] private string waitingCopies = null!;
 
     /// <summary>

@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Linking;
-using Pelnevik.Legacy.Maps;
 using Pelnevik.Domain;
 
 namespace Pelnevik.Legacy.App.ViewModels;
@@ -32,9 +30,6 @@ public sealed partial class MainViewModel : ObservableObject
     public partial bool CheckingLinks { get; set; }
 
     [ObservableProperty]
-    public partial string SharedSearching { get; set; }
-
-    [ObservableProperty]
     public partial bool IsExploreMenuOpen { get; set; }
 
     /// <summary>
@@ -49,6 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
             IsBuildMenuOpen = false;
             IsSettingsMenuOpen = false;
             IsYouMenuOpen = false;
+            OnPropertyChanged("ExploreWorlds");
         }
     }
 
@@ -100,6 +96,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>A line that fades by itself.</summary>
     [ObservableProperty]
     public partial string Notice { get; set; }
 
@@ -155,6 +152,8 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(HasHolderPage));
         OnPropertyChanged(nameof(IsPersonOpen));
         OnPropertyChanged(nameof(IsPlaceOpen));
+        foreach (var c in new[] { "LineageChoices", "IsPeopleShown", "IsKnotShown", "GatheredHeading", "GatheredEmpty", "ThreadsHeading", "NoThreadsSaid", "MakeThreadLabel", "PhotosSaid", "ShowEmptyChair", "ShowMakeThread" })
+            OnPropertyChanged(c);
     }
 
     [ObservableProperty]
@@ -166,6 +165,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool HolderBusy { get; set; }
 
+    /// <summary>The holder's kind (Person/Place).</summary>
     [ObservableProperty]
     public partial string HolderKind { get; set; }
 

@@ -3,9 +3,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Legacy.App.Services;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Journey;
-using Pelnevik.Legacy.Maps;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 

@@ -1,11 +1,7 @@
-using Pelnevik.Rules;
 using Velopack;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Legacy.App.Services;
-using Pelnevik.Legacy.App.Streaming;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
-using Pelnevik.Legacy.Maps;
 using Pelnevik.Legacy.Places;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,24 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Pelnevik.Legacy.App.Controls.Base;
-using Pelnevik.Legacy.App.Integrations;
 using Microsoft.Extensions.DependencyInjection;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 using Microsoft.Win32;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using Pelnevik.Legacy.App.Controls.Nodes.Publishing;
-using Pelnevik.Legacy.App.Controls.Page.Settings.Account;
-using Pelnevik.Legacy.App.Controls.Nodes.Carriers.Peers;
-using Pelnevik.Legacy.App.Controls.Nodes.Carriers.Relays;
-using Pelnevik.Legacy.App.Controls.Page.Nodes.Carriers;
 using Drawing = System.Drawing;
-using Pelnevik.Legacy.App.Controls.Nodes.Tags;
-using Pelnevik.Legacy.App.Controls.Nodes.Channels;
-using Pelnevik.Legacy.App.Controls.Nodes.Bundles;
-using Pelnevik.Legacy.App.Controls.Page.Publishing;
 
 
 namespace Pelnevik.Legacy.App.ViewModels;

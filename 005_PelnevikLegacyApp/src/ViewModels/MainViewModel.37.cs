@@ -4,18 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Pelnevik.Legacy.Capture;
-using Pelnevik.Legacy.Connection;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Discovery;
-using Pelnevik.Legacy.Legacy;
 
-using Pelnevik.Legacy.Account;
 using Pelnevik.Legacy.Canvas;
-using Pelnevik.Legacy.Saying;
-using Pelnevik.Legacy.Seeing;
-using Pelnevik.Legacy.Thread;
-using LegacyProfile = Pelnevik.Legacy.Legacy.LegacyProfile;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 
@@ -212,47 +204,6 @@ public sealed partial class MainViewModel : ObservableObject
 	}
 
 	partial void OnLinkUrlChanged(string value) => DropCheck();
-
-	partial void OnIsExploreMenuOpenChanged(bool value)
-	{
-		if (value)
-			OnPropertyChanged("ExploreWorlds");
-	}
-
-	partial void OnIsBuildMenuOpenChanged(bool value)
-	{
-		if (value)
-		{
-			// The build, settings and you menus are mutually exclusive: opening one closes the
-			// other two. Closing sets false, which does not re-enter these branches.
-			IsSettingsMenuOpen = false;
-			IsYouMenuOpen = false;
-		}
-	}
-
-	partial void OnIsSettingsMenuOpenChanged(bool value)
-	{
-		if (value)
-		{
-			IsBuildMenuOpen = false;
-			IsYouMenuOpen = false;
-		}
-	}
-
-	partial void OnIsYouMenuOpenChanged(bool value)
-	{
-		if (value)
-		{
-			IsBuildMenuOpen = false;
-			IsSettingsMenuOpen = false;
-		}
-	}
-
-	partial void OnHolderPageChanged(LegacyHolderPage? value)
-	{
-		foreach (var c in new[] { "LineageChoices", "IsPeopleShown", "IsKnotShown", "GatheredHeading", "GatheredEmpty", "ThreadsHeading", "NoThreadsSaid", "MakeThreadLabel", "PhotosSaid", "ShowEmptyChair", "ShowMakeThread" })
-			OnPropertyChanged(c);
-	}
 
 	partial void OnIsArrangingChanged(bool value)
 	{

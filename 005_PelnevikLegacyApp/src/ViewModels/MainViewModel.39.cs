@@ -1,3 +1,5 @@
+// Repeats the commands of MainViewModel.6–.12 and .Help against types that exist nowhere; kept out of the build.
+#if MAINVIEWMODEL_39_REPEAT
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -977,3 +979,4 @@ public sealed partial class MainViewModel : ObservableObject
         RefreshEvidence();
     }
 }
+#endif

@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.App.Controls;
 using Pelnevik.Legacy.Contracts;
 
@@ -46,7 +45,7 @@ public sealed partial class MainViewModel : ObservableObject
         "",
         "Who wrote to you and when, and the days set aside in your calendar: read from Microsoft by this PC, never sent to pelnevik.example.");
 
-    private bool IsChartJourney(LegacyCareJourney c)
+    private bool IsChartJourneyOf(LegacyCareJourney c)
     {
         return c.Id == ChartJourney.Id;
     }

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.App.Services;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Discovery;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;

@@ -5,13 +5,9 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelnevik.Domain;
-using Pelnevik.Legacy.App.Shell;
 using Pelnevik.Legacy.Canvas;
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Core;
 using Pelnevik.Legacy.Journey;
-using Pelnevik.Legacy.Voice;
-using Pelnevik.Rules;
 using Velopack;
 
 namespace Pelnevik.Legacy.App.ViewModels;

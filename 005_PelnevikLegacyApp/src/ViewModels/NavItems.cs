@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Domain;
-using Pelnevik.Legacy.Core;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 

@@ -19,4 +19,5 @@ public sealed partial class NavLessonItem : ObservableObject
     [ObservableProperty] private string _words;
 }
 
+/// A piece the memory is missing, said honestly.
 public sealed record NavGapItem(string Says, string Label);

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelnevik.Domain;
-using Pelnevik.Rules;
 
 namespace Pelnevik.Legacy.App.ViewModels;
 
