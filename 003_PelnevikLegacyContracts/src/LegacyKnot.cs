@@ -28,4 +28,8 @@ public sealed record LegacyKnotThread(
     IReadOnlyList<string> Beads,
     IReadOnlyList<string> Worlds,
     double? Angle = null,
-    string? Lanterns = null);
+    string? Lanterns = null)
+{
+    /// <summary>Placed by hand: an arrangement gave the thread its angle.</summary>
+    public bool Arranged => Angle is not null;
+}

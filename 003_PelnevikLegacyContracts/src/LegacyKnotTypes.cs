@@ -12,7 +12,11 @@ public sealed record LegacyKnotWorld(
     IReadOnlyList<Guid> Threads,
     double? Angle = null,
     double? Radius = null,
-    string? Href = null);
+    string? Href = null)
+{
+    /// <summary>Placed by hand: an arrangement gave the world its angle and radius.</summary>
+    public bool Arranged => Angle is not null && Radius is not null;
+}
 
 /// <summary>
 /// Gives each thread an angle and each world an angle plus radius on one circular layout.

@@ -172,6 +172,9 @@ public static partial class ExploreMap
         new ExploreType("collection", "Collection", "Many things of one kind, gathered and described")
     ];
 
+    /// <summary>The keys of the kinds of Expedition, in the order the form shows them.</summary>
+    public static readonly IReadOnlyList<string> TypeKeys = Types.Select(t => t.Key).ToList();
+
     /// <summary>The kind of Expedition with this key, or null.</summary>
     public static ExploreType? Type(string key) => Types.FirstOrDefault(t => t.Key == key);
 
@@ -211,7 +214,7 @@ public static partial class ExploreMap
     ];
 
     /// <summary>The test for each world: a subject belongs there when it is what the second part says.</summary>
-    public static readonly IReadOnlyList<(string Kind, string Contains)> KindRule =
+    public static readonly IReadOnlyList<(string Kind, string When)> KindRule =
     [
         ("people", "was born and died, or is a public figure in public life"),
         ("groups", "has members"),

@@ -10,7 +10,7 @@ public sealed record TimelineEntry(int Year, int? End, string Title, string Thre
 
 public sealed record KeyFigure(
     string Name,
-    string Relation,
+    string? Relation,
     int Sources,
     bool Known,
     Guid? ThreadId,

@@ -49,6 +49,9 @@ public sealed record LifeRows(
     /// </summary>
     public IReadOnlyList<ReachRow> ReachesOrNone => Reaches ?? Array.Empty<ReachRow>();
 
+    /// <summary>The thread with this id, or null when the life holds none.</summary>
+    public ThreadRow? ThreadOn(Guid id) => Threads.FirstOrDefault(t => t.Id == id);
+
     /// <summary>
     /// A life with nothing in it, so the signals have one definition of "nothing yet".
     /// </summary>

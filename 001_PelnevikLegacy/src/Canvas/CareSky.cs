@@ -36,7 +36,7 @@ public static class CareSky
 
         // The literal moments, shaped by the one discipline the suggestions use.
         var sources = j.Sources.Select(s => new ExpeditionSource(
-            s.Id, s.ThreadId, s.Thread, s.Kind, s.Title, s.When, s.Year, s.YearEnd, s.Body)).ToList();
+            s.Id, s.ThreadId, s.Thread, s.Kind, s.Title, s.When, s.Year, s.YearEnd, s.Body, null, null)).ToList();
         var readings = new Dictionary<Guid, SourceReading>();
         // Zip pairs each raw source with the moment built from it, in the same order. A stored
         // reading is preferred, and the rules derive a fresh one only when it is absent or fails

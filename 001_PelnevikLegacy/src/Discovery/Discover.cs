@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Places;
 using Pelnevik.Legacy.Sources;
-using Pelnevik.Rules;
 using Pelnevik.Legacy.Contracts;
 
 namespace Pelnevik.Legacy.Discovery;
@@ -172,9 +171,9 @@ public static partial class Discover
                 $"person:{g.Key}",
                 Kind: "person",
                 Title: name,
-                Detail: $"Named as the author of {distinct.Count} files on this PC {Years(years)}, such as “{newest.Name}”.",
+                Evidence: $"Named as the author of {distinct.Count} files on this PC {Years(years)}, such as “{newest.Name}”.",
                 Payload: Payload(new SuggestionPayload(name, null, null, null, null, distinct.Count, null, null, null, null, null, null, null, null)),
-                Action: "open");
+                Status: "open");
         }
     }
 
@@ -292,10 +291,10 @@ public static partial class Discover
                             $"event:{KeyOf(folder.Key)}:{from:yyyyMMdd}",
                             Kind: "event",
                             Title: title,
-                            Detail:
+                            Evidence:
                             $"{cluster.Count} photos taken {Day(from, to)}, in the folder “{folderName}”.",
                             Payload: Payload(new SuggestionPayload(title, "events", from.Year, null, null, cluster.Count, null, null, null, null, null, null, null, null)),
-                            Action: "open");
+                            Status: "open");
                     }
                 }
 
@@ -366,9 +365,9 @@ public static partial class Discover
                 key,
                 Kind: "place",
                 Title: $"A place near {near.Town.Short}",
-                Detail: $"{count} photos taken here {years}, {where}. What is it called?",
+                Evidence: $"{count} photos taken here {years}, {where}. What is it called?",
                 Payload: Payload(new SuggestionPayload(named, null, null, lat, lon, count, precision, null, null, null, null, null, null, null)),
-                Action: "open");
+                Status: "open");
         }
 
         // With no gazetteer, or no town within 40 km, the place is still offered, but described
@@ -378,9 +377,9 @@ public static partial class Discover
             key,
             Kind: "place",
             Title: "A place you photographed often",
-            Detail: $"{count} photos taken here {years} ({Coordinates(lat, lon)}). What is it called?",
+            Evidence: $"{count} photos taken here {years} ({Coordinates(lat, lon)}). What is it called?",
             Payload: Payload(new SuggestionPayload(null, null, null, lat, lon, count, precision, null, null, null, null, null, null, null)),
-            Action: "open");
+            Status: "open");
     }
 
     public static string Coordinates(double lat, double lon) => LegacyPlaces.Coordinates(lat, lon);
@@ -406,9 +405,9 @@ public static partial class Discover
                 $"position:{place.Id:N}",
                 Kind: "position",
                 Title: $"Where is {place.Name}?",
-                Detail: detail,
+                Evidence: detail,
                 Payload: Payload(new SuggestionPayload(place.Name, null, null, null, null, 0, "town", place.Id, candidates.Select(m => new PositionOption(m.Label, m.Town.Latitude, m.Town.Longitude)).ToList(), null, null, null, null, null)),
-                Action: "open");
+                Status: "open");
         }
     }
 
@@ -446,9 +445,9 @@ public static partial class Discover
                 $"person:{g.Key}",
                 Kind: "person",
                 Title: name,
-                Detail: $"Wrote to you {Times(toYou)}, and you wrote to them {Times(fromYou)}, {span}, in Outlook.",
+                Evidence: $"Wrote to you {Times(toYou)}, and you wrote to them {Times(fromYou)}, {span}, in Outlook.",
                 Payload: Payload(new SuggestionPayload(name, null, null, null, null, 0, null, null, null, null, null, null, null, null)),
-                Action: "open");
+                Status: "open");
         }
     }
 
@@ -483,9 +482,9 @@ public static partial class Discover
                 key,
                 Kind: "event",
                 Title: name,
-                Detail: $"In your Outlook calendar for {Day(day.Start, day.LastDay)}{at}.",
+                Evidence: $"In your Outlook calendar for {Day(day.Start, day.LastDay)}{at}.",
                 Payload: Payload(new SuggestionPayload(name, "events", day.Start.Year, null, null, 0, null, null, null, null, null, null, null, null)),
-                Action: "open");
+                Status: "open");
         }
     }
 

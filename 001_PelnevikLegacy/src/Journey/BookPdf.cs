@@ -1,7 +1,7 @@
 using Pelnevik.Domain;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace Pelnevik.Legacy.Journey;
 
@@ -27,13 +27,13 @@ public static class BookPdf
     private const string Mono = "Consolas";
 
     /// <summary>
-    /// ??= leaves a resolver already set by the host in place, so this is only the default.
+    /// Only PdfSharpCore's own default is replaced, so a resolver already set by the host stays in place.
     /// </summary>
     static BookPdf()
     {
         // MigraDoc hands font work to PDFsharp; this is the resolver it uses
-        // unless one is already set.
-        GlobalFontSettings.FontResolver ??= new WindowsFonts();
+        // unless one is already set (the getter never gives null, it makes PdfSharpCore's own).
+        if (GlobalFontSettings.FontResolver.GetType() == typeof(PdfSharpCore.Utils.FontResolver)) GlobalFontSettings.FontResolver = new WindowsFonts();
     }
 
     /// <summary>The book in blocks, set into a file at the given path.</summary>
@@ -254,6 +254,9 @@ public static class BookPdf
                 ["Consolas#i"] = "consolai.ttf",
                 ["Consolas#bi"] = "consolaz.ttf",
             };
+
+        /// <summary>The family PdfSharpCore falls back to: the serif, the book's body face.</summary>
+        public string DefaultFontName => Serif;
 
         public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
         {

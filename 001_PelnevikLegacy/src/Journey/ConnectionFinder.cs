@@ -93,7 +93,7 @@ public static class ConnectionFinder
         Guid? focus,
         IEnumerable<(Guid A, Guid B)> declined,
         IProgress<string>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var input = Input(journey, life, focus, declined);
         // With fewer than two threads there is no pair to link, so the service is never called and

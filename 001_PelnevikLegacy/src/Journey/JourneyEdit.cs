@@ -1,7 +1,6 @@
 namespace Pelnevik.Legacy.Journey;
 
 using Pelnevik.Legacy.Contracts;
-using Pelnevik.Rules;
 
 /// <summary>
 /// Immutable result of one journey change; records compare by value, not reference.

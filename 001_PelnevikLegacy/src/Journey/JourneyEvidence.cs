@@ -37,8 +37,8 @@ public static class JourneyEvidence
                     ? ClaimWords.Counted(cc.Claims, cc.Citations, cc.EvidenceRequested)
                     : null,
                 Array.Empty<EvidenceGroup>(), Array.Empty<EvidenceWaiting>(), Mine(care?.Claims ?? Array.Empty<LegacyClaim>()),
-                ShowHeld: care != null && closed == null, Closed: closed,
-                AddsEvidence: adds, Moderates: moderates, SignedIn: false);
+                Make: care != null && closed == null, Closed: closed,
+                Adds: adds, Moderates: moderates, Seen: false);
         var all = care.Claims ?? Array.Empty<LegacyClaim>();
         // Only accepted claims form groups, oldest first; topics with no claims are dropped.
         var accepted = all.Where(c => c.Review == "accepted").OrderBy(c => c.At).ToList();
@@ -52,8 +52,8 @@ public static class JourneyEvidence
             : new List<EvidenceWaiting>();
         var mine = Mine(all);
         return new EvidenceView(true, null, null, groups, waiting, mine,
-            ShowHeld: closed == null, Closed: closed,
-            AddsEvidence: adds, Moderates: moderates, SignedIn: true);
+            Make: closed == null, Closed: closed,
+            Adds: adds, Moderates: moderates, Seen: true);
 
         EvidenceClaim Line(LegacyClaim c)
         {
@@ -107,12 +107,12 @@ public static class JourneyEvidence
         claims.Where(c => c.Mine && c.Review != "accepted")
             .Select(c => (c.At, new EvidenceMine(c.Id, true,
                 ClaimWords.YourClaim(c.Type, c.Text, c.At.ToLocalTime(), c.Review),
-                c.DecisionNote, Open: c.Review == "open")))
+                c.DecisionNote, CanTakeBack: c.Review == "open")))
             .Concat(claims.SelectMany(c => (c.Citations ?? Array.Empty<LegacyCitation>())
                 .Where(x => x.Mine && x.Review != "accepted")
                 .Select(x => (x.At, new EvidenceMine(x.Id, false,
                     ClaimWords.YourCitation(x.Title, c.Text,
                         x.At.ToLocalTime(), x.Review),
-                    x.DecisionNote, Open: x.Review == "open")))))
+                    x.DecisionNote, CanTakeBack: x.Review == "open")))))
             .OrderByDescending(p => p.At).Select(p => p.Item2).ToList();
 }

@@ -60,7 +60,7 @@ public static class JourneyLookAgain
 
     /// One of the care's sources as a reading is made of it.
     public static ExpeditionSource Source(LegacyCareSource s) =>
-        new(s.Id, s.ThreadId, s.Thread, s.Kind, s.Title, s.When, s.Year, s.YearEnd, s.Body, null);
+        new(s.Id, s.ThreadId, s.Thread, s.Kind, s.Title, s.When, s.Year, s.YearEnd, s.Body, null, null);
 
     /// The reading a source carries as it was kept, if it carries one and what it keeps reads — anything else reads again.
     private static SourceReading? Parsed(string? json)

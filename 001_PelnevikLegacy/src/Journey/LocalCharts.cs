@@ -377,12 +377,12 @@ public static class LocalCharts
                 said = ExploreRules.Supported(there.Title, 1);
             }
 
-            var seeded = Begun(placed, source, charts.Suggestions, now);
+            var begun = Begun(placed, source, charts.Suggestions, now);
 
             return new(charts with
             {
-                Journeys = charts.Journeys.Select(x => x.Id == there.Id ? seeded.Journey : x).ToList(),
-                Suggestions = seeded.Suggestions
+                Journeys = charts.Journeys.Select(x => x.Id == there.Id ? begun.Journey : x).ToList(),
+                Suggestions = begun.Suggestions
             }, log, true, said);
         }
 

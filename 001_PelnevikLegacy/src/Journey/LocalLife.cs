@@ -568,7 +568,7 @@ public static class LocalLife
                 var kind = NavigatorRules.KindOf(e.Kind);
                 var prompt = Blank(e.Title, 400)
                     ?? (Pelnevik.Domain.NavigatorRules.Questions.Concat(Pelnevik.Domain.NavigatorRules.PilotQuestions)
-                        .First(q => q.Kind == kind)).Prompt;
+                        .First(q => q.Kind == kind)).Question;
                 life.Writing.Add(new WritingRow(text3, now, kind, prompt,
                     e.New ?? Guid.NewGuid(), thread.Id));
                 life.Replace(thread, thread with { LastWorkedAt = now });

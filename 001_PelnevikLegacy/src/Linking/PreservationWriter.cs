@@ -128,7 +128,7 @@ public sealed class PreservationWriter : IDisposable
     /// be given either way. A statement whose term has run out refuses
     /// rather than trying a URL that cannot take the bytes any more.
     /// </returns>
-    public async Task<(bool Verified, string Outcome)> WriteAsync(
+    public async Task<(bool Ok, string Said)> WriteAsync(
         LegacyPreserveTarget target, Uri? site, string path,
         DateTimeOffset now, CancellationToken ct = default)
     {

@@ -143,7 +143,7 @@ CREATE TABLE IF NOT EXISTS calendar_days (source_id TEXT NOT NULL, id TEXT NOT N
         "UPDATE journey SET json = $j WHERE id = 1",
         ("$j", JsonSerializer.Serialize(journey, Json)));
 
-    public (LegacyJourney Journey, DateTimeOffset FetchedAt)? LoadJourney()
+    public (LegacyJourney Journey, DateTimeOffset SyncedAt)? LoadJourney()
     {
         using var cmd = Command("SELECT json, fetched_at FROM journey WHERE id = 1");
         using var reader = cmd.ExecuteReader();
@@ -170,7 +170,7 @@ CREATE TABLE IF NOT EXISTS calendar_days (source_id TEXT NOT NULL, id TEXT NOT N
         "INSERT INTO life (id, json, lanterns, fetched_at) VALUES (1, $j, $l, $at) ON CONFLICT(id) DO UPDATE SET json = excluded.json, lanterns = excluded.lanterns, fetched_at = excluded.fetched_at",
         ("$j", JsonSerializer.Serialize(rows, Json)), ("$l", JsonSerializer.Serialize(lanterns, Json)), ("$at", Iso(DateTimeOffset.UtcNow)));
 
-    public (DomainLifeRows Rows, IReadOnlyList<Pelnevik.Legacy.Contracts.LegacyLanterns> Lanterns)? LoadLife()
+    public (DomainLifeRows Life, IReadOnlyList<Pelnevik.Legacy.Contracts.LegacyLanterns> Lanterns)? LoadLife()
     {
         using var cmd = Command("SELECT json, lanterns FROM life WHERE id = 1");
         using var reader = cmd.ExecuteReader();

@@ -237,7 +237,7 @@ public static class Moments
         double lat = located.Select(f => f.Latitude!.Value).Order().ElementAt(located.Count / 2);
         double lon = located.Select(f => f.Longitude!.Value).Order().ElementAt(located.Count / 2);
         // No town within 40 km gives no place.
-        return towns.Nearest(lat, lon, maxKm: 40)?.Town.Short;
+        return towns.Nearest(lat, lon, withinKm: 40)?.Town.Short;
     }
 
     /// <summary>
@@ -304,6 +304,8 @@ public static class Moments
         Regex.Replace(folder.Replace('_', ' ').Replace('-', ' '), @"\s+", " ").Trim();
 }
 
+#if MOMENTS_REPEAT
+// Repeats Moment.cs and PhotoLook.cs, which the callers and the look table's reader and writer fit.
 /// <summary>One photograph of a moment, with the copies beneath it.</summary>
 public sealed record MomentPhoto(IndexedFile File, PhotoLook? Look, IReadOnlyList<IndexedFile> Repeats, string? Not);
 
@@ -316,3 +318,4 @@ public sealed record PhotoLook(
 public sealed record Moment(
     string Key, string Title, string When, DateTime? From, DateTime? To,
     IReadOnlyList<MomentPhoto> Photos, int Photographs);
+#endif
