@@ -10,6 +10,6 @@ public sealed record TimelineData(
     IReadOnlyList<TimelineSegment> Segments,
     IReadOnlyList<TimelineRow> Rows,
     IReadOnlyList<TimelinePeriod> Periods,
-    IReadOnlyList<(int Year, string Size, double R)> History,
+    IReadOnlyList<(int Year, string Title, double X)> History,
     IReadOnlyList<TimelineEvent> Events,
     IReadOnlyList<(int Year, IReadOnlyList<string> Titles)> Dense);
