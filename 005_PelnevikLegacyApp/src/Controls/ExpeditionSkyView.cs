@@ -324,7 +324,7 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
             var r = regions[i];
             // Regions come back relative to the usable area and are moved into control coordinates
             // by the same offsets taken off above.
-            r.Centre = new SkyPoint(r.Centre.X + LeftInset + 28, r.Centre.Y + (TopInset + 58));
+            r = r with { Centre = new SkyPoint(r.Centre.X + LeftInset + 28, r.Centre.Y + (TopInset + 58)) };
             _items[i].Home = r;
             // An item already placed keeps its current spot, so a resize does not snap it; with
             // reduced motion it goes straight home.
@@ -364,6 +364,96 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
     {
         _moving = true;
         InvalidateVisual();
+    }
+
+    /// <summary>
+    /// One frame of motion: each expedition appears in its turn after the screen is shown, grows
+    /// toward a hover and back, goes home and drifts a little about it, and the opened one comes to
+    /// the middle or sinks back. Once all of that has settled the sky is only redrawn now and then,
+    /// for the twinkling and the drift.
+    /// </summary>
+    private void Tick(object? sender, EventArgs e)
+    {
+        // Off-screen, nothing advances.
+        if (!IsVisible) return;
+
+        var now = DateTime.UtcNow;
+        // A stalled frame counts as a tenth of a second at most, so nothing jumps after a pause.
+        var dt = Math.Min((now - _lastTick).TotalSeconds, 0.1);
+        _lastTick = now;
+        var t = (now - _started).TotalSeconds;
+        var settling = false;
+
+        var current = Current;
+        foreach (var item in _items)
+        {
+            // Each expedition starts appearing 80 ms after the one before it, and takes 0.6 s.
+            if (item.Appear < 1 && (Still || (now - _shownAt).TotalSeconds >= item.Index * 0.08))
+            {
+                item.Appear = Still ? 1 : Math.Min(1, item.Appear + dt / 0.6);
+                settling = true;
+            }
+
+            var hover = item == current ? 1.0 : 0.0;
+            if (item.Hover != hover)
+            {
+                // A hover takes 0.18 s to come and to go.
+                item.Hover = Still ? hover : hover > item.Hover
+                    ? Math.Min(hover, item.Hover + dt / 0.18)
+                    : Math.Max(hover, item.Hover - dt / 0.18);
+                settling = true;
+            }
+
+            var home = item.Home.Centre;
+            if (item.At != home)
+            {
+                // Each frame closes 16% of the way home; within half a pixel it arrives.
+                var x = item.At.X + (home.X - item.At.X) * 0.16;
+                var y = item.At.Y + (home.Y - item.At.Y) * 0.16;
+                item.At = Still || (Math.Abs(home.X - x) < 0.5 && Math.Abs(home.Y - y) < 0.5)
+                    ? home
+                    : new SkyPoint(x, y);
+                settling = true;
+            }
+
+            // A slow drift of a few pixels about home, each expedition on its own phase; none
+            // under reduced motion.
+            var phase = item.Phase * Math.PI * 2;
+            item.DriftTarget = Still
+                ? new SkyPoint(0, 0)
+                : new SkyPoint(6 * Math.Sin(t * 0.15 + phase), 4 * Math.Cos(t * 0.11 + phase));
+            item.Drift = Still
+                ? item.DriftTarget
+                : new SkyPoint(item.Drift.X + (item.DriftTarget.X - item.Drift.X) * 0.05,
+                    item.Drift.Y + (item.DriftTarget.Y - item.Drift.Y) * 0.05);
+        }
+
+        // The opened one takes 0.5 s to come to the middle, and as long to sink back; once back it
+        // is let go.
+        var open = Focused is not null && _open is not null ? 1.0 : 0.0;
+        if (_focus != open)
+        {
+            _focus = Still ? open : open > _focus ? Math.Min(open, _focus + dt / 0.5) : Math.Max(open, _focus - dt / 0.5);
+            settling = true;
+        }
+        if (_focus <= 0 && Focused is null && _open is not null)
+        {
+            _open = null;
+            settling = true;
+        }
+
+        if (settling || _moving)
+        {
+            _moving = settling;
+            _lastFrame = now;
+            InvalidateVisual();
+        }
+        else if (!Still && _items.Count > 0 && (now - _lastFrame).TotalSeconds >= 1.0 / 24)
+        {
+            // At rest the stars still twinkle and drift, 24 times a second.
+            _lastFrame = now;
+            InvalidateVisual();
+        }
     }
 
     /// <summary>

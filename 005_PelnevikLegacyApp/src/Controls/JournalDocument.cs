@@ -130,10 +130,10 @@ public static class JournalDocument
     {   // the Unknot mark, small — a mark of the thing, not a sticker
         // The mark is drawn on a 100-unit canvas, a 36-unit ring centred at 50,50 with two
         // crossing loops, then scaled by the Viewbox to 180.
-        var c = new Canvas { Width = 100, Height = 100 };
+        var c = new System.Windows.Controls.Canvas { Width = 100, Height = 100 };
         c.Children.Add(new Ellipse { Width = 36, Height = 36, Stroke = Brass, StrokeThickness = 1.6, Margin = new Thickness(32, 32, 0, 0) });
         foreach (var d in new[] { "M50 8 C 80 20, 80 80, 50 92 C 20 80, 20 20, 50 8", "M8 50 C 20 20, 80 20, 92 50 C 80 80, 20 80, 8 50" })
-            c.Children.Add(new Path { Data = Geometry.Parse(d), Stroke = Brass, StrokeThickness = 1.6 });
+            c.Children.Add(new System.Windows.Shapes.Path { Data = Geometry.Parse(d), Stroke = Brass, StrokeThickness = 1.6 });
         return new Viewbox { Width = 180, Height = 180, HorizontalAlignment = HorizontalAlignment.Left, Child = c };
     }
 }

@@ -34,6 +34,19 @@ public sealed record Doorway(
 /// <summary>One card that has been drawn, with the words it is spoken with.</summary>
 public sealed class ChartCard
 {
+    public ChartCard(LegacyChartJourney j, bool showWhere)
+    {
+        Id = j.Id;
+        Title = j.Title;
+        Seeking = j.State == JourneyStates.Charted;
+        Facts = ExploreRules.Facts(Worlds.NameOf(j.World), j.State, j.Number, j.PublishedAt is not null,
+            j.Supporters, j.Contributors);
+        // Where it sits on Explore shows only on the lists that ask for it, and only once it sits on
+        // a branch.
+        Where = showWhere && ExploreMap.Branch(j.Branch!) is { } b ? MapRules.Where(b.Name, Worlds.NameOf(b.Kind)) : null;
+        About = ExploreRules.Short(string.IsNullOrWhiteSpace(j.About) ? null : j.About);
+    }
+
     public Guid Id { get; }
     public string Title { get; }
 

@@ -14,12 +14,12 @@ public sealed partial class LessonItem : ObservableObject
         Card = card;
         // Facts with no value are left out rather than shown empty, so the list holds three to
         // five entries.
-        Facts = new LegacyList<LegacyFact>([
+        Facts = [
             ..card.FirstAppearance is { } first ? new[] { new LegacyFact("First appearance", first) } : [],
             ..card.StrengthenedSaid is { } strengthened ? new[] { new LegacyFact("Strengthened by", strengthened) } : ([]),
             new LegacyFact("Current relevance", card.Relevance),
             new LegacyFact("Kind", card.KindName),
-            ..card.StoriesSaid is { } stories ? new[] { new LegacyFact("Backed by", stories) } : []]);
+            ..card.StoriesSaid is { } stories ? new[] { new LegacyFact("Backed by", stories) } : []];
         // Only a suggested lesson opens with its text already in the editable words; otherwise the
         // box starts empty.
         words = suggested ? card.Lesson.Text : "";

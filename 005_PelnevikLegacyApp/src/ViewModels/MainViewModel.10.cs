@@ -175,25 +175,24 @@ public sealed partial class MainViewModel : ObservableObject
         FileSourceItems.Clear();
         foreach (var provider in FileSources.All.Where(p => added.Contains(p.Key)))
         {
-            // Linked files are matched to a provider by the exact host of their address. A
-            // subdomain or other host counts under none.
-            var mine = linked.Where(a => new Uri(a.Url).Host == provider.Host).ToList();
+            // Linked files are matched to a provider by the provider key they were linked from.
+            var mine = linked.Where(a => a.Provider == provider.Key).ToList();
             FileSourceItems.Add(new FileSourceItem(
                 provider.Key, provider.Name, FileSources.LinkedCount(mine.Count),
-                FileSources.Status(mine.Count, mine.Count(a => !a.Is(GatheredArtifact.Review))),
-                FileSources.LastVerified(mine.Select(a => a.Seen).Where(s => s is not null).DefaultIfEmpty().Max()),
+                FileSources.Status(mine.Count, mine.Count(a => a.SourceStatus is not null && a.SourceStatus != FileSources.Available)),
+                FileSources.LastVerified(mine.Select(a => a.VerifiedAt).Where(s => s is not null).DefaultIfEmpty().Max()),
                 true));
         }
         FileSourceChoices.Clear();
         foreach (var provider in FileSources.All.Where(p => !added.Contains(p.Key)))
             FileSourceChoices.Add(new FileSourceChoice(provider.Key, provider.Name, provider.Ready));
-        var pending = linked.Count(a => a.Is(GatheredArtifact.NotMade));
+        var pending = linked.Count(a => !a.Preserved);
         WaitingCopies = pending == 0 ? "" : FileSources.Waiting(pending);
         LinkThreads.Clear();
-        foreach (var thread in _life.Threads.Where(t => !t.IsReserved).OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase))
+        foreach (var thread in _life.Threads.Where(t => t.Acknowledged).OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase))
             LinkThreads.Add(new LinkThreadChoice(thread.Id, thread.Name));
         // The thread choices are rebuilt as new objects, so the selection is found again by id. It
-        // becomes null if that thread is gone or is now reserved.
+        // becomes null if that thread is gone or is no longer acknowledged.
         var chosen = LinkThread;
         if (chosen is not null)
             LinkThread = LinkThreads.FirstOrDefault(t => t.Id == chosen.Id);
@@ -333,8 +332,8 @@ public sealed partial class MainViewModel : ObservableObject
         // A blank title falls back to the file name reported by the check.
         var title = string.IsNullOrWhiteSpace(LinkTitle) ? read.FileName : LinkTitle.Trim();
         var life = ChangeLife(Change("link-file", new LegacyEdit(
-            Thread: LinkThread.Id, Artifact: item, Kind: FileSources.KindOf(read.ContentType),
-            Name: title, Url: read.Link.Source, LinkedFile: linked)));
+            Thread: LinkThread.Id, New: item, Kind: FileSources.KindOf(read.ContentType),
+            Title: title, Url: read.Link.Source, Linked: linked)));
         if (!life.Ok) { FilesSaid = life.Said; return; }
         // Whether a preservation copy is queued depends on this exact wording from ChangeLife. If
         // that message text changes anywhere, downloads are no longer queued, but they are not
@@ -400,7 +399,7 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 if (answer == "available") answered++;
                 else refused++;
-                ChangeLife(Change("file-source", new LegacyEdit(Access: answer, Gathered: row.Id)));
+                ChangeLife(Change("file-source", new LegacyEdit(Detail: answer, Item: row.Id)));
             }
             // The offline hint appears only when every link went unanswered. One reachable link is
             // enough to report the counts.

@@ -27,7 +27,7 @@ public sealed partial class MainViewModel : ObservableObject
             // is not replaced by one without a path.
             pending.TryAdd(from.Id, new PendingCopy(Path: null, Url: from.Url!));
 
-            var said = ChangeLife(Change("preserve-again", new LegacyEdit(Artifact: from.Id)));
+            var said = ChangeLife(Change("preserve-again", new LegacyEdit(Item: from.Id)));
             if (said.Ok)
             {
                 copies++;
@@ -124,8 +124,8 @@ public sealed partial class MainViewModel : ObservableObject
                 // Left unchanged, so asked about again on the next walk rather than lost.
                 if (!read.Unreachable)
                 {
-                    ChangeLife(Change("file-source", new LegacyEdit(Artifact: target.Artifact,
-                        SourceStatus: "unavailable")));
+                    ChangeLife(Change("file-source", new LegacyEdit(Item: target.Artifact,
+                        Detail: "unavailable")));
                 }
 
                 return read.Unreachable
@@ -161,8 +161,8 @@ public sealed partial class MainViewModel : ObservableObject
         pending.Remove(target.Artifact);
         SavePending(pending);
 
-        ChangeLife(Change("file-preserved", new LegacyEdit(Artifact: target.Artifact,
-            SourceStatus: target.Key)));
+        ChangeLife(Change("file-preserved", new LegacyEdit(Item: target.Artifact,
+            Detail: target.Key)));
         return ask.Said;
     }
 
@@ -218,7 +218,8 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 return new LinkedFacts(
                     office.Created is { } created ? DateOnly.FromDateTime(created) : null,
-                    People: [.. new[] { office.Creator, office.LastModifiedBy }.OfType<string>().Distinct()]);
+                    null, null,
+                    Names: [.. new[] { office.Creator, office.LastModifiedBy }.OfType<string>().Distinct()]);
             }
         }
         catch (IOException)
@@ -256,8 +257,8 @@ public sealed partial class MainViewModel : ObservableObject
                 || row.VerifiedAt is not { } verified
                 || verified.Date < DateTimeOffset.UtcNow.Date)
             {
-                ChangeLife(Change("file-source", new LegacyEdit(Artifact: row.Id,
-                    SourceStatus: "available")));
+                ChangeLife(Change("file-source", new LegacyEdit(Item: row.Id,
+                    Detail: "available")));
             }
 
             // Only absolute https links are opened, and never one on the signed-in site's own
@@ -273,7 +274,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (row.SourceStatus != answer)
         {
-            ChangeLife(Change("file-source", new LegacyEdit(Artifact: row.Id, SourceStatus: answer)));
+            ChangeLife(Change("file-source", new LegacyEdit(Item: row.Id, Detail: answer)));
         }
 
         // Re-read after the status change, since ChangeLife may have updated the row's health.
@@ -302,8 +303,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Asks for that thing's new address on the site, then goes and looks at it.</summary>
     private void Relink(Guid id, PublicRead read, LegacyLinkedFile? linked)
     {
-        var made = ChangeLife(Change("file-relink", new LegacyEdit(Artifact: id, Link: read.Link.Source,
-            LinkedFile: linked)));
+        var made = ChangeLife(Change("file-relink", new LegacyEdit(Item: id, Url: read.Link.Source,
+            Linked: linked)));
         FilesSaid = made.Ok && Offline ? made.Said + " Kept on this PC until the next sync." : made.Said;
         PublicReadCheck.TryDelete(read.Kept);
         if (!made.Ok)
@@ -382,8 +383,8 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        var said = ChangeLife(Change("connect", new LegacyEdit(Subject: id, Other: item.Match.Other,
-            Kind: "related", Why: item.Match.Why)));
+        var said = ChangeLife(Change("connect", new LegacyEdit(Thread: id, New: item.Match.Other,
+            Kind: "related", Body: item.Match.Why)));
         ThreadSaid = said.Said;
         if (said.Ok)
         {
@@ -399,8 +400,8 @@ public sealed partial class MainViewModel : ObservableObject
         // The knot shows only when no chart, expeditions, listed panel, table or person is open.
         // Setting either value shows its view whatever was assigned.
         get => !ShowChart && !ShowExpeditions
-            && Panel is not (Panel.People or Panel.Meta or Panel.Export or Panel.Setting or Panel.Invite
-                or Panel.Create or Panel.Join or Panel.Notice or Panel.Select or Panel.Archived)
+            && Panel is not (Panel.People or Panel.Settings
+                or Panel.Create or Panel.Select or Panel.Archived)
             && !IsTableOpen
             && !IsPersonOpen;
         set

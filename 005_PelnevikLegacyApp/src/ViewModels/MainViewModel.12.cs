@@ -15,17 +15,17 @@ public sealed partial class MainViewModel : ObservableObject
     /// back; the user is told when that becomes possible instead of a change being made.
     /// </summary>
     [RelayCommand]
-    private void TakeBackSuggestion(HelpSuggestionItem? s) { if (s is null) return; if (_store.Waiting().Any(w => w.Change.Id == s.Suggestion)) { BuildSaid = "It goes to threadkeeper.example with the next sync, and can be taken back after that."; return; } ChangeHelp("take-back-suggestion", new LegacyEdit(null, null, null, null, null, null, null, null, null, null, null, null, Publicly: false, null, null, null, null, AmountCents: null, PositionValue: null, HelpDesk: null, SourceReadingIds: null, Column: null, SourceWholeFile: false, SuggestionTake: s.Suggestion)); }
+    private void TakeBackSuggestion(HelpSuggestionItem? s) { if (s is null) return; if (_store.Waiting().Any(w => w.Change.Id == s.Suggestion)) { BuildSaid = "It goes to threadkeeper.example with the next sync, and can be taken back after that."; return; } ChangeHelp("take-back-suggestion", new LegacyEdit(null, null, null, null, null, null, null, null, null, null, null, null, Gone: false, null, null, null, null, Year: null, Position: null, Lesson: null, Threads: null, Count: null, Anonymous: false, Suggestion: s.Suggestion)); }
     [RelayCommand]
-    private void OpenJourneyOnExplore(Guid id) { ShowCharts(ChartsMode, ctrl: false); OpenChartJourney(id); }
+    private void OpenJourneyOnExplore(Guid id) { ShowCharts(ChartsMode, keepSharedPage: false); OpenChartJourney(id); }
     /// <summary>
     /// The discard keeps this an expression body; ChangeHelp runs only for a non-null request, and
     /// its result is not used.
     /// </summary>
     [RelayCommand]
-    private void AcceptAskedOf(HelpAskedItem? a) => _ = a is null ? false : ChangeHelp("answer-asked", new LegacyEdit(null, null, null, null, null, "accept", null, null, null, null, null, null, Publicly: false, null, null, null, null, AmountCents: null, PositionValue: null, HelpDesk: null, SourceReadingIds: null, Column: null, SourceWholeFile: false, SuggestionTake: null, HelpDeskTake: a.Request), a.Journey);
+    private void AcceptAskedOf(HelpAskedItem? a) => _ = a is null ? false : ChangeHelp("answer-asked", new LegacyEdit(null, null, null, null, null, "accept", null, null, null, null, null, null, Gone: false, null, null, null, null, Year: null, Position: null, Lesson: null, Threads: null, Count: null, Anonymous: false, Suggestion: null, Request: a.Request), a.Journey);
     [RelayCommand]
-    private void DeclineAskedOf(HelpAskedItem? a) => _ = a is null ? false : ChangeHelp("answer-asked", new LegacyEdit(null, null, null, null, null, "decline", null, null, null, null, null, null, Publicly: false, null, null, null, null, AmountCents: null, PositionValue: null, HelpDesk: null, SourceReadingIds: null, Column: null, SourceWholeFile: false, SuggestionTake: null, HelpDeskTake: a.Request), a.Journey);
+    private void DeclineAskedOf(HelpAskedItem? a) => _ = a is null ? false : ChangeHelp("answer-asked", new LegacyEdit(null, null, null, null, null, "decline", null, null, null, null, null, null, Gone: false, null, null, null, null, Year: null, Position: null, Lesson: null, Threads: null, Count: null, Anonymous: false, Suggestion: null, Request: a.Request), a.Journey);
     /// <summary>
     /// Setting false closes only if the charter is the open panel, going by the second argument;
     /// the same pattern holds for the other panel flags.
@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
         var id = Guid.NewGuid();
         // The id is made here, before the change, so the new thread can be found and focused once
         // the change succeeds.
-        var result = ChangeLife(Change("begin", new LegacyEdit(null, null, null, null, id, null, null, null, null, null, name, null, Publicly: false, null, null, null, null, AmountCents: null, PositionValue: null, HelpDesk: null, SourceReadingIds: null, Column: null, SourceWholeFile: false, SuggestionTake: null)));
+        var result = ChangeLife(Change("begin", new LegacyEdit(null, null, null, null, id, null, null, null, null, null, name, null, Gone: false, null, null, null, null, Year: null, Position: null, Lesson: null, Threads: null, Count: null, Anonymous: false, Suggestion: null)));
         // On failure BeginName is kept, so the user can correct the name rather than type it
         // again.
         if (!result.Ok) { Tell(result.Said); return; }
@@ -177,7 +177,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var word = text[2..close];
             var rest = CharterReader.Plain(text[(close + 2)..]).TrimStart(':', ' ');
-            return new CharterLine("term", rest, Term: word);
+            return new CharterLine("term", rest, Head: word);
         }
         return new CharterLine("term", CharterReader.Plain(text));
     }
@@ -193,6 +193,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// life; a missing journey counts as no match.
     /// </summary>
     public bool HasHolderSelected => Selected is { } sel && ((Journey?.People.Any(p => p.Id == sel) ?? false) || (Journey?.Places.Any(p => p.Id == sel) ?? false) || _life.People.Any(p => p.Id == sel) || _life.Places.Any(p => p.Id == sel));
+    /// <summary>A thread counts as selected if the id matches a thread in either the journey or the life.</summary>
+    public bool HasThreadSelected => Selected is { } sel && ((Journey?.Threads.Any(t => t.Id == sel) ?? false) || _life.Threads.Any(t => t.Id == sel));
     public ObservableCollection<ThreadFileItem> HolderPhotos { get; } = [];
     public IReadOnlyList<LegacyChoice> LineageChoices => HolderPage is null ? [] : [new LegacyChoice("parent", "A parent of " + HolderPage.Name), new LegacyChoice("child", "A child of " + HolderPage.Name)];
     public string GatheredHeading => IsPlaceOpen ? "Connected stories" : "Stories, photos and letters";

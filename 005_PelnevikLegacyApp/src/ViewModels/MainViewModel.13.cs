@@ -16,7 +16,7 @@ public sealed partial class MainViewModel : ObservableObject
         // A knot counts as arranged if any single thread is arranged or any world holds arranged
         // threads.
         IsArranged = knot.Threads.Any(thread => thread.Arranged) ||
-            knot.Worlds.Any(world => world.ArrangedThreads > 0);
+            knot.Worlds.Any(world => world.Arranged);
     }
 
     [RelayCommand]
@@ -86,6 +86,13 @@ public sealed partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void ShowLanterns() => ShowBuild(Panel.Lanterns);
+
+    /// <summary>
+    /// The choices already bound when the new ones say the same, choice for choice, so a bound
+    /// list is not replaced by an equal one; the new choices otherwise.
+    /// </summary>
+    private static IReadOnlyList<LegacyChoice> Same(IReadOnlyList<LegacyChoice> old, IReadOnlyList<LegacyChoice> now)
+        => old.SequenceEqual(now) ? old : now;
 
     /// <summary>
     /// With no lantern log yet, every list is emptied and lighting is turned off, so nothing from
@@ -318,7 +325,7 @@ public sealed partial class MainViewModel : ObservableObject
         Lead?.Participants.Select(p => new LegacyChoice(p.Ref, p.Name)).ToList() ?? [];
 
     public IReadOnlyList<LegacyChoice> LeadRoles { get; } = JourneyRoles.Held
-        .Select(r => new LegacyChoice(r, r == "steward" ? "Steward (moderates)" : JourneyRoles.Noun(r))).ToList();
+        .Select(r => new LegacyChoice(r, r == "steward" ? "Steward (moderates)" : JourneyRoles.Name(r))).ToList();
 
     public string LeadAskWhoSaid => "Someone who has taken part";
 

@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject
                                 Pelnevik.Legacy.Journey.LocalClaims.Rebase(
                                     Pelnevik.Legacy.Journey.LocalLead.Rebase(payload.Care, forNow, MyName),
                                     forNow, MyName),
-                                forNow, Pelnevik.Legacy.Visuals.Matching.ThumbPath, MyName),
+                                forNow, id => Charts?.Journeys.FirstOrDefault(x => x.Id == id)?.Title ?? _care?.Requests?.FirstOrDefault(r => r.Journey == id)?.Title, MyName),
                             forNow),
                         forNow),
                     forNow.Select(m => m.Change)),
@@ -123,9 +123,8 @@ public sealed partial class MainViewModel : ObservableObject
         var read = waiting.Where(w => w.Change.Kind == "notice-seen").Select(w => w.Change.Edit?.Item).ToHashSet();
         if (payload.Notices is { } them)
         {
-            // A notice is shown when it has a time, has been read, or was marked read here; a
-            // notice with no id and neither time is left out.
-            ShowNotices(them.Where(n => n.AtUnixMs != null || n.ReadAtUnixMs != null || n.Id is { } id && read.Contains(id)).ToList());
+            // Every notice the payload brings is shown, but for those marked read here.
+            ShowNotices(them.Where(n => !read.Contains(n.Id)).ToList());
         }
         // Only the journey is swapped in here; Care was already changed on the payload above.
         return payload with { Journey = journey };
@@ -152,7 +151,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ShowHolder(page);
             }
         }
-        if (Panel is Pelnevik.Legacy.App.ViewModels.Panel.Albums or Pelnevik.Legacy.App.ViewModels.Panel.Lanterns)
+        if (Panel is Pelnevik.Legacy.App.ViewModels.Panel.People or Pelnevik.Legacy.App.ViewModels.Panel.Places)
         {
             LoadList(Panel);
         }
@@ -251,9 +250,9 @@ public sealed partial class MainViewModel : ObservableObject
         } while (_again);
     }
 
-    public ObservableCollection<TablePhotoItem> TablePhotos { get; }
+    public ObservableCollection<TablePhotoItem> TablePhotos { get; } = [];
 
-    public ObservableCollection<SlotPhotoItem> SlotPhotos { get; }
+    public ObservableCollection<SlotPhotoItem> SlotPhotos { get; } = [];
 
     public bool IsTableOpen => TableMoment != null;
 

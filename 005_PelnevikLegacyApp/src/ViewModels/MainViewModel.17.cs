@@ -343,6 +343,14 @@ public sealed partial class MainViewModel : ObservableObject
       return;
     }
 
+    // A suggestion route opens the page that starts a journey from it.
+    if (target.StartsWith(MapProposed, StringComparison.Ordinal))
+    {
+      if (Guid.TryParse(target[MapProposed.Length..], out Guid suggestion))
+        SuggestJourney(suggestion);
+      return;
+    }
+
     if (target == "under-way")
     {
       ShowUnderWay();
@@ -428,32 +436,33 @@ public sealed partial class MainViewModel : ObservableObject
     MapSuggestPatternsOnly = false;
     string at = MapAt;
     var sections = new List<MapSection>();
+    var load = new MapLoad(journeys, of, shown, sections);
     // Checked in order, so a route goes to the first prefix that matches and whose key resolves.
     // Anything unknown falls through to the map's home.
     if (at.StartsWith(MapKind, StringComparison.Ordinal)
       && Worlds.Of(at[MapKind.Length..]) is { } hub)
-      MapKindOpen(hub, journeys, of, sections);
+      Kind(hub, ref load);
     else if (at.StartsWith(MapBranch, StringComparison.Ordinal) && ExploreMap.Branch(at[MapBranch.Length..]) is { } branch)
-      MapBranchOpen(branch, journeys, of, sections);
+      Branch(branch, ref load);
     else if (at is MapPlaces or MapEras or MapTypes)
-      MapSearchOpen(at, journeys, of);
+      Door(at, ref load);
     else if (at.StartsWith(MapPlace, StringComparison.Ordinal)
       && ExploreMap.CleanPlace(at[MapPlace.Length..]) is { } placeKey)
-      MapSearchOpen(MapPlaces, journeys, of, placeKey);
+      Family(MapPlaces, placeKey, null, null, ref load);
     else if (at.StartsWith(MapEra, StringComparison.Ordinal)
       && ExploreMap.Era(at[MapEra.Length..]) is { } era)
-      MapSearchOpen(MapEras, journeys, of, era: era);
+      Family(MapEras, null, era, null, ref load);
     else if (at.StartsWith(MapType, StringComparison.Ordinal)
       && ExploreMap.Type(at[MapType.Length..]) is { } kind)
-      MapSearchOpen(MapTypes, journeys, of, kind: kind);
+      Family(MapTypes, null, null, kind, ref load);
     else if (at == MapThemes)
-      MapWondersOpen(shown);
+      Themes(ref load);
     else if (at.StartsWith(MapTheme, StringComparison.Ordinal)
       && ExploreMap.Theme(at[MapTheme.Length..]) is { } theme)
-      MapThemeOpen(theme, journeys, of);
+      Theme(theme, ref load);
     else
-      MapOpen(journeys, sections);
-    MapSections = sections;
+      Discover(ref load);
+    MapSections = load.sections;
     // Saved after the section has set its heading, so MapBack names the part just opened.
     _mapTitle = ChartsHeading;
     OnPropertyChanged(nameof(ChartsBack));
@@ -472,7 +481,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     var (journeys, shown) = MapLists.Find(MapFind, c.Journeys, j => j.Title, c.Suggestions ?? [], s => s.Title);
     MapFound = [.. journeys.Select(j => new MapLink(j.Title, "Expedition", MapJourney + j.Id))
-      .Concat(shown.Select(s => new MapLink(s.Title, LocalProtocol.Capital(s.Kind), MapProposed + s.Id)))];
+      .Concat(shown.Select(s => new MapLink(s.Title, MapRules.FoundSuggestion(ExploreMap.Branch(s.Branch)?.Name ?? s.Branch), MapProposed + s.Id)))];
   }
 
   /// <summary>Apply a change to the Life Charts on this PC and queue it for the next sync.</summary>

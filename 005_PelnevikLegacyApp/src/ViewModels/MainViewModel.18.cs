@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Built once for the life of the view model.
     /// </summary>
     public IReadOnlyList<LegacyChoice> NavLessonKinds { get; } = NavigatorRules.LessonKinds
-        .Select(k => new LegacyChoice(k, NavigatorRules.LessonKind(k))).ToList();
+        .Select(k => new LegacyChoice(k.Kind, k.Name)).ToList();
 
     public string NavStoryHeading => "The story, as you tell it";
     public string NavByMeaning => "Arrange it by meaning, not by date.";

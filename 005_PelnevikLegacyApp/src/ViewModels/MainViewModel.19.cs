@@ -79,8 +79,8 @@ public sealed partial class MainViewModel : ObservableObject
             .ToList()
         : Array.Empty<LegacyChoice>();
 
-    public IReadOnlyList<LegacyChoice> PilotKinds { get; } = PilotRules.Kinds.Select(kind
-      => new LegacyChoice(kind, PilotRules.KindLabel(kind))).ToList();
+    public IReadOnlyList<LegacyChoice> PilotKinds { get; } = Pelnevik.Domain.Links.ThreadKinds.Select(kind
+      => new LegacyChoice(kind.Kind, PilotRules.KindLabel(kind.Kind))).ToList();
 
     public string PilotKindLabel
       => Pilot is null ? "" : PilotRules.KindLabel(Pilot.Name);
@@ -188,8 +188,8 @@ public sealed partial class MainViewModel : ObservableObject
       // A new Guid is generated only when the other thread is new. The form is reset only when the
       // change succeeds, so a failed attempt keeps what was typed.
       if (ChangeThread(id => Change("thread-connect", new LegacyEdit(id, Other: chosen,
-          Name: named.Length == 0 ? null : named, Kind: chosen is null ? Guid.NewGuid() : null,
-          ConnectionKind: PilotKind, ConnectionNote: PilotNote))))
+          Name: named.Length == 0 ? null : named, New: chosen is null ? Guid.NewGuid() : null,
+          Kind: PilotKind, Body: PilotNote))))
       {
         PilotNote = PilotOtherName = "";
         PilotKind = "influenced";
@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : ObservableObject
       }
       // The flag sent is the opposite of PilotInherited.
       ChangeThread(id => Change("thread-inherited", new LegacyEdit(id, Person: who,
-          Inherited: !PilotInherited, Name: from.Length == 0 ? null : from)));
+          Gone: !PilotInherited, Name: from.Length == 0 ? null : from)));
     }
 
     [RelayCommand]

@@ -28,6 +28,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasArchivedThreads => _life.Threads.Any(IsArchivedRow);
 
+    /// <summary>A thread put away by archiving it.</summary>
+    static bool IsArchivedRow(ThreadRow t) => t.ArchivedAt is not null;
+
     public string ArchivedHeading => "Archived threads";
 
     public string ArchivedLead => "Off your knot, and everything in them kept. Bring one back whenever you like.";
@@ -356,5 +359,26 @@ public sealed partial class MainViewModel : ObservableObject
         Panel = Panel.None;
         Focus(id);
         Tell(done.Said);
+    }
+}
+
+/// <summary>The picture an authenticator app scans to set up two-step sign-in.</summary>
+static class QrPicture
+{
+    /// <summary>The QR code of <paramref name="uri"/>, drawn as a frozen bitmap the window can show.</summary>
+    public static System.Windows.Media.ImageSource Of(string uri)
+    {
+        using var generator = new QRCodeGenerator();
+        using var data = generator.CreateQrCode(uri, QRCodeGenerator.ECCLevel.Q);
+        var png = new PngByteQRCode(data).GetGraphic(8);
+        var image = new System.Windows.Media.Imaging.BitmapImage();
+        using var stream = new MemoryStream(png);
+        image.BeginInit();
+        // OnLoad reads the stream now, so it can be closed when this returns.
+        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        image.StreamSource = stream;
+        image.EndInit();
+        image.Freeze();
+        return image;
     }
 }

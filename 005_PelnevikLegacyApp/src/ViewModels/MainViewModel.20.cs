@@ -84,8 +84,8 @@ public sealed partial class MainViewModel
             BuildSaid = "Its Founder or a Steward places it on Explore.";
             return;
         }
-        LegacyPlacementInput input = new(ms(PlaceBranch), ms(PlaceBranch2),
-            ms(PlaceBranch3), ms(PlacePlace), ms(PlaceFrom), ms(PlaceTo), ms(PlaceType));
+        LegacyPlacementInput input = new(NonBlank(PlaceBranch), NonBlank(PlaceBranch2),
+            NonBlank(PlaceBranch3), NonBlank(PlacePlace), NonBlank(PlaceFrom), NonBlank(PlaceTo), NonBlank(PlaceType));
         // Nothing is re-read when the change is refused; the typed fields stay as they were.
         if (!ChangeJourney("place-on-explore", new LegacyEdit(Placement: input))) return;
         LegacyChartJourney? j = ChartJourney;
@@ -101,8 +101,8 @@ public sealed partial class MainViewModel
     // The seven worlds, in charter order, each with whether this title's own words
     // point it out. Built once: seven rows.
     public IReadOnlyList<ProposeWorldItem> ProposeWorlds { get; } =
-        PelnevikWorlds.InCharterOrder
-            .Select(w => new ProposeWorldItem(w.Key, w.Colour, w.Name, w.Unfolding))
+        Worlds.All
+            .Select(w => new ProposeWorldItem(w))
             .ToList();
 
     public bool IsProposePage => ChartsShow == ProposeMode;
@@ -234,11 +234,11 @@ public sealed partial class MainViewModel
         string about = ProposeAbout.Trim();
         LegacyChange change = new(
             Guid.NewGuid(), "chart", DateTimeOffset.UtcNow, newId,
-            Edit: new LegacyEdit(Found: ProposeFound ? "found" : null, Title: ProposeTitle,
-                About: about.Length == 0 ? null : about,
-                World: ProposeWorld, From: ProposeFrom?.Id));
+            Edit: new LegacyEdit(Kind: ProposeFound ? "found" : null, Title: ProposeTitle,
+                Body: about.Length == 0 ? null : about,
+                Detail: ProposeWorld, Suggestion: ProposeFrom?.Id));
         LocalCharts.Done done = LocalCharts.Apply(
-            c, LanternLog, change, MyName, change.At, started: false);
+            c, LanternLog, change, MyName, change.At, counted: false);
         if (!done.Ok)
         {
             // A journey that already exists is taken to instead.
@@ -287,7 +287,7 @@ public sealed partial class MainViewModel
     // The contribution models: the charter words for them, over the ids the
     // server holds.
     public IReadOnlyList<Pelnevik.Legacy.Contracts.LegacyChoice> PublishModelChoices { get; } =
-        PublishingWords.ModelRows.Select(m => new Pelnevik.Legacy.Contracts.LegacyChoice(m.Id, m.Name, "", "")).ToArray();
+        ContributionRules.All.Select(m => new Pelnevik.Legacy.Contracts.LegacyChoice(m, ContributionRules.Name(m))).ToArray();
     public bool PublicationHasLights => PublishLights.Count > 0;
     public bool JourneyShown => !PublishOpen;
 
@@ -296,7 +296,7 @@ public sealed partial class MainViewModel
 
     private void LoadPublishing(LegacyChartJourney j)
     {
-        LegacyCareJourney? care = _care?.Journeys.FirstOrDefault(c => c.JourneyId == j.Id);
+        LegacyCareJourney? care = _care?.Journeys.FirstOrDefault(c => c.Id == j.Id);
         bool founder = PublishesIt;
         // Any state other than "charted" shows the publication part.
         PublicationPart = j.State != "charted";
@@ -348,27 +348,13 @@ public sealed partial class MainViewModel
               "come. Its Founder makes the reviews.";
         PublishAreas = [.. view.Areas.Select(a =>
         {
-            string? blocked = null;
-            // Non-founders see the same blocking words on every item; founders are blocked only
-            // until the journey has gathered.
-            if (!founder) blocked = "Its Founder makes the reviews.";
-            else if (!view.Gathered) blocked = "Not yet: the journey is still " +
-                    "gathering (§26 question 42).";
-            List<PublishItemRow> items = [.. a.Items.Select(i =>
-            {
-                bool canTick = founder && view.Gathered;
-                return new PublishItemRow(a.Key, i.Key, i.Text, i.Provided,
-                    canTick ? (_publishTicks.GetValueOrDefault(i.Key) ? i.Provided : i.Done)
-                        : (blocked ?? ""),
-                    canTick, canTick && i.Provided, Abstains(j, i.Key));
-            })];
-            return new PublishAreaItem(a.Key, a.Name, a.Status, view.Gathered, items,
-                string.Join(" ", new[]
-                {
-                    a.Issue,
-                    a.Exhibit is { } ex ? $"{ex.What} Last changed {ex.LastChanged}." : null,
-                    blocked,
-                }.OfType<string>()));
+            // A tick not yet saved is kept while the page is rebuilt; otherwise the box starts as
+            // the current review has it.
+            List<PublishItemRow> items = [.. a.Items.Select(i => new PublishItemRow(i, founder,
+                _publishTicks.TryGetValue(i.Item.Key, out bool t) ? t : i.Confirmed,
+                (key, on) => _publishTicks[key] = on))];
+            return new PublishAreaItem(a.Key, a.Name, a.Count, a.Green, items,
+                items.Any(i => i.CanTick), PublishingWords.SaveReview(a.Name));
         })];
         PublishReadyHeading = view.Ready
             ? "Ready to leave harbor" : "Not ready yet";
@@ -413,7 +399,7 @@ public sealed partial class MainViewModel
         LegacyChartJourney? j = ChartJourney;
         if (care is null || j is null) { BuildSaid = LifeArrives; return false; }
         LegacyChange change = new(Guid.NewGuid(), kind, DateTimeOffset.UtcNow,
-            Journey: j.Id, Edit: edit);
+            Expedition: j.Id, Edit: edit);
         LocalPublishing.Done done = LocalPublishing.Apply(care, change, change.At);
         // The said words are shown even on refusal, so the owner learns why.
         BuildSaid = done.Ok && Offline
@@ -454,7 +440,7 @@ public sealed partial class MainViewModel
         List<string> ticked = [.. area.Items.Where(i => i.CanTick && i.Ticked)
             .Select(i => i.Key)];
         if (!ChangePublishing("review", new LegacyEdit(
-                Found: area.Key, Ticked: ticked)))
+                Kind: area.Key, Ticked: ticked)))
             return;
         // Pending ticks for the area are dropped only after the review is kept, so a refused save
         // leaves them as typed.
@@ -465,6 +451,16 @@ public sealed partial class MainViewModel
     private void SavePublishSummary()
     {
         if (!PublishesIt) { BuildSaid = "Its Founder writes its summary."; return; }
-        ChangeJourneyAndCare("summary", new LegacyEdit(About: PublishSummaryDraft));
+        ChangeJourneyAndCare("summary", new LegacyEdit(Body: PublishSummaryDraft));
+    }
+
+    // Opens the journey to the world. Only its Founder publishes, and only once
+    // every review is green: there are no overrides.
+    [RelayCommand]
+    private void Publish()
+    {
+        if (!PublishesIt) { BuildSaid = "Its Founder publishes it."; return; }
+        if (!PublishCanPublish) { BuildSaid = PublishReadySays; return; }
+        ChangeJourneyAndCare("publish", new LegacyEdit());
     }
 }

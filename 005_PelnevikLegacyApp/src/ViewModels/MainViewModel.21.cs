@@ -38,12 +38,12 @@ public sealed partial class MainViewModel : ObservableObject
         }
         ChangeJourneyAndCare(
             "contributions",
-            new LegacyEdit(PublishModel: now));
+            new LegacyEdit(Kind: now));
     }
 
-    public ObservableCollection<RecordKind> RecordKinds { get; }
+    public ObservableCollection<RecordKind> RecordKinds { get; } = [];
 
-    public ObservableCollection<RecordItem> Records { get; }
+    public ObservableCollection<RecordItem> Records { get; } = [];
 
     public LegacyExpedition? SelectedExpedition =>
         Selected is { } id && Journey is { } journey
@@ -266,9 +266,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    public ObservableCollection<NoticeItem> Notices { get; }
+    public ObservableCollection<NoticeItem> Notices { get; } = [];
 
-    public ObservableCollection<HealthBoard> HealthBoards { get; }
+    public ObservableCollection<HealthBoard> HealthBoards { get; } = [];
 
     public bool HasNotices => Notices.Count > 0;
 
@@ -289,7 +289,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void NoticeSeen(NoticeItem? item)
     {
         if (item is null) return;
-        ChangeLife(Change("notice-seen", new LegacyEdit(Target: item.Notice.Id)));
+        ChangeLife(Change("notice-seen", new LegacyEdit(Item: item.Notice.Id)));
         Notices.Remove(item);
         OnPropertyChanged(nameof(HasNotices));
     }
@@ -319,6 +319,13 @@ public sealed partial class MainViewModel : ObservableObject
                     ArtifactHealth.Dashboard(ArtifactHealth.Count(healths))));
         }
         OnPropertyChanged(nameof(HasHealthBoards));
+    }
+
+    /// <summary>Reads again what the panel of this PC shows: the file sources and the health of what is linked.</summary>
+    private void RefreshSync()
+    {
+        RefreshFiles();
+        RefreshHealth();
     }
 
     private void KeepRestorations(IReadOnlyList<LegacyChangeOutcome> outcomes)
@@ -358,7 +365,7 @@ public sealed partial class MainViewModel : ObservableObject
         _openWhenBack.Add(artifact);
         var edit = ChangeLife(Change(
             begin ? "restore" : "restore-check",
-            new LegacyEdit(Target: artifact)));
+            new LegacyEdit(Item: artifact)));
         if (!edit.Ok)
         {
             _openWhenBack.Remove(artifact);
@@ -387,7 +394,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public IReadOnlyList<ChoiceFilter> ChoiceFilters { get; }
 
-    public ObservableCollection<ChoiceItem> Choices { get; }
+    public ObservableCollection<ChoiceItem> Choices { get; } = [];
 
     private void RebuildChoices()
     {
@@ -450,7 +457,7 @@ public sealed partial class MainViewModel : ObservableObject
         set => Open(value ? Panel.Settings : Panel.None, Panel.Settings);
     }
 
-    public ObservableCollection<WorldTick> SettingsThreadPrefs { get; }
+    public ObservableCollection<WorldTick> SettingsThreadPrefs { get; } = [];
 
-    public ObservableCollection<WorldTick> SettingsMemoryPrefs { get; }
+    public ObservableCollection<WorldTick> SettingsMemoryPrefs { get; } = [];
 }

@@ -42,6 +42,8 @@ public sealed partial class MainViewModel : ObservableObject
     public string SettingsByCode =>
         AccountSettings is { } settings ? SettingsRules.ByCode(settings.Email) : "";
 
+    public bool TwoStepOn => AccountSettings is { TwoStepSince: not null };
+
     /// <summary>
     /// TwoStepOff and TwoStepAsking split the state where two-step sign-in is off, depending on
     /// whether setup has been started. Both are false while settings are unknown.

@@ -15,7 +15,7 @@ public sealed partial class MainViewModel
     [RelayCommand]
     private void ClosePublic()
     {
-        ChangeSettings("public-pelnevik", new LegacyEdit(PublicHandle: PublicHandle, Public: true));
+        ChangeSettings("public-pelnevik", new LegacyEdit(Name: PublicHandle, Gone: true));
     }
 
     /// <summary>Every account act runs here. They all reach the server, so all
@@ -231,7 +231,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        var edit = new LegacyEdit(Id: page.Id,
+        var edit = new LegacyEdit(Thread: page.Id,
             Count: int.TryParse(SharedLightCountKey, out var n) ? n : null,
             Body: SharedLightNote,
             Anonymous: SharedLightAnonymous);
@@ -276,7 +276,7 @@ public sealed partial class MainViewModel
 
         // Each memory gets a fresh participant id here, before it is queued, so the same memory
         // keeps one id when it is synced later.
-        var edit = new LegacyEdit(Id: page.Id, ParticipantId: Guid.NewGuid(),
+        var edit = new LegacyEdit(Thread: page.Id, New: Guid.NewGuid(),
             Title: SharedRememberTitle, When: SharedRememberWhen, Body: SharedRememberBody);
         var change = Change("contribute", edit);
         var applied = LocalShared.Apply(shared, change, change.At);
@@ -317,7 +317,7 @@ public sealed partial class MainViewModel
                 // concurrent one; the order of looks inside a batch is not kept.
                 var list = new System.Collections.Concurrent.ConcurrentBag<PhotoLook>();
                 Parallel.ForEach(batch, new ParallelOptions { MaxDegreeOfParallelism = cores },
-                    f => list.Add(Looking.Eyes(f)));
+                    f => { if (Looking.Eyes(f, _eye) is { } look) list.Add(look); });
                 return list.ToList();
             });
             _store.SaveLooks(seen);

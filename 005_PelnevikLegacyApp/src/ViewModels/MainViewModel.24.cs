@@ -22,6 +22,14 @@ namespace Pelnevik.Legacy.App.ViewModels;
 public sealed partial class MainViewModel : ObservableObject
 {
     private Guid? OpenThread => HasThreadSelected ? Selected : null;
+    /// <summary>The open thread's temperatures to choose from, "Not saying" last.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<LegacyChoice> ThreadTemperatures { get; } = [];
+    /// <summary>The worlds the open thread may belong to, ticked where it does.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<WorldTick> ThreadWorlds { get; } = [];
+    /// <summary>The files kept with the open thread, on this PC.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<ThreadFileItem> ThreadFiles { get; } = [];
+    /// <summary>Files on this PC that may belong with the open thread.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<MayBelongItem> MayBelong { get; } = [];
     /// <summary>
     /// Raises the selection-dependent properties first, then clears the previous thread's messages
     /// before the new page is read, so no stale text shows over it.
@@ -385,4 +393,91 @@ public sealed partial class MainViewModel : ObservableObject
     public bool TimelineNothingDated => TimelinePage is null;
     public bool TimelineRiverShown => TimelinePage is not null && !TimelineArcView;
     public bool TimelineArcShown => TimelinePage is not null && TimelineArcView;
+
+    /// <summary>
+    /// Reads the master timeline again for the thread and the person chosen, with the world's
+    /// history or without, and lays it out as the river: a band for each year or quiet stretch, a
+    /// line for each thread, the periods lived in places, the moments kept, and the years where
+    /// several lives ran at once.
+    /// </summary>
+    private void LoadTimeline()
+    {
+        // Putting a chosen key back below raises its change, which comes here again.
+        if (_drawingTimeline) return;
+        _drawingTimeline = true;
+        try
+        {
+            TimelineThreadChoices = [new LegacyChoice("", "Every thread"),
+                .. Timeline.Threads(_life).Select(t => new LegacyChoice(t.Id.ToString(), t.Name))];
+            TimelinePersonChoices = [new LegacyChoice("", "Everyone"),
+                .. Timeline.People(_life).Select(p => new LegacyChoice(p.Id.ToString(), p.Name))];
+            // A thread or person no longer in the life is let go of, and the whole timeline shows.
+            if (TimelineThreadChoices.All(c => c.Key != (TimelineThreadKey ?? ""))) TimelineThreadKey = "";
+            if (TimelinePersonChoices.All(c => c.Key != (TimelinePersonKey ?? ""))) TimelinePersonKey = "";
+            var thread = TimelineThreadChoices.FirstOrDefault(c => c.Key.Length > 0 && c.Key == TimelineThreadKey);
+            var person = TimelinePersonChoices.FirstOrDefault(c => c.Key.Length > 0 && c.Key == TimelinePersonKey);
+            var page = Timeline.Read(_life, DateTime.Now.Year,
+                thread is null ? null : Guid.Parse(thread.Key),
+                person is null ? null : Guid.Parse(person.Key),
+                TimelineHistory);
+            TimelinePage = page;
+            TimelineHeading = thread?.Name ?? person?.Name ?? Timeline.Heading;
+            TimelineMomentsHeading = Timeline.MomentsHeading;
+            TimelineArc = Timeline.Arc(_life)
+                .Select(a => a.Year is { } year ? $"{year} · {a.Phrase}" : a.Phrase).ToList();
+            RiverWidth = page?.Width ?? 0;
+            RiverHeight = page?.Height ?? 0;
+            RiverTop = page?.RiverY ?? 0;
+            // The bands run between the two pads.
+            RiverLength = page is null ? 0 : page.Width - 2 * Timeline.Pad;
+            if (page is null)
+            {
+                RiverYears = [];
+                RiverThreads = [];
+                RiverPeriods = [];
+                RiverLabels = [];
+                RiverMarks = [];
+                RiverDense = [];
+                TimelineMoments = [];
+                TimelineWorld = [];
+            }
+            else
+            {
+                // The river is the strip under the thread lines, from RiverY to the bottom.
+                var strip = page.Height - page.RiverY;
+                RiverYears = page.Segments.Select(s =>
+                {
+                    var text = s.From == s.To ? $"{s.From}" : $"{s.From}–{s.To}";
+                    return new RiverYear(s.From, s.To, s.X, page.RiverY, s.Width, strip, s.Unexplored, text,
+                        Math.Min(s.Events, 5) / 5.0,
+                        s.Unexplored
+                            ? Timeline.RecoverQuestion(s.From, s.To)
+                            : $"{text}: {(s.Events == 1 ? "1 thing" : $"{s.Events} things")} kept, {(s.Threads == 1 ? "1 thread" : $"{s.Threads} threads")} running.");
+                }).ToList();
+                RiverThreads = page.Rows.Select(r => new RiverThread(r.Id, r.Name, r.X1, r.Y, r.X2 - r.X1,
+                    r.State, r.Temperature,
+                    $"{r.Name}, {r.From} to {(r.Ongoing ? "now" : r.To.ToString())}. {Lifecycle.Words(r.State)}.")).ToList();
+                RiverPeriods = page.Periods.Select(p => new RiverPeriod(p.Name, p.X1, p.X2 - p.X1)).ToList();
+                // The world's history is written on the river where its year falls.
+                RiverLabels = page.History.Select(h => new RiverLabel(h.X, page.RiverY + strip / 2, h.Title)).ToList();
+                // The moments kept sit on their year's band, spread over the years it covers.
+                RiverMarks = page.Events.SelectMany(e => page.Segments
+                        .Where(s => e.Year >= s.From && e.Year <= s.To)
+                        .Select(s => new RiverMark(s.X + s.Width * (e.Year - s.From + 0.5) / (s.To - s.From + 1),
+                            page.RiverY, $"{e.Year} · {e.Title}")))
+                    .ToList();
+                RiverDense = page.Dense.Select(d => new RiverDense(d.Year, string.Join(", ", d.Titles))).ToList();
+                TimelineMoments = page.Events
+                    .Select(e => e.Thread is null ? $"{e.Year} · {e.Title}" : $"{e.Year} · {e.Title} · {e.Thread}").ToList();
+                TimelineWorld = page.History.Select(h => $"{h.Year} · {h.Title}").ToList();
+            }
+            OnPropertyChanged(nameof(TimelineNothingDated));
+            OnPropertyChanged(nameof(TimelineRiverShown));
+            OnPropertyChanged(nameof(TimelineArcShown));
+        }
+        finally
+        {
+            _drawingTimeline = false;
+        }
+    }
 }

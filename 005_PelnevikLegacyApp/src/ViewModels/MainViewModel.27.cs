@@ -33,10 +33,9 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool journeyLightAnonymous = true;
 
     /// <summary>
-    /// Each view model builds its own EvidenceView, so claim evidence is not shared between
-    /// instances.
+    /// Starts as what the sidebar shows with no text open.
     /// </summary>
-    [ObservableProperty] private Pelnevik.Legacy.Journey.EvidenceView claimsPart = new Pelnevik.Legacy.Journey.EvidenceView("Claim label");
+    [ObservableProperty] private Pelnevik.Legacy.Journey.EvidenceView claimsPart = Pelnevik.Legacy.Journey.EvidenceView.None;
 
     [ObservableProperty] private IReadOnlyList<ClaimGroupRow> claimGroups = [];
 
@@ -58,7 +57,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Told once what the choice means.</summary>
     [ObservableProperty] private bool _contributeUnderstood = true;
 
-    [ObservableProperty] private string createPurpose = CreateTypeArticleLetter;
+    [ObservableProperty] private string createPurpose = "";
 
     [ObservableProperty]
     private string createKind;

@@ -15,7 +15,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void ReviveThread(Guid id)
     {
-        var e = Build("unfinished", new Contracts.LegacyEdit(Thread: id, Mode: "revive"));
+        var e = Build("unfinished", new Contracts.LegacyEdit(Thread: id, Kind: "revive"));
         // This pattern also returns when Build gives back null, not just when it reports failure.
         if (e is not { Ok: true }) return;
         var th = _life.Threads.FirstOrDefault(t => t.Id == id);
@@ -30,10 +30,10 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ArchiveThread(Guid id) => Build("unfinished", new Contracts.LegacyEdit(Thread: id, Mode: "archive"));
+    private void ArchiveThread(Guid id) => Build("unfinished", new Contracts.LegacyEdit(Thread: id, Kind: "archive"));
 
     [RelayCommand]
-    private void LeaveDormant(Guid id) => Build("unfinished", new Contracts.LegacyEdit(Thread: id, Mode: "rest"));
+    private void LeaveDormant(Guid id) => Build("unfinished", new Contracts.LegacyEdit(Thread: id, Kind: "rest"));
 
     [RelayCommand]
     private void LetGoThread(Guid id) => Build("let-go", new Contracts.LegacyEdit(Thread: id));
@@ -41,7 +41,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void AddToHorizon()
     {
-        var e = Build("horizon-add", new Contracts.LegacyEdit(NewId: Guid.NewGuid(), Mode: HorizonBeyond ? "beyond" : "possible", Name: HorizonName));
+        var e = Build("horizon-add", new Contracts.LegacyEdit(New: Guid.NewGuid(), Kind: HorizonBeyond ? "beyond" : "possible", Name: HorizonName));
         // The inputs are cleared only on success, so a rejected hope keeps its text. Each call
         // makes a fresh NewId, so a retry is a new item.
         if (e is { Ok: true })
@@ -52,12 +52,12 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void AddPossible(string name) => Build("horizon-add", new Contracts.LegacyEdit(NewId: Guid.NewGuid(), Mode: "possible", Name: name));
+    private void AddPossible(string name) => Build("horizon-add", new Contracts.LegacyEdit(New: Guid.NewGuid(), Kind: "possible", Name: name));
 
     [RelayCommand]
     private void KeepLetter()
     {
-        var e = Build("future-letter", new Contracts.LegacyEdit(NewId: Guid.NewGuid(), Text: LetterText));
+        var e = Build("future-letter", new Contracts.LegacyEdit(New: Guid.NewGuid(), Body: LetterText));
         if (e is { Ok: true }) LetterText = "";
     }
 
@@ -118,15 +118,15 @@ public sealed partial class MainViewModel : ObservableObject
         switch (Doorway.Kind)
         {
             case "explore":
-                e = Build("explore", new Contracts.LegacyEdit(Thread: Doorway.Thread, NewId: Guid.NewGuid(), Text: DoorwayWords));
+                e = Build("explore", new Contracts.LegacyEdit(Thread: Doorway.Thread, New: Guid.NewGuid(), Body: DoorwayWords));
                 break;
             case "answer":
-                e = Build("answer", new Contracts.LegacyEdit(QuestionId: Doorway.QuestionId, NewId: Guid.NewGuid(), Text: DoorwayWords));
+                e = Build("answer", new Contracts.LegacyEdit(Question: Doorway.QuestionId, New: Guid.NewGuid(), Body: DoorwayWords));
                 break;
             // Every kind other than "explore" and "answer" is kept as a remember edit, so an
             // unrecognised kind is saved that way too.
             default:
-                e = Build("remember", new Contracts.LegacyEdit(NewId: Guid.NewGuid(), Question: Doorway.Question, Text: DoorwayWords, When: Doorway.When,
+                e = Build("remember", new Contracts.LegacyEdit(New: Guid.NewGuid(), Title: Doorway.Question, Body: DoorwayWords, When: Doorway.When,
                     Thread: Doorway.Thread, Person: Doorway.Person, Place: Doorway.Place));
                 break;
         }
@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject
         // A blank or whitespace-only question is never sent to Build and the field keeps its
         // content.
         if (string.IsNullOrWhiteSpace(CarriedQuestion)) return;
-        var e = Build("question", new Contracts.LegacyEdit(NewId: Guid.NewGuid(), Text: CarriedQuestion));
+        var e = Build("question", new Contracts.LegacyEdit(New: Guid.NewGuid(), Body: CarriedQuestion));
         if (e is { Ok: true }) CarriedQuestion = "";
     }
 
@@ -153,6 +153,6 @@ public sealed partial class MainViewModel : ObservableObject
         // Only the exact status "resting" reopens. Any other status, null included, sends the
         // question to rest.
         var mode = q.Status == "resting" ? "reopen" : "rest";
-        Build(mode, new Contracts.LegacyEdit(QuestionId: q.Id));
+        Build(mode, new Contracts.LegacyEdit(Question: q.Id));
     }
 }

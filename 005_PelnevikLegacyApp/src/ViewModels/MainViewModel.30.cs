@@ -31,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HoldsJournalPart))]
     [NotifyPropertyChangedFor(nameof(HoldsJournalOpen))]
     [NotifyPropertyChangedFor(nameof(HoldsJournalKept))]
-    HoldsView holds = new HoldsView(new LegacyWorld(System.Array.Empty<LegacyProject>()));
+    HoldsView holds = HoldsView.None;
     /// <summary>
     /// Null until a knot is known, so bindings to it must tolerate an absent value.
     /// </summary>

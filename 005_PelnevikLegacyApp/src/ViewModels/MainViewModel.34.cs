@@ -77,6 +77,9 @@ public sealed partial class MainViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ChoosesThread))]
     private Guid? relinkItem;
 
+    /// <summary>A relink is under way: the same artifact gets a new source location.</summary>
+    public bool IsRelinking => RelinkItem is not null;
+
     // ------------------------------------------------------------------
     // Select area.
     // ------------------------------------------------------------------

@@ -28,6 +28,8 @@ public sealed partial class MainViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ThreadPilot))]
     public partial LegacyThreadPage? ThreadPage { get; set; }
 
+    public bool HasThreadPage => ThreadPage is not null;
+
     [ObservableProperty]
     public partial string ThreadSaid { get; set; } = string.Empty;
 

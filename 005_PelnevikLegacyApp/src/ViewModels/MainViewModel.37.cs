@@ -30,10 +30,102 @@ public sealed partial class MainViewModel : ObservableObject
 	/// </summary>
 	[ObservableProperty, NotifyPropertyChangedFor(nameof(TellSaid))] private bool isRecording;
 
+	/// <summary>The words on the button that starts and stops a voice note.</summary>
+	public string TellSaid => IsRecording ? "Stop" : "Tell me about this one";
+
 	[ObservableProperty] private string recordingSaid = "";
 	[ObservableProperty] private double recordingLevel;
 	[ObservableProperty] private string? voiceProblem;
 	[ObservableProperty] private bool writingDown;
+
+	/// <summary>What was said about the photo being looked at, oldest first.</summary>
+	public System.Collections.ObjectModel.ObservableCollection<RecordingItem> PhotoRecordings { get; } = [];
+
+	/// <summary>
+	/// Starts a voice note about the photo being looked at; pressed again, stops it, keeps it and
+	/// writes it down.
+	/// </summary>
+	[RelayCommand]
+	private void TellAboutIt()
+	{
+		if (_recordingNow is not null)
+		{
+			FinishRecording();
+			return;
+		}
+		if (LookingAt is not { } path) return;
+		LeaveVoice();
+		var file = System.IO.Path.Combine(_store.RecordingsFolder, Guid.NewGuid().ToString("N") + ".wav");
+		VoiceProblem = _recorder.Start(file);
+		if (VoiceProblem is not null) return;
+		_recordingNow = (path, file, DateTimeOffset.Now);
+		IsRecording = true;
+		if (_recordingClock is null)
+		{
+			_recordingClock = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+			_recordingClock.Tick += (_, _) => TellTime();
+		}
+		TellTime();
+		_recordingClock.Start();
+	}
+
+	/// <summary>How long the voice note has run, against the longest it may.</summary>
+	private void TellTime()
+	{
+		if (_recordingNow is { } now)
+			RecordingSaid = $"Recording: {DateTimeOffset.Now - now.Item3:m\\:ss} of {Legacy.Sorting.Spoken.Longest:m\\:ss}.";
+	}
+
+	/// <summary>Ends the voice note being made, if one is, keeps it with its photo and writes it down.</summary>
+	private void FinishRecording()
+	{
+		if (_recordingNow is not { } now) return;
+		_recordingNow = null;
+		_recordingClock?.Stop();
+		var seconds = _recorder.Stop();
+		IsRecording = false;
+		RecordingLevel = 0;
+		RecordingSaid = "";
+		var (path, file, at) = now;
+		var recording = new Legacy.Sorting.Recording(System.IO.Path.GetFileNameWithoutExtension(file), path, file, seconds, null, at);
+		_store.AddRecording(recording);
+		if (LookingAt == path) ShowRecordings(path);
+		_ = WriteDownAsync(recording);
+	}
+
+	/// <summary>Writes a kept voice note down on this PC, and sets its words when any were heard.</summary>
+	private async Task WriteDownAsync(Legacy.Sorting.Recording recording)
+	{
+		if (!_writingDown.Add(recording.Id)) return;
+		WritingDown = true;
+		var words = await Task.Run(() => Services.Transcriber.WriteDown(recording.File));
+		_writingDown.Remove(recording.Id);
+		WritingDown = _writingDown.Count > 0;
+		if (words is null) return;
+		_store.SetRecordingWords(recording.Id, words);
+		if (LookingAt != recording.Path) return;
+		ShowRecordings(recording.Path);
+		// What was said becomes the caption's draft, unless words typed for it are kept first.
+		KeepTypedCaption();
+		RefreshCaption();
+	}
+
+	/// <summary>Leaving a photo ends the voice about it: a voice note being made is kept, and listening stops.</summary>
+	private void LeaveVoice()
+	{
+		FinishRecording();
+		_player.Stop();
+		if (_playingNow is { } playing) playing.Playing = false;
+		_playingNow = null;
+	}
+
+	/// <summary>Lists what was said about the photo at <paramref name="path"/>.</summary>
+	private void ShowRecordings(string path)
+	{
+		PhotoRecordings.Clear();
+		foreach (var recording in _store.Recordings().GetValueOrDefault(path, []))
+			PhotoRecordings.Add(new RecordingItem(recording));
+	}
 
 	partial void OnPassedViewerChanged(string value)
 	{
@@ -117,7 +209,7 @@ public sealed partial class MainViewModel : ObservableObject
 
 	partial void OnCreateKindChanged(string value)
 	{
-		CreateWorld = ExpeditionKinds.Of(value).World;
+		CreateWorld = Pelnevik.Legacy.Canvas.ExpeditionKinds.Of(value).World;
 		OnPropertyChanged("CreateExample");
 	}
 

@@ -16,11 +16,11 @@ public sealed partial class MainViewModel
             Thread: id, Temperature: string.IsNullOrEmpty(value) ? null : value)));
     }
 
-    partial void OnTimelineThreadKeyChanged(string? value) => TimelineLook();
+    partial void OnTimelineThreadKeyChanged(string? value) => LoadTimeline();
 
-    partial void OnTimelinePersonKeyChanged(string? value) => TimelineLook();
+    partial void OnTimelinePersonKeyChanged(string? value) => LoadTimeline();
 
-    partial void OnTimelineHistoryChanged(bool value) => TimelineLook();
+    partial void OnTimelineHistoryChanged(bool value) => LoadTimeline();
 
-    partial void OnTimelineArcViewChanged(bool value) => TimelineLook();
+    partial void OnTimelineArcViewChanged(bool value) => LoadTimeline();
 }

@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var uid = Guid.NewGuid();
         var said = Build("theme", new() {
-            ExistingId = uid,
+            New = uid,
             Name = theme
         });
         // A null or failed answer leaves the panel and focus as they were and tells nothing.
@@ -44,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
         var words = string.Join("\n", new[] { Thing1, Thing2, Thing3, Thing4, Thing5 }
                                           .Where(t => !string.IsNullOrWhiteSpace(t))
                                           .Select(t => t.Trim()));
-        var said = Build("legacy-letter", new() { ExistingId = Guid.NewGuid(), Description = words });
+        var said = Build("legacy-letter", new() { New = Guid.NewGuid(), Body = words });
         // The boxes are cleared only when Build reports success, so a failed keep loses nothing
         // that was written.
         if (said is not null && said.Ok) (Thing1, Thing2, Thing3, Thing4, Thing5) = ("", "", "", "", "");
@@ -53,6 +53,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     private CaptionContext CaptionPlaces =>
         new(_towns, Journey?.Places ?? Array.Empty<LegacyEntity>());
+
+    // The words last written down from what was said about the photo at this path.
+    private string? SpokenWords(string path) =>
+        Spoken.LatestWords(_store.Recordings().GetValueOrDefault(path, []));
 
     // Fills the caption box for a photo of the open moment. Showing a
     // caption never writes it down.
@@ -73,10 +77,10 @@ public sealed partial class MainViewModel : ObservableObject
         _captionTyped = false;
         // A caption that came from an explainer or from spoken words counts as not yet kept, so
         // the box shows as unkept until the person keeps it.
-        _captionKeptText = s.Source is CaptionSource.Explainer or CaptionSource.Said ? "" : s.Text;
+        _captionKeptText = s.Source is CaptionSource.Drafted or CaptionSource.Spoken ? "" : s.Text;
         CaptionSaid = s.Said;
         CaptionUnkept = CaptionText.Trim() != _captionKeptText;
-        HasOwnCaption = s.Source == CaptionSource.Photo;
+        HasOwnCaption = s.Source == CaptionSource.Yours;
         var moment = Captions.MomentCaption(m.Moment, kept);
         TakeCaptionBackSaid = moment is { Length: > 0 }
             ? "Use the moment's caption instead" : "Take my caption back";
@@ -196,7 +200,7 @@ public sealed partial class MainViewModel : ObservableObject
             var s = Captions.Of(p.Photo.File, kept, moment, CaptionPlaces,
                                 Spoken.LatestWords(said.GetValueOrDefault(p.Path, [])));
             // Explainer text and empty captions show no chip on the photo.
-            p.Caption = s.Source == CaptionSource.Explainer || s.Text.Length == 0 ? null : s.Text;
+            p.Caption = s.Source == CaptionSource.Drafted || s.Text.Length == 0 ? null : s.Text;
         }
     }
 
@@ -450,5 +454,51 @@ public sealed partial class MainViewModel : ObservableObject
             : "No Expedition is under way yet. One is under way once someone begins it.";
         // Expedition lists are held to 100, so exactly 100 shows the same newest-only note.
         ChartsFull = asked.Count == 100 ? Pelnevik.Domain.ExploreLists.NewestShown(100) : "";
+    }
+
+    // Fills one journey's page from the copy of the charts: its heading, facts,
+    // Worlds and Lanterns, then what it holds and the parts read beside it.
+    private void LoadJourneyPage(LegacyChartJourney j)
+    {
+        var world = Pelnevik.Domain.Worlds.NameOf(j.World);
+        bool published = j.PublishedAt is not null;
+        JourneyPageKicker = ExploreRules.Kicker(j.State, j.Number, published, world);
+        JourneyPageTitle = j.Title;
+        JourneyPageAbout = NonBlank(j.About);
+        ChartsKicker = JourneyPageKicker;
+        ChartsHeading = j.Title;
+        ChartsLead = JourneyPageAbout ?? "";
+        // A journey in a state with no Founder is seeking one, so it names none.
+        JourneyPageFacts = [
+            new LegacyFact("Founder", JourneyStates.HasFounder(j.State) ? j.Founder : ExploreRules.SeekingHeading),
+            .. j.Stewards.Count > 0 ? new[] { new LegacyFact("Stewards", string.Join(", ", j.Stewards)) } : [],
+            new LegacyFact("Contributors", j.Contributors.ToString("N0")),
+            .. JourneyStates.Contributions(j.ContributionModel) is { Length: > 0 } model
+                ? new[] { new LegacyFact("Contributions", model) } : []];
+        JourneyPageCharted = ExploreRules.ChartedLine(j.ChartedAt.ToLocalTime(), NonBlank(j.Commissioner)!,
+            j.ActivatedAt?.ToLocalTime(), j.PublishedAt?.ToLocalTime(), j.Followers);
+        // The Worlds of the journeys it is related to, each named once; a related journey missing
+        // from this copy is left out.
+        JourneyPageRelated = ExploreRules.RelatedTo([.. (j.Related ?? [])
+            .Select(id => Charts?.Journeys.FirstOrDefault(o => o.Id == id)).OfType<LegacyChartJourney>()
+            .Select(o => Pelnevik.Domain.Worlds.NameOf(o.World)).Distinct()]);
+        JourneyPageFollowing = j.Following;
+        JourneyPageFollow = j.Following ? ExploreRules.Following : ExploreRules.Follow;
+        // Uses holds one count of threads for each World, in the Worlds' own order; a World past
+        // the end of it has none.
+        JourneyPageUses = [.. Pelnevik.Domain.Worlds.All.Select((w, i) => new JourneyUse(w.Name, j.Uses.ElementAtOrDefault(i)))];
+        JourneyPageLit = LanternRules.Lit(j.Supporters);
+        JourneyPageSeeking = j.State == JourneyStates.Charted;
+        JourneyPageGathering = j.State != JourneyStates.Active;
+        var held = LanternLog?.Held ?? 0;
+        JourneyPageHeld = LanternRules.Held(held);
+        // Lighting needs both a lantern log and at least one lantern held, as on a shared page.
+        CanLightJourney = LanternLog is not null && held > 0;
+        JourneyLightCounts = Same(JourneyLightCounts,
+            LanternRules.CountChoices(held).Select(n => new LegacyChoice(n.ToString(), LanternRules.Count(n))).ToList());
+        // The chosen count must be one of the offered choices; otherwise the first is taken, or
+        // none when none are offered.
+        if (JourneyLightCounts.All(c => c.Key != JourneyLightCountKey)) JourneyLightCountKey = JourneyLightCounts.FirstOrDefault()?.Key;
+        LoadHolds(j);
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         var name = DisplayName.Length > 0 ? DisplayName : Journey?.Name;
         // Suggestions refresh only when the store took at least one offer.
-        if (Discover.Repeated(_life, name, _towns).Count(_store.Offer) > 0)
+        if (Pelnevik.Legacy.Discovery.Discover.Repeated(_life, name, _towns).Count(_store.Offer) > 0)
             RefreshSuggestions();
     }
 }

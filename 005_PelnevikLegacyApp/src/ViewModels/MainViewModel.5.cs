@@ -99,7 +99,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Join carries the journey's current Following state.
     /// </summary>
-    [RelayCommand] private void FollowJourney() => ChangeJourney("follow", new() { Join = ChartJourney?.Following ?? false });
+    [RelayCommand] private void FollowJourney() => ChangeJourney("follow", new() { Gone = ChartJourney?.Following ?? false });
     [RelayCommand] private void FoundJourney() => ChangeJourney("found", new());
 
     [RelayCommand] private void UseJourneyWord(string? word) => JourneyLightNote = word ?? "";
@@ -113,7 +113,7 @@ public sealed partial class MainViewModel : ObservableObject
         var anonymous = JourneyLightAnonymous;
         // The note and the anonymous choice are cleared only when the change went through, so a
         // rejected light keeps what was typed.
-        if (ChangeJourney("light-journey", new() { CourageWithThis = note, Count = n, LightAnonymously = anonymous })) { JourneyLightNote = ""; JourneyLightAnonymous = false; }
+        if (ChangeJourney("light-journey", new() { Body = note, Count = n, Anonymous = anonymous })) { JourneyLightNote = ""; JourneyLightAnonymous = false; }
     }
 
     public string ClaimsHeading => "Claims and evidence";

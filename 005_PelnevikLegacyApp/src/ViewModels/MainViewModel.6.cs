@@ -26,9 +26,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var draft = new LegacyEdit(
-            Thing: ClaimType,
-            Review: ClaimText,
-            Option: AtOnce,
+            Kind: ClaimType,
+            Body: ClaimText,
+            Detail: AtOnce,
             Source: SourceOf(ClaimSourceTitle, ClaimSourceKind,
                 ClaimSourceUrl, ClaimSourceWhere));
 
@@ -52,10 +52,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (row == null) return;
         var support = new LegacyEdit(
-            Id: row.Claim.Id,
-            Decision: row.Claim.Supporting,
+            Claim: row.Claim.Id,
+            Gone: row.Claim.Supporting,
             // Taking support back carries no note; only lending it does.
-            Review: row.Claim.Supporting ? null : row.SupportNote);
+            Body: row.Claim.Supporting ? null : row.SupportNote);
         ChangeClaims("support", support);
     }
 
@@ -64,8 +64,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (row == null) return;
         var cite = new LegacyEdit(
-            Id: row.Claim.Id,
-            Option: AtOnce,
+            Claim: row.Claim.Id,
+            Detail: AtOnce,
             Source: new LegacySourceInput(
                 row.CiteKind,
                 row.CiteTitle,
@@ -79,8 +79,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (row == null) return;
         var retype = new LegacyEdit(
-            Id: row.Claim.Id,
-            Thing: row.RetypeTo);
+            Claim: row.Claim.Id,
+            Kind: row.RetypeTo);
         ChangeClaims("retype", retype);
     }
 
@@ -88,7 +88,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void TakeBackOwnClaim(ClaimRow? row)
     {
         if (row == null) return;
-        ChangeClaims("take-back-claim", new LegacyEdit(Id: row.Claim.Id));
+        ChangeClaims("take-back-claim", new LegacyEdit(Claim: row.Claim.Id));
     }
 
     [RelayCommand]
@@ -96,7 +96,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (citation == null) return;
         ChangeClaims("take-back-citation",
-            new LegacyEdit(CitationId: citation.Id));
+            new LegacyEdit(Citation: citation.Id));
     }
 
     [RelayCommand]
@@ -107,8 +107,8 @@ public sealed partial class MainViewModel : ObservableObject
         // take-back.
         ChangeClaims(mine.IsClaim ? "take-back-claim" : "take-back-citation",
             mine.IsClaim
-                ? new LegacyEdit(Id: mine.Id)
-                : new LegacyEdit(CitationId: mine.Id));
+                ? new LegacyEdit(Claim: mine.Id)
+                : new LegacyEdit(Citation: mine.Id));
     }
 
     [RelayCommand]
@@ -126,8 +126,8 @@ public sealed partial class MainViewModel : ObservableObject
         ChangeClaims(
             row.Waiting.IsClaim ? "decide-claim" : "decide-citation",
             row.Waiting.IsClaim
-                ? new LegacyEdit(Thing: what, Id: row.Waiting.Id, Review: note)
-                : new LegacyEdit(Thing: what, CitationId: row.Waiting.Id, Review: note));
+                ? new LegacyEdit(Kind: what, Claim: row.Waiting.Id, Body: note)
+                : new LegacyEdit(Kind: what, Citation: row.Waiting.Id, Body: note));
     }
     private SyncState ClockState()
     {
@@ -181,7 +181,29 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     public void WentBehind() => _inFront = false;
-    public ObservableCollection<SuggestionItem> ThreadConnections { get; }
+
+    /// The window is closing: a voice note being recorded is ended, the words typed under a photo
+    /// or a moment are kept, and the clocks stop.
+    public void Leaving()
+    {
+        LeaveVoice();
+        KeepTypedCaption();
+        KeepTypedMomentCaption();
+        _clock.Stop();
+        _revealTimer.Stop();
+        _noticeTimer?.Stop();
+    }
+    public ObservableCollection<SuggestionItem> ThreadConnections { get; } = [];
+
+    /// What this PC found and offered that is still open, as kept in the store.
+    public ObservableCollection<SuggestionItem> Suggestions { get; } = [];
+
+    /// Reads the open suggestions again from the store.
+    private void RefreshSuggestions()
+    {
+        Suggestions.Clear();
+        foreach (var suggestion in _store.Suggestions()) Suggestions.Add(new SuggestionItem(suggestion));
+    }
 
     public bool HasThreadConnections => ThreadConnections.Count > 0;
 

@@ -49,7 +49,7 @@ public sealed partial class MainViewModel : ObservableObject
         var made = Pelnevik.Domain.JourneyRoles.Direct("thread", Lead?.Role);
         if (ChangeHelp(
             "suggest-evidence",
-            new LegacyEdit(id, null, null, null, null, "thread", Title: t.Name, Direct: made ? "at-once" : null)))
+            new LegacyEdit(id, null, null, null, null, "thread", Title: t.Name, Detail: made ? "at-once" : null)))
         {
             // The choice and the tick are cleared only when the change goes through, so a refused
             // suggestion can be retried as it stands.
@@ -76,12 +76,12 @@ public sealed partial class MainViewModel : ObservableObject
     public IReadOnlyList<ExpeditionKind> ExpeditionKinds
     {
         get;
-    }
+    } = Pelnevik.Legacy.Canvas.ExpeditionKinds.All;
 
     /// <summary>
     /// The ways to look, in the order offered.
     /// </summary>
-    public IReadOnlyList<WorldChoice> WorldChoices => Constellation.WorldOrder.Select(id => new WorldChoice(id)).ToList();
+    public IReadOnlyList<WorldChoice> WorldChoices => Constellation.WorldOrder.Select(ToWorldChoice).ToList();
 
     /// <summary>
     /// The parts of the Journey the walkthrough offers as evidence.
@@ -294,7 +294,7 @@ public sealed partial class MainViewModel : ObservableObject
             "expedition",
             DateTimeOffset.UtcNow,
             id,
-            Expedition: new LegacyNewExpedition(CreateTitle.Trim(), CreatePurpose.Trim(), CreateWorld, chosen)));
+            Begin: new LegacyNewExpedition(CreateTitle.Trim(), CreatePurpose.Trim(), CreateWorld, chosen)));
 
         if (!begun.Ok)
         {
@@ -420,7 +420,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The Milestones where the pair meets, one line each.
     /// </summary>
     public IReadOnlyList<string> CrossingMilestones
-        => Crossing?.Milestones.Select(m => CrossingRules.Milestone(m.Follows, m.Like)).ToList() ?? new();
+        => Crossing?.Milestones.Select(m => CrossingRules.Milestone(m.Day, m.Text)).ToList() ?? new();
 
     public bool CrossingHasMilestones => CrossingMilestones.Count > 0;
 
@@ -483,7 +483,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return new List<LegacyChoice>();
 
             return Pelnevik.Domain.Links.ThreadKinds
-                .Select(k => new LegacyChoice(k.Kind, CrossingRules.KindWords(k.Phrasing, v.B.Name)))
+                .Select(k => new LegacyChoice(k.Kind, CrossingRules.KindWords(k.Verb, v.B.Name)))
                 .ToList();
         }
     }
@@ -570,8 +570,8 @@ public sealed partial class MainViewModel : ObservableObject
             "crossing-keep",
             (a, b) => new LegacyEdit(
                 a,
-                Right: b,
-                Claim: Guid.NewGuid(),
+                Other: b,
+                New: Guid.NewGuid(),
                 Title: CrossingTitle,
                 When: CrossingWhen,
                 Body: CrossingBody)))

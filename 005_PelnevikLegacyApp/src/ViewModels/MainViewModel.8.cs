@@ -38,6 +38,13 @@ public sealed partial class MainViewModel : ObservableObject
         signInEmail = vault.Email ?? "";
         _revealTimer = new DispatcherTimer { Interval = RevealStep };
         _revealTimer.Tick += (_, _) => RevealNext();
+        // The recorder speaks from the microphone's own thread, so what it says is brought to the window's.
+        _recorder.Level += level => System.Windows.Application.Current.Dispatcher.InvokeAsync(() => RecordingLevel = level);
+        _recorder.Stopped += problem => System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+        {
+            if (problem is not null) VoiceProblem = problem;
+            FinishRecording();
+        });
         // Adds one entry per type each time a view model is built, so RecordKinds holds one
         // instance's list.
         foreach (var k in LegacyRecordTypes.All) RecordKinds.Add(new RecordKind(k, LegacyRecordTypes.Name(k), RecordPrompt(k)));
@@ -52,7 +59,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void SaveCrossingTie() => ChangeCrossing("crossing-tie", (a, b) => new LegacyEdit(
-        From: a, To: b, Kind: CrossingKind, Body: CrossingNote));
+        Thread: a, Other: b, Kind: CrossingKind, Body: CrossingNote));
 
     [RelayCommand]
     private void OpenCrossingPart(Guid? id)

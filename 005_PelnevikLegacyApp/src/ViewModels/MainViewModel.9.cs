@@ -26,6 +26,8 @@ public sealed partial class MainViewModel : ObservableObject
         // Files are read before any Apply, because Apply derives the local evidence from them.
         // Loading them later would leave the first reading without the "may relate" lines.
         _files = _store.Items();
+        // The photos among them are looked at behind the screen, then sorted into moments.
+        _ = LookAtPhotosAsync();
 
         var journey = _store.LoadJourney();
 

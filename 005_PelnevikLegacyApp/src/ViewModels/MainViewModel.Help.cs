@@ -105,6 +105,8 @@ public sealed partial class MainViewModel : ObservableObject
     public bool EvidenceAsksWhy => !Adds;
     public string EvidenceWhySaid => "Why it belongs (optional)";
     public string EvidenceGiveIt => HelpRules.GiveIt(Adds);
+    // Who will see it on its own: the people building it, or everyone once it is published.
+    public string EvidenceUnderstoodSaid => HelpRules.ArtifactUnderstood(ChartJourney?.PublishedAt is not null);
     // The founder's say-so appears only where this PC knows it is theirs.
     public string EvidenceCorrectionLabel => HelpRules.CorrectionLabel(LeadModerates);
     public string EvidenceCorrectionPlaceholder =>
@@ -299,9 +301,9 @@ public sealed partial class MainViewModel : ObservableObject
         // roles send the reason, trimmed by LeadWords, for someone to review.
         var direct = JourneyRoles.Direct("artifact", Lead?.Role);
         if (ChangeHelp("suggest-evidence", new LegacyEdit(null, null, null, null, null,
-            Kind: "artifact", Name: choice.Name,
-            Text: direct ? null : LeadWords(EvidenceWhy),
-            Proof: null, Attribution: null, Pin: direct ? "at-once" : null, Artifact: artifact)))
+            Kind: "artifact", Title: choice.Name,
+            Body: direct ? null : LeadWords(EvidenceWhy),
+            Detail: direct ? "at-once" : null, Item: artifact)))
         {
             EvidenceArtifact = null;
             EvidenceWhy = "";
@@ -316,8 +318,8 @@ public sealed partial class MainViewModel : ObservableObject
         // text waits for review.
         var direct = JourneyRoles.Direct("correction", Lead?.Role);
         if (ChangeHelp("suggest-evidence", new LegacyEdit(null, null, null, null, null,
-            Kind: "correction", Text: LeadWords(EvidenceCorrection),
-            Pin: direct ? "at-once" : null)))
+            Kind: "correction", Body: LeadWords(EvidenceCorrection),
+            Detail: direct ? "at-once" : null)))
         {
             EvidenceCorrection = "";
         }

@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : ObservableObject
         // is opened instead.
         var r = ChangeLife(Change(
             place ? MapPlaces : "person",
-            new(Id: id, Name: NewName, Detail: NewDetail, Gone: NewGone)));
+            new(New: id, Name: NewName, Detail: NewDetail, Gone: NewGone)));
         // A failed change shows its message in the list and stops here, so the typed name, detail
         // and Gone flag stay for another try.
         ListNotHere = r.Ok ? "" : r.Said;
@@ -141,8 +141,8 @@ public sealed partial class MainViewModel : ObservableObject
         // A place's note is written as "gather-at" and carries no thread; only a person's
         // "gather-about" takes the chosen thread.
         var r = ChangeHolder(p => p.Kind == MapPlaces
-            ? Change("gather-at", new(Place: p.Id, Id: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen))
-            : Change("gather-about", new(Thread: thread, Holder: p.Id, Id: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen)));
+            ? Change("gather-at", new(Place: p.Id, New: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen))
+            : Change("gather-about", new(Thread: thread, Person: p.Id, New: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen)));
         if (r is not null && r.Ok)
         {
             // The form is reset only on success, back to a memory with no thread.
@@ -155,7 +155,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void AskHolderQuestion()
     {
-        var r = ChangeHolder(p => Change("ask", new(Holder: p.Id, Id: Guid.NewGuid(), Body: HolderQuestion)));
+        var r = ChangeHolder(p => Change("ask", new(Person: p.Id, New: Guid.NewGuid(), Body: HolderQuestion)));
         if (r is not null && r.Ok) HolderQuestion = "";
     }
 
@@ -163,14 +163,14 @@ public sealed partial class MainViewModel : ObservableObject
     private void RestHolderQuestion(LegacyQuestion question)
     {
         if (question is null) return;
-        ChangeHolder(p => Change("rest", new(Holder: p.Id, Question: question.Id)));
+        ChangeHolder(p => Change("rest", new(Person: p.Id, Question: question.Id)));
     }
 
     [RelayCommand]
     private void AddLineage()
     {
         var r = ChangeHolder(p => Change("lineage",
-            new(Holder: p.Id, Id: Guid.NewGuid(), Name: LineageName, Detail: LineageRelation)));
+            new(Person: p.Id, New: Guid.NewGuid(), Name: LineageName, Detail: LineageRelation)));
         if (r is not null && r.Ok) LineageName = "";
     }
 
@@ -184,7 +184,7 @@ public sealed partial class MainViewModel : ObservableObject
             HolderSaid = "Choose the thread first.";
             return;
         }
-        var r = ChangeHolder(p => Change("tie", new(Thread: thread, Holder: p.Id)));
+        var r = ChangeHolder(p => Change("tie", new(Thread: thread, Person: p.Id)));
         if (r is not null && r.Ok) TieThread = null;
     }
 

@@ -43,18 +43,18 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string? booksState;
 
     /// <summary>The tiles for HORIZON.</summary>
-    [ObservableProperty] private HorizonView horizonPage = new(null, null, []);
+    [ObservableProperty] private HorizonView horizonPage = new([], [], [], [], [], [], [], [], [], []);
 
     /// <summary>
-    /// Starts as two empty lists, never null, so the page can bind to it before any data has
-    /// arrived.
+    /// Starts as empty lists and an empty trigger, never null, so the page can bind to it before
+    /// any data has arrived.
     /// </summary>
-    [ObservableProperty] private RecoveryView recoveryPage = new([], []);
+    [ObservableProperty] private RecoveryView recoveryPage = new([], [], [], [], [], [], new RecoveryTrigger("", ""));
 
     /// <summary>
     /// Starts empty, never null, so the page can bind to it at once.
     /// </summary>
-    [ObservableProperty] private PassedForwardView passedPage = new([]);
+    [ObservableProperty] private PassedForwardView passedPage = new([], [], [], [], [], 0, [], [], null, []);
 
     [ObservableProperty] private string? buildSaid;
 
@@ -133,13 +133,13 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private LegacyChoice? _contributeThread;
 
     /// <summary>Which view shows.</summary>
-    [ObservableProperty] private Panel panel = Panel.Menu;
+    [ObservableProperty] private Panel panel = Panel.None;
 
     /// <summary>Which step of signing in is showing.</summary>
     [ObservableProperty] private SignInStep signInStep = SignInStep.Email;
 
     // CREATE and its sub-choices
-    [ObservableProperty] private CreateStep createStep = CreateStep.Purpose;
+    [ObservableProperty] private CreateStep createStep = CreateStep.Goal;
 
     [ObservableProperty] private string _crossingKind = "";
 
@@ -256,8 +256,8 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _drawingTimeline;
 
     // --- RECORDING --------------------------------------------------------
-    private readonly Recorder _recorder;
-    private readonly MediaPlayer _player;
+    private readonly Recorder _recorder = new();
+    private readonly MediaPlayer _player = new();
     private DispatcherTimer? _recordingClock;
     /// <summary>
     /// The recording in progress, as two strings and its start time; null while nothing is being
@@ -268,7 +268,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Items being written down, held as a set so the same item is not added twice.
     /// </summary>
-    private readonly HashSet<string> _writingDown;
+    private readonly HashSet<string> _writingDown = [];
 
     /// <summary>
     /// The most items laid on the table at one time. HasMoreOnTable shows when more are left over.
@@ -309,6 +309,7 @@ public sealed partial class MainViewModel : ObservableObject
     public const string MapEras = "era";
     public const string MapTypes = "type";
     public const string MapJourney = "journey:";
+    public const string MapProposed = "proposed:";
     public const string MapUnderWay = "under-way";
 
     private string? _mapTitle;
@@ -382,9 +383,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     // --- MOMENTS ------------------------------------------------------------
     public const int MomentsAtATime = 12;
-    private readonly PictureEye _eye;
+    private readonly PictureEye _eye = new();
     private IReadOnlyList<Moment>? _moments;
-    private int _momentsShown;
+    private int _momentsShown = MomentsAtATime;
     private Gazetteer? _towns;
 
     // --- READING AND SYNC ---------------------------------------------------

@@ -70,6 +70,19 @@ public sealed class MapGroup
 
 public sealed class MapCard
 {
+    public MapCard(LegacyChartJourney j, bool showBranch)
+    {
+        Id = j.Id;
+        Kicker = j.State == JourneyStates.Charted ? MapRules.SeekingFounder
+            : JourneyStates.Status(j.State, j.Number, j.PublishedAt is not null);
+        Title = j.Title;
+        About = string.IsNullOrWhiteSpace(j.About) ? null : j.About;
+        // Only a journey in a state that has a Founder names one.
+        Facts = MapRules.CardFacts(JourneyStates.HasFounder(j.State) ? j.Founder : null, j.Contributors,
+            j.LastMoved ?? j.ChartedAt);
+        Tags = TagsOf(j, showBranch);
+    }
+
     public Guid Id { get; }
 
     public string Kicker { get; }
@@ -110,6 +123,30 @@ public sealed class MapCard
 public sealed class MapSuggestionItem
 {
     private readonly LegacySuggestion record;
+
+    public MapSuggestionItem(LegacySuggestion s, bool showBranch)
+    {
+        record = s;
+        bool pattern = s.Sort == SuggestionSorts.Pattern;
+        Id = s.Id;
+        Kicker = pattern ? MapRules.PatternKicker : MapRules.NamedKicker;
+        Title = s.Title;
+        Says = string.IsNullOrWhiteSpace(s.Says) ? null : s.Says;
+        Watchers = MapRules.Watchers(s.Watchers);
+        Begun = s.FirstStarted;
+        BegunTitle = s.FirstStarted is null ? null : s.FirstStartedTitle;
+        BegunMore = s.FirstStarted is null ? null : MapRules.BegunMore(s.Started);
+        // A named subject is begun once, so once begun it is seen rather than started again; each
+        // person starts a pattern about their own.
+        ShowSee = !pattern && s.FirstStarted is not null;
+        StartSaid = MapRules.Start(pattern);
+        var branch = ExploreMap.Branch(s.Branch);
+        Where = showBranch && branch is not null ? MapRules.Where(branch.Name, Worlds.NameOf(branch.Kind)) : null;
+        BranchTarget = Where is null ? null : "branch:" + branch!.Key;
+        Watching = s.Watching;
+        WatchWord = s.Watching ? MapRules.Watching : MapRules.Watch;
+        WatchSaid = WatchWord + ": " + Title;
+    }
 
     public Guid Id { get; }
     public string Kicker { get; }

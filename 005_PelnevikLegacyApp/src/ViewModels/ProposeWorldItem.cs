@@ -26,9 +26,9 @@ public sealed partial class ProposeWorldItem : ObservableObject
 	public string Name { get; }
 	public string Intent { get; }
 
-	public string LikelyWord => PilotWords.Likely;
+	public string LikelyWord => ProposeRules.Likely;
 
 	// What the world is, whether it is likely, then what it is about.
 	public string Said =>
-		$"{Name}{(Likely ? $", {PilotWords.Likely.ToLowerInvariant()}" : "")}. {Intent}";
+		$"{Name}{(Likely ? $", {ProposeRules.Likely.ToLowerInvariant()}" : "")}. {Intent}";
 }
