@@ -201,9 +201,9 @@ public sealed partial class MainViewModel : ObservableObject
     private const string PendingKey = "linked-pending";
     private const string FactsKey = "linked-facts";
 
-    private readonly PublicReadCheck _linkCheck;
+    private readonly PublicReadCheck _linkCheck = new();
 
-    private readonly PreservationWriter _preservation;
+    private readonly PreservationWriter _preservation = new();
 
     // --- Microsoft 365 Source Adapter ------------------------------------
     /// <summary>The Microsoft 365 file reader.</summary>
@@ -222,7 +222,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The id the direction draft belongs to, so a draft is not carried over to a different lead.
     /// </summary>
     private Guid? _directionFor;
-    private IReadOnlyList<LeadSuggestionItem>? _leadSuggestions;
+    private IReadOnlyList<LeadSuggestionItem>? _leadSuggestions = [];
 
     // --- LESSONS ----------------------------------------------------------
 
@@ -323,7 +323,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Navigator drafts kept under a string key, so text already typed survives switching to a
     /// different step.
     /// </summary>
-    private readonly Dictionary<string, string> _navDrafts;
+    private readonly Dictionary<string, string> _navDrafts = [];
     /// <summary>
     /// The thread the pilot form belongs to; null while none is.
     /// </summary>
@@ -360,7 +360,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Which publish areas are ticked, keyed by name. _publishFor records which item these ticks
     /// belong to.
     /// </summary>
-    private readonly Dictionary<string, bool> _publishTicks;
+    private readonly Dictionary<string, bool> _publishTicks = [];
     private Guid? _publishFor;
 
     // --- RECORD -------------------------------------------------------------
@@ -369,11 +369,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// Lets only one sync run at a time; a sync that starts later waits for the one already
     /// running.
     /// </summary>
-    private readonly SemaphoreSlim _syncing;
+    private readonly SemaphoreSlim _syncing = new(1, 1);
     /// <summary>
     /// Ids to open once the connection comes back.
     /// </summary>
-    private readonly HashSet<Guid> _openWhenBack;
+    private readonly HashSet<Guid> _openWhenBack = [];
 
     // --- SETTINGS -----------------------------------------------------------
     private LegacySettings? _settingsSynced;
