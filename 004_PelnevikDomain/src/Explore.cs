@@ -33,6 +33,7 @@ public static class ExploreLists
     public static IReadOnlyList<T> Charts<T>(IEnumerable<T> all, Func<T, JourneyDates> of, string? world, bool seeking, bool published) =>
         all
             .Where(j => world == null || of(j).World == world)
+            .Where(j => (!seeking || of(j).State == "charted") && (!published || of(j).PublishedAt != null))
             .OrderByDescending(j => published ? of(j).PublishedAt : of(j).ChartedAt)
             .Take(ChartsShown).ToList();
 

@@ -246,7 +246,7 @@ public static class LocalJourney
         {
             "unfinished" when archived is not null => null,
             "unfinished" or "pull" => e.Thread,
-            "theme" or "begin" => Named(),
+            "theme" or "begin" or "holder-thread" => Named(),
             "thread-connect" when e.Other is null => Named(),
             _ => null,
         };
@@ -395,7 +395,8 @@ public static class LocalJourney
         var drawn = new LegacyKnotThread(t.Id, t.Name, t.State, Lifecycle.Words(t.State), t.Temperature,
             Lifecycle.Strength(0, 0, 0, 0, 0), t.Inherited, t.IsRecovery, 0,
             Array.Empty<string>(), Array.Empty<string>(), null, null);
-        return j with { Knot = knot with { Threads = [.. knot.Threads, drawn] } };
+        // A knot computed from the threads above already holds this one; it is drawn once.
+        return j with { Knot = knot with { Threads = [.. knot.Threads.Where(x => x.Id != t.Id), drawn] } };
     }
 
     /// A thread's worlds are the worlds its accepted links point at; the knot's

@@ -243,11 +243,11 @@ public sealed partial class MainViewModel : ObservableObject
         set => Open(value ? Panel.Lessons : Panel.None, Panel.Lessons);
     }
 
-    public IReadOnlyList<LegacyChoice> LessonModes { get; }
+    public IReadOnlyList<LegacyChoice> LessonModes { get; } = Pelnevik.Domain.LessonRules.Modes.Select(m => new LegacyChoice(m.Value, m.Name)).ToList();
 
-    public IReadOnlyList<LegacyChoice> LessonOrigins { get; }
+    public IReadOnlyList<LegacyChoice> LessonOrigins { get; } = Pelnevik.Domain.LessonRules.Origins.Select(o => new LegacyChoice(o.Value, o.Name)).ToList();
 
-    public IReadOnlyList<LegacyChoice> SeenChoices { get; }
+    public IReadOnlyList<LegacyChoice> SeenChoices { get; } = Pelnevik.Domain.Visibility.All.Select(v => new LegacyChoice(v, Pelnevik.Domain.Visibility.Words(v))).ToList();
 
     public string LessonsSuggestedHeading => "A recurring lesson may be emerging";
 

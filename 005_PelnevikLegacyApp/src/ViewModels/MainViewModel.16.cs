@@ -163,6 +163,10 @@ public sealed partial class MainViewModel : ObservableObject
         {
             LoadCrossing(false);
         }
+        if (Panel == Pelnevik.Legacy.App.ViewModels.Panel.Sync)
+        {
+            RefreshSync();
+        }
         OfferRepeatedAsync();
     }
 

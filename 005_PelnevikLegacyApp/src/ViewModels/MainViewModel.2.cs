@@ -275,7 +275,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string PassedNothing => "What you pass forward is earned over time. As threads endure, are handed down or passed on, they will gather here. Nothing has to be finished first.";
 
-    public IReadOnlyList<LegacyChoice> Viewers { get; } = [new("self", "Self"), new("family", "Family"), new("public", "Public")];
+    public IReadOnlyList<LegacyChoice> Viewers { get; } = [new("self", "Self"), new("family", "Family"), new("stranger", "Public")];
 
     /// <summary>
     /// An empty key means no viewer filter. The null is kept in PassedViewer, and the UI sees "".

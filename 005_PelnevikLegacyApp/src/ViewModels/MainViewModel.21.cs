@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ObservableObject
                         _store.Sent(item.Id);
                         sent++;
                     }
-                    else
+                    else if (!outcome.Again)
                     {
                         _store.Refused(item.Id, outcome.Said);
                     }
@@ -326,6 +326,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         RefreshFiles();
         RefreshHealth();
+        RefreshSources();
     }
 
     private void KeepRestorations(IReadOnlyList<LegacyChangeOutcome> outcomes)
@@ -392,7 +393,11 @@ public sealed partial class MainViewModel : ObservableObject
         RelinkItem = row.Id;
     }
 
-    public IReadOnlyList<ChoiceFilter> ChoiceFilters { get; }
+    public IReadOnlyList<ChoiceFilter> ChoiceFilters { get; } =
+    [
+        new("all", "Everything"), new("expedition", "Expeditions"), new("thread", "Threads"),
+        new("person", "People"), new(MapPlaces, "Places"), new("record", "Records"),
+    ];
 
     public ObservableCollection<ChoiceItem> Choices { get; } = [];
 

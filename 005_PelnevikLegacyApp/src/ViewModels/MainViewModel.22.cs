@@ -18,7 +18,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool SettingsNoUploads => SettingsWaiting.Count == 0;
 
-    public IReadOnlyList<LegacyChoice> SettingsCircles { get; }
+    public IReadOnlyList<LegacyChoice> SettingsCircles { get; } = SettingsRules.Circles.Select(c => new LegacyChoice(c.Key, c.Words)).ToList();
     public IReadOnlyList<LegacyChoice> SettingsCircleChoices { get; }
 
     public string SettingsSharedLine => SettingsRules.SharedLine(SettingsRules.Shared(_life));

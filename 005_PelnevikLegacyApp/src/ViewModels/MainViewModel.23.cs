@@ -322,6 +322,7 @@ public sealed partial class MainViewModel
             });
             _store.SaveLooks(seen);
         }
+        SetProgress(null);
 
         await BuildMomentsAsync();
     }

@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Whether the small sounds play.</summary>
     [ObservableProperty] private bool soundOn;
     /// <summary>Whether this PC is signed in at all.</summary>
-    [ObservableProperty] private bool signedIn;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(SignedOut))] private bool signedIn;
     [ObservableProperty] private string signInEmail = null!;
     [ObservableProperty] private string signInCode = null!;
     [ObservableProperty] private string signInMessage = null!;

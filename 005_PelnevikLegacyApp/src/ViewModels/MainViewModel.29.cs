@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
     public partial string EvidenceCorrection { get; set; }
 
     [ObservableProperty]
-    public partial string BeginName { get; set; }
+    public partial string BeginName { get; set; } = "";
 
     [ObservableProperty]
     public partial ClosingView? ClosingPage { get; set; }
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject
     public partial string HolderWhen { get; set; }
 
     [ObservableProperty]
-    public partial string HolderBody { get; set; }
+    public partial string HolderBody { get; set; } = "";
 
     [ObservableProperty]
     public partial string? HolderThread { get; set; }

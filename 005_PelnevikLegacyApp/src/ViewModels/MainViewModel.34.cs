@@ -51,13 +51,13 @@ public sealed partial class MainViewModel : ObservableObject
     private string recordType;
 
     [ObservableProperty]
-    private string recordText;
+    private string recordText = "";
 
     [ObservableProperty]
-    private string recordSource;
+    private string recordSource = "";
 
     [ObservableProperty]
-    private string recordSourceUrl;
+    private string recordSourceUrl = "";
 
     [ObservableProperty]
     private string recordSaid;
@@ -85,10 +85,10 @@ public sealed partial class MainViewModel : ObservableObject
     // ------------------------------------------------------------------
 
     [ObservableProperty]
-    private string selectQuery;
+    private string selectQuery = "";
 
     [ObservableProperty]
-    private string selectFilter;
+    private string selectFilter = "all";
 
     [ObservableProperty]
     private string selectEmpty;
@@ -111,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// into a number is not done in this field.
     /// </summary>
     [ObservableProperty]
-    private string _setBirthYear;
+    private string _setBirthYear = "";
 
     [ObservableProperty]
     private string _setRegion;
@@ -133,7 +133,7 @@ public sealed partial class MainViewModel : ObservableObject
     private string _inviteEmail;
 
     [ObservableProperty]
-    private string _inviteCircle;
+    private string _inviteCircle = "family";
 
     [ObservableProperty]
     private string _publicHandle;
@@ -143,7 +143,7 @@ public sealed partial class MainViewModel : ObservableObject
     // ------------------------------------------------------------------
 
     [ObservableProperty]
-    private string _twoStepCode;
+    private string _twoStepCode = "";
 
     /// <summary>
     /// Null until a QR image has been produced; views bound to TwoStepQr must allow for no image.

@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasRecoveryCodes))]
     [NotifyPropertyChangedFor(nameof(RecoveryCodesText))]
-    private IReadOnlyList<string>? _recoveryCodes;
+    private IReadOnlyList<string>? _recoveryCodes = [];
     [ObservableProperty]
     private bool _accountBusy;
     /// <summary>

@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<EvidenceChoice> Evidence
     {
         get;
-    }
+    } = [];
 
     /// <summary>
     /// True while the walkthrough is showing the evidence step.

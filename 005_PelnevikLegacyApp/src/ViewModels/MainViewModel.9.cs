@@ -223,6 +223,8 @@ public sealed partial class MainViewModel : ObservableObject
     public bool AskingEmail => SignInStep == SignInStep.Email;
     public bool AskingCode => SignInStep == SignInStep.Code;
     public bool AskingTwoStep => SignInStep == SignInStep.TwoStep;
+    /// <summary>The sign-in form shows while this PC is signed out.</summary>
+    public bool SignedOut => !SignedIn;
 
     /// <summary>Who this PC is talking to, so a development build says so plainly.</summary>
     public string SiteName => _client.Site?.Host is { } host and not "localhost"

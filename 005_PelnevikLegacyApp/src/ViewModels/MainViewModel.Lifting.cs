@@ -188,6 +188,13 @@ public sealed partial class MainViewModel : ObservableObject
         if (r is not null && r.Ok) TieThread = null;
     }
 
+    /// <summary>Makes the open person or place a thread of its own, as its page offers.</summary>
+    [RelayCommand]
+    private void MakeHolderThread() =>
+        ChangeHolder(p => p.Kind == MapPlaces
+            ? Change("holder-thread", new(Place: p.Id, New: Guid.NewGuid(), Name: p.Name))
+            : Change("holder-thread", new(Person: p.Id, New: Guid.NewGuid(), Name: p.Name)));
+
     [RelayCommand]
     private void OpenNamed(Guid id)
     {

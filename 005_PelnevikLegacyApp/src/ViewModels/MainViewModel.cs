@@ -226,11 +226,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     // --- LESSONS ----------------------------------------------------------
 
-    private LifeRows? _life;
+    private LifeRows? _life = LifeRows.Empty;
     /// <summary>
     /// Lantern counts keyed by Guid; null until they have been read.
     /// </summary>
-    private Dictionary<Guid, int>? _lanterns;
+    private Dictionary<Guid, int>? _lanterns = new();
     /// <summary>
     /// Tells "not read yet" apart from "read and empty", since _life can be null in both cases.
     /// </summary>
