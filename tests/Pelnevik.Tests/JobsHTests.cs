@@ -554,19 +554,6 @@ public class JobsHTests
 
     // ---- 55–58. Photos ----
 
-    /// <summary>An eye that sees a grid made from the file's own bytes.</summary>
-    sealed class BytesEye : IPictureEye
-    {
-        public PixelGrid See(string path)
-        {
-            var b = File.ReadAllBytes(path);
-            return new PixelGrid(2, 2, [.. Enumerable.Range(0, 12).Select(i => b[i % b.Length])]);
-        }
-    }
-
-    static IndexedFile Photo(string path, DateTime taken) =>
-        new(path, "pc", "photo", Path.GetFileName(path), "Pictures", new FileInfo(path).Length, taken, taken, null, null, [], null);
-
     /// <summary>Three photos of one morning, two of them the same picture.</summary>
     static List<IndexedFile> Morning(out string dir)
     {
@@ -576,7 +563,7 @@ public class JobsHTests
         return new[] { "a.jpg", "copy-of-a.jpg", "b.jpg" }.Select((n, i) =>
         {
             File.WriteAllBytes(Path.Combine(at, n), n == "b.jpg" ? [9, 8, 7] : [1, 2, 3]);
-            return Photo(Path.Combine(at, n), taken.AddMinutes(i));
+            return PhotoTests.Photo(Path.Combine(at, n), taken.AddMinutes(i));
         }).ToList();
     }
 
@@ -585,7 +572,7 @@ public class JobsHTests
     {
         var store = new LocalStore(LegacyTests.FreshStore());
         var files = Morning(out _);
-        store.SaveLooks(Looking.Needed(files, store.Looks()).Select(f => Looking.Eyes(f, new BytesEye())!));
+        store.SaveLooks(Looking.Needed(files, store.Looks()).Select(f => Looking.Eyes(f, new PhotoTests.BytesEye())!));
         var moment = Assert.Single(Moments.From(files, store.Looks(), Gazetteer.Load()));
 
         store.Choose(PhotoChoices.KeepAll(moment).ToDictionary(x => x.Key, x => (string?)x.Value));
@@ -602,28 +589,19 @@ public class JobsHTests
     {
         var store = new LocalStore(LegacyTests.FreshStore());
         var files = Morning(out var dir);
-        store.SaveLooks(files.Select(f => Looking.Eyes(f, new BytesEye())!));
+        store.SaveLooks(files.Select(f => Looking.Eyes(f, new PhotoTests.BytesEye())!));
 
         File.WriteAllBytes(Path.Combine(dir, "copy-of-a.jpg"), [1, 2, 3, 4]);
-        var now = files.Select(f => Photo(f.Path, f.Taken!.Value)).ToList();
+        var now = files.Select(f => PhotoTests.Photo(f.Path, f.Taken!.Value)).ToList();
 
         Assert.Equal("copy-of-a.jpg", Assert.Single(Looking.Needed(now, store.Looks())).Name);
         Assert.Equal(0, Assert.Single(Moments.From(now, store.Looks(), Gazetteer.Load())).Folded);
     }
 
-    static Moment TwoSlots(out MomentPhoto first, out MomentPhoto second)
-    {
-        IndexedFile F(string p) => new(p, "pc", "photo", p, "Pictures", 1, default, null, null, null, [], null);
-        PhotoLook L(string p) => new(p, 1, default, p, null);
-        first = new MomentPhoto(F("/p/1.jpg"), L("/p/1.jpg"), [F("/p/1b.jpg")], null);
-        second = new MomentPhoto(F("/p/2.jpg"), L("/p/2.jpg"), [], null);
-        return new Moment("k", "A day", null, null, null, [first, second], 3);
-    }
-
     [Fact]
     public void Job56_a_toggle_on_the_table_keeps_then_skips_a_slot_whole_and_undo_puts_back_what_had_no_choice()
     {
-        var moment = TwoSlots(out var first, out _);
+        var moment = PhotoTests.TwoSlots(out var first, out _);
         var store = new LocalStore(LegacyTests.FreshStore());
 
         // TogglePhoto, as Change keeps what each path held before for Undo.
@@ -652,7 +630,7 @@ public class JobsHTests
     [Fact]
     public void Job57_a_moment_caption_stands_under_every_photo_but_one_with_its_own_words_which_can_be_taken_back()
     {
-        var moment = TwoSlots(out var first, out var second);
+        var moment = PhotoTests.TwoSlots(out var first, out var second);
         var store = new LocalStore(LegacyTests.FreshStore());
         string? MomentSays() => Captions.MomentCaption(moment, store.Captions());
         CaptionShown Shown(MomentPhoto p) => Captions.Of(p.File, store.Captions(), MomentSays(), CaptionContext.None);

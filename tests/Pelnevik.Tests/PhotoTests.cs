@@ -8,7 +8,7 @@ namespace Pelnevik.Tests;
 public class PhotoTests
 {
     /// <summary>An eye that sees a grid made from the file's own bytes.</summary>
-    sealed class BytesEye : IPictureEye
+    internal sealed class BytesEye : IPictureEye
     {
         public PixelGrid See(string path)
         {
@@ -17,7 +17,7 @@ public class PhotoTests
         }
     }
 
-    static IndexedFile Photo(string path, DateTime taken) =>
+    internal static IndexedFile Photo(string path, DateTime taken) =>
         new(path, "pc", "photo", Path.GetFileName(path), "Pictures", new FileInfo(path).Length, taken, taken, null, null, [], null);
 
     [Fact]
@@ -43,7 +43,7 @@ public class PhotoTests
         Assert.Null(Looking.Eyes(Photo(Path.Combine(dir, "b.jpg"), taken) with { Path = Path.Combine(dir, "gone.jpg") }, new BytesEye()));
     }
 
-    static Moment TwoSlots(out MomentPhoto first, out MomentPhoto second)
+    internal static Moment TwoSlots(out MomentPhoto first, out MomentPhoto second)
     {
         IndexedFile F(string p) => new(p, "pc", "photo", p, "Pictures", 1, default, null, null, null, [], null);
         PhotoLook L(string p) => new(p, 1, default, p, null);
