@@ -32,7 +32,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public bool IsCharterOpen { get => Panel == Panel.Charter; set => Open(value ? Panel.Charter : Panel.None, Panel.Charter); }
     public string BeginLead => "Not a project. Not a journey. A thread: a person, a question, a chapter, something you keep coming back to.";
-    public IReadOnlyList<LegacyChoice> ExploreWorlds { get; }
+    public IReadOnlyList<LegacyChoice> ExploreWorlds { get; } = [.. Pelnevik.Domain.Worlds.All.Select(w => new LegacyChoice(w.Key, w.Name))];
     public IReadOnlyList<CharterLine> Charter => CharterLines.Value;
 
     [RelayCommand]
