@@ -14,8 +14,8 @@ public sealed record JourneyDates(
     DateTimeOffset? LastLanternAt);
 
 /// <summary>
-/// Browse lists ordered newest first. Dates are nullable, and a null sorts below every date when
-/// ordering descending. So in Charts, with published set, journeys without a PublishedAt come last.
+/// Browse lists ordered newest first. In Charts, seeking keeps only the charted journeys, and
+/// published only those with a PublishedAt, which then orders them.
 /// Every list is cut after ordering, so the cap keeps the newest rather than the first read.
 /// </summary>
 public static class ExploreLists

@@ -118,13 +118,14 @@ public static partial class SourceRules
 
         var people = Figures(r => r.People, knownPeople);
         var places = Figures(r => r.Places, knownPlaces);
+        var peopleNamed = people.Select(f => Naming(f.Name, r => r.People)).ToList();
 
         // Threads that cross are connected, and so are two people named together in two or more sources.
         var relationships = crossings.Select(c => new Relationship(c.A, c.B, CrossingRules.OnKnotName(c.A, c.B))).ToList();
         for (int i = 0; i < people.Count; i++)
             for (int j = i + 1; j < people.Count; j++)
             {
-                int together = Naming(people[i].Name, r => r.People).Intersect(Naming(people[j].Name, r => r.People)).Count();
+                int together = peopleNamed[i].Intersect(peopleNamed[j]).Count();
                 if (together >= 2)
                     relationships.Add(new Relationship(people[i].Name, people[j].Name,
                         $"{people[i].Name} and {people[j].Name} are named together in {together} sources"));
@@ -132,7 +133,7 @@ public static partial class SourceRules
 
         // Evidence gathers together where people or places are named in the same two or more
         // sources: names that share exactly those sources make one cluster.
-        var clusters = people.Select(f => (f.Name, Named: Naming(f.Name, r => r.People)))
+        var clusters = people.Select((f, i) => (f.Name, Named: peopleNamed[i]))
             .Concat(places.Select(f => (f.Name, Named: Naming(f.Name, r => r.Places))))
             .Where(x => x.Named.Count >= 2)
             .GroupBy(x => string.Join(",", x.Named.Select(s => s.ArtifactId)))

@@ -228,11 +228,11 @@ public sealed partial class MainViewModel : ObservableObject
 
     private LifeRows? _life = LifeRows.Empty;
     /// <summary>
-    /// Lantern counts keyed by Guid; null until they have been read.
+    /// Lantern counts keyed by Guid; empty until they have been read.
     /// </summary>
     private Dictionary<Guid, int>? _lanterns = new();
     /// <summary>
-    /// Tells "not read yet" apart from "read and empty", since _life can be null in both cases.
+    /// Tells "not read yet" apart from "read and empty", since _life is empty in both cases.
     /// </summary>
     private bool _lifeKnown;
     private bool _wholeSynced;
