@@ -1,44 +1,18 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;
+using static Pelnevik.Tests.Fixtures;
 
 namespace Pelnevik.Tests;
 
 /// <summary>Group A, account and sync: each job through the library calls its command makes, in their order.</summary>
 public class JobsATests
 {
-    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-    static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
     static readonly LegacySettings Settings = new("me@example.org", "Ann", 1950, "", "", "", [], null!, false, null, [], [], []);
-
-    /// <summary>One request as the site saw it.</summary>
-    sealed record Seen(HttpMethod Method, string Path, string? Bearer, string Body, string? Charts);
-
-    /// <summary>The site, answering each request from the test's own table.</summary>
-    sealed class Site(Func<Seen, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<Seen> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
-            var seen = new Seen(request.Method, request.RequestUri!.AbsolutePath, request.Headers.Authorization?.Parameter, body,
-                request.Headers.TryGetValues("X-Legacy-Charts", out var charts) ? string.Join(",", charts) : null);
-            Requests.Add(seen);
-            return answer(seen);
-        }
-    }
-
-    static PelnevikClient Client(Site site) => new(new HttpClient(site) { BaseAddress = new Uri("https://pelnevik.test/") });
-
-    static HttpResponseMessage Json(object body) => new(HttpStatusCode.OK) { Content = JsonContent.Create(body, options: Web) };
-
-    static LegacyChange Change(string kind, LegacyEdit edit, DateTimeOffset at) => new(Guid.NewGuid(), kind, at, null, null, edit, null, null);
 
     static LegacySettings Decided(LegacySettings s, string kind, LegacyEdit edit)
     {
@@ -52,7 +26,7 @@ public class JobsATests
     [Fact]
     public async Task Job1_sign_in_sends_the_code_then_the_second_step_and_the_token_signs_later_calls()
     {
-        var site = new Site(r => r.Path switch
+        var site = new Answers(r => r.RequestUri!.AbsolutePath switch
         {
             "/api/legacy/signin/code" => Json(new LegacyCodeAnswer(true, "Sent.", "123456")),
             "/api/legacy/signin" => Json(new LegacySignInAnswer(false, "One more step.", true, "pending-1")),
@@ -70,11 +44,11 @@ public class JobsATests
         await client.SyncAsync();
 
         Assert.Equal(["/api/legacy/signin/code", "/api/legacy/signin", "/api/legacy/signin/two-step", "/api/legacy/sync"],
-            site.Requests.Select(r => r.Path));
+            site.Asked.Select(r => r.RequestUri!.AbsolutePath));
         // Signing in goes without a token; the first call after it carries the one the site gave.
-        Assert.Equal([null, null, null, "tok"], site.Requests.Select(r => r.Bearer));
-        Assert.Equal(new LegacySignInRequest("ann@example.org", "123456", "PC-1"), JsonSerializer.Deserialize<LegacySignInRequest>(site.Requests[1].Body, Web));
-        Assert.Equal(new LegacyTwoStepRequest("pending-1", "654321"), JsonSerializer.Deserialize<LegacyTwoStepRequest>(site.Requests[2].Body, Web));
+        Assert.Equal([null, null, null, "tok"], site.Asked.Select(r => r.Headers.Authorization?.Parameter));
+        Assert.Equal(new LegacySignInRequest("ann@example.org", "123456", "PC-1"), JsonSerializer.Deserialize<LegacySignInRequest>(site.Sent[1], Web));
+        Assert.Equal(new LegacyTwoStepRequest("pending-1", "654321"), JsonSerializer.Deserialize<LegacyTwoStepRequest>(site.Sent[2], Web));
     }
 
     [Theory]
@@ -82,23 +56,23 @@ public class JobsATests
     [InlineData(HttpStatusCode.ServiceUnavailable, "{}", typeof(PelnevikUnreachableException))]
     [InlineData(HttpStatusCode.OK, "null", typeof(PelnevikUnreachableException))]
     [InlineData(HttpStatusCode.OK, "{not json", typeof(PelnevikUnreachableException))]
+    [InlineData((HttpStatusCode)0, "", typeof(PelnevikUnreachableException))]   // no network at all
     public async Task Job1_an_answer_the_client_cannot_use_is_said_as_signed_out_or_out_of_reach(HttpStatusCode status, string body, Type expected)
     {
-        var client = Client(new Site(_ => new HttpResponseMessage(status) { Content = new StringContent(body) }));
+        var client = Client(new Answers(_ => status == 0
+            ? throw new HttpRequestException("no route")
+            : new HttpResponseMessage(status) { Content = new StringContent(body) }));
         var thrown = await Record.ExceptionAsync(() => client.SendCodeAsync("ann@example.org"));
         Assert.IsType(expected, thrown);
         if (status == HttpStatusCode.ServiceUnavailable) Assert.Contains("(503)", thrown!.Message);
     }
 
     [Fact]
-    public async Task Job1_a_network_failure_is_out_of_reach_and_a_signed_in_call_without_a_token_is_never_sent()
+    public async Task Job1_a_signed_in_call_without_a_token_is_never_sent()
     {
-        var down = Client(new Site(_ => throw new HttpRequestException("no route")));
-        await Assert.ThrowsAsync<PelnevikUnreachableException>(() => down.SendCodeAsync("ann@example.org"));
-
-        var site = new Site(_ => Json(new LegacyAnswer(true, "")));
+        var site = new Answers(_ => Json(new LegacyAnswer(true, "")));
         await Assert.ThrowsAsync<SignedOutException>(() => Client(site).SignOutOthersAsync());
-        Assert.Empty(site.Requests);
+        Assert.Empty(site.Asked);
     }
 
     // ── Job 2: sign this PC out ──
@@ -106,16 +80,17 @@ public class JobsATests
     [Fact]
     public async Task Job2_signing_out_clears_the_token_even_when_the_site_already_ended_it_and_forgets_the_journey()
     {
-        var site = new Site(_ => new HttpResponseMessage(HttpStatusCode.Unauthorized));
+        var site = new Answers(_ => new HttpResponseMessage(HttpStatusCode.Unauthorized));
         var client = Client(site);
         client.Token = "tok";
         await client.SignOutAsync();
         Assert.Null(client.Token);
-        Assert.Equal(("/api/legacy/signout", "tok"), (site.Requests.Single().Path, site.Requests.Single().Bearer));
+        var signOut = site.Asked.Single();
+        Assert.Equal(("/api/legacy/signout", "tok"), (signOut.RequestUri!.AbsolutePath, signOut.Headers.Authorization?.Parameter));
 
         var path = LegacyTests.FreshStore();
         var store = new LocalStore(path);
-        store.SaveJourney(new LegacyJourney("Ann", Now, [], [], [], [], [], [], []));
+        store.SaveJourney(Journey());
         store.SaveSettings(Settings);
         store.SaveLife(LifeRows.Empty, []);
         store.Queue(Change("identity", new LegacyEdit(Name: "Ann Hale"), Now));
@@ -144,8 +119,8 @@ public class JobsATests
         var later = Change("temperature", new LegacyEdit(Thread: made, Temperature: "hot"), Now.AddSeconds(2));
         store.Queue(begin);
         store.Queue(identity);
-        var life = LifeRows.Empty with { Threads = [DomainTests.Thread("The mill") with { Id = real }] };
-        var site = new Site(r =>
+        var life = LifeRows.Empty with { Threads = [Row("The mill") with { Id = real }] };
+        var site = new Answers(r =>
         {
             // A change made while the sync is on its way waits for the next one.
             store.Queue(later);
@@ -175,10 +150,10 @@ public class JobsATests
             foreach (var became in outcome.Became ?? []) store.Remap(became.From, became.To);
         }
 
-        var sent = site.Requests.Single();
-        Assert.Equal((HttpMethod.Post, "/api/legacy/sync", "tok"), (sent.Method, sent.Path, sent.Bearer));
-        Assert.Equal("charts-7", sent.Charts);
-        Assert.Equal([begin.Id, identity.Id], JsonSerializer.Deserialize<LegacyOutbox>(sent.Body, Web)!.Changes.Select(c => c.Id));
+        var sent = site.Asked.Single();
+        Assert.Equal((HttpMethod.Post, "/api/legacy/sync", "tok"), (sent.Method, sent.RequestUri!.AbsolutePath, sent.Headers.Authorization?.Parameter));
+        Assert.Equal(["charts-7"], sent.Headers.GetValues("X-Legacy-Charts"));
+        Assert.Equal([begin.Id, identity.Id], JsonSerializer.Deserialize<LegacyOutbox>(site.Sent.Single(), Web)!.Changes.Select(c => c.Id));
 
         var now = store.Waiting();
         Assert.Equal([identity.Id, later.Id], now.Select(w => w.ChangeId));
@@ -227,7 +202,7 @@ public class JobsATests
     [Fact]
     public void Job3_a_journey_that_differs_only_in_when_it_was_read_is_not_a_change()
     {
-        var journey = new LegacyJourney("Ann", Now, [], [], [], [], [], [], []);
+        var journey = Journey();
         Assert.True(SyncClock.Same(journey, journey with { At = Now.AddHours(1) }));
         Assert.False(SyncClock.Same(journey, journey with { Name = "Ann Hale" }));
         Assert.False(SyncClock.Same(LifeRows.Empty, LifeRows.Empty with { BirthYear = 1950 }));
@@ -239,7 +214,7 @@ public class JobsATests
     public async Task Job4_two_step_turns_on_with_the_apps_code_and_its_date_survives_a_restart()
     {
         var since = new DateTimeOffset(2026, 5, 2, 9, 0, 0, TimeSpan.Zero);
-        var site = new Site(r => r.Path switch
+        var site = new Answers(r => r.RequestUri!.AbsolutePath switch
         {
             "/api/legacy/account/two-step/start" => Json(new LegacyTwoStepStart(true, "", "otpauth://totp/Pelnevik:ann?secret=ABCD", "ABCD")),
             "/api/legacy/account/two-step/on" => Json(new LegacyTwoStepAnswer(true, "", ["one", "two"], since)),
@@ -260,10 +235,10 @@ public class JobsATests
         Assert.Equal(["three"], codes.Codes!);
         Assert.True(others.Ok);
 
-        Assert.All(site.Requests, r => Assert.Equal((HttpMethod.Post, "tok"), (r.Method, r.Bearer)));
+        Assert.All(site.Asked, r => Assert.Equal((HttpMethod.Post, "tok"), (r.Method, r.Headers.Authorization?.Parameter)));
         // The sync markers go with the sync only.
-        Assert.All(site.Requests, r => Assert.Null(r.Charts));
-        Assert.Equal(new LegacyTwoStepCode("123456"), JsonSerializer.Deserialize<LegacyTwoStepCode>(site.Requests[1].Body, Web));
+        Assert.All(site.Asked, r => Assert.False(r.Headers.Contains("X-Legacy-Charts")));
+        Assert.Equal(new LegacyTwoStepCode("123456"), JsonSerializer.Deserialize<LegacyTwoStepCode>(site.Sent[1], Web));
 
         // As TwoStepIs: the synced settings keep the date, so it stands before the next sync.
         var path = LegacyTests.FreshStore();
@@ -295,10 +270,14 @@ public class JobsATests
         store.SaveSettings(Settings);
         store.Queue(Change("identity", identity, Now));
         store.Queue(Change("preferences", preferences, Now.AddSeconds(1)));
+        // Changes waiting for other parts of the settings replay too, but for one that would be refused.
+        store.Queue(Change("circle-invite", new LegacyEdit(Detail: "tom@example.org", Kind: "family"), Now.AddSeconds(2)));
+        store.Queue(Change("circle-invite", new LegacyEdit(Detail: "ME@example.org"), Now.AddSeconds(3)));
         var again = new LocalStore(path);
-        var replayed = LocalSettings.Rebase(again.LoadSettings()!, again.Waiting().Select(w => (w.Change, w.CreatedAt)));
+        var replayed = LocalSettings.Rebase(again.LoadSettings()!, Waiting(again));
         Assert.Equal((shown.Name, shown.BirthYear, shown.Region), (replayed.Name, replayed.BirthYear, replayed.Region));
         Assert.Equal(shown.On, replayed.On);
+        Assert.Equal("tom", Assert.Single(replayed.Circle).Name);
     }
 
     [Theory]
@@ -322,7 +301,7 @@ public class JobsATests
         var open = Settings with { Handle = "ann", PublicPelnevik = true };
         Assert.False(LocalSettings.Apply(open, everything, Now.Year).Settings.PublicPelnevik);
 
-        var shared = DomainTests.Thread("The mill") with { Visibility = "family" };
+        var shared = Row("The mill") with { Visibility = "family" };
         var person = new PersonRow(Guid.NewGuid(), "Tom", "brother", "", "", true, false, Now, null, "public");
         var rows = LifeRows.Empty with { Threads = [shared], People = [person] };
         Assert.Equal(1, SettingsRules.Shared(rows).Threads);
@@ -419,7 +398,7 @@ public class JobsATests
     {
         var seen = new LegacyNotice(Guid.NewGuid(), Guid.NewGuid(), "A copy was restored", "The mill", "founder", [], Now);
         var other = seen with { Id = Guid.NewGuid(), Title = "A source moved" };
-        var rows = LifeRows.Empty with { Threads = [DomainTests.Thread("The mill")] };
+        var rows = LifeRows.Empty with { Threads = [Row("The mill")] };
         // As NoticeSeen: the change is decided on the rows, then queued.
         var change = Change("notice-seen", new LegacyEdit(Item: seen.Id), Now);
         var noted = LocalLife.Apply(rows, change, Now);
@@ -441,9 +420,17 @@ public class JobsATests
     [InlineData("pelnevik-legacy:people/6f9619ff-8b86-d011-b42d-00c04fc964ff", "people", "6f9619ff-8b86-d011-b42d-00c04fc964ff")]
     [InlineData(" pelnevik-legacy://places/ ", "places", null)]
     [InlineData("pelnevik-legacy:///EXPEDITIONS/6f9619ff-8b86-d011-b42d-00c04fc964ff/", "expeditions", "6f9619ff-8b86-d011-b42d-00c04fc964ff")]
-    public void Job10_a_link_handed_over_by_windows_names_the_page_and_what_to_open_on_it(string link, string page, string? id)
+    [InlineData("pelnevik-legacy://thread/6f9619ff-8b86-d011-b42d-00c04fc964ff", "thread", "6f9619ff-8b86-d011-b42d-00c04fc964ff")]
+    [InlineData("PELNEVIK-LEGACY:knot", "knot", null)]
+    // Links that name nothing in Legacy open nothing.
+    [InlineData("https://example.org/thread", null, null)]
+    [InlineData("pelnevik-legacy://thread", null, null)]
+    [InlineData("pelnevik-legacy://knot/6f9619ff-8b86-d011-b42d-00c04fc964ff", null, null)]
+    [InlineData("pelnevik-legacy://people?x=1", null, null)]
+    [InlineData("pelnevik-legacy://thread/00000000-0000-0000-0000-000000000000", null, null)]
+    public void Job10_a_link_handed_over_by_windows_names_the_page_and_what_to_open_on_it(string link, string? page, string? id)
     {
-        Assert.Equal(new LegacyLinkTarget(page, id is null ? null : Guid.Parse(id)), LegacyLinks.Read(link));
+        Assert.Equal(page is null ? null : new LegacyLinkTarget(page, id is null ? null : Guid.Parse(id)), LegacyLinks.Read(link));
         // The hand-over takes lines of up to 200 characters; a link is at most 120.
         Assert.Null(LegacyLinks.Read(link.PadRight(121)));
     }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Canvas;
@@ -8,6 +6,7 @@ using Pelnevik.Legacy.Discovery;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;
 using Pelnevik.Legacy.Sources;
+using static Pelnevik.Tests.Fixtures;
 
 namespace Pelnevik.Tests;
 
@@ -18,33 +17,6 @@ namespace Pelnevik.Tests;
 /// </summary>
 public class JobsBTests
 {
-    static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
-
-    static ThreadRow Row(string name, string state = Lifecycle.Active, bool acknowledged = true) =>
-        new(Guid.NewGuid(), name, "", state, null!, acknowledged, false, null!, "", null, false, Now.AddDays(-30), null);
-
-    static LegacyThread Shown(ThreadRow t, params string[] worlds) =>
-        new(t.Id, t.Name, t.State, Lifecycle.Name(t.State), worlds, null, null);
-
-    static LegacyJourney Journey(IEnumerable<ThreadRow> threads, IReadOnlyList<LegacyLink>? links = null,
-        IReadOnlyList<LegacyEntity>? people = null, IReadOnlyList<LegacyExpedition>? expeditions = null) =>
-        new("Ann", Now, [], threads.Select(t => Shown(t)).ToList(), people ?? [], [], links ?? [], expeditions ?? [], []);
-
-    static LifeRows Life(params ThreadRow[] threads) => LifeRows.Empty with { Threads = threads };
-
-    static LegacyChange Change(string kind, LegacyEdit edit) => new(Guid.NewGuid(), kind, Now, Edit: edit);
-
-    /// <summary>One change as ChangeLife makes it: the rows first, then the journey, which follows the rows.</summary>
-    static (LifeRows Life, LegacyJourney Journey, LocalEdit Edit) Apply(LifeRows life, LegacyJourney journey,
-        string kind, LegacyEdit edit)
-    {
-        var change = Change(kind, edit);
-        var local = LocalLife.Apply(life, change, Now);
-        if (!local.Ok) return (life, journey, local);
-        var view = LocalJourney.Apply(journey, change);
-        return (local.Rows, LocalJourney.Follow(view.Journey, local.Rows, change), local);
-    }
-
     // ---- 12. The knot: pick and read a star ----
 
     [Fact]
@@ -366,6 +338,10 @@ public class JobsBTests
             pilot.Connections.Select(c => c.Said(pilot.Name)).Order());
         Assert.Equal("I taught what the sea taught me.", pilot.Connections.Single(c => c.Other == made).Note);
         Assert.Equal(["The Navy", "Sailing", "Teaching"], Assert.Single(PilotRules.Of(life, navy.Id)!.Chains));
+
+        // A kind the Pilot does not know is kept as related.
+        (life, _, _) = Apply(life, journey, "thread-connect", new LegacyEdit(made, Other: navy.Id, Kind: "bent"));
+        Assert.Contains(life.Links, l => l.FromId == made && l.ToId == navy.Id && l.Kind == "related");
     }
 
     [Fact]
@@ -438,26 +414,6 @@ public class JobsBTests
 
     // ---- 20. Find connections between threads ----
 
-    /// <summary>Answers the client's own requests as the site would: the ask verb and the search verb.</summary>
-    sealed class Site(Func<string, string, string> answer) : HttpMessageHandler
-    {
-        public List<string> Asked { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var path = request.RequestUri!.AbsolutePath.TrimStart('/');
-            var body = await request.Content!.ReadAsStringAsync(ct);
-            Asked.Add(path);
-            return new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent(answer(path, body), Encoding.UTF8, "application/json"),
-            };
-        }
-    }
-
-    static PelnevikClient Client(Site site) =>
-        new(new HttpClient(site) { BaseAddress = new Uri("https://pelnevik.test/") }) { Token = "token" };
-
     static string AiAnswer(string text) => JsonSerializer.Serialize(new { text, said = "" });
 
     [Fact]
@@ -469,13 +425,13 @@ public class JobsBTests
         var journey = Journey([sailing, navy, chess]);
         var life = Life(sailing, navy, chess);
         var reply = $$"""{"connections": [{"from": "{{navy.Id}}", "to": "{{sailing.Id}}", "kind": "influenced", "why": "The Navy took him to sea."}, {"from": "{{navy.Id}}", "to": "{{chess.Id}}", "kind": "related", "why": "He played chess aboard."}], "searches": []}""";
-        var site = new Site((path, _) => AiAnswer(reply));
+        var site = new Answers((_, _) => Json(AiAnswer(reply)));
         var store = new LocalStore(LegacyTests.FreshStore());
 
         IReadOnlyList<ProposedConnection> Find()
         {
             var declined = store.Suggestions("declined").Select(ConnectionFinder.PairOf).OfType<(Guid, Guid)>();
-            var found = ConnectionFinder.FindAsync(Client(site), journey, life, sailing.Id, declined, null).Result;
+            var found = ConnectionFinder.FindAsync(Client(site, "token"), journey, life, sailing.Id, declined, null).Result;
             Assert.Equal(found.Found.Count, found.Found.Count(c => store.Offer(ConnectionFinder.Suggest(c, journey))));
             return found.Found;
         }
@@ -491,7 +447,7 @@ public class JobsBTests
         store.Decide(offered.Id, "declined");
         Assert.Empty(Find());
         Assert.Empty(store.Suggestions());
-        Assert.Equal(["api/legacy/ai", "api/legacy/ai"], site.Asked);
+        Assert.Equal(["/api/legacy/ai", "/api/legacy/ai"], site.Asked.Select(r => r.RequestUri!.AbsolutePath));
     }
 
     [Fact]
@@ -502,19 +458,19 @@ public class JobsBTests
         var journey = Journey([sailing, navy]);
         var first = $$"""{"connections": [], "searches": ["Royal Navy 1944 convoys"]}""";
         var second = $$"""{"connections": [{"from": "{{sailing.Id}}", "to": "{{navy.Id}}", "kind": "led", "why": "The convoys began in his harbour.", "url": "https://history.example/convoys"}, {"from": "{{navy.Id}}", "to": "{{sailing.Id}}", "kind": "led", "why": "A second reading of the same pair.", "url": "https://nowhere.example/"}]}""";
-        var site = new Site((path, body) => path == "api/legacy/search"
+        var site = new Answers((r, body) => Json(r.RequestUri!.AbsolutePath == "/api/legacy/search"
             ? JsonSerializer.Serialize(new { hits = new[] { new { title = "Convoys", url = "https://history.example/convoys", snippet = "…" } }, said = "" })
-            : AiAnswer(body.Contains("connections-research") ? second : first));
+            : AiAnswer(body.Contains("connections-research") ? second : first)));
 
-        var found = ConnectionFinder.FindAsync(Client(site), journey, Life(sailing, navy), null, [], null).Result;
+        var found = ConnectionFinder.FindAsync(Client(site, "token"), journey, Life(sailing, navy), null, [], null).Result;
 
         var connection = Assert.Single(found.Found);
         Assert.Equal(("Convoys", "https://history.example/convoys"), (connection.SourceTitle, connection.SourceUrl));
         Assert.Equal("Pelnevik found a connection, and checked it against the web. Look below.", found.Said);
-        Assert.Equal(["api/legacy/ai", "api/legacy/search", "api/legacy/ai"], site.Asked);
+        Assert.Equal(["/api/legacy/ai", "/api/legacy/search", "/api/legacy/ai"], site.Asked.Select(r => r.RequestUri!.AbsolutePath));
 
         // With fewer than two threads nothing is asked at all.
-        var alone = ConnectionFinder.FindAsync(Client(site), Journey([sailing]), Life(sailing), sailing.Id, [], null).Result;
+        var alone = ConnectionFinder.FindAsync(Client(site, "token"), Journey([sailing]), Life(sailing), sailing.Id, [], null).Result;
         Assert.False(alone.Asked);
         Assert.Equal(3, site.Asked.Count);
     }

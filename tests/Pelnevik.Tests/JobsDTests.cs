@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Canvas;
@@ -7,6 +5,7 @@ using Pelnevik.Legacy.Chart;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;
+using static Pelnevik.Tests.Fixtures;
 
 namespace Pelnevik.Tests;
 
@@ -18,24 +17,17 @@ namespace Pelnevik.Tests;
 /// </summary>
 public class JobsDTests
 {
-    static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
-
     /// <summary>This PC's copy of the life and the journey, changed as ChangeLife changes them.</summary>
     sealed class Pc
     {
         public LifeRows Life = LifeRows.Empty;
-        public LegacyJourney Journey = new("Ann", Now, [], [], [], [], [], [], []);
+        public LegacyJourney Journey = Fixtures.Journey();
 
         public LocalEdit Do(string kind, LegacyEdit edit, DateTimeOffset? at = null)
         {
-            var change = new LegacyChange(Guid.NewGuid(), kind, at ?? Now, Edit: edit);
-            var local = LocalLife.Apply(Life, change, at ?? Now);
-            if (!local.Ok) return local;
-            var view = LocalJourney.Apply(Journey, change);
-            if (!view.Ok) return new LocalEdit(Life, false, view.Said);
-            Life = local.Rows;
-            Journey = LocalJourney.Follow(view.Journey, Life, change);
-            return local;
+            LocalEdit done;
+            (Life, Journey, done) = Apply(Life, Journey, kind, edit, at);
+            return done;
         }
 
         public ThreadRow Thread(string name) => Life.Threads.Single(t => t.Name == name);
@@ -82,7 +74,7 @@ public class JobsDTests
     public void Job23_only_what_was_noticed_goes_over_the_horizon_an_archived_thread_waits_unfinished_and_a_letter_opens_later()
     {
         var pc = new Pc();
-        var noticed = new ThreadRow(Guid.NewGuid(), "Tides", "", Lifecycle.Emerging, null!, false, false, null!, "", null, false, Now.AddDays(-60), null);
+        var noticed = Row("Tides", Lifecycle.Emerging, acknowledged: false);
         pc.Life = pc.Life with { Threads = [noticed] };
         var mine = Guid.NewGuid();
         pc.Do("horizon-add", new(New: mine, Kind: "beyond", Name: "Something about the sea"));
@@ -305,6 +297,10 @@ public class JobsDTests
     public void Job29_the_charter_reads_plain_and_the_costs_page_is_typeset_with_curly_quotes()
     {
         var charter = CharterReader.Current;
+        Assert.Equal("The Pelnevik Charter", charter.Title);
+        Assert.NotNull(charter.Adopted);
+        Assert.NotNull(charter.Motto);
+        Assert.Contains(charter.Sections, s => s.Blocks.OfType<CharterRule>().Any(r => r.Points.Count == 2));
         var shown = charter.Preamble.Concat(charter.Sections.SelectMany(s => s.Blocks).SelectMany(b => b switch
         {
             CharterRule r => [r.Text, .. r.Points],
@@ -315,6 +311,9 @@ public class JobsDTests
         Assert.All(shown, t => Assert.DoesNotContain("**", t));
 
         var costs = CostsPage.Current;
+        Assert.Equal("Why anything costs money", costs.Title);
+        Assert.Contains(costs.Lead, b => b.Kind == "strong" && b.Points.Count == 2);
+        Assert.Equal(["what-stays-free", "where-the-money-goes"], costs.Sections.Select(s => s.Id));
         var typeset = costs.Lead.Concat(costs.Sections.SelectMany(s => s.Blocks))
             .SelectMany(b => b.Points.Prepend(b.Text)).Select(CostsPage.Typeset).ToList();
         Assert.All(typeset, t => Assert.DoesNotContain("\"", t));
@@ -437,7 +436,7 @@ public class JobsDTests
 
         var harbour = Guid.NewGuid();
         pc.Do("place", new(New: harbour, Name: "Harbour"));
-        var noticed = new ThreadRow(Guid.NewGuid(), "Harbour", "", Lifecycle.Emerging, null!, false, false, null!, "", null, false, Now.AddDays(-60), null);
+        var noticed = Row("Harbour", Lifecycle.Emerging, acknowledged: false);
         pc.Life = pc.Life with { Threads = [.. pc.Life.Threads, noticed] };
         Assert.True(pc.Do("holder-thread", new(Place: harbour, New: Guid.NewGuid(), Name: "Harbour")).Ok);
         Assert.Single(pc.Life.Threads, t => t.Name == "Harbour");
@@ -528,14 +527,6 @@ public class JobsDTests
 
     // ---- 35. Expedition records ----
 
-    sealed class Site(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            answer(request, request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct));
-    }
-
-    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-
     [Fact]
     public async Task Job35_a_record_waits_on_this_pc_is_sent_with_the_next_sync_and_is_no_longer_waiting()
     {
@@ -548,19 +539,14 @@ public class JobsDTests
         Assert.Equal("Harbour archive", waiting.Record!.Source);
 
         LegacyOutbox? sent = null;
-        var journey = new LegacyJourney("Ann", Now, [], [], [], [], [], [], []);
-        var client = new PelnevikClient(new HttpClient(new Site((request, body) =>
+        var client = Client(new Answers((request, body) =>
         {
             Assert.Equal((HttpMethod.Post, "/api/legacy/sync"), (request.Method, request.RequestUri!.AbsolutePath));
             Assert.Equal("Bearer", request.Headers.Authorization!.Scheme);
             sent = JsonSerializer.Deserialize<LegacyOutbox>(body, Web);
-            var answer = new LegacySyncAnswer([new(queued, true, "Recorded.")],
-                new LegacySync(journey, new LegacyCare([], [], 0, 0, "", 0), Now));
-            return new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(answer, Web), Encoding.UTF8, "application/json"),
-            };
-        })) { BaseAddress = new Uri("https://pelnevik.test/") }) { Token = "t" };
+            return Json(new LegacySyncAnswer([new(queued, true, "Recorded.")],
+                new LegacySync(Journey(), new LegacyCare([], [], 0, 0, "", 0), Now)));
+        }), "t");
 
         // SyncNowAsync sends what waits and marks each change by its outcome.
         var result = await client.SyncAsync(new LegacyOutbox(store.Waiting().Select(w => w.Change).ToList()));

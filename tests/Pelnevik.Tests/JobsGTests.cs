@@ -4,6 +4,7 @@ using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;
 using Pelnevik.Legacy.Places;
 using PdfSharpCore.Fonts;
+using static Pelnevik.Tests.Fixtures;
 
 namespace Pelnevik.Tests;
 
@@ -18,12 +19,6 @@ public class JobsGTests
         new(Guid.NewGuid(), title, "", world, state, state == "active" ? 7 : null, charted ?? At,
             state == "active" ? At : null, published, null, 0, state == "charted" ? null! : Me, [], 0, [], 0,
             model, null!, [0, 0, 0, 0, 0, 0, 0], false, 0);
-
-    static LegacyLanternLog Log(int held) => new(held, [], [], [], [], []);
-
-    // The change as the App's ChangeJourney/ChangeLead/ChangeClaims/ChangeHelp make it: its id, kind, time and journey.
-    static LegacyChange Change(string kind, Guid? journey, LegacyEdit edit) =>
-        new(Guid.NewGuid(), kind, DateTimeOffset.UtcNow, journey, null, edit, null, null);
 
     static LegacyLead Lead(string role, IReadOnlyList<LegacyOffer>? offers = null, IReadOnlyList<LegacyWaiting>? waiting = null,
         IReadOnlyList<LegacyAsk>? participants = null) =>
@@ -127,19 +122,19 @@ public class JobsGTests
         var charts = new LegacyCharts([], Suggestions: [subject]);
 
         // The Watch button sends the suggestion's own watching flag as Gone, as WatchSuggestion does.
-        var watch = Change("watch", null, new LegacyEdit(Gone: false, Suggestion: subject.Id));
+        var watch = Change("watch", new LegacyEdit(Gone: false, Suggestion: subject.Id));
         var watched = LocalCharts.Apply(charts, null, watch, Me, At);
         Assert.True(watched.Ok);
         Assert.Equal((true, 4), (watched.Charts!.Suggestions![0].Watching, watched.Charts.Suggestions[0].Watchers));
         // Replayed over the copy that already shows it, nothing is counted twice.
         var (again, _) = LocalCharts.Rebase(watched.Charts, null, [(watch, At)], Me);
         Assert.Equal(4, again.Suggestions![0].Watchers);
-        var unwatched = LocalCharts.Apply(watched.Charts, null, Change("watch", null, new LegacyEdit(Gone: true, Suggestion: subject.Id)), Me, At);
+        var unwatched = LocalCharts.Apply(watched.Charts, null, Change("watch", new LegacyEdit(Gone: true, Suggestion: subject.Id)), Me, At);
         Assert.Equal((false, 3), (unwatched.Charts!.Suggestions![0].Watching, unwatched.Charts.Suggestions[0].Watchers));
 
         // SuggestSubject sends the sort as Kind, the subject as Title and the branch as Detail.
         LocalCharts.Done Suggest(string sort, string title, string branch) =>
-            LocalCharts.Apply(charts, null, Change("suggest", null, new LegacyEdit(Kind: sort, Title: title, Detail: branch)), Me, At);
+            LocalCharts.Apply(charts, null, Change("suggest", new LegacyEdit(Kind: sort, Title: title, Detail: branch)), Me, At);
         Assert.True(Suggest("named", "The Mississippi showboats", "ships").Ok);
         Assert.False(Suggest("named", "The Hale family", "ancestors").Ok);
         Assert.True(Suggest("pattern", "My grandmother's people", "ancestors").Ok);
@@ -158,7 +153,7 @@ public class JobsGTests
 
         // ChartIt: a new id for a new title, the World chosen, and no Founder asked for.
         var id = Guid.NewGuid();
-        var chart = Change("chart", id, new LegacyEdit(Title: "  Green   Tomatoes ", Body: "Picked before they ripen.", Detail: "objects"));
+        var chart = Change("chart", journey: id, edit: new LegacyEdit(Title: "  Green   Tomatoes ", Body: "Picked before they ripen.", Detail: "objects"));
         var done = LocalCharts.Apply(charts, log, chart, Me, chart.At, counted: false);
         Assert.True(done.Ok, done.Said);
         store.Queue(chart);
@@ -167,17 +162,17 @@ public class JobsGTests
         Assert.Equal(2, done.Log!.Held);
 
         // The same title again names the journey already there: a second Lantern for it, never a second journey.
-        var again = Change("chart", made.Id, new LegacyEdit(Title: "green tomatoes", Detail: "objects"));
+        var again = Change("chart", journey: made.Id, edit: new LegacyEdit(Title: "green tomatoes", Detail: "objects"));
         var supported = LocalCharts.Apply(done.Charts, done.Log, again, Me, again.At);
         Assert.Equal((1, 2, 1), (supported.Charts!.Journeys.Count, supported.Charts.Journeys[0].MyLanterns, supported.Log!.Held));
 
         // Founding one asked for takes its Founder; a title with no World it can be found in is refused.
-        var founded = LocalCharts.Apply(charts, log, Change("chart", Guid.NewGuid(), new LegacyEdit(Kind: "found", Title: "USS Arizona", Detail: "objects")), Me, At);
+        var founded = LocalCharts.Apply(charts, log, Change("chart", journey: Guid.NewGuid(), edit: new LegacyEdit(Kind: "found", Title: "USS Arizona", Detail: "objects")), Me, At);
         Assert.Equal(("proposed", Me), (founded.Charts!.Journeys[0].State, founded.Charts.Journeys[0].Founder));
-        Assert.False(LocalCharts.Apply(charts, log, Change("chart", Guid.NewGuid(), new LegacyEdit(Kind: "found", Title: "Zqx")), Me, At).Ok);
+        Assert.False(LocalCharts.Apply(charts, log, Change("chart", journey: Guid.NewGuid(), edit: new LegacyEdit(Kind: "found", Title: "Zqx")), Me, At).Ok);
 
         // After a restart the queued chart is laid again over the synced copy, once.
-        var waiting = store.Waiting().Select(w => (w.Change, w.CreatedAt));
+        var waiting = Waiting(store);
         var (kept, _) = LocalCharts.Rebase(charts, Log(3), waiting, Me, logFresh: false);
         Assert.Equal(id, Assert.Single(kept.Journeys).Id);
     }
@@ -191,25 +186,25 @@ public class JobsGTests
         var charts = new LegacyCharts([j]);
 
         // FollowJourney sends the journey's Following flag as Gone.
-        var followed = LocalCharts.Apply(charts, null, Change("follow", j.Id, new LegacyEdit(Gone: false)), Me, At);
+        var followed = LocalCharts.Apply(charts, null, Change("follow", journey: j.Id, edit: new LegacyEdit(Gone: false)), Me, At);
         Assert.Equal((true, 3), (followed.Charts!.Journeys[0].Following, followed.Charts.Journeys[0].Followers));
-        var unfollowed = LocalCharts.Apply(followed.Charts, null, Change("follow", j.Id, new LegacyEdit(Gone: true)), Me, At);
+        var unfollowed = LocalCharts.Apply(followed.Charts, null, Change("follow", journey: j.Id, edit: new LegacyEdit(Gone: true)), Me, At);
         Assert.Equal((false, 2), (unfollowed.Charts!.Journeys[0].Following, unfollowed.Charts.Journeys[0].Followers));
 
-        var found = LocalCharts.Apply(charts, null, Change("found", j.Id, new LegacyEdit()), Me, At);
+        var found = LocalCharts.Apply(charts, null, Change("found", journey: j.Id, edit: new LegacyEdit()), Me, At);
         Assert.Equal(("proposed", Me), (found.Charts!.Journeys[0].State, found.Charts.Journeys[0].Founder));
-        Assert.False(LocalCharts.Apply(found.Charts, null, Change("found", j.Id, new LegacyEdit()), "Tom", At).Ok);
+        Assert.False(LocalCharts.Apply(found.Charts, null, Change("found", journey: j.Id, edit: new LegacyEdit()), "Tom", At).Ok);
 
         // LightJourney: the count chosen, its note and whether to be named.
-        var lit = LocalCharts.Apply(charts, Log(5), Change("light-journey", j.Id, new LegacyEdit(Body: "Keep going", Count: 3)), Me, At);
+        var lit = LocalCharts.Apply(charts, Log(5), Change("light-journey", journey: j.Id, edit: new LegacyEdit(Body: "Keep going", Count: 3)), Me, At);
         Assert.True(lit.Ok, lit.Said);
         Assert.Equal((3, 1, 2), (lit.Charts!.Journeys[0].MyLanterns, lit.Charts.Journeys[0].Supporters, lit.Log!.Held));
-        var more = LocalCharts.Apply(lit.Charts, lit.Log, Change("light-journey", j.Id, new LegacyEdit(Count: 2)), Me, At);
+        var more = LocalCharts.Apply(lit.Charts, lit.Log, Change("light-journey", journey: j.Id, edit: new LegacyEdit(Count: 2)), Me, At);
         Assert.Equal((5, 1, 0), (more.Charts!.Journeys[0].MyLanterns, more.Charts.Journeys[0].Supporters, more.Log!.Held));
-        var tooMany = LocalCharts.Apply(lit.Charts, lit.Log, Change("light-journey", j.Id, new LegacyEdit(Count: 3)), Me, At);
+        var tooMany = LocalCharts.Apply(lit.Charts, lit.Log, Change("light-journey", journey: j.Id, edit: new LegacyEdit(Count: 3)), Me, At);
         Assert.False(tooMany.Ok);
         Assert.Same(lit.Log, tooMany.Log);
-        Assert.False(LocalCharts.Apply(charts, Log(1), Change("light-journey", Guid.NewGuid(), new LegacyEdit()), Me, At).Ok);
+        Assert.False(LocalCharts.Apply(charts, Log(1), Change("light-journey", journey: Guid.NewGuid(), edit: new LegacyEdit()), Me, At).Ok);
     }
 
     // ----- 41 -----
@@ -221,7 +216,7 @@ public class JobsGTests
         var care = Care(Cared(j, "steward"));
 
         // MakeClaim: the claim takes the change's own id, as ChangeClaims sets it.
-        var claim = Change("claim", j.Id, new LegacyEdit(Kind: "memory", Body: "Grandmother fried them every August."));
+        var claim = Change("claim", journey: j.Id, edit: new LegacyEdit(Kind: "memory", Body: "Grandmother fried them every August."));
         claim = claim with { Edit = claim.Edit! with { Claim = claim.Id } };
         var made = LocalClaims.Apply(care, claim, "Tom", At);
         Assert.True(made.Ok, made.Said);
@@ -235,12 +230,12 @@ public class JobsGTests
         Assert.Equal(claim.Id, waiting.Id);
         Assert.Empty(review.Groups);
 
-        var accepted = LocalClaims.Apply(othersClaim, Change("decide-claim", j.Id, new LegacyEdit(Kind: "accept", Claim: claim.Id)), Me, At);
+        var accepted = LocalClaims.Apply(othersClaim, Change("decide-claim", journey: j.Id, edit: new LegacyEdit(Kind: "accept", Claim: claim.Id)), Me, At);
         Assert.True(accepted.Ok, accepted.Said);
-        var supported = LocalClaims.Apply(accepted.Care, Change("support", j.Id, new LegacyEdit(Claim: claim.Id, Body: "I was there.")), Me, At);
+        var supported = LocalClaims.Apply(accepted.Care, Change("support", journey: j.Id, edit: new LegacyEdit(Claim: claim.Id, Body: "I was there.")), Me, At);
         Assert.True(supported.Ok, supported.Said);
-        Assert.False(LocalClaims.Apply(supported.Care, Change("support", j.Id, new LegacyEdit(Claim: claim.Id)), Me, At).Ok);
-        var cite = Change("cite", j.Id, new LegacyEdit(Claim: claim.Id, Detail: "at-once",
+        Assert.False(LocalClaims.Apply(supported.Care, Change("support", journey: j.Id, edit: new LegacyEdit(Claim: claim.Id)), Me, At).Ok);
+        var cite = Change("cite", journey: j.Id, edit: new LegacyEdit(Claim: claim.Id, Detail: "at-once",
             Source: new LegacySourceInput("letter", "Letter to Mary, 1952", null!, "page 2")));
         cite = cite with { Edit = cite.Edit! with { Citation = cite.Id } };
         var cited = LocalClaims.Apply(supported.Care, cite, Me, At);
@@ -254,9 +249,9 @@ public class JobsGTests
         Assert.Empty(view.Waiting);
 
         // Only a cited claim becomes a Supported Fact; a declined claim leaves the record.
-        Assert.True(LocalClaims.Apply(cited.Care, Change("retype", j.Id, new LegacyEdit(Claim: claim.Id, Kind: "fact")), Me, At).Ok);
-        Assert.False(LocalClaims.Apply(accepted.Care, Change("retype", j.Id, new LegacyEdit(Claim: claim.Id, Kind: "fact")), Me, At).Ok);
-        var declined = LocalClaims.Apply(othersClaim, Change("decide-claim", j.Id, new LegacyEdit(Kind: "decline", Claim: claim.Id)), Me, At);
+        Assert.True(LocalClaims.Apply(cited.Care, Change("retype", journey: j.Id, edit: new LegacyEdit(Claim: claim.Id, Kind: "fact")), Me, At).Ok);
+        Assert.False(LocalClaims.Apply(accepted.Care, Change("retype", journey: j.Id, edit: new LegacyEdit(Claim: claim.Id, Kind: "fact")), Me, At).Ok);
+        var declined = LocalClaims.Apply(othersClaim, Change("decide-claim", journey: j.Id, edit: new LegacyEdit(Kind: "decline", Claim: claim.Id)), Me, At);
         Assert.Empty(declined.Care.Journeys[0].Claims!);
         Assert.Same(EvidenceView.None, JourneyEvidence.Of(Journey("Seeking"), null, "steward"));
     }
@@ -271,27 +266,27 @@ public class JobsGTests
         var offer = new LegacyOffer(Guid.NewGuid(), "Tom", "steward", null, At);
         var care = Care(Cared(j) with { Lead = Lead("founder", offers: [offer], participants: [new LegacyAsk("p-7", "Mary")]) });
 
-        var answered = LocalLead.Apply(care, Change("answer-offer", j.Id, new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At);
+        var answered = LocalLead.Apply(care, Change("answer-offer", journey: j.Id, edit: new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At);
         Assert.True(answered.Ok, answered.Said);
         Assert.Empty(answered.Care.Journeys[0].Lead!.Offers);
-        Assert.False(LocalLead.Apply(answered.Care, Change("answer-offer", j.Id, new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At).Ok);
+        Assert.False(LocalLead.Apply(answered.Care, Change("answer-offer", journey: j.Id, edit: new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At).Ok);
 
         // AskToHelp sends the role as Kind and the person's ref as Detail.
-        var invite = Change("invite", j.Id, new LegacyEdit(Kind: "pilot", Detail: "p-7"));
+        var invite = Change("invite", journey: j.Id, edit: new LegacyEdit(Kind: "pilot", Detail: "p-7"));
         var asked = LocalLead.Apply(answered.Care, invite, Me, At);
         Assert.True(asked.Ok, asked.Said);
         var invitation = Assert.Single(asked.Care.Journeys[0].Lead!.Invitations);
         Assert.Equal((invite.Id, "Mary", "pilot"), (invitation.Request, invitation.Person, invitation.Role));
-        Assert.False(LocalLead.Apply(asked.Care, Change("invite", j.Id, new LegacyEdit(Kind: "pilot", Detail: "p-7")), Me, At).Ok);
-        Assert.False(LocalLead.Apply(answered.Care, Change("invite", j.Id, new LegacyEdit(Kind: "founder", Detail: "p-7")), Me, At).Ok);
-        var takenBack = LocalLead.Apply(asked.Care, Change("take-back", j.Id, new LegacyEdit(Request: invitation.Request)), Me, At);
+        Assert.False(LocalLead.Apply(asked.Care, Change("invite", journey: j.Id, edit: new LegacyEdit(Kind: "pilot", Detail: "p-7")), Me, At).Ok);
+        Assert.False(LocalLead.Apply(answered.Care, Change("invite", journey: j.Id, edit: new LegacyEdit(Kind: "founder", Detail: "p-7")), Me, At).Ok);
+        var takenBack = LocalLead.Apply(asked.Care, Change("take-back", journey: j.Id, edit: new LegacyEdit(Request: invitation.Request)), Me, At);
         Assert.Empty(takenBack.Care.Journeys[0].Lead!.Invitations);
         Assert.False(LocalLead.Apply(care with { Journeys = [Cared(j) with { Lead = Lead("supporter", offers: [offer]) }] },
-            Change("answer-offer", j.Id, new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At).Ok);
+            Change("answer-offer", journey: j.Id, edit: new LegacyEdit(Kind: "accept", Request: offer.Request)), Me, At).Ok);
 
         // RelateJourney: at once for a lead who relates, tied on both sides; Unrelate takes it from both.
         var charts = new LegacyCharts([j, other]);
-        var relate = Change("relate", j.Id, new LegacyEdit(Kind: "at-once", Body: "Same seeds", Other: other.Id));
+        var relate = Change("relate", journey: j.Id, edit: new LegacyEdit(Kind: "at-once", Body: "Same seeds", Other: other.Id));
         var related = LocalCharts.Apply(charts, null, relate, Me, At);
         Assert.True(related.Ok, related.Said);
         Assert.Equal([other.Id], related.Charts!.Journeys[0].Related);
@@ -300,15 +295,15 @@ public class JobsGTests
         var suggested = LocalCharts.Apply(charts, null, relate with { Edit = relate.Edit! with { Kind = null } }, Me, At);
         Assert.True(suggested.Ok);
         Assert.Null(suggested.Charts!.Journeys[0].Related);
-        var unrelated = LocalCharts.Apply(related.Charts, null, Change("unrelate", other.Id, new LegacyEdit(Relation: relate.Id)), Me, At);
+        var unrelated = LocalCharts.Apply(related.Charts, null, Change("unrelate", journey: other.Id, edit: new LegacyEdit(Relation: relate.Id)), Me, At);
         Assert.All(unrelated.Charts!.Journeys, x => Assert.Empty(x.Related!));
 
         // SaveDirection writes where it is heading, and a Founder is never ended.
-        var directed = LocalCharts.Apply(charts, null, Change("direct", j.Id, new LegacyEdit(Body: " Find the seed. ")), Me, At);
+        var directed = LocalCharts.Apply(charts, null, Change("direct", journey: j.Id, edit: new LegacyEdit(Body: " Find the seed. ")), Me, At);
         Assert.Equal(("Find the seed.", Me), (directed.Charts!.Journeys[0].Direction, directed.Charts.Journeys[0].DirectionBy));
         var held = charts with { Journeys = [j with { Holders = [new("f", Me, "founder"), new("s", "Tom", "steward")], Stewards = ["Tom"] }, other] };
-        Assert.False(LocalCharts.Apply(held, null, Change("end", j.Id, new LegacyEdit(Detail: "f")), Me, At).Ok);
-        var ended = LocalCharts.Apply(held, null, Change("end", j.Id, new LegacyEdit(Detail: "s")), Me, At);
+        Assert.False(LocalCharts.Apply(held, null, Change("end", journey: j.Id, edit: new LegacyEdit(Detail: "f")), Me, At).Ok);
+        var ended = LocalCharts.Apply(held, null, Change("end", journey: j.Id, edit: new LegacyEdit(Detail: "s")), Me, At);
         Assert.Equal((1, 0), (ended.Charts!.Journeys[0].Holders!.Count, ended.Charts.Journeys[0].Stewards.Count));
     }
 
@@ -320,36 +315,36 @@ public class JobsGTests
         var j = Journey("Green tomatoes", state: "active");
         var care = Care(Cared(j, "contributor"));
 
-        var offer = Change("offer", j.Id, new LegacyEdit(Kind: "steward", Body: "  I keep the seeds. "));
+        var offer = Change("offer", journey: j.Id, edit: new LegacyEdit(Kind: "steward", Body: "  I keep the seeds. "));
         var offered = LocalMine.Apply(care, offer, At, j.Title, true, Me);
         Assert.True(offered.Ok, offered.Said);
         var request = Assert.Single(offered.Care.Requests!);
         Assert.Equal((offer.Id, "steward", "I keep the seeds.", true), (request.Request, request.Role, request.Note, request.Offer));
-        Assert.False(LocalMine.Apply(offered.Care, Change("offer", j.Id, new LegacyEdit(Kind: "pilot")), At, j.Title).Ok);
-        Assert.Empty(LocalMine.Apply(offered.Care, Change("take-back", j.Id, new LegacyEdit(Request: offer.Id)), At).Care.Requests!);
+        Assert.False(LocalMine.Apply(offered.Care, Change("offer", journey: j.Id, edit: new LegacyEdit(Kind: "pilot")), At, j.Title).Ok);
+        Assert.Empty(LocalMine.Apply(offered.Care, Change("take-back", journey: j.Id, edit: new LegacyEdit(Request: offer.Id)), At).Care.Requests!);
 
         // Asked of you: answering takes the request away.
         var ask = new LegacyMyRequest(j.Id, j.Title, Guid.NewGuid(), "pilot", null, "Mary", At, false);
-        var answered = LocalMine.Apply(care with { Requests = [ask] }, Change("answer-asked", j.Id, new LegacyEdit(Kind: "accept", Request: ask.Request)), At);
+        var answered = LocalMine.Apply(care with { Requests = [ask] }, Change("answer-asked", journey: j.Id, edit: new LegacyEdit(Kind: "accept", Request: ask.Request)), At);
         Assert.True(answered.Ok);
         Assert.Empty(answered.Care.Requests!);
 
         // GiveArtifact: a contributor gives at once; the same artifact is not given twice.
         var artifact = Guid.NewGuid();
-        var give = Change("suggest-evidence", j.Id, new LegacyEdit(Kind: "artifact", Title: "Seed packet", Detail: "at-once", Item: artifact));
+        var give = Change("suggest-evidence", journey: j.Id, edit: new LegacyEdit(Kind: "artifact", Title: "Seed packet", Detail: "at-once", Item: artifact));
         var given = LocalMine.Apply(care, give, At, j.Title, true, Me);
         Assert.Equal(("accepted", artifact), (given.Care.Suggestions![0].Status, given.Care.Suggestions[0].Artifact));
         Assert.False(LocalMine.Apply(given.Care, give with { Id = Guid.NewGuid() }, At, j.Title).Ok);
-        Assert.Empty(LocalMine.Apply(given.Care, Change("take-back-suggestion", j.Id, new LegacyEdit(Suggestion: give.Id)), At).Care.Suggestions!);
-        Assert.False(LocalMine.Apply(care, Change("suggest-evidence", j.Id, new LegacyEdit(Kind: "correction", Body: " ")), At).Ok);
+        Assert.Empty(LocalMine.Apply(given.Care, Change("take-back-suggestion", journey: j.Id, edit: new LegacyEdit(Suggestion: give.Id)), At).Care.Suggestions!);
+        Assert.False(LocalMine.Apply(care, Change("suggest-evidence", journey: j.Id, edit: new LegacyEdit(Kind: "correction", Body: " ")), At).Ok);
 
         // GiveThread at once: the journey holds the thread; WithdrawThread takes it out again.
         var thread = Guid.NewGuid();
         var withSource = Care(Cared(j, "contributor", sources: [Source(thread, "Letter", "A letter.")]));
-        var gave = LocalMine.Apply(withSource, Change("suggest-evidence", j.Id, new LegacyEdit(thread, Kind: "thread", Title: "Grandmother's letters", Detail: "at-once")), At, j.Title, true, Me);
+        var gave = LocalMine.Apply(withSource, Change("suggest-evidence", journey: j.Id, edit: new LegacyEdit(thread, Kind: "thread", Title: "Grandmother's letters", Detail: "at-once")), At, j.Title, true, Me);
         Assert.Equal([thread], gave.Care.Journeys[0].MyThreads);
         Assert.Contains("Grandmother's letters", gave.Care.Journeys[0].Threads);
-        var withdrawn = LocalMine.Apply(gave.Care, Change("withdraw-thread", j.Id, new LegacyEdit(thread, Title: "Grandmother's letters")), At);
+        var withdrawn = LocalMine.Apply(gave.Care, Change("withdraw-thread", journey: j.Id, edit: new LegacyEdit(thread, Title: "Grandmother's letters")), At);
         Assert.True(withdrawn.Ok, withdrawn.Said);
         Assert.Empty(withdrawn.Care.Journeys[0].MyThreads!);
         Assert.Empty(withdrawn.Care.Journeys[0].Sources);
@@ -365,7 +360,7 @@ public class JobsGTests
         var charts = new LegacyCharts([j]);
 
         // KeepPlacement sends the typed fields as they are, blanks as null.
-        var place = Change("place-on-explore", j.Id, new LegacyEdit(Placement:
+        var place = Change("place-on-explore", journey: j.Id, edit: new LegacyEdit(Placement:
             new LegacyPlacementInput("ships", "ships", null!, " Honolulu,  Hawaii ", "1915", "1941", "object-history")));
         var placed = LocalCharts.Apply(charts, null, place, Me, At);
         Assert.True(placed.Ok, placed.Said);
@@ -373,7 +368,7 @@ public class JobsGTests
         Assert.Equal(("ships", (string?)null, "Honolulu, Hawaii", 1915, 1941, "object-history"), (p.Branch, p.Branch2, p.Place, p.From, p.To, p.Type));
 
         LocalCharts.Done Place(string? branch, string? from = null, string? to = null) => LocalCharts.Apply(charts, null,
-            Change("place-on-explore", j.Id, new LegacyEdit(Placement: new LegacyPlacementInput(branch, null!, null!, null!, from!, to!, null))), Me, At);
+            Change("place-on-explore", journey: j.Id, edit: new LegacyEdit(Placement: new LegacyPlacementInput(branch, null!, null!, null!, from!, to!, null))), Me, At);
         Assert.False(Place("towns").Ok);
         Assert.False(Place(null).Ok);
         Assert.False(Place("ships", "1941", "1915").Ok);
@@ -406,20 +401,20 @@ public class JobsGTests
         Assert.False(legal.Green);
 
         // SaveReview sends the area as Kind and the ticked keys; a key of another area is not kept.
-        var review = Change("review", j.Id, new LegacyEdit(Kind: "legal", Ticked: ["terms", "ownership", "rights", "personal"]));
+        var review = Change("review", journey: j.Id, edit: new LegacyEdit(Kind: "legal", Ticked: ["terms", "ownership", "rights", "personal"]));
         var reviewed = LocalPublishing.Apply(care, review, At);
         Assert.True(reviewed.Ok, reviewed.Said);
         Assert.Equal(["terms", "ownership", "rights"], reviewed.Care.Journeys[0].Readiness!.Reviewed.Select(r => r.Item));
         Assert.True(JourneyPublishing.Of(j, reviewed.Care.Journeys[0].Readiness!).Areas.Single(a => a.Key == "legal").Green);
         Assert.False(LocalPublishing.Apply(Care(Cared(j, "steward", readiness: Readiness())), review, At).Ok);
-        Assert.False(LocalPublishing.Apply(care, Change("review", j.Id, new LegacyEdit(Kind: "nowhere", Ticked: ["terms"])), At).Ok);
+        Assert.False(LocalPublishing.Apply(care, Change("review", journey: j.Id, edit: new LegacyEdit(Kind: "nowhere", Ticked: ["terms"])), At).Ok);
 
         // After a sync the waiting review is laid again over the care that came down.
         Assert.Equal(3, LocalPublishing.Rebase(care, [(review, At)]).Journeys[0].Readiness!.Reviewed.Count);
 
         // Publish goes to both copies: the charts carry when it was published, and only once.
         var charts = new LegacyCharts([j]);
-        var publish = Change("publish", j.Id, new LegacyEdit());
+        var publish = Change("publish", journey: j.Id, edit: new LegacyEdit());
         var published = LocalCharts.Apply(charts, null, publish, Me, At);
         Assert.Equal((At, Me), (published.Charts!.Journeys[0].PublishedAt, published.Charts.Journeys[0].Publisher));
         Assert.True(LocalPublishing.Apply(care, publish, At).Ok);
@@ -427,14 +422,14 @@ public class JobsGTests
         Assert.False(LocalCharts.Apply(new LegacyCharts([Journey("Seeking")]), null,
             publish with { Expedition = null }, Me, At).Ok);
         var seeking = Journey("Seeking");
-        Assert.False(LocalCharts.Apply(new LegacyCharts([seeking]), null, Change("publish", seeking.Id, new LegacyEdit()), Me, At).Ok);
+        Assert.False(LocalCharts.Apply(new LegacyCharts([seeking]), null, Change("publish", journey: seeking.Id, edit: new LegacyEdit()), Me, At).Ok);
 
         // The summary and how contributions work are written on both copies too.
-        var summary = Change("summary", j.Id, new LegacyEdit(Body: " Tomatoes, green. "));
+        var summary = Change("summary", journey: j.Id, edit: new LegacyEdit(Body: " Tomatoes, green. "));
         Assert.Equal("Tomatoes, green.", LocalCharts.Apply(charts, null, summary, Me, At).Charts!.Journeys[0].About);
         Assert.Equal("Tomatoes, green.", LocalPublishing.Apply(care, summary, At).Care.Journeys[0].About);
-        Assert.Equal("invited", LocalCharts.Apply(charts, null, Change("contributions", j.Id, new LegacyEdit(Kind: "invited")), Me, At).Charts!.Journeys[0].ContributionModel);
-        Assert.False(LocalCharts.Apply(charts, null, Change("contributions", j.Id, new LegacyEdit(Kind: "anyone")), Me, At).Ok);
+        Assert.Equal("invited", LocalCharts.Apply(charts, null, Change("contributions", journey: j.Id, edit: new LegacyEdit(Kind: "invited")), Me, At).Charts!.Journeys[0].ContributionModel);
+        Assert.False(LocalCharts.Apply(charts, null, Change("contributions", journey: j.Id, edit: new LegacyEdit(Kind: "anyone")), Me, At).Ok);
     }
 
     // ----- 46 -----
@@ -463,7 +458,7 @@ public class JobsGTests
         // MakeBook: the snapshot's JSON goes in the change and its hash in the book.
         var snap = PublicationBook.Compose(held, At);
         var json = snap.ToJson();
-        var change = Change("publication", j.Id, new LegacyEdit(Publication: new LegacyPublicationInput(Guid.NewGuid(), snap.Identity.Number, json)));
+        var change = Change("publication", journey: j.Id, edit: new LegacyEdit(Publication: new LegacyPublicationInput(Guid.NewGuid(), snap.Identity.Number, json)));
         var made = LocalPublications.Apply(care, change);
         Assert.True(made.Ok, made.Said);
         var book = Assert.Single(made.Care.Journeys[0].Publications!);
@@ -507,7 +502,7 @@ public class JobsGTests
         var done = JourneyLookAgain.Read(care.Journeys[0], j.Title, 2026);
         var work = Assert.IsType<LegacyLookAgain>(done.Work);
         Assert.Equal([letter.Id], work.Readings.Select(r => r.Source));
-        var change = Change("look-again", j.Id, new LegacyEdit(LookAgain: work));
+        var change = Change("look-again", journey: j.Id, edit: new LegacyEdit(LookAgain: work));
         var applied = LocalLookAgain.Apply(care, change, At);
         Assert.True(applied.Ok, applied.Said);
         var after = applied.Care.Journeys[0];
@@ -549,7 +544,7 @@ public class JobsGTests
         Assert.Equal("here", JourneyHolds.Path(0)[0].State);
 
         var work = JourneyLookAgain.Read(care.Journeys[0], j.Title, 2026).Work!;
-        var read = LocalLookAgain.Apply(care, Change("look-again", j.Id, new LegacyEdit(LookAgain: work)), At).Care.Journeys[0];
+        var read = LocalLookAgain.Apply(care, Change("look-again", journey: j.Id, edit: new LegacyEdit(LookAgain: work)), At).Care.Journeys[0];
         var holds = JourneyHolds.Of(j, read, [j], false);
         Assert.True(holds.Step >= 4);
         Assert.Null(holds.WorkHeading);
@@ -581,7 +576,7 @@ public class JobsGTests
             Source(thread, "Letter " + i, $"In {1900 + i} the crop came in early at Hill Street.", "h" + i)).ToList();
         var care = Care(Cared(j, "founder", sources: sources));
         var work = JourneyLookAgain.Read(care.Journeys[0], j.Title, 2026).Work!;
-        var read = LocalLookAgain.Apply(care, Change("look-again", j.Id, new LegacyEdit(LookAgain: work)), At).Care.Journeys[0];
+        var read = LocalLookAgain.Apply(care, Change("look-again", journey: j.Id, edit: new LegacyEdit(LookAgain: work)), At).Care.Journeys[0];
         var entries = Reconstruction.Parse(read.Reconstruction)!.Timeline.Count;
         Assert.True(entries > HoldsRules.TimelineShown, $"{entries} timeline entries");
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Contracts;
 using Pelnevik.Legacy.Discovery;
@@ -9,6 +8,7 @@ using Pelnevik.Legacy.Local;
 using Pelnevik.Legacy.Places;
 using Pelnevik.Legacy.Sorting;
 using Pelnevik.Legacy.Sources;
+using static Pelnevik.Tests.Fixtures;
 using SuggestionKinds = Pelnevik.Legacy.Discovery.SuggestionKinds;
 
 namespace Pelnevik.Tests;
@@ -16,26 +16,10 @@ namespace Pelnevik.Tests;
 /// <summary>
 /// Lanterns and shared threads, files and this PC, photos (jobs 49–58), through the library code MainViewModel
 /// calls, in the order it calls it. A change made on the Journey goes through the life rows, then the journey, as
-/// ChangeLife does; what is read from the network is read through a handler written here.
+/// ChangeLife does; what is read from the network is read through a handler that answers as the test says.
 /// </summary>
 public class JobsHTests
 {
-    static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
-
-    /// <summary>Answers each request the way the test says, and keeps what was asked.</summary>
-    sealed class Answers(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<HttpRequestMessage> Asked { get; } = [];
-        public List<byte[]> Sent { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Asked.Add(request);
-            if (request.Content is not null) Sent.Add(await request.Content.ReadAsByteArrayAsync(ct));
-            return answer(request);
-        }
-    }
-
     static HttpResponseMessage Bytes(byte[] body, string type = "application/octet-stream")
     {
         var content = new ByteArrayContent(body);
@@ -43,35 +27,13 @@ public class JobsHTests
         return new HttpResponseMessage(HttpStatusCode.OK) { Content = content };
     }
 
-    static HttpResponseMessage Json(string json) =>
-        new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-
     /// <summary>The first bytes of a JPEG, and enough after them to read as a file.</summary>
     static readonly byte[] Jpeg = [0xFF, 0xD8, 0xFF, 0xE0, .. Enumerable.Range(0, 200).Select(i => (byte)i)];
 
-    static LegacyChange Change(string kind, LegacyEdit edit) => new(Guid.NewGuid(), kind, Now, Edit: edit);
-
-    static ThreadRow Row(string name) =>
-        new(Guid.NewGuid(), name, "", Lifecycle.Active, null!, true, false, null!, "", null, false, Now.AddDays(-30), null);
-
-    static LegacyJourney Journey(IReadOnlyList<LegacyEntity>? places = null) =>
-        new("Ann", Now, [], [], [], places ?? [], [], [], []);
-
-    /// <summary>One change as ChangeLife makes it: the rows first, then the journey view.</summary>
-    static LocalEdit ChangeLife(LifeRows life, string kind, LegacyEdit edit)
-    {
-        var change = Change(kind, edit);
-        var local = LocalLife.Apply(life, change, Now);
-        Assert.True(!local.Ok || LocalJourney.Apply(Journey(), change).Ok);
-        return local;
-    }
-
-    static IEnumerable<(LegacyChange, DateTimeOffset)> Waiting(LocalStore store) =>
-        store.Waiting().Where(w => w.Problem == null).Select(w => (w.Change, w.CreatedAt));
+    /// <summary>One change made on this PC's rows, as ChangeLife makes it.</summary>
+    static LocalEdit ChangeLife(LifeRows life, string kind, LegacyEdit edit) => Apply(life, Journey(), kind, edit).Edit;
 
     // ---- 49. Lanterns ----
-
-    static LegacyLanternLog Log(int held, params LegacySharedThread[] shared) => new(held, [], [], [], [], shared);
 
     [Fact]
     public void Job49_a_lantern_lit_here_is_queued_kept_and_counted_once_when_the_sync_brings_the_log_back()
@@ -514,7 +476,7 @@ public class JobsHTests
         var files = Enumerable.Range(0, 10)
             .Select(i => Found(dir, $"v{i}.jpg", new DateTime(2019, 5, 1 + i / 5, 10, i, 0), 45.4371, 12.3326)).ToList();
         var madison = new LegacyEntity(Guid.NewGuid(), "place", "Madison, Wisconsin", "", null);
-        var (found, _) = Discover.From(files, Journey([madison]), "Ann", Gazetteer.Load(), null);
+        var (found, _) = Discover.From(files, Journey(places: [madison]), "Ann", Gazetteer.Load(), null);
         found.Count(store.Offer);
         var open = store.Suggestions().ToDictionary(s => s.Kind);
         Assert.Equal(["event", "place", "position"], open.Keys.Order());
@@ -526,7 +488,8 @@ public class JobsHTests
 
         // A place photographed often needs a name typed before it can be kept.
         var (placeKind, unnamed) = Accepting(open["place"], name: "");
-        Assert.False(ChangeLife(life, placeKind, unnamed).Ok);
+        var unkept = ChangeLife(life, placeKind, unnamed);
+        Assert.Equal((false, "Where was it?"), (unkept.Ok, unkept.Said));
         var (_, named) = Accepting(open["place"], name: "San Marco");
         life = ChangeLife(life, placeKind, named).Rows;
         var marco = life.Places.Single(p => p.Name == "San Marco");
@@ -548,11 +511,33 @@ public class JobsHTests
 
         // DeclineFound.
         store.Decide(open["event"].Id, SuggestionStatus.Declined);
-        Assert.Equal(0, Discover.From(files, Journey([madison]), "Ann", Gazetteer.Load(), null).Suggestions.Count(store.Offer));
+        Assert.Equal(0, Discover.From(files, Journey(places: [madison]), "Ann", Gazetteer.Load(), null).Suggestions.Count(store.Offer));
         Assert.Equal(open["event"].Key, Assert.Single(store.Suggestions(SuggestionStatus.Declined)).Key);
     }
 
     // ---- 55–58. Photos ----
+
+    /// <summary>An eye that sees a grid made from the file's own bytes.</summary>
+    sealed class BytesEye : IPictureEye
+    {
+        public PixelGrid See(string path)
+        {
+            var b = File.ReadAllBytes(path);
+            return new PixelGrid(2, 2, [.. Enumerable.Range(0, 12).Select(i => b[i % b.Length])]);
+        }
+    }
+
+    static IndexedFile Photo(string path, DateTime taken) =>
+        new(path, "pc", "photo", Path.GetFileName(path), "Pictures", new FileInfo(path).Length, taken, taken, null, null, [], null);
+
+    static Moment TwoSlots(out MomentPhoto first, out MomentPhoto second)
+    {
+        IndexedFile F(string p) => new(p, "pc", "photo", p, "Pictures", 1, default, null, null, null, [], null);
+        PhotoLook L(string p) => new(p, 1, default, p, null);
+        first = new MomentPhoto(F("/p/1.jpg"), L("/p/1.jpg"), [F("/p/1b.jpg")], null);
+        second = new MomentPhoto(F("/p/2.jpg"), L("/p/2.jpg"), [], null);
+        return new Moment("k", "A day", null, null, null, [first, second], 3);
+    }
 
     /// <summary>Three photos of one morning, two of them the same picture.</summary>
     static List<IndexedFile> Morning(out string dir)
@@ -563,7 +548,7 @@ public class JobsHTests
         return new[] { "a.jpg", "copy-of-a.jpg", "b.jpg" }.Select((n, i) =>
         {
             File.WriteAllBytes(Path.Combine(at, n), n == "b.jpg" ? [9, 8, 7] : [1, 2, 3]);
-            return PhotoTests.Photo(Path.Combine(at, n), taken.AddMinutes(i));
+            return Photo(Path.Combine(at, n), taken.AddMinutes(i));
         }).ToList();
     }
 
@@ -572,7 +557,7 @@ public class JobsHTests
     {
         var store = new LocalStore(LegacyTests.FreshStore());
         var files = Morning(out _);
-        store.SaveLooks(Looking.Needed(files, store.Looks()).Select(f => Looking.Eyes(f, new PhotoTests.BytesEye())!));
+        store.SaveLooks(Looking.Needed(files, store.Looks()).Select(f => Looking.Eyes(f, new BytesEye())!));
         var moment = Assert.Single(Moments.From(files, store.Looks(), Gazetteer.Load()));
 
         store.Choose(PhotoChoices.KeepAll(moment).ToDictionary(x => x.Key, x => (string?)x.Value));
@@ -585,23 +570,41 @@ public class JobsHTests
     }
 
     [Fact]
-    public void Job55_a_photo_changed_since_it_was_looked_at_is_looked_at_again_and_not_folded_until_then()
+    public void Job55_photos_fall_into_moments_each_is_looked_at_once_and_again_when_changed_and_the_same_picture_folds_into_one()
     {
+        // A moment ends at a long gap in time, or in distance.
+        var day = new DateTime(2019, 7, 1, 9, 0, 0);
+        var apart = new[]
+        {
+            Found("/p", "a.jpg", day, 51.5, -0.1),
+            Found("/p", "b.jpg", day.AddHours(3), 51.5, -0.1),
+            Found("/p", "c.jpg", day.AddHours(5), 48.86, 2.35),   // close in time, far away
+            Found("/p", "d.jpg", day.AddHours(15), 48.86, 2.35),  // same place, a long gap
+        };
+        Assert.Equal([1, 1, 2], Moments.From(apart, new Dictionary<string, PhotoLook>(), Gazetteer.Load()).Select(m => m.Count).Order());
+
         var store = new LocalStore(LegacyTests.FreshStore());
         var files = Morning(out var dir);
-        store.SaveLooks(files.Select(f => Looking.Eyes(f, new PhotoTests.BytesEye())!));
+        var needed = Looking.Needed(files, store.Looks());
+        Assert.Equal(3, needed.Count);
+        store.SaveLooks(needed.Select(f => Looking.Eyes(f, new BytesEye())!));
+        Assert.Empty(Looking.Needed(files, store.Looks()));
+        var moment = Assert.Single(Moments.From(files, store.Looks(), Gazetteer.Load()));
+        Assert.Equal(2, moment.Photos.Count);
+        Assert.Equal(1, moment.Folded);
+        Assert.Null(Looking.Eyes(files[2] with { Path = Path.Combine(dir, "gone.jpg") }, new BytesEye()));
 
         File.WriteAllBytes(Path.Combine(dir, "copy-of-a.jpg"), [1, 2, 3, 4]);
-        var now = files.Select(f => PhotoTests.Photo(f.Path, f.Taken!.Value)).ToList();
+        var now = files.Select(f => Photo(f.Path, f.Taken!.Value)).ToList();
 
         Assert.Equal("copy-of-a.jpg", Assert.Single(Looking.Needed(now, store.Looks())).Name);
         Assert.Equal(0, Assert.Single(Moments.From(now, store.Looks(), Gazetteer.Load())).Folded);
     }
 
     [Fact]
-    public void Job56_a_toggle_on_the_table_keeps_then_skips_a_slot_whole_and_undo_puts_back_what_had_no_choice()
+    public void Job56_a_toggle_on_the_table_keeps_then_skips_a_slot_whole_undo_puts_back_what_had_no_choice_and_a_repeat_kept_keeps_its_slot()
     {
-        var moment = PhotoTests.TwoSlots(out var first, out _);
+        var moment = TwoSlots(out var first, out var second);
         var store = new LocalStore(LegacyTests.FreshStore());
 
         // TogglePhoto, as Change keeps what each path held before for Undo.
@@ -625,12 +628,22 @@ public class JobsHTests
         store.Choose(firstBefore);
         Assert.Empty(store.Choices());
         Assert.Equal(0, PhotoChoices.FirstOpen(moment, store.Choices()));
+
+        // A skipped slot is done and the next one is open; keeping a repeat of it keeps the slot.
+        store.Choose(PhotoChoices.Skip(first).ToDictionary(x => x.Key, x => (string?)x.Value));
+        Assert.Equal((0, 1, 1), PhotoChoices.Tally(moment, store.Choices()));
+        Assert.Equal(1, PhotoChoices.FirstOpen(moment, store.Choices()));
+        store.Choose(new Dictionary<string, string?> { ["/P/1B.JPG"] = "kept" });
+        Assert.Equal("kept", PhotoChoices.SlotState(first, store.Choices()));
+        store.Choose(PhotoChoices.Keep(second).ToDictionary(x => x.Key, x => (string?)x.Value));
+        Assert.Equal((2, 0, 0), PhotoChoices.Tally(moment, store.Choices()));
+        Assert.Equal(-1, PhotoChoices.FirstOpen(moment, store.Choices()));
     }
 
     [Fact]
     public void Job57_a_moment_caption_stands_under_every_photo_but_one_with_its_own_words_which_can_be_taken_back()
     {
-        var moment = PhotoTests.TwoSlots(out var first, out var second);
+        var moment = TwoSlots(out var first, out var second);
         var store = new LocalStore(LegacyTests.FreshStore());
         string? MomentSays() => Captions.MomentCaption(moment, store.Captions());
         CaptionShown Shown(MomentPhoto p) => Captions.Of(p.File, store.Captions(), MomentSays(), CaptionContext.None);
@@ -675,6 +688,11 @@ public class JobsHTests
         Assert.Equal(CaptionSource.InThePhoto, Shown().Source);
         store.SetRecordingWords("r1", Spoken.Tidy("we sailed   to the island"));
         Assert.Equal(("We sailed to the island.", CaptionSource.Spoken), (Shown().Text, Shown().Source));
+        // A later note with no words in it leaves the draft to the last words said.
+        store.AddRecording(new Recording("r2", path, wav, 125, null, Now.AddMinutes(1)));
+        store.SetRecordingWords("r2", Spoken.Tidy("   "));
+        Assert.Equal("We sailed to the island.", Shown().Text);
+        Assert.EndsWith("2 minutes 5 seconds.", Spoken.Said(store.Recordings()[path].Single(r => r.Id == "r2")));
 
         // ForgetRecording: the draft falls back to the photo's own words.
         store.RemoveRecording("r1");
@@ -682,7 +700,7 @@ public class JobsHTests
 
         // Words kept for the photo outrank any voice note after them.
         store.Caption(Captions.GivePhoto(path, "The island", "Summer"));
-        store.AddRecording(new Recording("r2", path, wav, 2, "Another day.", Now.AddMinutes(1)));
+        store.AddRecording(new Recording("r3", path, wav, 2, "Another day.", Now.AddMinutes(2)));
         Assert.Equal(("The island", CaptionSource.Yours), (Shown().Text, Shown().Source));
     }
 }

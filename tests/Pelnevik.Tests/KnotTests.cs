@@ -16,16 +16,11 @@ public class KnotTests
         // Once any angle is kept, a free strand keeps clear of it.
         var clear = KnotGeometry.Angles([null, -1.5]);
         Assert.Equal(-1.5, clear[1]);
-        Assert.True(KnotGeometry.Apart(clear[0], -1.5) >= 0.2);
-    }
-
-    [Fact]
-    public void The_free_angle_search_tries_the_near_side_first_and_gives_up_when_all_is_taken()
-    {
-        Assert.Equal(0, KnotGeometry.FreeAngle(0, [0.5]));
-        Assert.Equal(-0.105, KnotGeometry.FreeAngle(0, [0.1]), 9);
-        var everywhere = Enumerable.Range(0, 40).Select(i => i * Math.PI / 20 - Math.PI).ToList();
-        Assert.Equal(0.3, KnotGeometry.FreeAngle(0.3, everywhere));
+        // The free-angle search steps away from where the strand wanted to be, the minus side first.
+        Assert.Equal(-Math.PI / 2 - 4 * 0.035, clear[0], 9);
+        // With every direction taken, the strand keeps the angle it wanted.
+        var crowded = KnotGeometry.Angles([.. Enumerable.Range(0, 40).Select(i => (double?)(i * Math.PI / 20 - Math.PI)), null]);
+        Assert.Equal(KnotGeometry.Normal(40 * KnotGeometry.Golden - Math.PI / 2), crowded[40], 9);
     }
 
     [Fact]

@@ -1,8 +1,6 @@
 using Pelnevik.Domain;
 using Pelnevik.Legacy.Chart;
-using Pelnevik.Legacy.Local;
 using Pelnevik.Legacy.Places;
-using Pelnevik.Legacy.Sorting;
 using Pelnevik.Legacy.Sources;
 
 namespace Pelnevik.Tests;
@@ -45,32 +43,5 @@ public class LegacyTests
         Assert.Contains(read.Places, p => p.Name == "Hill Street");
         Assert.Equal(1952, Assert.Single(read.Dates).Year);
         Assert.Single(read.Events);
-    }
-
-    [Fact]
-    public void The_store_opens_a_fresh_file_and_keeps_a_setting()
-    {
-        var path = FreshStore();
-        new LocalStore(path).SetSetting("sound", "on");
-        Assert.Equal("on", new LocalStore(path).Setting("sound"));
-        Assert.Null(new LocalStore(path).Setting("missing"));
-    }
-
-    static IndexedFile Photo(string path, DateTime taken, double? lat = null, double? lon = null) =>
-        new(path, "pc", "photo", Path.GetFileName(path), "Pictures", 1000, taken, taken, lat, lon, [], null);
-
-    [Fact]
-    public void Photos_fall_into_moments_by_time_and_distance_gaps()
-    {
-        var day = new DateTime(2019, 7, 1, 9, 0, 0);
-        var files = new[]
-        {
-            Photo("/p/a.jpg", day, 51.5, -0.1),
-            Photo("/p/b.jpg", day.AddHours(3), 51.5, -0.1),
-            Photo("/p/c.jpg", day.AddHours(5), 48.86, 2.35),   // close in time, far away
-            Photo("/p/d.jpg", day.AddHours(15), 48.86, 2.35),  // same place, a long gap
-        };
-        var moments = Moments.From(files, new Dictionary<string, PhotoLook>(), Towns);
-        Assert.Equal([1, 1, 2], moments.Select(m => m.Count).Order());
     }
 }

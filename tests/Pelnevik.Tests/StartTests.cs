@@ -1,5 +1,3 @@
-using Pelnevik.Legacy.Contracts;
-using Pelnevik.Legacy.Journey;
 using Pelnevik.Legacy.Local;
 
 namespace Pelnevik.Tests;
@@ -7,15 +5,11 @@ namespace Pelnevik.Tests;
 /// <summary>What the program's start reads from this PC, as MainViewModel.StartAsync reads it.</summary>
 public class StartTests
 {
-    static readonly LegacySettings Settings = new("me@example.org", "Ann", 1950, "", "", "", [], "", false, null, [], [], []);
-
-    static IEnumerable<(LegacyChange, DateTimeOffset)> Waiting(LocalStore store) =>
-        store.Waiting().Where(w => w.Problem == null).Select(w => (w.Change, w.CreatedAt));
-
     [Fact]
-    public void A_fresh_store_starts_empty_and_signed_out()
+    public void A_fresh_store_starts_empty_and_signed_out_and_a_token_kept_is_read_after_a_restart()
     {
-        var store = new LocalStore(LegacyTests.FreshStore());
+        var path = LegacyTests.FreshStore();
+        var store = new LocalStore(path);
         Assert.Empty(store.Items());
         Assert.Null(store.LoadJourney());
         Assert.Null(store.LoadCare());
@@ -26,25 +20,8 @@ public class StartTests
         Assert.Empty(store.Waiting());
         Assert.Empty(store.Suggestions());
         Assert.Null(store.Setting("token"));
-    }
 
-    [Fact]
-    public void Kept_settings_come_back_with_the_changes_still_waiting_replayed_over_them()
-    {
-        var path = LegacyTests.FreshStore();
-        var store = new LocalStore(path);
-        store.SaveSettings(Settings);
-        var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
-        store.Queue(new LegacyChange(Guid.NewGuid(), "identity", at, Edit: new LegacyEdit(Name: " Ann Hale ", Year: 1951)));
-        store.Queue(new LegacyChange(Guid.NewGuid(), "circle-invite", at.AddMinutes(1),
-            Edit: new LegacyEdit(Detail: "tom@example.org", Kind: "family")));
-        store.Queue(new LegacyChange(Guid.NewGuid(), "circle-invite", at.AddMinutes(2),
-            Edit: new LegacyEdit(Detail: "ME@example.org")));
-
-        var again = new LocalStore(path);
-        var shown = LocalSettings.Rebase(again.LoadSettings()!, Waiting(again));
-        Assert.Equal("Ann Hale", shown.Name);
-        Assert.Equal(1951, shown.BirthYear);
-        Assert.Equal("tom", Assert.Single(shown.Circle).Name);
+        store.SetSetting("token", "tok");
+        Assert.Equal("tok", new LocalStore(path).Setting("token"));
     }
 }
