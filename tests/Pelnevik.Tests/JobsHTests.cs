@@ -434,12 +434,12 @@ public class JobsHTests
         option ??= p.Options?.FirstOrDefault();
         return s.Kind switch
         {
-            SuggestionKinds.Person => ("person", new LegacyEdit(Name: name)),
-            SuggestionKinds.Event => ("thread", new LegacyEdit(Name: name, Year: p.Year, Worlds: p.World is { } w ? [w] : null)),
+            SuggestionKinds.Person => ("person", new LegacyEdit(Name: name, New: Guid.NewGuid())),
+            SuggestionKinds.Event => ("thread", new LegacyEdit(Name: name, New: Guid.NewGuid(), Year: p.Year, Worlds: p.World is { } w ? [w] : null)),
             SuggestionKinds.Position => ("position", new LegacyEdit(Place: p.PlaceId, Position: option is { } o
                 ? new LegacyPosition(o.Latitude, o.Longitude, p.Precision ?? LegacyPlaces.Town, LegacyPlaces.ByLookup) : null)),
             SuggestionKinds.Connection => ("connect", new LegacyEdit(Thread: p.From, New: p.To, Kind: p.LinkKind)),
-            _ => ("place", new LegacyEdit(Name: name, Position: p.Latitude is { } lat && p.Longitude is { } lon
+            _ => ("place", new LegacyEdit(Name: name, New: Guid.NewGuid(), Position: p.Latitude is { } lat && p.Longitude is { } lon
                 ? new LegacyPosition(lat, lon, p.Precision ?? LegacyPlaces.Area, LegacyPlaces.ByPhoto) : null)),
         };
     }
@@ -457,9 +457,11 @@ public class JobsHTests
         Assert.Equal(SuggestionFrom.Files, SuggestionFrom.Of(open));
 
         var (kind, edit) = Accepting(open);
-        var done = ChangeLife(LifeRows.Empty, kind, edit);
+        var (rows, journey, done) = Apply(LifeRows.Empty, Journey(), kind, edit);
         Assert.Equal("Tom Hale is in your Journey.", done.Said);
-        Assert.Equal("Tom Hale", Assert.Single(done.Rows.People).Name);
+        Assert.Equal("Tom Hale", Assert.Single(rows.People).Name);
+        // On the knot and in Find anything at once, not only after a sync.
+        Assert.Equal("Tom Hale", Assert.Single(journey.People).Name);
         store.Decide(open.Id, SuggestionStatus.Accepted);
 
         Assert.Empty(store.Suggestions());

@@ -121,10 +121,17 @@ public sealed partial class MainViewModel : ObservableObject
             _towns ??= await (_townsLoading ??= Task.Run(Gazetteer.Load));
             var name = DisplayName.Length > 0 ? DisplayName : Journey?.Name;
             var (found, summary) = Pelnevik.Legacy.Discovery.Discover.From(_files, Journey, name, _towns, _store.Outlook());
-            // Each is kept once; one already decided is not offered again.
-            if (found.Count(_store.Offer) > 0) _sounds.Found();
+            // Each is kept once; one already decided is not offered again, nor counted in what is said.
+            var offered = found.Where(_store.Offer).ToList();
+            if (offered.Count > 0) _sounds.Found();
             RefreshSuggestions();
-            SyncSaid = summary.Said;
+            SyncSaid = (summary with
+            {
+                People = offered.Count(s => s.Kind == SuggestionKinds.Person),
+                Events = offered.Count(s => s.Kind == SuggestionKinds.Event),
+                Places = offered.Count(s => s.Kind == SuggestionKinds.Place),
+                Positions = offered.Count(s => s.Kind == SuggestionKinds.Position),
+            }).Said;
         }
         catch (OutlookRefusedException e) { SyncSaid = e.Message; }
         catch (OutlookUnreachableException e) { SyncSaid = e.Message; }
@@ -144,8 +151,8 @@ public sealed partial class MainViewModel : ObservableObject
         var p = item.Payload;
         var (kind, edit) = item.Suggestion.Kind switch
         {
-            SuggestionKinds.Person => ("person", new LegacyEdit(Name: item.Name)),
-            SuggestionKinds.Event => ("thread", new LegacyEdit(Name: item.Name, Year: p.Year,
+            SuggestionKinds.Person => ("person", new LegacyEdit(Name: item.Name, New: Guid.NewGuid())),
+            SuggestionKinds.Event => ("thread", new LegacyEdit(Name: item.Name, New: Guid.NewGuid(), Year: p.Year,
                 Worlds: p.World is { } world ? [world] : null)),
             SuggestionKinds.Position => ("position", new LegacyEdit(Place: p.PlaceId,
                 Position: item.Option is { } o
@@ -153,7 +160,7 @@ public sealed partial class MainViewModel : ObservableObject
                     : null)),
             SuggestionKinds.Connection => ("connect", new LegacyEdit(Thread: p.From, New: p.To, Kind: p.LinkKind)),
             // A place photographed often carries where; a name heard in what was gathered does not.
-            _ => ("place", new LegacyEdit(Name: item.Name,
+            _ => ("place", new LegacyEdit(Name: item.Name, New: Guid.NewGuid(),
                 Position: p.Latitude is { } lat && p.Longitude is { } lon
                     ? new LegacyPosition(lat, lon, p.Precision ?? LegacyPlaces.Area, LegacyPlaces.ByPhoto)
                     : null)),
