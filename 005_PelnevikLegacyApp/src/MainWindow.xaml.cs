@@ -60,12 +60,17 @@ public partial class MainWindow : Window
                     shownView = view;
                     ChartsScroll.ScrollToTop();
                     JourneyScroll.ScrollToTop();
+                    SideScroll.ScrollToTop();
                 }
             }
-            if (e.PropertyName == nameof(MainViewModel.CrossingOpened)) CrossingScroll.ScrollToTop();
+            if (e.PropertyName == nameof(MainViewModel.CrossingOpened)) {
+                CrossingScroll.ScrollToTop();
+                SideScroll.ScrollToTop();
+            }
             if (e.PropertyName == nameof(MainViewModel.PublishOpen)) {
                 PublishScroll.ScrollToTop();
                 JourneyScroll.ScrollToTop();
+                SideScroll.ScrollToTop();
             }
             if (e.PropertyName == nameof(MainViewModel.ShowExpeditions) && model.ShowExpeditions)
                 Dispatcher.BeginInvoke(() => Keyboard.Focus(ExpeditionSky), System.Windows.Threading.DispatcherPriority.Input);
@@ -79,18 +84,18 @@ public partial class MainWindow : Window
         Activate();
     }
 
-    // The on-page table of contents scrolls the charts to the section with the clicked key.
+    // The on-page table of contents scrolls the side panel to the map section with the clicked key.
     private void MapJump_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: string key } || DataContext is not MainViewModel model) return;
         var section = model.MapSections.FirstOrDefault(s => s.Key == key);
         if (section is null) return;
-        if (MapSectionsList.ItemContainerGenerator.ContainerFromItem(section) is not FrameworkElement row) return;
+        if (Explore.MapSectionsShown.ItemContainerGenerator.ContainerFromItem(section) is not FrameworkElement row) return;
         // TranslatePoint gives the row's offset from the current viewport top, so adding the
         // current offset gives an absolute position. For example, offset 300 plus a row 120 below
         // the top scrolls to 420.
-        ChartsScroll.ScrollToVerticalOffset(ChartsScroll.VerticalOffset +
-            row.TranslatePoint(new Point(0, 0), ChartsScroll).Y);
+        SideScroll.ScrollToVerticalOffset(SideScroll.VerticalOffset +
+            row.TranslatePoint(new Point(0, 0), SideScroll).Y);
     }
 
     // Asks before forgetting where threads and worlds were placed.

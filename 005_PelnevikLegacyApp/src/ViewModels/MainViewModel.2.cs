@@ -288,7 +288,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Every panel flag is raised because one Panel value drives them all, and changing it
         // flips the old flag and the new one.
-        foreach (var p in new[] { nameof(IsHorizonOpen), nameof(IsRecoveryOpen), nameof(IsPassedForwardOpen), nameof(IsHorizonShown), nameof(IsRecoveryShown), nameof(IsPassedForwardShown), nameof(IsCharterOpen), nameof(IsCostsOpen), nameof(IsLessonsOpen), nameof(IsTimelineOpen), nameof(IsClosingOpen), nameof(IsLanternsOpen), nameof(IsChartsOpen),nameof(IsArchivedOpen)})
+        foreach (var p in new[] { nameof(IsHorizonOpen), nameof(IsRecoveryOpen), nameof(IsPassedForwardOpen), nameof(IsHorizonShown), nameof(IsRecoveryShown), nameof(IsPassedForwardShown), nameof(IsCharterOpen), nameof(IsCostsOpen), nameof(IsLessonsOpen), nameof(IsTimelineOpen), nameof(IsClosingOpen), nameof(IsLanternsOpen), nameof(IsChartsOpen), nameof(IsProposePage), nameof(IsArchivedOpen)})
             OnPropertyChanged(p);
         ExploreChanged();
     }

@@ -105,7 +105,7 @@ public sealed partial class MainViewModel
             .Select(w => new ProposeWorldItem(w))
             .ToList();
 
-    public bool IsProposePage => ChartsShow == ProposeMode;
+    public bool IsProposePage => ChartsShow == ProposeMode && IsChartsOpen;
     public bool HasProposeFrom => ProposeFrom is not null;
     public string ProposeFromTitle => ProposeFrom?.Title ?? "";
     public string ProposeFromUnder =>
