@@ -22,6 +22,12 @@ public sealed partial class MainViewModel : ObservableObject
             .Select(w => new LeadSuggestionItem(w) { Note = notes.GetValueOrDefault(w.Suggestion, "") })
             .ToList() ?? new List<LeadSuggestionItem>();
         Lead = lead;
+        // The draft starts from the journey's own direction, and is kept while the same journey reloads.
+        if (_directionFor != j.Id)
+        {
+            _directionFor = j.Id;
+            DirectionDraft = j.Direction ?? "";
+        }
         var who = LeadAskWho;
         // The chosen person is cleared if they are no longer among the participants after the
         // reload, so an ask is never sent for someone who has left.

@@ -372,6 +372,10 @@ public sealed partial class MainViewModel : ObservableObject
         Journey = null;
         Sky = null;
         ClearSelection();
+        _care = null;
+        ExpeditionsPage = null;
+        ShowNotices([]);
+        DisplayName = "";
 
         Panel = Panel.None;
         Status = "";
