@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : ObservableObject
     public IReadOnlyList<LegacyChoice> LeadParticipants =>
         Lead?.Participants.Select(p => new LegacyChoice(p.Ref, p.Name)).ToList() ?? [];
 
-    public IReadOnlyList<LegacyChoice> LeadRoles { get; } = JourneyRoles.Held
+    public IReadOnlyList<LegacyChoice> LeadRoles { get; } = JourneyRoles.Offered
         .Select(r => new LegacyChoice(r, r == "steward" ? "Steward (moderates)" : JourneyRoles.Name(r))).ToList();
 
     public string LeadAskWhoSaid => "Someone who has taken part";
