@@ -256,9 +256,9 @@ public sealed partial class MainViewModel : ObservableObject
 			LoadBuild(value);
 		else
 			Doorway = null;
-		// Reopening Create after a finished run starts a fresh creation rather than showing the
-		// Done step.
-		if (value == Panel.Create && CreateStep == CreateStep.Done)
+		// Opening Create the first time, or again after a finished run, starts a fresh creation
+		// rather than showing the Done step.
+		if (value == Panel.Create && (CreateStep == CreateStep.Done || CreateKind == null))
 			StartCreate();
 		// Any panel other than Create ends a running preview so it does not outlive its panel.
 		if (value != Panel.Create && CreatePreviewing)
