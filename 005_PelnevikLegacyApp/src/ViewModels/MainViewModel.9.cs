@@ -371,6 +371,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         Journey = null;
         Sky = null;
+        Knot = null;
+        IsArranged = false;
         ClearSelection();
         _care = null;
         ExpeditionsPage = null;
