@@ -109,6 +109,8 @@ public static class StandIn
         public DateTimeOffset? TwoStepSince { get; set; }
         public IReadOnlyList<string> Recovery { get; set; } = [];
         public HashSet<Guid> Laid { get; } = [];
+        /// <summary>The hash each artifact was last linked with, since the held GatheredRow has none.</summary>
+        public Dictionary<Guid, string> Hashes { get; } = [];
         public LegacySync Held { get; set; } = null!;
     }
 
@@ -177,16 +179,20 @@ public static class StandIn
 
     /// <summary>
     /// Lays a change over what the account holds and accepts it: the App queued it only after its own
-    /// Apply took it. A linked file is answered where to keep its copy; a restoration, whether a copy is held.
+    /// Apply took it. A linked file, or one asked about again, is answered where to keep its copy; a
+    /// restoration, whether a copy is held.
     /// </summary>
     private static LegacyChangeOutcome Keep(Account a, LegacyChange c)
     {
         if (a.Laid.Add(c.Id)) a.Held = Lay(a.Held, [(c, c.At)], a.Name);
+        if (c.Kind is LegacyChangeKinds.LinkFile or LegacyChangeKinds.FileRelink
+            && c.Edit is { Linked: { } named } && (c.Edit.New ?? c.Edit.Item) is { } linked)
+            a.Hashes[linked] = named.Sha256;
         return (c.Kind, c.Edit) switch
         {
-            (LegacyChangeKinds.LinkFile, { New: { } artifact, Linked: { } file }) => new(c.Id, true, Kept,
-                Preserve: new(artifact, KeepAt(artifact), new Dictionary<string, string>(), artifact.ToString("N"),
-                    file.Sha256, DateTimeOffset.UtcNow.AddDays(1))),
+            (LegacyChangeKinds.LinkFile, { New: { } artifact, Linked: not null }) => Preserve(c, artifact, a.Hashes[artifact]),
+            (LegacyChangeKinds.PreserveAgain, { Item: { } artifact }) when a.Hashes.TryGetValue(artifact, out var sha) =>
+                Preserve(c, artifact, sha),
             (LegacyChangeKinds.Restore or LegacyChangeKinds.RestoreCheck, { Item: { } artifact }) => new(c.Id, true, Kept,
                 Restoration: Copies.ContainsKey(artifact)
                     ? new(artifact, ArtifactHealth.Restored, ["Pelnevik holds its preservation copy: " + ArtifactHealth.OpenRestored + "."], KeepAt(artifact))
@@ -194,6 +200,11 @@ public static class StandIn
             _ => new(c.Id, true, Kept),
         };
     }
+
+    /// <summary>Accepts a change, answering where to keep the artifact's copy.</summary>
+    private static LegacyChangeOutcome Preserve(LegacyChange c, Guid artifact, string sha) => new(c.Id, true, Kept,
+        Preserve: new(artifact, KeepAt(artifact), new Dictionary<string, string>(), artifact.ToString("N"),
+            sha, DateTimeOffset.UtcNow.AddDays(1)));
 
     private static string KeepAt(Guid artifact) => $"api/legacy/keep/{artifact}";
 
