@@ -132,7 +132,7 @@ public static class LocalClaims
                 // A claim and its first citation share one review state, so an at-once claim
                 // starts with an accepted source.
                 var review = atOnce ? "accepted" : "open";
-                var citation = NewCitation(Guid.NewGuid(), review);
+                var citation = NewCitation(e.Citation ?? change.Id, review);
                 var claim = new LegacyClaim(claimId, e.Kind, e.Body.Trim(), me, true, now, review, null, null,
                     citation is null ? Array.Empty<LegacyCitation>() : new[] { citation },
                     Array.Empty<LegacySupport>());
