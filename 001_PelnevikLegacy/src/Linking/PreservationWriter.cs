@@ -181,7 +181,7 @@ public sealed class PreservationWriter : IDisposable
             // not writing it again.
             return (int)response.StatusCode switch
             {
-                200 or 201 => (true, Written),
+                200 or 201 or 204 => (true, Written),
                 409 => (true, WasKept),
                 // A URL past its term answers with this.
                 403 when target.Until <= DateTimeOffset.UtcNow => (false, Expired),
