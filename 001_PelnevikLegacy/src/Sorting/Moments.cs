@@ -271,7 +271,7 @@ public static class Moments
 
     /// <summary>Folder names copied from a card that say nothing about why anyone was there.</summary>
     private static readonly Regex Generic = new(
-        @"^(dcim|\d{3}apple|\d{3}_?\w*|camera( roll)?|pictures|photos|images|downloads|desktop|screenshots|whatsapp( images)?|img|pics|new folder( \(\d+\))?|untitled|onedrive|dropbox|[\d _.-]+)$",
+        @"^(dcim|\d{3}apple|\d{3}[ _]?\w*|camera( roll)?|pictures|photos|images|downloads|desktop|screenshots|whatsapp( images)?|img|pics|new folder( \(\d+\))?|untitled|onedrive|dropbox|[\d _.-]+)$",
         RegexOptions.IgnoreCase);
 
     /// <summary>
