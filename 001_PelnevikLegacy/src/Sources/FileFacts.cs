@@ -261,7 +261,7 @@ public static class FileFacts
   }
 
   /// <summary>the exif date format, "yyyy:MM:dd HH:mm:ss", read without culture so the same card reads the same on every machine</summary>
-  public static DateTime? ParseExifDate(string text) => DateTime.TryParseExact(text.Trim('\0', ' '), "yyyy:MM:dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var d) && d.Year > 1825 ? d : null;
+  public static DateTime? ParseExifDate(string text) => DateTime.TryParseExact(text.Trim('\0', ' '), "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) && d.Year > 1825 ? d : null;
 
   /// <summary>XMP is RDF/XML: title and description are x-default lists; person names come from Microsoft Photo regions, MWG face regions and IPTC PersonInImage. Text, not filenames.</summary>
   private static XmpBits ReadXmp(ReadOnlySpan<byte> packet)
