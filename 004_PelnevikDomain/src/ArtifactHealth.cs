@@ -14,7 +14,7 @@ public sealed record HealthCounts(
     int ActionRequired)
 {
     /// <summary>Everything the volume is holding.</summary>
-    public int Total => Healthy + Permission + Missing + Restored;
+    public int Total => Healthy + Permission + Missing;
 }
 
 /// <summary>
