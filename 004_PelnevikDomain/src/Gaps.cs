@@ -55,6 +55,7 @@ public static class Gaps
                 hole = null;
             }
         }
+        if (hole is { } open && thisYear - open + 1 >= minYears) gaps.Add(new Gap(open, thisYear));
         // Longest first, with ties broken by the earlier start.
         return gaps.OrderByDescending(g => g.Years).ThenBy(g => g.From).ToList();
     }
