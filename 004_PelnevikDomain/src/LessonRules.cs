@@ -161,7 +161,7 @@ public static class LessonRules
             {
                 Personal => c.Lesson.Kind == Personal,
                 Inherited => c.Lesson.Kind == Inherited,
-                PassedForward => c.Lesson.Kind is PassedForward || c.Lesson.WorthPassing,
+                PassedForward => c.Lesson.Kind == PassedForward,
                 Legacy => c.Lesson.WorthPassing,
                 _ => true,
             })
