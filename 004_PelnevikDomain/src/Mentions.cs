@@ -61,9 +61,9 @@ public static class Mentions
     public static IReadOnlyList<string> ThemesIn(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return Array.Empty<string>();
-        // Punctuation becomes spaces and the text is padded, so " word " finds words at the edges.
+        // Punctuation and whitespace runs become single spaces and the text is padded, so " word " finds words at the edges.
         // Hyphens and apostrophes are kept so "self-worth" and "who i am" still match.
-        string lower = " " + Regex.Replace(text.ToLowerInvariant(), @"[^\p{L}\p{N}\s\-']", " ") + " ";
+        string lower = " " + Regex.Replace(text.ToLowerInvariant(), @"[^\p{L}\p{N}\-']+", " ") + " ";
         // Themes come back in list order, each at most once.
         return Themes.Where(t => t.Words.Any(w => lower.Contains(" " + w + " "))).Select(t => t.Theme).ToList();
     }
