@@ -15,9 +15,12 @@ public static class PassedForwardRules
         // Only acknowledged threads in a knot state count. The total returned is this count, taken
         // before visibility filtering.
         var threads = LifeFacts.Of(rows).Where((ThreadFacts s) => s.Thread.Acknowledged && Lifecycle.InKnot(s.Thread.State)).ToList();
-        // ToDictionary throws on a duplicate thread id. Names resolve against all counted threads,
-        // so a link can name a thread the viewer cannot see.
-        var byId = threads.ToDictionary((ThreadFacts s) => s.Thread.Id, (ThreadFacts s) => s.Thread);
+        // Family sees family and public threads, strangers only public ones, and the owner sees
+        // everything.
+        var visible = viewer switch { "family" => threads.Where((ThreadFacts s) => s.Thread.Visibility is "family" or "public"), "stranger" => threads.Where((ThreadFacts s) => s.Thread.Visibility == "public"), _ => threads.Cast<ThreadFacts>() };
+        // ToDictionary throws on a duplicate thread id. Names resolve only against counted threads
+        // the viewer can see.
+        var byId = visible.ToDictionary((ThreadFacts s) => s.Thread.Id, (ThreadFacts s) => s.Thread);
         var links = rows.Links.Where((LinkRow l) => l.Status == "accepted").ToList();
         var people = rows.People.ToDictionary((PersonRow p) => p.Id);
         // At most eight people other than self, alphabetical by name.
@@ -40,9 +43,6 @@ public static class PassedForwardRules
                 Who(links.Where((LinkRow l) => l.FromKind == "thread" && l.ToKind == "person" && l.Kind == "passed-to" && l.FromId == t.Id)).ToList(),
                 To(links.Where((LinkRow l) => l.FromKind == "thread" && l.ToKind == "thread" && l.Kind == "influenced" && l.FromId == t.Id)).ToList());
         }
-        // Family sees family and public threads, strangers only public ones, and the owner sees
-        // everything.
-        var visible = viewer switch { "family" => threads.Where((ThreadFacts s) => s.Thread.Visibility is "family" or "public"), "stranger" => threads.Where((ThreadFacts s) => s.Thread.Visibility == "public"), _ => threads.Cast<ThreadFacts>() };
         var nodes = visible.Select((ThreadFacts s) => (Facts: s, Node: Node(s.Thread))).ToList();
         var inherited = nodes.Where((self) => self.Facts.Thread.Inherited).Select((self) => self.Node).ToList();
         // A thread needs at least two distinct outgoing thread links to count as strengthened.
