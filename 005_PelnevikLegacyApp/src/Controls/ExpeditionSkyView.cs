@@ -68,7 +68,7 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
 
     public static readonly DependencyProperty RightInsetProperty =
         DependencyProperty.Register(nameof(RightInset), typeof(double), typeof(ExpeditionSkyView),
-            new FrameworkPropertyMetadata(0.0, (d, _) => ((ExpeditionSkyView)d).Kick()));
+            new FrameworkPropertyMetadata(0.0, (d, _) => ((ExpeditionSkyView)d).Place()));
 
     public static readonly DependencyProperty TopInsetProperty =
         DependencyProperty.Register(nameof(TopInset), typeof(double), typeof(ExpeditionSkyView),
@@ -310,9 +310,8 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
 
     private void Place()
     {
-        // The usable width keeps 28 inside the left inset and 28 from the right edge; the right
-        // inset is not taken off here.
-        var w = ActualWidth - (LeftInset + 28) - 28;
+        // The usable width keeps 28 inside the left inset and 28 inside the right inset.
+        var w = ActualWidth - (LeftInset + 28) - (RightInset + 28);
         // The usable height starts 58 below the top inset and keeps 28 from the bottom, so with a
         // top inset of 40 and a height of 600 the regions share 474.
         var h = ActualHeight - (TopInset + 58) - 28; // the host's own strip stands above this
@@ -840,7 +839,7 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
                 _keyed = Step(-1); break;
             case System.Windows.Input.Key.Enter or System.Windows.Input.Key.Space:
                 // Enter does nothing until an arrow key has chosen an item.
-                if (_keyed >= 0) { Choose(_items[_keyed]); } break;
+                if (_keyed >= 0 && _keyed < _items.Count) { Choose(_items[_keyed]); } break;
             default:
                 return; // other keys are left alone
         }
