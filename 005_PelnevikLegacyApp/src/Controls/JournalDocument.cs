@@ -181,6 +181,25 @@ public sealed class JournalWindow : Window
         // Cancelling the dialog returns without building a document.
         if (dialog.ShowDialog() != true) return;
         var doc = JournalDocument.Build(_view, serif, display, printing: true, page: new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight));
-        dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, _view.PrintedAs);
+        var paginator = ((IDocumentPaginatorSource)doc).DocumentPaginator;
+        if (dialog.PageRangeSelection == PageRangeSelection.UserPages) paginator = new RangePaginator(paginator, dialog.PageRange);
+        dialog.PrintDocument(paginator, _view.PrintedAs);
+    }
+
+    /// <summary>Hands on only the pages in the chosen range, numbered from one as the dialog shows them.</summary>
+    private sealed class RangePaginator : DocumentPaginator
+    {
+        readonly DocumentPaginator _inner; readonly int _from, _count;
+        public RangePaginator(DocumentPaginator inner, PageRange range)
+        {
+            _inner = inner; _inner.ComputePageCount();
+            _from = Math.Max(0, range.PageFrom - 1);
+            _count = Math.Max(0, Math.Min(range.PageTo, _inner.PageCount) - _from);
+        }
+        public override DocumentPage GetPage(int pageNumber) => _inner.GetPage(pageNumber + _from);
+        public override bool IsPageCountValid => true;
+        public override int PageCount => _count;
+        public override Size PageSize { get => _inner.PageSize; set => _inner.PageSize = value; }
+        public override IDocumentPaginatorSource Source => _inner.Source;
     }
 }
