@@ -259,7 +259,9 @@ public sealed class ChartView : FrameworkElement
                 {
                     (_atlas, _towns) = t.Result;
                 }
-                InvalidateVisual();
+                else System.Diagnostics.Trace.TraceError("Chart atlas load failed: {0}",
+                    t.Exception?.GetBaseException());
+                if (_atlas is not null) InvalidateVisual();
             }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 

@@ -105,7 +105,9 @@ public sealed class TownChartView : FrameworkElement
             // the next render or the next time the view is shown tries again.
             _loading = false;
             if (t.IsCompletedSuccessfully) _atlas = t.Result;
-            InvalidateVisual();
+            else System.Diagnostics.Trace.TraceError("Chart atlas load failed: {0}",
+                t.Exception?.GetBaseException());
+            if (_atlas is not null) InvalidateVisual();
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
