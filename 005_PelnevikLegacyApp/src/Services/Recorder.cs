@@ -14,6 +14,7 @@ public sealed class Recorder : IDisposable
     private WaveInEvent? _input;
     private WaveFileWriter? _writer;
     private DateTime _started;
+    private readonly object _gate = new();
 
     /// <summary>How loud the microphone is, 0 to 1 - it is all there is to go by while talking.</summary>
     public event Action<double>? Level;
@@ -64,7 +65,10 @@ public sealed class Recorder : IDisposable
             {
                 // The null check covers a buffer arriving after Close has already cleared the
                 // writer.
-                _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+                lock (_gate)
+                {
+                    _writer?.Write(e.Buffer, 0, e.BytesRecorded);
+                }
                 var peak = 0;
                 // Samples are 16-bit little-endian pairs; an odd trailing byte is skipped.
                 for (var i = 0; i + 1 < e.BytesRecorded; i += 2)
@@ -123,8 +127,11 @@ public sealed class Recorder : IDisposable
         _input = null;
         // Disposing the writer completes the wave header's lengths; before that the file is not a
         // complete wave.
-        _writer?.Dispose();
-        _writer = null;
+        lock (_gate)
+        {
+            _writer?.Dispose();
+            _writer = null;
+        }
     }
 
     public void Dispose() => Close();
