@@ -131,6 +131,10 @@ public class JobsDTests
         Assert.Equal("open", Assert.Single(RecoveryRules.Read(pc.Life, Now).Questions).Status);
         Assert.False(pc.Do("answer", new(Question: later, New: Guid.NewGuid(), Body: " ")).Ok);
         Assert.False(pc.Do("answer", new(Question: Guid.NewGuid(), New: Guid.NewGuid(), Body: "words")).Ok);
+
+        // Nothing kept from five years after birth up to now is one thin stretch, reaching this year.
+        var thin = Assert.Single(RecoveryRules.Read(LifeRows.Empty with { BirthYear = 1950 }, Now).MissingYears);
+        Assert.Equal((1955, Now.Year), (thin.From, thin.To));
     }
 
     [Fact]
@@ -180,13 +184,18 @@ public class JobsDTests
         ThreadRow Inherited(string name, string visibility) =>
             new ThreadRow(Guid.NewGuid(), name, "", Lifecycle.Active, null!, true, true, "Grandad", "", 1950, false, Now.AddYears(-1), null)
                 with { Visibility = visibility };
+        var (sailing, letters) = (Inherited("Sailing", "public"), Inherited("Letters", "private"));
         var rows = LifeRows.Empty with
         {
-            Threads = [Inherited("Family recipes", "family"), Inherited("Sailing", "public"), Inherited("Letters", "private")],
+            Threads = [Inherited("Family recipes", "family"), sailing, letters],
+            Links = [new LinkRow("thread", letters.Id, "thread", sailing.Id, "influenced")],
         };
         var view = PassedForwardRules.Read(rows, viewer!, Now);
         Assert.Equal(seen.Order(), view.Inherited.Select(l => l.Thread.Name).Order());
         Assert.Equal(3, view.AllThreads);
+        // A link names only a thread the viewer may see.
+        Assert.Equal(seen.Contains("Letters") ? ["Letters"] : [],
+            view.Inherited.Single(l => l.Thread.Id == sailing.Id).StrengthenedBy);
     }
 
     // ---- 26. Lessons ----

@@ -254,6 +254,13 @@ public class JobsGTests
         var declined = LocalClaims.Apply(othersClaim, Change("decide-claim", journey: j.Id, edit: new LegacyEdit(Kind: "decline", Claim: claim.Id)), Me, At);
         Assert.Empty(declined.Care.Journeys[0].Claims!);
         Assert.Same(EvidenceView.None, JourneyEvidence.Of(Journey("Seeking"), null, "steward"));
+
+        // A sourced claim replayed at the next sync keeps its first citation's id, so a later change naming it still lands.
+        var sourced = Change("claim", journey: j.Id, edit: new LegacyEdit(Kind: "fact", Body: "They were grown from saved seed.",
+            Source: new LegacySourceInput("letter", "Letter to Mary, 1952", null!, "page 2")));
+        sourced = sourced with { Edit = sourced.Edit! with { Claim = sourced.Id } };
+        Assert.Equal(LocalClaims.Apply(care, sourced, Me, At).Care.Journeys[0].Claims![0].Citations![0].Id,
+            LocalClaims.Rebase(care, [(sourced, At)], Me).Journeys[0].Claims![0].Citations![0].Id);
     }
 
     // ----- 42 -----

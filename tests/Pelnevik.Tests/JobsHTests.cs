@@ -279,6 +279,7 @@ public class JobsHTests
     [Theory]
     [InlineData(-1, "https://archive.example/put/1", 201, false, PreservationWriter.Expired, 0)]
     [InlineData(1, "http://archive.example/put/1", 201, false, PreservationWriter.Refused, 0)]
+    [InlineData(1, "https://archive.example/put/1", 204, true, PreservationWriter.Written, 1)]
     [InlineData(1, "https://archive.example/put/1", 409, true, PreservationWriter.WasKept, 1)]
     [InlineData(1, "https://archive.example/put/1", 500, false, PreservationWriter.Refused, 1)]
     public async Task Job52_a_copy_goes_only_to_a_secure_place_still_open_and_one_already_held_counts_as_kept(
