@@ -1,5 +1,5 @@
-// Repeats the commands of MainViewModel.6–.12 and .Help against types that exist nowhere; kept out of the build.
-#if MAINVIEWMODEL_39_REPEAT
+// Repeats the commands of MainViewModel.ClaimCommands … .Charter and .Help against types that exist nowhere; kept out of the build.
+#if MAINVIEWMODEL_REPEAT
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
