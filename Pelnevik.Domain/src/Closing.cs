@@ -106,7 +106,7 @@ public static class ClosingRules
             .ToList();
 
         // At most three names reach the sentence, and Said never states a count.
-        var worked = threadIds.Select(name => names[name]).Take(3).ToList();
+        var worked = threadIds.Select(id => names[id]).Take(3).ToList();
         var recovered = gathered.Any(a => a.Kind == "memory");
         var pulled = rows.Threads.Any(t => Recent(t.PulledAt));
 

@@ -50,8 +50,8 @@ public static partial class CostsPage
             var text = paragraph.ToString().Trim();
             var emphasis = WholeBold().Match(text);
             Blocks().Add(emphasis.Success
-                ? new CostsBlock("strong", emphasis.Groups[1].Value.Trim(), [])
-                : new CostsBlock("paragraph", Plain(text), []));
+                ? new CostsBlock(CostsBlock.Strong, emphasis.Groups[1].Value.Trim(), [])
+                : new CostsBlock(CostsBlock.Paragraph, Plain(text), []));
             paragraph = null;
         }
         List<string>? bullets = null;
@@ -90,7 +90,7 @@ public static partial class CostsPage
                     // A bullet with no block before it gets an empty paragraph to hang from, so
                     // bullets are never dropped.
                     if (target.Count == 0)
-                        target.Add(new CostsBlock("paragraph", "", []));
+                        target.Add(new CostsBlock(CostsBlock.Paragraph, "", []));
                     bullets = new List<string>();
                     // The record is replaced, not mutated, and it holds the same list, so later
                     // bullets added to it still show up.

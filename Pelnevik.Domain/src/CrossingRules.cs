@@ -120,19 +120,19 @@ public static class CrossingRules
         // What was kept and filed under either thread, ordered by when it
         // happened, then by when it was kept. An undated piece falls after
         // the dated.
-        var bothList = rows.Gathered
+        var filedUnderEither = rows.Gathered
             .Where(g => inA.Contains(g.Id) || inB.Contains(g.Id))
             .OrderBy(g => g.Year ?? 9999)
             .ThenBy(g => g.CreatedAt)
             .ToList();
 
-        var milestones = bothList
+        var milestones = filedUnderEither
             .Where(g => both.Contains(g.Id))
             .ToList();
 
         // A piece under one thread counts only if its title or body names the other thread; In is
         // the thread it is filed under, Names the one it mentions.
-        var namings = bothList
+        var namings = filedUnderEither
             .Where(g => !both.Contains(g.Id))
             .Select(g => inA.Contains(g.Id)
                 ? new CrossingNaming(g, ta.Name, tb.Name)
@@ -144,7 +144,7 @@ public static class CrossingRules
         var named = namings.Select(n => n.Gathered.Id).ToHashSet();
         // Pieces without a year or a title are left out here, though they still appear among
         // milestones and namings.
-        var near = bothList
+        var near = filedUnderEither
             .Where(g => g.Year is not null && g.Title != null && (both.Contains(g.Id) || named.Contains(g.Id)))
             .OrderBy(g => g.Year)
             .Select(g => (g.Year!.Value, g.Title!))

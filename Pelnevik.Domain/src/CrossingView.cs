@@ -11,7 +11,7 @@ public sealed record CrossingView(
     ThreadRow A,
     ThreadRow B,
     LinkRow Tie,
-    IReadOnlyList<(int Day, string Text)> Milestones,
+    IReadOnlyList<(int Year, string Text)> Milestones,
     IReadOnlyList<GatheredRow> Shared,
     IReadOnlyList<CrossingNaming> Naming,
     IReadOnlyList<LessonRow> Lessons,

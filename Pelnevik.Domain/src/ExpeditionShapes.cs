@@ -184,7 +184,7 @@ public static partial class ExpeditionShapes
         }
         // Only stems shared by at least two sources survive; ties in that count sort by stem in
         // ordinal order, which keeps the output stable between runs.
-        return candidates.Where(x => x.Value.from.Count >= 2)
+        return candidates.Where(x => x.Value.from.Count >= ThingMin)
             .OrderByDescending(x => x.Value.from.Count).ThenBy(x => x.Key, StringComparer.Ordinal)
             .Select(x =>
             {

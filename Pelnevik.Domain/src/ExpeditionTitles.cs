@@ -36,10 +36,10 @@ public static partial class ExpeditionTitles
     public static string Clean(string? title)
     {
         // A null title becomes empty, so Clean never returns null.
-        var title2 = Spaces().Replace((title ?? "").Trim(), " ");
+        var cleaned = Spaces().Replace((title ?? "").Trim(), " ");
         // Cutting at Max may end inside a word; the trailing space left by the cut is trimmed, so
         // the result may be shorter than Max.
-        return title2.Length <= Max ? title2 : title2[..Max].TrimEnd();
+        return cleaned.Length <= Max ? cleaned : cleaned[..Max].TrimEnd();
     }
 
     /// <summary>

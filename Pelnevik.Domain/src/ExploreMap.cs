@@ -311,19 +311,19 @@ public static partial class ExploreMap
         }
 
         // A blank type is saved as null rather than rejected.
-        string? type2 = null;
+        string? checkedType = null;
         if (!string.IsNullOrWhiteSpace(type))
         {
             // A type that is given must be one of the known kinds of Expedition.
             if (Type(type) is null) return (null, "That is not one of Explore's kinds of Expedition.");
-            type2 = type;
+            checkedType = type;
         }
 
         // The extra branches fill the second and third slots in the order they were kept. Unused
         // slots are null. The place is cleaned here, so the saved place is either null or at most
         // 200 characters.
         return (new ExplorePlacement(picked.Key, rest.ElementAtOrDefault(0), rest.ElementAtOrDefault(1),
-            CleanPlace(place), f, t, type2), null);
+            CleanPlace(place), f, t, checkedType), null);
     }
 
     /// <summary>

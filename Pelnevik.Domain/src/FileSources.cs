@@ -160,12 +160,12 @@ public static class FileSources
     public static string LastVerified(DateTimeOffset? at) =>
         at is { } a ? $"Last verified {a.ToLocalTime():MMMM d, yyyy}" : "Not verified yet";
 
-    public static string CheckedAgain(int answered, int @not)
+    public static string CheckedAgain(int answered, int unanswered)
     {
         // Any link that no longer answers changes the sentence. When every link answers, the
         // wording depends only on the count.
-        if (@not != 0)
-            return $"{answered} {(answered == 1 ? "link answers" : "links answer")}; {@not} no longer {(@not == 1 ? "answers" : "answer")}. Pelnevik keeps the preservation copies.";
+        if (unanswered != 0)
+            return $"{answered} {(answered == 1 ? "link answers" : "links answer")}; {unanswered} no longer {(unanswered == 1 ? "answers" : "answer")}. Pelnevik keeps the preservation copies.";
         return answered == 1 ? "Its link answers." : $"All {answered} links answer.";
     }
 

@@ -144,7 +144,7 @@ public static class HolderRules
             .ToList();
 
         // Questions about ids that are not among the listed people, such as the self, are dropped.
-        var answers = rows.Questions
+        var openQuestions = rows.Questions
             .Where(q => q.AboutKind == "person" && q.Status == "open")
             .GroupBy(q => q.AboutId)
             .Select(g => (person: people.FirstOrDefault(p => p.Id == g.Key), count: g.Count()))
@@ -152,7 +152,7 @@ public static class HolderRules
             .Select(x => (x.person!, x.count))
             .ToList();
 
-        return new PeopleView(people.Count, byInvolvement, influence, quiet, answers, gone, recent);
+        return new PeopleView(people.Count, byInvolvement, influence, quiet, openQuestions, gone, recent);
     }
 
     /// <summary>The places surface: what is known, with counts.</summary>
@@ -272,7 +272,7 @@ public static class HolderRules
         var lineage = up.Append(p).Concat(down).ToList();
 
         // Threads shared along the lineage, most shared first.
-        var family32 = lineage.Count < 2
+        var sharedThreads = lineage.Count < 2
             ? []
             : lineage
                 .Select(x => Facts(c, "person", x.Id, x.Name, x.LastTouchedAt)
@@ -295,7 +295,7 @@ public static class HolderRules
                 .Select(l => (people[l.FromId], "parent")))
             .ToList();
 
-        return new PersonView(p, facts, artifacts, questions, lineage, family32, threads, relatives);
+        return new PersonView(p, facts, artifacts, questions, lineage, sharedThreads, threads, relatives);
     }
 
     /// <summary>A friendly "x ago" from an instant.</summary>

@@ -47,7 +47,7 @@ namespace Pelnevik.Domain
 
             // This draws on all summaries, so an archived or dormant thread can show here
             // regardless of its horizon state or rest.
-            var possible = summaries
+            var unfinished = summaries
                 .Where(s => (s.Thread.Acknowledged && s.Thread.State == "dormant") || s.Thread.ArchivedAt != null)
                 .OrderByDescending(s => s.Mentions)
                 .Select(s => Card(s, "unfinished", layer: 4, now, byId, mentions, bySource, reaches, links, openQuestions)).ToList();
@@ -88,7 +88,7 @@ namespace Pelnevik.Domain
                     return new FutureLetterView(w, since, Ready: now - w.At >= TimeSpan.FromDays(LetterReadyDays));
                 }).ToList();
 
-            var fade = summaries.Where(s => s.Thread.Acknowledged && Lifecycle.InKnot(s.Thread.State))
+            var knotThreads = summaries.Where(s => s.Thread.Acknowledged && Lifecycle.InKnot(s.Thread.State))
                 .OrderBy(s => s.Thread.PulledAt ?? s.Thread.CreatedAt)
                 .Select(s => new NamedThread(s.Thread.Id, s.Thread.Name)).ToList();
 
@@ -98,10 +98,10 @@ namespace Pelnevik.Domain
                 emerging,
                 sensed,
                 beyond,
-                possible,
+                unfinished,
                 resting,
                 letters,
-                fade,
+                knotThreads,
                 Possibilities(summaries));
         }
 

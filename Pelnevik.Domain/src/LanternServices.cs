@@ -136,7 +136,7 @@ public static class LanternRules
     /// </summary>
     public static IReadOnlyList<int> CountChoices(int held) => held <= 0
         ? new List<int>()
-        : new[] { 1, 3, 5, Weekly, Welcome }.Where(n => n <= held).Append(held)
+        : Choices.Append(Weekly).Append(Welcome).Where(n => n <= held).Append(held)
                  .Distinct().OrderBy(n => n).ToList();
 
     /// <summary>How many to light: what was asked, or one, within what is

@@ -92,7 +92,7 @@ public static class LessonRules
         var t = text.Trim();
         // Past the ceiling the trimmed text is cut at 400 characters; a 450-character lesson keeps
         // its first 400. Blank or whitespace-only text becomes null.
-        return t.Length <= Most ? text.Trim() : t[..Most];
+        return t.Length <= Most ? t : t[..Most];
     }
 
     /// <summary>

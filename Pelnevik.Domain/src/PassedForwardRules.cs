@@ -17,7 +17,7 @@ public static class PassedForwardRules
         var threads = LifeFacts.Of(rows).Where((ThreadFacts s) => s.Thread.Acknowledged && Lifecycle.InKnot(s.Thread.State)).ToList();
         // Family sees family and public threads, strangers only public ones, and the owner sees
         // everything.
-        var visible = viewer switch { "family" => threads.Where((ThreadFacts s) => s.Thread.Visibility is "family" or "public"), "stranger" => threads.Where((ThreadFacts s) => s.Thread.Visibility == "public"), _ => threads.Cast<ThreadFacts>() };
+        var visible = viewer switch { "family" => threads.Where((ThreadFacts s) => s.Thread.Visibility is "family" or "public"), "stranger" => threads.Where((ThreadFacts s) => s.Thread.Visibility == "public"), _ => threads };
         // ToDictionary throws on a duplicate thread id. Names resolve only against counted threads
         // the viewer can see.
         var byId = visible.ToDictionary((ThreadFacts s) => s.Thread.Id, (ThreadFacts s) => s.Thread);
@@ -44,23 +44,23 @@ public static class PassedForwardRules
                 To(links.Where((LinkRow l) => l.FromKind == "thread" && l.ToKind == "thread" && l.Kind == "influenced" && l.FromId == t.Id)).ToList());
         }
         var nodes = visible.Select((ThreadFacts s) => (Facts: s, Node: Node(s.Thread))).ToList();
-        var inherited = nodes.Where((self) => self.Facts.Thread.Inherited).Select((self) => self.Node).ToList();
+        var inherited = nodes.Where(entry => entry.Facts.Thread.Inherited).Select(entry => entry.Node).ToList();
         // A thread needs at least two distinct outgoing thread links to count as strengthened.
         // Only the top six by that count are kept.
-        var strengthened = nodes.Where((self) => self.Node.Changed.Count >= 2).OrderByDescending((self) => self.Node.Changed.Count).Select((self) => self.Node).Take(6).ToList();
-        var passed = nodes.Where((self) => self.Node.PassedTo.Count > 0).Select((self) => self.Node).ToList();
+        var strengthened = nodes.Where(entry => entry.Node.Changed.Count >= 2).OrderByDescending(entry => entry.Node.Changed.Count).Select(entry => entry.Node).Take(6).ToList();
+        var passed = nodes.Where(entry => entry.Node.PassedTo.Count > 0).Select(entry => entry.Node).ToList();
         // Legacy threads come first, then those with the most connections. Others see at most 7 of
         // these, the owner up to 12.
-        var grown = nodes.Where((self) => self.Facts.Thread.State is "legacy" or "intertwined" || self.Facts.Thread.EnduredAt is not null || self.Facts.Thread.Inherited || self.Node.PassedTo.Count > 0).OrderByDescending((self) => self.Facts.Thread.State == "legacy").ThenByDescending((self) => self.Facts.Connections)
-            .Select((self) => self.Node).Take(viewer is not null ? 7 : 12).ToList();
+        var grown = nodes.Where(entry => entry.Facts.Thread.State is "legacy" or "intertwined" || entry.Facts.Thread.EnduredAt is not null || entry.Facts.Thread.Inherited || entry.Node.PassedTo.Count > 0).OrderByDescending(entry => entry.Facts.Thread.State == "legacy").ThenByDescending(entry => entry.Facts.Connections)
+            .Select(entry => entry.Node).Take(viewer is not null ? 7 : 12).ToList();
         var persisted = grown.Select((InfluenceLine p) => p.Thread.Id).ToHashSet();
         // Only unfinished threads in active, pulled or rediscovered states qualify. They also need
         // to be in the grown set, have inbound or outbound influence, or have been worked on
         // within 30 days.
-        var earlier = nodes.Where((self) => self.Facts.Thread.State is "active" or "pulled" or "rediscovered" && self.Facts.Thread.EnduredAt is null)
-            .Where((self) => persisted.Contains(self.Facts.Thread.Id) || self.Node.StrengthenedBy.Count > 0 || self.Node.AppliedIn.Count > 0 || self.Facts.Thread.LastWorkedAt > now.AddDays(-30))
-            .OrderByDescending((self) => self.Facts.Thread.LastWorkedAt)
-            .Select((self) => new StillBeingWritten(self.Facts.Thread, self.Facts.Thread.State == "rediscovered" ? "Awake again" : self.Facts.Steps != 0 || self.Facts.Artifacts > 2 ? self.Facts.Thread.LastWorkedAt > now.AddDays(-14) ? "Growing" : "Active" : "Incomplete")).Take(6).ToList();
+        var earlier = nodes.Where(entry => entry.Facts.Thread.State is "active" or "pulled" or "rediscovered" && entry.Facts.Thread.EnduredAt is null)
+            .Where(entry => persisted.Contains(entry.Facts.Thread.Id) || entry.Node.StrengthenedBy.Count > 0 || entry.Node.AppliedIn.Count > 0 || entry.Facts.Thread.LastWorkedAt > now.AddDays(-30))
+            .OrderByDescending(entry => entry.Facts.Thread.LastWorkedAt)
+            .Select(entry => new StillBeingWritten(entry.Facts.Thread, entry.Facts.Thread.State == "rediscovered" ? "Awake again" : entry.Facts.Steps != 0 || entry.Facts.Artifacts > 2 ? entry.Facts.Thread.LastWorkedAt > now.AddDays(-14) ? "Growing" : "Active" : "Incomplete")).Take(6).ToList();
         var reading = new List<string>();
         // At most two sentences per kind keep the reading short. Only the first inheritor is
         // named.

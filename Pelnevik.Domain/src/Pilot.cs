@@ -117,7 +117,7 @@ public static class PilotRules
         // Longest chains first, three at most. Ties keep walk order, since OrderByDescending is
         // stable.
         return chains.OrderByDescending(c => c.Count)
-            .Take(3).Select(c => (IReadOnlyList<string>)c.Select(id => threads[id].Name).ToList()).ToList();
+            .Take(3).Select(c => c.Select(id => threads[id].Name).ToList()).ToList();
     }
 
     /// <summary>The pilot thread's show, from the world's rows.</summary>

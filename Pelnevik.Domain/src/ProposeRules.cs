@@ -109,5 +109,5 @@ public static class ProposeRules
 
     /// <summary>The words about a journey, kept short of what they may be, so that no 4,000 words run down the page.</summary>
     public static string? About(string? about) =>
-        string.IsNullOrWhiteSpace(about) ? null : about.Trim() is { Length: > 1000 } words ? words[..1000] : about.Trim();
+        string.IsNullOrWhiteSpace(about) ? null : about.Trim() is { Length: > ExpeditionTitles.AboutMax } words ? words[..ExpeditionTitles.AboutMax] : about.Trim();
 }

@@ -45,7 +45,7 @@ public sealed record PublicationSnapshot(
     public string? Problem(Guid expedition, int number)
     {
         // Only framework 1 is accepted.
-        if (Framework is < 1 or > 1) return "bookshelf.example could not keep that book.";
+        if (Framework != PublicationRules.Framework) return "bookshelf.example could not keep that book.";
         // All of these checks give the same message, so a caller cannot tell which one failed.
         if (Identity.ExpeditionId != expedition || Identity.Number != number || number < 0) return "bookshelf.example could not keep that book.";
         // Sections must match PublicationRules.Sections one for one, in the same order and with

@@ -55,13 +55,13 @@ public static class PublicationRules
     /// <summary>What is said when there is nothing to put in a book, instead of offering one.</summary>
     public const string NothingNew = "Everything it holds is already in a book.";
     /// <summary>
-    /// Said on the page in place of the make button, where NotFounder (line 54) is the answer when
+    /// Said on the page in place of the make button, where NotFounder is the answer when
     /// a request to publish is refused for the same reason. Keep the two in step if either is
     /// reworded.
     /// </summary>
     public const string FounderMakesIt = "Only its Founder makes its books.";
     /// <summary>
-    /// The page-side partner of NotPublished (line 55). The first says when a book becomes
+    /// The page-side partner of NotPublished. The first says when a book becomes
     /// possible, the second why a request was turned down.
     /// </summary>
     public const string PublishFirst = "A book is made once the journey is published.";

@@ -54,12 +54,12 @@ public static class RecoveryRules
         }
 
         // 1. Time periods. Sparse decades.
-        var decadesHeld = dated.Where(d => d.Year is not null).Select(d => (d.Year!.Value, d.YearEnd)).ToList();
+        var datedSpans = dated.Where(d => d.Year is not null).Select(d => (d.Year!.Value, d.YearEnd)).ToList();
         var periods = new List<ThinPeriod>();
         // Years from stories, places lived and thread beginnings all count as covered; at most
         // three gaps of two years or more between BirthYear and now are reported, and three or
         // more years reads as "Very little documented."
-        foreach (var gap in Gaps.Find(decadesHeld.Concat(rows.Places.Where(p => p.FromYear is not null).Select(p => (p.FromYear!.Value, p.ToYear))).Concat(facts.Where(f => f.Thread.BeganYear is not null).Select(f => (f.Thread.BeganYear!.Value, (int?)null))).ToList(), rows.BirthYear, now.Year, minYears: 2).Take(3))
+        foreach (var gap in Gaps.Find(datedSpans.Concat(rows.Places.Where(p => p.FromYear is not null).Select(p => (p.FromYear!.Value, p.ToYear))).Concat(facts.Where(f => f.Thread.BeganYear is not null).Select(f => (f.Thread.BeganYear!.Value, (int?)null))).ToList(), rows.BirthYear, now.Year, minYears: 2).Take(3))
             periods.Add(new ThinPeriod(gap.Label, gap.Years >= 3 ? "Very little documented." : "Nothing written yet.", gap.From, gap.To));
 
         // A decade with one to three dated stories is thin; decade 1987 / 10 * 10 gives 1980. Only
@@ -90,23 +90,23 @@ public static class RecoveryRules
         foreach (var p in rows.People.Where(p => !p.IsSelf))
         {
             var mentioned = Count(texts, p.Name, out var last);
-            var asked = links.Count(l => l.FromKind == "artifact" && l.ToKind == "person" && l.ToId == p.Id);
-            var ledAWhile = (p.LastTouchedAt ?? p.CreatedAt) < now.AddDays(-365);
+            var linkedStories = links.Count(l => l.FromKind == "artifact" && l.ToKind == "person" && l.ToId == p.Id);
+            var untouchedForAYear = (p.LastTouchedAt ?? p.CreatedAt) < now.AddDays(-365);
             // A person qualifies when named twice or more and either has at most one linked story
             // or has not been touched for a year, or when no longer present and has no linked
             // story at all.
-            if ((mentioned >= 2 && (asked <= 1 || ledAWhile)) || (!p.Present && asked == 0))
-                people.Add(new ForgottenOne(p.Id, p.Name, mentioned, asked, Ago(last ?? p.LastTouchedAt), $"What do you remember about {p.Name}?"));
+            if ((mentioned >= 2 && (linkedStories <= 1 || untouchedForAYear)) || (!p.Present && linkedStories == 0))
+                people.Add(new ForgottenOne(p.Id, p.Name, mentioned, linkedStories, Ago(last ?? p.LastTouchedAt), $"What do you remember about {p.Name}?"));
         }
         var places = new List<ForgottenOne>();
         foreach (var p in rows.Places)
         {
             var mentioned = Count(texts, p.Name, out var last);
-            var asked = links.Count(l => l.FromKind == "artifact" && l.ToKind == "place" && l.ToId == p.Id);
+            var linkedStories = links.Count(l => l.FromKind == "artifact" && l.ToKind == "place" && l.ToId == p.Id);
             // Places use the same rule without the staleness test; a place that no longer exists
             // qualifies on zero linked stories.
-            if ((mentioned >= 2 && asked <= 1) || (!p.StillExists && asked == 0))
-                places.Add(new ForgottenOne(p.Id, p.Name, mentioned, asked, Ago(last ?? p.LastTouchedAt), "What happened there?"));
+            if ((mentioned >= 2 && linkedStories <= 1) || (!p.StillExists && linkedStories == 0))
+                places.Add(new ForgottenOne(p.Id, p.Name, mentioned, linkedStories, Ago(last ?? p.LastTouchedAt), "What happened there?"));
         }
 
         // 6. Unexpected connections. A theme that keeps co-occurring with the same threads

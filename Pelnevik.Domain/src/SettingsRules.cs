@@ -172,7 +172,7 @@ public static partial class SettingsRules
     /// "people".
     /// </summary>
     public static string SharedLine(SharedCounts c) =>
-        $"Shared just now: {c.Threads} {(c.Threads == 1 ? WithThread : "threads")}, {c.Stories} {(c.Stories == 1 ? "story" : "stories")} on their own, {c.Lessons} {(c.Lessons == 1 ? "lesson" : "lessons")}, {c.People} people, {c.Places} {(c.Places == 1 ? "place" : "places")}. Your raw writing is never published by default.";
+        $"Shared just now: {c.Threads} {(c.Threads == 1 ? "thread" : "threads")}, {c.Stories} {(c.Stories == 1 ? "story" : "stories")} on their own, {c.Lessons} {(c.Lessons == 1 ? "lesson" : "lessons")}, {c.People} people, {c.Places} {(c.Places == 1 ? "place" : "places")}. Your raw writing is never published by default.";
 
     /// <summary>
     /// Stories set to follow their thread are left out, so a shared thread's stories are not

@@ -36,7 +36,7 @@ public static class LifeFacts
             var years = own.Select(m => m.Year ?? m.At.Year).Distinct().OrderBy(y => y).ToList();
 
             // Other threads mentioned in the same sources as this one.
-            var artifacts = own.SelectMany(m => bySource[m.Source]).Where(id => id != t.Id).Distinct().Count();
+            var coMentioned = own.SelectMany(m => bySource[m.Source]).Where(id => id != t.Id).Distinct().Count();
             // Only accepted links from artifacts count, and an id with no gathered row is dropped,
             // so the gathered[id] lookups below cannot miss.
             var artifactIds = live.Where(l => l.FromKind == "artifact" && l.ToKind == "thread" && l.ToId == t.Id)
@@ -49,7 +49,7 @@ public static class LifeFacts
 
             // Steps comes straight from the thread row; the other counts come from mentions and
             // accepted links.
-            result.Add(new ThreadFacts(t, own.Count, years.Count, artifacts, artifactIds.Count,
+            result.Add(new ThreadFacts(t, own.Count, years.Count, coMentioned, artifactIds.Count,
                 artifactIds.Count(id => gathered[id].Kind is "story" or "memory"),
                 live.Count(l => l.FromKind == "thread" && l.ToKind == "thread" &&
                     (l.FromId == t.Id || l.ToId == t.Id)),

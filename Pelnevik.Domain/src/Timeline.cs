@@ -149,18 +149,18 @@ public static class Timeline
 
         // Events are listed only when a thread or person filter is set, and then at most 60,
         // earliest first.
-        var taken = (!onlyThread.HasValue && personArtifacts is null) ? 0 : 60;
+        var eventLimit = (!onlyThread.HasValue && personArtifacts is null) ? 0 : 60;
         IReadOnlyList<TimelineEvent> events = [.. artifacts.Where(a => a.Title is not null)
             .Where(a => !onlyThread.HasValue
                 || threadOf.GetValueOrDefault(a.Id, []).Contains(onlyThread.Value))
             .Where(a => personArtifacts is null || personArtifacts.Contains(a.Id))
-            .OrderBy(a => a.Year).Take(taken).Select(Make)];
+            .OrderBy(a => a.Year).Take(eventLimit).Select(Make)];
 
         // Where several lives are all under way, name the year.
         IReadOnlyList<(int, IReadOnlyList<string>)> peaks =
         [
             .. Enumerable.Range(first, last - first + 1)
-                .Select(y => (Year: y, Names: (IReadOnlyList<string>)rowsIn.Where(r => YearHasLife(r, y))
+                .Select(y => (Year: y, Names: rowsIn.Where(r => YearHasLife(r, y))
                     .Select(r => r.Thread.Name).ToList()))
                 .Where(d => d.Names.Count >= 3)
                 .OrderByDescending(d => d.Names.Count).ThenByDescending(d => d.Year).Take(3)

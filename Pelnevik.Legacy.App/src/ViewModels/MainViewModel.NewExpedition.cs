@@ -420,7 +420,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The Milestones where the pair meets, one line each.
     /// </summary>
     public IReadOnlyList<string> CrossingMilestones
-        => Crossing?.Milestones.Select(m => CrossingRules.Milestone(m.Day, m.Text)).ToList() ?? new();
+        => Crossing?.Milestones.Select(m => CrossingRules.Milestone(m.Year, m.Text)).ToList() ?? new();
 
     public bool CrossingHasMilestones => CrossingMilestones.Count > 0;
 
