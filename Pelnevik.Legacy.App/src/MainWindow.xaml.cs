@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var word = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        var ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         var plain = Keyboard.Modifiers == ModifierKeys.None;
         // Photo steps need no modifiers and one-at-a-time mode. Undo is U, or Ctrl with Z, in
         // either mode.
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             Key.T when plain && model.OneAtATime => model.TellAboutItCommand,
             Key.S when plain && model.OneAtATime => model.SkipPhotoCommand,
             Key.U when plain => model.UndoCommand,
-            Key.Z when word => model.UndoCommand,
+            Key.Z when ctrl => model.UndoCommand,
             _ => null,
         };
 
@@ -165,15 +165,15 @@ public partial class MainWindow : Window
 
         // The letter and search keys take no modifier at all, not even Shift.
         if (Keyboard.Modifiers != ModifierKeys.None) return;
-        ICommand? to = e.Key switch {
+        ICommand? command = e.Key switch {
             Key.K => model.ShowKnotCommand,
             Key.O => model.ShowPlacesCommand,
             Key.Divide or Key.OemQuestion => model.OpenSearchCommand,
             _ => null
         };
 
-        if (to is null) return;
-        if (to.CanExecute(null)) to.Execute(null);
+        if (command is null) return;
+        if (command.CanExecute(null)) command.Execute(null);
         e.Handled = true;
     }
 

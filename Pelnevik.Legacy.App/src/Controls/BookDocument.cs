@@ -33,8 +33,8 @@ public static class BookDocument
         // 816 by 1056 at 96 DPI is a US Letter page; padding of 72 leaves a 0.75 inch margin.
         var doc = new FlowDocument
         {
-            PageWidth = 816, PageHeight = 1056, PagePadding = new Thickness(72),
-            ColumnWidth = 816, FontFamily = serif, FontSize = 15, LineHeight = 22,
+            PageWidth = JournalDocument.LetterWidth, PageHeight = JournalDocument.LetterHeight, PagePadding = new Thickness(JournalDocument.Margin),
+            ColumnWidth = JournalDocument.LetterWidth, FontFamily = serif, FontSize = 15, LineHeight = 22,
             Foreground = Ink, Background = Paper, IsHyphenationEnabled = false, TextAlignment = TextAlignment.Left,
         };
         // A "break" block makes no paragraph of its own: it only puts the next paragraph on a new

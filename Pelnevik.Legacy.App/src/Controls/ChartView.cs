@@ -436,7 +436,7 @@ public sealed class ChartView : FrameworkElement
             return;
         }
 
-        if (((_hasCamera) == false)) Refit();
+        if (!_hasCamera) Refit();
 
         var cam = _camera;
 
@@ -595,10 +595,10 @@ public sealed class ChartView : FrameworkElement
             if (!focus && !anyLit && _places.Count > 40) continue;
 
             var pt = at[place.Place.Id];
-            var atType = path.Contains(place) && place.Place.Year is { } y
+            var yearSuffix = path.Contains(place) && place.Place.Year is { } y
                 ? $"  {y}"
                 : "";
-            var name = new FormattedText(place.Place.Name + atType, CultureInfo.CurrentUICulture,
+            var name = new FormattedText(place.Place.Name + yearSuffix, CultureInfo.CurrentUICulture,
                                          FlowDirection.LeftToRight, Face, 13,
                                          new SolidColorBrush(A(Ivory, (int)(255 * Math.Max(0.4, dim)))),
                                          dpi);
@@ -856,9 +856,9 @@ public sealed class ChartView : FrameworkElement
         dc.DrawLine(pen, new Point(right, y - 4), new Point(right, y + 4));
 
         // Kilometres to miles; under 10 mi one decimal is shown.
-        var leagues = km * 0.621371;
+        var miles = km * 0.621371;
         var text = km.ToString("0.##", CultureInfo.InvariantCulture) + " km (" +
-                   leagues.ToString(leagues < 10 ? "0.#" : "0", CultureInfo.InvariantCulture) + " mi)";
+                   miles.ToString(miles < 10 ? "0.#" : "0", CultureInfo.InvariantCulture) + " mi)";
 
         Text(dc, text, new Point(right, y + 6), 11, Rope, 0.8, dpi, Small, right: true);
     }

@@ -560,10 +560,10 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
         item.TitleBox = Rect.Empty;
         for (var k = 0; k < lines.Count; k++)
         {
-            var x = lines[k].Width * most / Base;
+            var lineWidth = lines[k].Width * most / Base;
             // The line is kept at least 8 from either edge; when it is wider than the control, it
             // starts at 8.
-            var left = Math.Clamp(cx - x / 2, 8, Math.Max(8, ActualWidth - x - 8));
+            var left = Math.Clamp(cx - lineWidth / 2, 8, Math.Max(8, ActualWidth - lineWidth - 8));
             item.TitleBox.Union(Write(dc, lines[k], left, first + k * step, most, Brush(InkColour, brightness * (0.82 + 0.18 * alpha))));
         }
         var care = Measure(CareName(e.Care).ToUpperInvariant(), Face.Care);
@@ -629,13 +629,13 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
             // The featured star is the first named place, or failing that the first named star; -1
             // means none.
             var place = item.Named.Where(k => e.Stars[k].Kind == "place").DefaultIfEmpty(-1).First();
-            var someone = item.Named.FirstOrDefault(-1);
+            var firstNamed = item.Named.FirstOrDefault(-1);
             for (var n = 0; n < count && n < order.Count; n++)
             {
                 var s = order[n];
                 var star = e.Stars[s];
-                var featured = s == place || (place < 0 && s == someone);
-                var q = star.Kind switch
+                var featured = s == place || (place < 0 && s == firstNamed);
+                var face = star.Kind switch
                 {
                     "place" => Face.Place,
                     "theme" or "thread" => Face.Italic,
@@ -645,12 +645,12 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
                 // Once open, size grows with the weight's logarithm: a weight of 7 gives 11 + 2.6
                 // × 3 = 18.8, then up to 10% more.
                 var size = goes > 0.45 ? Math.Clamp(11 + 2.6 * Math.Log2(1 + star.Weight), 11, 21) * (1 + 0.10 * goes) :
-                    featured ? 17.0 : s == someone ? 15.0 : n < 4 ? 12.5 : 11.0;
+                    featured ? 17.0 : s == firstNamed ? 15.0 : n < 4 ? 12.5 : 11.0;
                 if (star.Kind == "thread")
                 {
                     size = Math.Min(size, 12.5);
                 }
-                var words = Measure(label, q);
+                var words = Measure(label, face);
                 var wordsW = words.Width * size / Base;
                 var wordsH = words.Height * size / Base;
                 var lx = pts[s].X + 6 + 1.5 * goes;
@@ -676,13 +676,13 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
 
         // On hover, while not open: its facts below it, and what it is about
         // (or the kept note where its sources cannot be seen).
-        var bry = item.Hover * (1 - goes) * brightness;
-        if (bry > 0.02)
+        var hoverBrightness = item.Hover * (1 - goes) * brightness;
+        if (hoverBrightness > 0.02)
         {
             var justBelow = cy + dot + 14;
             var facts = Measure(e.Facts, Face.Label);
             var factsW = facts.Width * 12.5 / Base;
-            Write(dc, facts, cx - factsW / 2, justBelow, 12.5, Brush(InkSoftColour, bry));
+            Write(dc, facts, cx - factsW / 2, justBelow, 12.5, Brush(InkSoftColour, hoverBrightness));
             // A hidden expedition shows the kept note in place of its about text, and about text
             // longer than 110 characters is cut to 109 with an ellipsis.
             var saying = (e.Sees ? Clip(e.About, 110) : KeptNote);
@@ -690,7 +690,7 @@ public sealed partial class ExpeditionSkyView : FrameworkElement
             {
                 var words = Measure(saying, Face.Italic);
                 var wordsW = words.Width * 12.0 / Base;
-                Write(dc, words, cx - wordsW / 2, justBelow + 18, 12, Brush(InkFaintColour, bry));
+                Write(dc, words, cx - wordsW / 2, justBelow + 18, 12, Brush(InkFaintColour, hoverBrightness));
             }
         }
 

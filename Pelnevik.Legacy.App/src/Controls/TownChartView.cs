@@ -163,8 +163,8 @@ public sealed class TownChartView : FrameworkElement
         var c = new Point(px, py);
         // The glow radius is six kilometres in pixels, held between 10 and 60. At 3 px/km that
         // gives 18 px, and at 0.5 px/km it is clamped up to 10.
-        var width = Math.Clamp(6 * cam.PixelsPerKm(t.Latitude), 10, 60);
-        dc.DrawEllipse(new RadialGradientBrush(A(Sea, 110), A(Sea, 0)), null, c, width, width);
+        var glowRadius = Math.Clamp(6 * cam.PixelsPerKm(t.Latitude), 10, 60);
+        dc.DrawEllipse(new RadialGradientBrush(A(Sea, 110), A(Sea, 0)), null, c, glowRadius, glowRadius);
         dc.DrawEllipse(new SolidColorBrush(A(Sea, 230)), null, c, 2.4, 2.4);
         Text(dc, t.Short, new Point(px + 10, py - 9), 14, Ivory, 1, dpi, Face);
         // Credit where the ground came from: the published line-work, present.

@@ -183,7 +183,7 @@ public sealed record SourceItem(LocalSource Source)
 {
     /// <summary>Microsoft mailboxes and calendars: not a folder on this computer,
     /// so no file path is shown for them.</summary>
-    public bool IsOutlook => Source.Kind == "microsoft365";
+    public bool IsOutlook => Source.Kind == LocalSourceKinds.Microsoft365;
 
     public string Name => Source.Name;
     /// <summary>

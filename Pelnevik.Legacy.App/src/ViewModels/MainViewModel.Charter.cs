@@ -187,7 +187,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasHolderPage => HolderPage is not null;
     public bool IsPersonOpen => HolderPage?.Kind == "person";
-    public bool IsPlaceOpen => HolderPage?.Kind == MapPlaces;
+    public bool IsPlaceOpen => HolderPage?.Kind == "place";
     /// <summary>
     /// A holder counts as selected if the id matches a person or place in either the journey or the
     /// life; a missing journey counts as no match.

@@ -263,8 +263,8 @@ public sealed partial class MainViewModel : ObservableObject
     public string SharedSentHeading => "What you added to others' threads";
 
     public bool IsChartsList => ChartsShow == ChartsMode;
-    public bool IsJourneyList => ChartsShow is ChartsMode or "under-way" or GatheringMode;
-    public bool IsUnderWay => ChartsShow == "under-way";
+    public bool IsJourneyList => ChartsShow is ChartsMode or UnderWayMode or GatheringMode;
+    public bool IsUnderWay => ChartsShow == UnderWayMode;
     public bool IsGathering => ChartsShow == GatheringMode;
     public bool IsWorldsAll => ChartsShow == WorldsMode && WorldsKey is null;
     public bool IsWorldPage => ChartsShow == WorldsMode && WorldsKey is not null;
@@ -283,7 +283,7 @@ public sealed partial class MainViewModel : ObservableObject
     // and setting it shows that list.
     public bool IsWorldsShown { get => Panel == Panel.Charts && ChartsShow == WorldsMode; set { ShowWorlds(null); OnPropertyChanged(nameof(IsWorldsShown)); } }
     public bool IsChartedShown { get => Panel == Panel.Charts && ChartsShow == ChartsMode; set { ShowCharted(); OnPropertyChanged(nameof(IsChartedShown)); } }
-    public bool IsExpeditionsShown { get => Panel == Panel.Charts && ChartsShow is "under-way" or GatheringMode; set { ShowUnderWay(); OnPropertyChanged(nameof(IsExpeditionsShown)); } }
+    public bool IsExpeditionsShown { get => Panel == Panel.Charts && ChartsShow is UnderWayMode or GatheringMode; set { ShowUnderWay(); OnPropertyChanged(nameof(IsExpeditionsShown)); } }
 
     // Tells the view that every explore flag may have changed.
     private void ExploreChanged() { foreach (var f in ExploreFlags) OnPropertyChanged(f); }
@@ -304,7 +304,7 @@ public sealed partial class MainViewModel : ObservableObject
     public string ChartsBack => ChartsShow switch
     {
         ChartsMode => "Back to the charts",
-        "under-way" => "Back to Expeditions under way",
+        UnderWayMode => "Back to Expeditions under way",
         GatheringMode => "Back to Expeditions gathering support",
         MapMode => MapBack,
         _ => "Back to " + (Pelnevik.Domain.Worlds.Of(WorldsKey) is { } w ? w.Name : "the seven Worlds"),
@@ -314,7 +314,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Charted clears every filter first, so it always opens on the whole list.
     /// </summary>
     [RelayCommand] private void ShowCharted() { ChartsWorld = null; ChartsSeeking = ChartsPublished = false; ShowCharts(ChartsMode); }
-    [RelayCommand] private void ShowUnderWay() => ShowCharts("under-way");
+    [RelayCommand] private void ShowUnderWay() => ShowCharts(UnderWayMode);
     [RelayCommand] private void ShowGathering() => ShowCharts(GatheringMode);
     /// <summary>
     /// An unknown key gives null, which opens the list of all Worlds.
@@ -429,7 +429,7 @@ public sealed partial class MainViewModel : ObservableObject
                 : "Nothing is charted here yet.";
             // Exactly 200 cards is taken as the list having been cut to the newest, and a note
             // says so.
-            ChartsFull = shown.Count == 200 ? Pelnevik.Domain.ExploreLists.NewestShown(200) : "";
+            ChartsFull = shown.Count == Pelnevik.Domain.ExploreLists.ChartsShown ? Pelnevik.Domain.ExploreLists.NewestShown(Pelnevik.Domain.ExploreLists.ChartsShown) : "";
             var every = world is null && !ChartsSeeking && !ChartsPublished;
             ChartFilters = new[] {
                 new ChartFilter("all", "All", every),
@@ -453,7 +453,7 @@ public sealed partial class MainViewModel : ObservableObject
             ? "No Expedition is gathering support yet."
             : "No Expedition is under way yet. One is under way once someone begins it.";
         // Expedition lists are held to 100, so exactly 100 shows the same newest-only note.
-        ChartsFull = asked.Count == 100 ? Pelnevik.Domain.ExploreLists.NewestShown(100) : "";
+        ChartsFull = asked.Count == Pelnevik.Domain.ExploreLists.BrowseShown ? Pelnevik.Domain.ExploreLists.NewestShown(Pelnevik.Domain.ExploreLists.BrowseShown) : "";
     }
 
     // Fills one journey's page from the copy of the charts: its heading, facts,

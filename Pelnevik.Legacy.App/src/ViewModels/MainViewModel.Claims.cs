@@ -73,8 +73,8 @@ public sealed partial class MainViewModel : ObservableObject
         // Without charts or an open journey there is nothing to apply to, so the waiting message
         // is shown and no change is made.
         if (Charts is not { } c || ChartJourney is not { } j) { BuildSaid = LifeArrives; return false; }
-        var At = DateTimeOffset.UtcNow;
-        var change = new LegacyChange(Guid.NewGuid(), kind, At,
+        var now = DateTimeOffset.UtcNow;
+        var change = new LegacyChange(Guid.NewGuid(), kind, now,
             j.Id, null, edit, null, null
         );
         // The change is applied locally first; only a change that applies is queued, so a rejected
@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void LightJourney()
     {
         // A key that is not a whole number sends no count rather than zero.
-        var n = int.TryParse(JourneyLightCountKey, out var i) ? (int?)i : (int?)null;
+        var n = int.TryParse(JourneyLightCountKey, out var i) ? (int?)i : null;
         var note = JourneyLightNote;
         var anonymous = JourneyLightAnonymous;
         // The note and the anonymous choice are cleared only when the change went through, so a
@@ -154,11 +154,11 @@ public sealed partial class MainViewModel : ObservableObject
     public string ClaimsYoursHeading => "Your claims";
 
     // The longest a typed claim may run.
-    public int ClaimTextMax  => 600;
-    public int ClaimTitleMax => 200;
-    public int ClaimUrlMax   => 500;
-    public int ClaimWhereMax => 200;
-    public int ClaimNoteMax  => 300;
+    public int ClaimTextMax  => ClaimRules.TextMax;
+    public int ClaimTitleMax => ClaimRules.TitleMax;
+    public int ClaimUrlMax   => ClaimRules.UrlMax;
+    public int ClaimWhereMax => ClaimRules.LocatorMax;
+    public int ClaimNoteMax  => ClaimRules.NoteMax;
 
     public bool ClaimsHasWaiting => ClaimsWaiting.Count > 0;
     public bool ClaimsHasMine => ClaimsPart.Mine.Count > 0;
@@ -220,15 +220,15 @@ public sealed partial class MainViewModel : ObservableObject
         // nothing is changed.
         if (_care is not { } care || ChartJourney is not { } j) { BuildSaid = LifeArrives; return false; }
 
-        var say = DateTimeOffset.UtcNow;
+        var now = DateTimeOffset.UtcNow;
         // Saving a claim keeps its id, so citing it later finds the right one.
-        var change = new LegacyChange(Guid.NewGuid(), kind, say, j.Id, null, edit, null, null);
+        var change = new LegacyChange(Guid.NewGuid(), kind, now, j.Id, null, edit, null, null);
         // A new claim or citation takes the change's own id, so the queued change and the record
         // it creates share one id and a later citation can point at the claim before any sync.
         if (kind == "claim") change = change with { Edit = edit with { Claim = change.Id } };
         if (kind == "cite") change = change with { Edit = edit with { Citation = change.Id } };
 
-        var done = LocalClaims.Apply(care, change, MyName, say);
+        var done = LocalClaims.Apply(care, change, MyName, now);
         BuildSaid = done.Ok && Offline ? done.Said + " Kept on this PC until the next sync." : done.Said;
         if (!done.Ok) return false;
 

@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : ObservableObject
         JourneyHolds.Clear();
         var kinds = new (string Kind, string Name)[]
         {
-            (MapPlaces, "Places"), ("person", "People"),
+            ("place", "Places"), ("person", "People"),
             ("time", "Years"), ("theme", "Themes"),
             ("thing", "What else keeps returning"),
         };
@@ -331,14 +331,14 @@ public sealed partial class MainViewModel : ObservableObject
         var item = Guid.NewGuid();
         // A blank title falls back to the file name reported by the check.
         var title = string.IsNullOrWhiteSpace(LinkTitle) ? read.FileName : LinkTitle.Trim();
-        var life = ChangeLife(Change("link-file", new LegacyEdit(
+        var done = ChangeLife(Change("link-file", new LegacyEdit(
             Thread: LinkThread.Id, New: item, Kind: FileSources.KindOf(read.ContentType),
             Title: title, Url: read.Link.Source, Linked: linked)));
-        if (!life.Ok) { FilesSaid = life.Said; return; }
+        if (!done.Ok) { FilesSaid = done.Said; return; }
         // Whether a preservation copy is queued depends on this exact wording from ChangeLife. If
         // that message text changes anywhere, downloads are no longer queued, but they are not
         // deleted either.
-        if (life.Said == "Linked. The file stays where it is, and Pelnevik keeps a preservation copy."
+        if (done.Said == "Linked. The file stays where it is, and Pelnevik keeps a preservation copy."
             && read.Kept is { } kept)
         {
             // Pending copies are keyed by the new artifact id and hold the downloaded path and
@@ -349,11 +349,11 @@ public sealed partial class MainViewModel : ObservableObject
             if (ReadFacts(kept, read.ContentType) is { } facts)
                 KeepFacts(item, facts);
         }
-        else if (life.Said == "That file is already linked in your Journey. It is in this thread now too.")
+        else if (done.Said == "That file is already linked in your Journey. It is in this thread now too.")
             PublicReadCheck.TryDelete(read.Kept);
         LinkRead = null;
         // The offline note is added only after a successful edit.
-        FilesSaid = life.Ok && Offline ? $"{life.Said} Kept on this PC until the next sync." : life.Said;
+        FilesSaid = done.Ok && Offline ? $"{done.Said} Kept on this PC until the next sync." : done.Said;
         LinkProvider = null;
         LinkUrl = LinkTitle = LinkFound = LinkWhy = "";
         RefreshFiles();

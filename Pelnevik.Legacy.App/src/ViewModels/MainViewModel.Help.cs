@@ -27,9 +27,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     // The reader's own responsibility request on this build, if any.
     LegacyMyRequest MyRequestHere =>
-        ChartJourney is not { } j || _care is not { } b
+        ChartJourney is not { } j || _care is not { } care
             ? null
-            : b.Requests?.FirstOrDefault(r => r.Journey == j.Id);
+            : care.Requests?.FirstOrDefault(r => r.Journey == j.Id);
 
     // A request of yours to act on.
     public bool HelpAsked => MyRequestHere is { Offer: false };
@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject
         ? HelpRules.YouOffered(o.Role, o.At.ToLocalTime()) : null;
     public string HelpTakeBack => "Take it back";
 
-    // == Offering to help build this journey (journaworld-77): anyone can,
+    // == Offering to help build this journey: anyone can,
     //    a responsibility is asked for and answered.
     public bool HelpCanOffer => HelpPart && MyRequestHere is null;
     public string HelpAnyone =>
@@ -113,7 +113,7 @@ public sealed partial class MainViewModel : ObservableObject
         "What is wrong, and what is right, with where you know it from";
     public string EvidenceRecordIt => HelpRules.RecordIt(LeadModerates);
 
-    public int EvidenceTextMax => 1000;
+    public int EvidenceTextMax => HelpRules.TextMax;
 
     // The suggestions this reader has sent, with how each one went.
     public string HelpYoursHeading => "Your suggestions";
@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : ObservableObject
     public bool HelpHasAsked => HelpAskedOfYou.Count > 0;
 
     // Suggestions and offers to help waiting on journeys this reader holds
-    // (journaworld-69), with their arrivals.
+    // with their arrivals.
     public string HelpReviewHeading => "Waiting for your review";
     public string HelpReviewSays =>
         "Journeys you look after, where suggestions or offers to help wait for an answer.";
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             nameof(HelpPart), nameof(HelpAsked), nameof(HelpAskedSays), nameof(HelpAskedNote),
             nameof(HelpAskedDoes), nameof(HelpOffered), nameof(HelpOfferedSays),
-            // == Offering to help build this journey (journaworld-77).
+            // == Offering to help build this journey.
             nameof(HelpCanOffer), nameof(HelpRoles),
             nameof(EvidencePart), nameof(EvidenceHeading), nameof(EvidenceSays),
             nameof(EvidenceArtifacts), nameof(EvidenceHasArtifacts), nameof(EvidenceArtifactLabel),

@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The third argument is left empty for this offer.
     /// </summary>
     private static readonly SourceOffer OutlookOffer = new(
-        "microsoft365",
+        Local.LocalSourceKinds.Microsoft365,
         "Outlook mail and calendar (Microsoft 365)",
         "",
         "Who wrote to you and when, and the days set aside in your calendar: read from Microsoft by this PC, never sent to pelnevik.example.");
@@ -49,13 +49,12 @@ public sealed partial class MainViewModel : ObservableObject
     {
         return c.Id == ChartJourney.Id;
     }
-    private WorldChoice ToWorldChoice(string k)
+    private WorldChoice ToWorldChoice(string key)
     {
-        var s = k;
         // Falls back to the key with its first letter upper-cased, so "north" becomes "North"; an
         // empty key throws.
-        return new(s, Journey?.Worlds.FirstOrDefault(w => w.Key == k)?.Name
-                      ?? char.ToUpperInvariant(k[0]) + k[1..]);
+        return new(key, Journey?.Worlds.FirstOrDefault(w => w.Key == key)?.Name
+                      ?? char.ToUpperInvariant(key[0]) + key[1..]);
     }
     private void OnRevealTick(object? sender, EventArgs e)
     {

@@ -26,23 +26,23 @@ public sealed partial class MainViewModel : ObservableObject
     private void Arrange(LegacyArrangement? arrangement)
     {
         if (arrangement is null) return;
-        var change = ChangeLife(new LegacyChange(
+        var done = ChangeLife(new LegacyChange(
             Guid.NewGuid(), "arrange", DateTimeOffset.UtcNow, null, null, null, null, arrangement));
         // When offline, the website still shows the old arrangement until the next sync, so a
         // success says that instead of the usual message.
-        ArrangeStatus = change.Ok && Offline
+        ArrangeStatus = done.Ok && Offline
             ? "Kept on this PC. The website shows it as it was until the next sync with stories.example."
-            : change.Said;
+            : done.Said;
     }
 
     [RelayCommand]
     private void Unarrange()
     {
-        var change = ChangeLife(new LegacyChange(
+        var done = ChangeLife(new LegacyChange(
             Guid.NewGuid(), "unarrange", DateTimeOffset.UtcNow, null, null, null, null, null));
-        ArrangeStatus = change.Ok && Offline
-            ? change.Said + " The website shows it as it was until the next sync with stories.example."
-            : change.Said;
+        ArrangeStatus = done.Ok && Offline
+            ? done.Said + " The website shows it as it was until the next sync with stories.example."
+            : done.Said;
     }
 
     public bool IsLanternsOpen
@@ -115,12 +115,10 @@ public sealed partial class MainViewModel : ObservableObject
         LanternsReceived = log.Received.Select(r =>
         {
             var said = LanternRules.ReceivedLine(r.From, r.Lanterns, r.ThreadName, r.Expedition);
-            var note = r.Note;
-            var at = r.At;
             // The thread link is kept only when the thread exists in the local life, so an entry
             // never points at a thread this PC cannot open.
             var thread = _life.Threads.Any(t => t.Id == r.Thread) ? (Guid?)r.Thread : null;
-            return new LanternEntry(said, note, at, null, thread);
+            return new LanternEntry(said, r.Note, r.At, null, thread);
         }).ToList();
         // Only lanterns given outside an expedition, for a thread that is one of the shared pages,
         // get a page link. Lanterns given on a journey never link to a page.
@@ -128,12 +126,10 @@ public sealed partial class MainViewModel : ObservableObject
         LanternsGiven = log.Given.Select(g =>
         {
             var said = LanternRules.GivenLine(g.Lanterns, g.ThreadName, g.Owner, g.Expedition, g.At.ToLocalTime());
-            var note = g.Note;
-            var at = g.At;
             var since = LanternRules.Since(g.Impact);
             var page = g.Expedition is null && pages.Contains(g.Thread)
                 ? (Guid?)g.Thread : null;
-            return new LanternEntry(said, note, at, since, null, page);
+            return new LanternEntry(said, g.Note, g.At, since, null, page);
         }).ToList();
         LanternsFound = log.Found.Select(f => new LanternEntry(f.What, null, f.At)).ToList();
         LanternsGifts = log.Gifts.Select(g => new LanternEntry(g.Said, null, g.At)).ToList();
@@ -273,7 +269,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string DirectionSave => "Save it";
 
-    public int DirectionMax => 600;
+    public int DirectionMax => LeadRules.DirectionMax;
 
     public string LeadReviewHeading => "Waiting for you";
 
@@ -337,7 +333,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string LeadTakeBack => "Take it back";
 
-    public int LeadNoteMax => 300;
+    public int LeadNoteMax => LeadRules.NoteMax;
 
     public IReadOnlyList<LeadInvitationItem> LeadInvitations => Lead?.Invitations.Select(i =>
         new LeadInvitationItem(i.Request, LeadRules.Invited(i.Person, i.AskedBy, i.Role, i.At.ToLocalTime()), i.Mine)).ToList() ?? [];

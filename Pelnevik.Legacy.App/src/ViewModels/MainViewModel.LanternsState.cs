@@ -73,7 +73,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] string lightNotNow;
 
     /// <summary>
-    /// Law 7 &amp; 8 (M13). When Arrange has observed the holder, Lead can say where this holder is and what its peers want, having promised nothing.
+    /// When Arrange has observed the holder, Lead can say where this holder is and what its peers want, having promised nothing.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(LeadDirects))]

@@ -27,7 +27,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The new id is only a fallback: if the Journey already holds a same-named entry, that one
         // is opened instead.
         var r = ChangeLife(Change(
-            place ? MapPlaces : "person",
+            place ? "place" : "person",
             new(New: id, Name: NewName, Detail: NewDetail, Gone: NewGone)));
         // A failed change shows its message in the list and stops here, so the typed name, detail
         // and Gone flag stay for another try.
@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Reads one Holder's page: a place's, or else a person's.</summary>
-    private LegacyHolderPage? HolderPageOf(Guid id, string kind) => kind == MapPlaces
+    private LegacyHolderPage? HolderPageOf(Guid id, string kind) => kind == "place"
         ? LifePages.Place(_life, id)
         : LifePages.Person(_life, id);
 
@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // With no Journey loaded nothing is opened and nothing is notified.
         if (Journey is null) return;
-        var kind = IsPlace(id) ? MapPlaces : "person";
+        var kind = IsPlace(id) ? "place" : "person";
         OnPropertyChanged("HasHolderSelected");
         OnPropertyChanged("CanvasRight");
         OnPropertyChanged("HasPageSelected");
@@ -70,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject
         // A missing page means either the entry was removed or the life data has not arrived yet;
         // _lifeKnown tells the two apart.
         if (HolderPage is null) HolderNotHere = _lifeKnown
-            ? (kind == MapPlaces ? "That place is not in your Journey any more." : "That person is not in your Journey any more.")
+            ? (kind == "place" ? "That place is not in your Journey any more." : "That person is not in your Journey any more.")
             : LifeArrives;
         // Photos are refreshed even when the page is missing, which clears the previous Holder's
         // photos.
@@ -140,7 +140,7 @@ public sealed partial class MainViewModel : ObservableObject
         var thread = Guid.TryParse(HolderThread, out var t) ? (Guid?)t : null;
         // A place's note is written as "gather-at" and carries no thread; only a person's
         // "gather-about" takes the chosen thread.
-        var r = ChangeHolder(p => p.Kind == MapPlaces
+        var r = ChangeHolder(p => p.Kind == "place"
             ? Change("gather-at", new(Place: p.Id, New: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen))
             : Change("gather-about", new(Thread: thread, Person: p.Id, New: Guid.NewGuid(), Kind: HolderKind, Title: HolderTitle, Body: HolderBody, When: HolderWhen)));
         if (r is not null && r.Ok)
@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Makes the open person or place a thread of its own, as its page offers.</summary>
     [RelayCommand]
     private void MakeHolderThread() =>
-        ChangeHolder(p => p.Kind == MapPlaces
+        ChangeHolder(p => p.Kind == "place"
             ? Change("holder-thread", new(Place: p.Id, New: Guid.NewGuid(), Name: p.Name))
             : Change("holder-thread", new(Person: p.Id, New: Guid.NewGuid(), Name: p.Name)));
 
@@ -224,11 +224,11 @@ public sealed partial class MainViewModel : ObservableObject
         if (Journey is null) return;
         // An id not found among the Journey's people or places gives no filed photos; local files
         // for the id are still shown.
-        var day = kind == "person"
+        var filed = kind == "person"
             ? Journey.People.FirstOrDefault(p => p.Id == id) is { } pp ? Legacy.Holders.HolderPhotos.Of(pp, _files) : Array.Empty<IndexedFile>()
             : Journey.Places.FirstOrDefault(p => p.Id == id) is { } pl ? Legacy.Holders.HolderPhotos.At(pl, _files) : Array.Empty<IndexedFile>();
         var near = _local.TryGetValue(id, out var ls) ? ls : Array.Empty<IndexedFile>();
-        foreach (var f in Legacy.Holders.HolderPhotos.With(day, near))
+        foreach (var f in Legacy.Holders.HolderPhotos.With(filed, near))
             HolderPhotos.Add(FileItem(f.Path, f));
     }
 

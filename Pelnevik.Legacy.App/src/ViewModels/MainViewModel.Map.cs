@@ -27,13 +27,13 @@ public sealed partial class MainViewModel : ObservableObject
     // count 30, Photos 10–29 are added, which is 20 items. A count at or below the current number
     // adds nothing.
     int already = TablePhotos.Count;
-    List<TablePhotoItem> bought = t.Moment.Photos
+    List<TablePhotoItem> added = t.Moment.Photos
       .Skip(already).Take(count - already)
       .Select(p => new TablePhotoItem(p))
       .ToList();
     // Each item must show its kept or skipped state before it is added, so the view never shows a
     // new Photo without its choice.
-    foreach (TablePhotoItem item in bought)
+    foreach (TablePhotoItem item in added)
     {
       item.Stand(choices);
       TablePhotos.Add(item);
@@ -44,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
     HasMoreOnTable = t.Moment.Photos.Count > TablePhotos.Count;
     RefreshTableCaptions();
     // Thumbnails load only for the items just added. Earlier items already have their images.
-    LoadThumbs(bought, p => p.Path, (p, image) => p.Image = image, 240);
+    LoadThumbs(added, p => p.Path, (p, image) => p.Image = image, 240);
   }
 
   [RelayCommand]
@@ -351,7 +351,7 @@ public sealed partial class MainViewModel : ObservableObject
       return;
     }
 
-    if (target == "under-way")
+    if (target == MapUnderWay)
     {
       ShowUnderWay();
       return;

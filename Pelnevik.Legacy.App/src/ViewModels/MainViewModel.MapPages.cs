@@ -38,8 +38,8 @@ public sealed partial class MainViewModel : ObservableObject {
         var movement = MapLists.Active(load.journeys, load.of, DateTimeOffset.UtcNow);
         load.sections.Add(new MapSection("active", "Active now",
             new MapCardsBody(movement.Select(j => ToMapCard(j, true)).ToList())) { Empty =
-            movement.Count == 0 ? MapRules.NoneActive(30) : null, More = movement.Count == 0
-                ? new("Every Expedition under way", null, "under-way") : null });
+            movement.Count == 0 ? MapRules.NoneActive(MapLists.ActiveDays) : null, More = movement.Count == 0
+                ? new("Every Expedition under way", null, MapUnderWay) : null });
         load.sections.Add(new MapSection("worth", "Worth starting",
             new MapSuggestionsBody(MapLists.WorthStarting(load.shown, LocalCharts.Said).Select(s => ToMapSuggestion(s, true)).ToList())) {
             Lead = "Subjects nobody has begun yet. The ones most people would join come first." });
@@ -185,11 +185,11 @@ public sealed partial class MainViewModel : ObservableObject {
         var rows = new List<MapFilterRow>();
         // Each row starts with an "any" choice, selected when that axis is unset; place matching
         // ignores case, like place grouping.
-        if (places && listing.Places.Count > 0) rows.Add(new("Place", [new("place:", "Anywhere", filter.Place is null),
+        if (places && listing.Places.Count > 0) rows.Add(new("Place", [new(MapPlace, "Anywhere", filter.Place is null),
             .. listing.Places.Select(p => new ChartFilter(MapPlace + p, p, string.Equals(filter.Place, p, StringComparison.OrdinalIgnoreCase)))]));
-        if (eras && listing.Eras.Count > 0) rows.Add(new("Era", [new("era:", "Any time", filter.Era is null),
+        if (eras && listing.Eras.Count > 0) rows.Add(new("Era", [new(MapEra, "Any time", filter.Era is null),
             .. listing.Eras.Select(e => new ChartFilter(MapEra + e.Key, e.Name, filter.Era == e.Key))]));
-        if (types && listing.Types.Count > 0) rows.Add(new("Kind of Expedition", [new("type:", "Any kind", filter.Type is null),
+        if (types && listing.Types.Count > 0) rows.Add(new("Kind of Expedition", [new(MapType, "Any kind", filter.Type is null),
             .. listing.Types.Select(t => new ChartFilter(MapType + t.Key, t.Name, filter.Type == t.Key))]));
         // The order row always appears, even on an empty listing, with "Most active first" as the
         // default.

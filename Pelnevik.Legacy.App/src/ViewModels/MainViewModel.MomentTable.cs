@@ -90,8 +90,8 @@ public sealed partial class MainViewModel : ObservableObject
             _chartsSynced = Pelnevik.Legacy.Journey.LocalCharts.Merge(charts, _chartsSynced);
             _store.SaveCharts(_chartsSynced);
             var affectsNow = payload.LanternLog != null;
-            var (now, adjustedLog) = Pelnevik.Legacy.Journey.LocalCharts.Rebase(_chartsSynced, LanternLog, waiting.Select(w => (w.Change, w.CreatedAt)), MyName, affectsNow);
-            Charts = now;
+            var (rebasedCharts, adjustedLog) = Pelnevik.Legacy.Journey.LocalCharts.Rebase(_chartsSynced, LanternLog, waiting.Select(w => (w.Change, w.CreatedAt)), MyName, affectsNow);
+            Charts = rebasedCharts;
             // The log is replaced and saved again only when the charts rebase returned a different
             // object, which saves a needless write.
             if (affectsNow && adjustedLog is { } downLog && !ReferenceEquals(downLog, LanternLog))
@@ -100,18 +100,18 @@ public sealed partial class MainViewModel : ObservableObject
                 _store.SaveLanternLog(downLog);
             }
         }
-        if (payload.Shared is { } myList)
+        if (payload.Shared is { } shared)
         {
             // Like the charts: merge what came in, save that as synced, then show it with waiting
             // changes laid over.
-            _sharedSynced = Pelnevik.Legacy.Journey.LocalShared.Merge(myList, _sharedSynced);
+            _sharedSynced = Pelnevik.Legacy.Journey.LocalShared.Merge(shared, _sharedSynced);
             _store.SaveShared(_sharedSynced);
             Shared = Pelnevik.Legacy.Journey.LocalShared.Rebase(_sharedSynced, waiting.Select(w => (w.Change, w.CreatedAt)));
         }
-        if (payload.Settings is { } what)
+        if (payload.Settings is { } settings)
         {
-            _store.SaveSettings(what);
-            KeepSettings(what, waiting.Select(w => (w.Change, w.CreatedAt)));
+            _store.SaveSettings(settings);
+            KeepSettings(settings, waiting.Select(w => (w.Change, w.CreatedAt)));
         }
         else
         {
@@ -121,10 +121,10 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // A notice marked read on this device stays read here, even though this payload doesn't yet know about it.
         var read = waiting.Where(w => w.Change.Kind == "notice-seen").Select(w => w.Change.Edit?.Item).ToHashSet();
-        if (payload.Notices is { } them)
+        if (payload.Notices is { } notices)
         {
             // Every notice the payload brings is shown, but for those marked read here.
-            ShowNotices(them.Where(n => !read.Contains(n.Id)).ToList());
+            ShowNotices(notices.Where(n => !read.Contains(n.Id)).ToList());
         }
         // Only the journey is swapped in here; Care was already changed on the payload above.
         return payload with { Journey = journey };

@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Fields are reset only after the change succeeds, so a failed suggestion keeps what
             // was typed.
-            MapSuggestWhy = MapSuggestTitle = why = "";
+            MapSuggestWhy = MapSuggestTitle = "";
             // Returning to MapSuggestPatternsOnly keeps the pattern box ticked when only patterns
             // are allowed.
             MapSuggestPattern = MapSuggestPatternsOnly;

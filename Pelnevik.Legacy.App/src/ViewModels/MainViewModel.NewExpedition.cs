@@ -408,13 +408,13 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string CrossingBConnections => Crossing is { } v ? CrossingRules.ConnectionsOf(v.B.Name) : "";
 
-    public int CrossingTitleMax => 200;
+    public int CrossingTitleMax => CrossingRules.TitleMax;
 
-    public int CrossingWhenMax => TableAtATime;
+    public int CrossingWhenMax => CrossingRules.WhenMax;
 
-    public int CrossingBodyMax => 20000;
+    public int CrossingBodyMax => CrossingRules.BodyMax;
 
-    public int CrossingNoteMax => 400;
+    public int CrossingNoteMax => CrossingRules.NoteMax;
 
     /// <summary>
     /// The Milestones where the pair meets, one line each.

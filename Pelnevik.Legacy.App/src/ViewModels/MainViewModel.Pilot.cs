@@ -30,7 +30,7 @@ public sealed partial class MainViewModel : ObservableObject
       => Pilot is null ? new List<PilotLineItem>()
         : Pilot.Connections
           .Select((_, i) => PilotRules.Point(i, Pilot.Connections.Count))
-          .Select(p => new PilotLineItem(200, 150, p.X, p.Y))
+          .Select(p => new PilotLineItem(PilotRules.CenterX, PilotRules.CenterY, p.X, p.Y))
           .ToList();
 
     /// <summary>
@@ -42,22 +42,22 @@ public sealed partial class MainViewModel : ObservableObject
         : Pilot.Connections
           .Select((c, i) => (c, p: PilotRules.Point(i, Pilot.Connections.Count)))
           .Select(x => new PilotDotItem(x.c.Other, x.c.OtherName,
-            x.p.X - 7, x.p.Y - 7, x.p.X - 75, x.p.LabelY - 14))
+            x.p.X - PilotDotItem.Dot / 2, x.p.Y - PilotDotItem.Dot / 2, x.p.X - PilotDotItem.LabelWidth / 2, x.p.LabelY - 14))
           .ToList();
 
     /// <summary>
     /// The centre dot is 22 wide, so it is placed at 200 - 11 = 189 and 150 - 11 = 139.
     /// </summary>
-    public double PilotCenterLeft => 200 - (22.0 / 2);
+    public double PilotCenterLeft => PilotRules.CenterX - (22.0 / 2);
 
-    public double PilotCenterTop => 150 - (22.0 / 2);
+    public double PilotCenterTop => PilotRules.CenterY - (22.0 / 2);
 
-    public double PilotCenterLabelLeft => 200 - 120;
+    public double PilotCenterLabelLeft => PilotRules.CenterX - PilotDotItem.CenterLabelWidth / 2;
 
     /// <summary>
     /// The centre label sits 5 below the dot's bottom edge: 150 + 11 + 5 = 166.
     /// </summary>
-    public double PilotCenterLabelTop => 150 + (22.0 / 2) + 5;
+    public double PilotCenterLabelTop => PilotRules.CenterY + (22.0 / 2) + 5;
 
     public IReadOnlyList<string> PilotChains
       => Pilot?.Chains.Select(PilotRules.ChainLine).ToList() ?? new List<string>();
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
       foreach (var q in PilotQuestions) _navDrafts[q.Kind] = q.Draft;
       // Detects a switch to another thread before _pilotFor is overwritten, because the reset
       // steps below depend on it.
-      var thread = OpenThread != _pilotFor;
+      var threadChanged = OpenThread != _pilotFor;
       _pilotFor = OpenThread;
       // The navigator is built only in "pilot" mode. In any other mode Pilot is null and every
       // derived list below comes out empty.
@@ -137,11 +137,11 @@ public sealed partial class MainViewModel : ObservableObject
       // The chosen other thread is kept across a reload only if it is still offered and the open
       // thread has not changed. Otherwise the first choice is taken, which is the "new thread"
       // entry whenever a thread is open.
-      if (thread || PilotOther is not { } o || !PilotOthers.Contains(o))
+      if (threadChanged || PilotOther is not { } o || !PilotOthers.Contains(o))
         PilotOther = PilotOthers.FirstOrDefault();
       // Half-typed connection text is cleared only on a thread switch, so a reload of the same
       // thread keeps it.
-      if (thread)
+      if (threadChanged)
         PilotNote = PilotOtherName = PilotPassedText = "";
       // These properties are computed, so the view only re-reads them when they are raised by hand
       // here. A new derived Pilot property must be added to this list.

@@ -21,13 +21,13 @@ public sealed partial class MainViewModel : ObservableObject
         var pending = PendingCopies();
         var copies = 0;
 
-        foreach (var from in _life.Gathered.Where(a => a.IsLinked && !a.Preserved && a.Url is not null))
+        foreach (var artifact in _life.Gathered.Where(a => a.IsLinked && !a.Preserved && a.Url is not null))
         {
             // TryAdd keeps an existing entry, so a downloaded path already held for this artifact
             // is not replaced by one without a path.
-            pending.TryAdd(from.Id, new PendingCopy(Path: null, Url: from.Url!));
+            pending.TryAdd(artifact.Id, new PendingCopy(Path: null, Url: artifact.Url!));
 
-            var said = ChangeLife(Change("preserve-again", new LegacyEdit(Item: from.Id)));
+            var said = ChangeLife(Change("preserve-again", new LegacyEdit(Item: artifact.Id)));
             if (said.Ok)
             {
                 copies++;
@@ -145,14 +145,14 @@ public sealed partial class MainViewModel : ObservableObject
             path = read.Kept;
         }
 
-        var ask = await _preservation.WriteAsync(target, _client.Site, path, DateTimeOffset.UtcNow);
+        var written = await _preservation.WriteAsync(target, _client.Site, path, DateTimeOffset.UtcNow);
 
-        if (!ask.Ok)
+        if (!written.Ok)
         {
             // Kept for the next try.
             pending[target.Artifact] = copy with { Path = path };
             SavePending(pending);
-            return ask.Said;
+            return written.Said;
         }
 
         // The local copy is deleted only after a successful write; on failure it is kept for the
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         ChangeLife(Change("file-preserved", new LegacyEdit(Item: target.Artifact,
             Detail: target.Key)));
-        return ask.Said;
+        return written.Said;
     }
 
     // What the computer read out of a linked file is remembered the same way what was agreed is: per

@@ -140,8 +140,8 @@ public sealed partial class MainViewModel
         "Everyone can see a charted journey, its name and these words. If it is " +
         "already charted, you are taken to it.";
 
-    public int ProposeTitleMax => TableAtATime;
-    public int ProposeAboutMax => 1_000;
+    public int ProposeTitleMax => ExpeditionTitles.Max;
+    public int ProposeAboutMax => ExpeditionTitles.AboutMax;
     public string ProposeChartIt => "Chart it";
 
     // Opens the page, from a suggestion on Explore or from nothing. A pattern
@@ -282,7 +282,7 @@ public sealed partial class MainViewModel
     public string PublicationLightsHeading => "Publishing readiness";
     public string PublishBackSaid => PublishingWords.Way("founder");
     public string PublishSaveModel => "Save how contributions work";
-    public int PublishSummaryMax => 1_000;
+    public int PublishSummaryMax => ExpeditionTitles.AboutMax;
 
     // The contribution models: the charter words for them, over the ids the
     // server holds.

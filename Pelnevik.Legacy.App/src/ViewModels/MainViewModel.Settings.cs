@@ -293,14 +293,13 @@ public sealed partial class MainViewModel : ObservableObject
     /// Posted through the dispatcher rather than run inline, so the circle change happens after the
     /// current event has finished. ChangeSettings ends in SettingsChanged, which clears
     /// SettingsCircle and rebuilds every CircleItem, and that includes the item whose circle was
-    /// just moved. The cast to Func&lt;bool&gt; is needed so the lambda has a delegate type that
-    /// BeginInvoke accepts. If there is no Application, nothing is queued.
+    /// just moved. If there is no Application, nothing is queued.
     /// </summary>
-    private void MoveCircle(CircleItem who, string circle) => Application.Current?.Dispatcher.BeginInvoke((Func<bool>)(() =>
+    private void MoveCircle(CircleItem who, string circle) => Application.Current?.Dispatcher.BeginInvoke(() =>
         ChangeSettings("circle-change", new(
             null, null, null, null, null, circle, null, null, null, null, null, null,
             false, null, null, null, null, null, null, null, null, null,
-            false, null, null, who.Id))));
+            false, null, null, who.Id)));
 
     [RelayCommand]
     private void StopSharingWith(CircleItem? who)

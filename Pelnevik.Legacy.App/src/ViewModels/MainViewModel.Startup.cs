@@ -29,11 +29,9 @@ public sealed partial class MainViewModel : ObservableObject
         // The photos among them are looked at behind the screen, then sorted into moments.
         _ = LookAtPhotosAsync();
 
-        var journey = _store.LoadJourney();
-
         // When nothing was kept, the screen stays empty until a sync succeeds. Nothing here asks
         // the network before this point.
-        if (journey is { } keptJourney)
+        if (_store.LoadJourney() is { } keptJourney)
         {
             Apply(keptJourney.Journey,
                 $"Your Journey as last synced {Ago(keptJourney.SyncedAt)}.");
@@ -593,7 +591,7 @@ public sealed partial class MainViewModel : ObservableObject
                 }
 
                 // A place is said in prose only when both latitude and longitude are set.
-                if (star.Kind == MapPlaces
+                if (star.Kind == "place"
                     && Journey.Places.FirstOrDefault(p => p.Id == id) is
                     {
                         Latitude: { } latitude,

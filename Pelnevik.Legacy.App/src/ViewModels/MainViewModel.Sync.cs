@@ -75,19 +75,19 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(SelectedExpedition));
         OnPropertyChanged(nameof(HasExpeditionSelected));
         Records.Clear();
-        var zoom = SelectedExpedition;
-        if (zoom is null || Journey is null) return;
+        var expedition = SelectedExpedition;
+        if (expedition is null || Journey is null) return;
         // The records this Expedition has that pelnevik.world has not yet
         // heard: shown until their next sync sends them.
         foreach (var r in _store.Waiting()
-                     .Where(w => w.ExpeditionId == zoom.Id && w.Record is not null)
+                     .Where(w => w.ExpeditionId == expedition.Id && w.Record is not null)
                      .Reverse())
             Records.Add(new RecordItem(
                 LegacyRecordTypes.Name(r.Record!.Type), r.Record.Text,
                 r.Record.Source, r.Problem ?? "Waiting to be sent", true));
 
         foreach (var r in Journey.Records
-                     .Where(r => r.ExpeditionId == zoom.Id)
+                     .Where(r => r.ExpeditionId == expedition.Id)
                      .OrderByDescending(r => r.At))
             Records.Add(new RecordItem(
                 LegacyRecordTypes.Name(r.Type), r.Text, r.Source, Ago(r.At), false));
@@ -396,7 +396,7 @@ public sealed partial class MainViewModel : ObservableObject
     public IReadOnlyList<ChoiceFilter> ChoiceFilters { get; } =
     [
         new("all", "Everything"), new("expedition", "Expeditions"), new("thread", "Threads"),
-        new("person", "People"), new(MapPlaces, "Places"), new("record", "Records"),
+        new("person", "People"), new("place", "Places"), new("record", "Records"),
     ];
 
     public ObservableCollection<ChoiceItem> Choices { get; } = [];
@@ -419,7 +419,7 @@ public sealed partial class MainViewModel : ObservableObject
         all.AddRange(journey.People.Select(p =>
             new ChoiceItem(p.Id, "person", "Person", p.Name, p.Detail, null)));
         all.AddRange(journey.Places.Select(p =>
-            new ChoiceItem(p.Id, MapPlaces, "Place", p.Name, p.Detail, null)));
+            new ChoiceItem(p.Id, "place", "Place", p.Name, p.Detail, null)));
         all.AddRange(journey.Records.Select(r =>
             new ChoiceItem(r.Id, "record", LegacyRecordTypes.Name(r.Type), Short(r.Text),
                 journey.Expeditions.FirstOrDefault(e => e.Id == r.ExpeditionId)?.Title,

@@ -149,7 +149,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
         var people = Named(GatherPeople, "person", _life.People.Select(p => (p.Id, p.Name)));
-        var places = Named(GatherPlaces, MapPlaces, _life.Places.Select(p => (p.Id, p.Name)));
+        var places = Named(GatherPlaces, "place", _life.Places.Select(p => (p.Id, p.Name)));
         // Named has already set ThreadSaid when it returns null, so nothing more is said here.
         // Names added before a failure stay in the Journey.
         if (people is null || places is null) return;
@@ -172,13 +172,13 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private List<Guid>? Named(string names, string kind, IEnumerable<(Guid Id, string Name)> known)
     {
-        var people = known.ToList();
+        var knownNames = known.ToList();
         var ids = new List<Guid>();
         foreach (var name in LifeReader.Split(names))
         {
             // A missing match yields the default tuple, whose Id is Guid.Empty, so the empty Guid
             // is the "not known" signal.
-            var matched = people.FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.OrdinalIgnoreCase)).Id;
+            var matched = knownNames.FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.OrdinalIgnoreCase)).Id;
             if (matched != Guid.Empty)
             {
                 ids.Add(matched);
@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Only ticked worlds are sent; an empty list saves the thread as belonging to no world.
         var keys = ThreadWorlds.Where(w => w.On).Select(w => w.Key).ToList();
-        ChangeThread(id => Change(WorldsMode, new LegacyEdit(
+        ChangeThread(id => Change("worlds", new LegacyEdit(
             id, null, null, null, null, null, null, null, null, null,
             null, null, false, null, keys, null, null, null, null, null,
             null, null, false, null, null, null, null, null, null, null,

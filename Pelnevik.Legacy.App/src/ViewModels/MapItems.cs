@@ -109,13 +109,13 @@ public sealed class MapCard
         {
             var branch = ExploreMap.Branch(j.Branch);
             // Targets carry a kind prefix such as "branch:", "place:" or "type:" before the key.
-            if (branch is not null) chips.Add(new MapLink(branch.Name, target: "branch:" + branch.Key));
+            if (branch is not null) chips.Add(new MapLink(branch.Name, target: MainViewModel.MapBranch + branch.Key));
         }
-        if (j.Place is { } place) chips.Add(new MapLink(place, target: "place:" + place));
+        if (j.Place is { } place) chips.Add(new MapLink(place, target: MainViewModel.MapPlace + place));
         var years = ExploreMap.Years(j.From, j.To);
         // Years are shown as plain text with no target, so they read but do not link.
         if (years is { Length: > 0 }) chips.Add(new MapLink(years));
-        if (ExploreMap.Type(j.Type) is { } type) chips.Add(new MapLink(type.Name, target: "type:" + type.Key));
+        if (ExploreMap.Type(j.Type) is { } type) chips.Add(new MapLink(type.Name, target: MainViewModel.MapType + type.Key));
         return chips;
     }
 }
@@ -142,7 +142,7 @@ public sealed class MapSuggestionItem
         StartSaid = MapRules.Start(pattern);
         var branch = ExploreMap.Branch(s.Branch);
         Where = showBranch && branch is not null ? MapRules.Where(branch.Name, Worlds.NameOf(branch.Kind)) : null;
-        BranchTarget = Where is null ? null : "branch:" + branch!.Key;
+        BranchTarget = Where is null ? null : MainViewModel.MapBranch + branch!.Key;
         Watching = s.Watching;
         WatchWord = s.Watching ? MapRules.Watching : MapRules.Watch;
         WatchSaid = WatchWord + ": " + Title;

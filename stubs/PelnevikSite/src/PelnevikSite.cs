@@ -171,8 +171,8 @@ public static class StandIn
     /// <summary>Answers for the account whose Bearer token this stand-in gave and has not ended; 401 otherwise.</summary>
     private static IResult Signed(HttpRequest r, Func<Account, string, object> answer)
     {
-        var said = r.Headers.Authorization.ToString();
-        var token = said.StartsWith("Bearer ", StringComparison.Ordinal) ? said["Bearer ".Length..] : "";
+        var authorization = r.Headers.Authorization.ToString();
+        var token = authorization.StartsWith("Bearer ", StringComparison.Ordinal) ? authorization["Bearer ".Length..] : "";
         lock (Gate)
             return Tokens.TryGetValue(token, out var a) ? Results.Ok(answer(a, token)) : Results.Unauthorized();
     }
@@ -186,8 +186,8 @@ public static class StandIn
     {
         if (a.Laid.Add(c.Id)) a.Held = Lay(a.Held, [(c, c.At)], a.Name);
         if (c.Kind is LegacyChangeKinds.LinkFile or LegacyChangeKinds.FileRelink
-            && c.Edit is { Linked: { } named } && (c.Edit.New ?? c.Edit.Item) is { } linked)
-            a.Hashes[linked] = named.Sha256;
+            && c.Edit is { Linked: { } linkedFile } && (c.Edit.New ?? c.Edit.Item) is { } id)
+            a.Hashes[id] = linkedFile.Sha256;
         return (c.Kind, c.Edit) switch
         {
             (LegacyChangeKinds.LinkFile, { New: { } artifact, Linked: not null }) => Preserve(c, artifact, a.Hashes[artifact]),
