@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Pelnevik.Legacy.Canvas;
 
 /// <summary>
-/// Matching evidence to an Expedition (SKY.md): Expedition names and words →
+/// Matching evidence to an Expedition: Expedition names and words →
 /// tins, by matching on words. Recall over precision, because a tin you don't
 /// reach won't answer the question. Pure — the screen supplies everything.
 /// </summary>

@@ -66,9 +66,9 @@ public static class ExpeditionSky
                     var dx = x[i] - x[j]; var dy = y[i] - y[j];
                     // The squared distance is floored at 0.0004 so coincident stars get a bounded
                     // push instead of dividing by zero.
-                    var e2 = System.Math.Max(dx * dx + dy * dy, 0.0004);
-                    var push = 0.010 / e2;
-                    var d = System.Math.Sqrt(e2);
+                    var distanceSquared = System.Math.Max(dx * dx + dy * dy, 0.0004);
+                    var push = 0.010 / distanceSquared;
+                    var d = System.Math.Sqrt(distanceSquared);
                     fx[i] += dx / d * push; fy[i] += dy / d * push;
                     fx[j] -= dx / d * push; fy[j] -= dy / d * push;
                 }

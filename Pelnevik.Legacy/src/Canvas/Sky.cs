@@ -5,7 +5,7 @@ using Pelnevik.Legacy.Contracts;
 namespace Pelnevik.Legacy.Canvas;
 
 /// <summary>
-/// The project's sky — a constellation of its own (SKY.md). Each person,
+/// The project's sky — a constellation of its own. Each person,
 /// place and thread is a star. Worlds hold the home sky in seven arcs, so
 /// any project lands somewhere familiar.
 /// </summary>
@@ -75,7 +75,7 @@ public static class Constellation
         ];
     }
 
-    /// <summary>Which regions light up for the current selection (SKY.md).</summary>
+    /// <summary>Which regions light up for the current selection.</summary>
     public static IReadOnlySet<Guid> Lit(Sky sky, LegacyJourney journey, Guid selected)
     {
         var lit = new HashSet<Guid>();
@@ -100,7 +100,7 @@ public static class Constellation
     /// <summary>
     /// A star's place on the canvas: the polar region for its world, plus the
     /// noise circle — two different hash values, so stars in the same world
-    /// don't line up along a single ray (SKY.md).
+    /// don't line up along a single ray.
     /// </summary>
     private static Star RegionOf(IReadOnlyList<(string Key, string Name, double Angle)> worlds,
         Guid id, string kind, string name, string? world,

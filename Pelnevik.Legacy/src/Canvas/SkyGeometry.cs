@@ -1,7 +1,7 @@
 namespace Pelnevik.Legacy.Canvas;
 
 /// <summary>
-/// Where the project's sky puts things (SKY.md) — pure geometry, no Avalonia,
+/// Where the project's sky puts things — pure geometry, no WPF,
 /// so layout and discovery are testable.
 /// </summary>
 public readonly record struct SkyPoint(double X, double Y)

@@ -165,10 +165,10 @@ public sealed  class ChartAtlas
                 var parts = new float[reader.Read7BitEncodedInt()][];
                 for (var p = 0; p < parts.Length; p++)
                 {
-                    var count2 = reader.Read7BitEncodedInt();
-                    var ring = new float[count2 * 2];
+                    var pointCount = reader.Read7BitEncodedInt();
+                    var ring = new float[pointCount * 2];
                     int lon = 0, lat = 0;
-                    for (var j = 0; j < count2; j++)
+                    for (var j = 0; j < pointCount; j++)
                     {
                         // Ring points are deltas from the previous point, summed before converting
                         // to degrees and projecting.
@@ -256,7 +256,7 @@ public sealed  class ChartAtlas
                 // its first point here.
                 for (var j = 0; j + 3 < ring.Length; j += 2)
                 {
-                    double ax = ring[j], ay = ring[j + 1], by = ring[j + 2], bz = ring[j + 3], dx = by - ax, dy = bz - ay;
+                    double ax = ring[j], ay = ring[j + 1], bx = ring[j + 2], by = ring[j + 3], dx = bx - ax, dy = by - ay;
                     var d2 = (dx * dx) + (dy * dy);
                     // A zero-length segment is measured to its start point.
                     var t = d2 == 0 ? 0 : Math.Clamp((((x - ax) * dx) + ((y - ay) * dy)) / d2, 0, 1);
@@ -267,6 +267,6 @@ public sealed  class ChartAtlas
 
         // Projected distance is scaled by the earth's mean radius and the cosine of the latitude,
         // undoing Mercator's stretch at that latitude.
-        return best == double.MaxValue ? best : best * 6371.0088d * Math.Cos(latitude * Math.PI / 180);
+        return best == double.MaxValue ? best : best * ChartCamera.EarthKm * Math.Cos(latitude * Math.PI / 180);
     }
 }

@@ -90,11 +90,11 @@ public readonly record struct ChartCamera(double X, double Y, double Scale)
         var cy = (minY + maxY) / 2;
 
         // Never a span narrower than 70 km of ground, so one remembered town does not fill the whole screen.
-        var minSpanKm = MinSpanKm / (EarthKm * Math.Max(0.05, Math.Cos(Mercator.Latitude(cy) * Math.PI / 180)));
+        var minSpan = MinSpanKm / (EarthKm * Math.Max(0.05, Math.Cos(Mercator.Latitude(cy) * Math.PI / 180)));
         // The 70 km floor is turned into map units through the cosine of the centre latitude, the
         // same way PixelsPerKm does it.
-        var spanX = Math.Max(maxX - minX, minSpanKm) * 1.4;
-        var spanY = Math.Max(maxY - minY, minSpanKm) * 1.4;
+        var spanX = Math.Max(maxX - minX, minSpan) * 1.4;
+        var spanY = Math.Max(maxY - minY, minSpan) * 1.4;
         // Padding by 1.4 leaves a margin around the outermost places, and the zoom stops two steps
         // short of the maximum. For example, an 800-pixel width over a span of 0.01 map units
         // gives 800 / 0.014, about 57,000 pixels per unit, unless the clamp caps it.

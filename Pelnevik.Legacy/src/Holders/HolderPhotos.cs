@@ -30,8 +30,8 @@ public static class HolderPhotos
         if (Reach(place) is not { } reach || place.Latitude is not { } lat || place.Longitude is not { } lon)
             return [];
         // Files without both coordinates are never placed, however close the place is.
-        return Order(files.Where(f => f.Latitude is { } fl && f.Longitude is { } fn
-                                      && Gazetteer.Kilometres(lat, lon, fl, fn) <= reach));
+        return Order(files.Where(f => f.Latitude is { } fileLat && f.Longitude is { } fileLon
+                                      && Gazetteer.Kilometres(lat, lon, fileLat, fileLon) <= reach));
     }
 
     /// <summary>How close is close enough to count as this place, and <c>null</c> for a

@@ -44,8 +44,7 @@ public sealed record BookBlock(string Kind, string Text, string? Aside = null)
 /// </summary>
 /// <remarks>
 /// All of it comes out of the snapshot Dispatches authored: the names, so
-/// the book is not Pelnevik's account of who is doing the publishing (SPEC 21
-/// "preserve header and attribution structure"). Nothing reads a record
+/// the book is not Pelnevik's account of who is doing the publishing. Nothing reads a record
 /// down at print time: reprinting tomorrow from tomorrow's model would be a
 /// different book, and the file would stop being the record of what was
 /// signed.
@@ -107,7 +106,7 @@ public static class BookLayout
             if (words.Key == "lived-experience")
             {
                 // The disclaimer accompanies what it is about, not the whole
-                // book (SPEC 21.2).
+                // book.
                 blocks.AddRange(PublicationRules.Disclaimer.Select(d => new BookBlock(BookBlock.Disclaimer, d)));
             }
 

@@ -11,7 +11,7 @@ namespace Pelnevik.Legacy.Journey;
 /// <remarks>
 /// One engine, in one direction: the blocks already decided the order, the
 /// working set decided what was in them, and this only says where each thing
-/// sits on the page. Nothing here reads the model (SPEC 21: the book is
+/// sits on the page. Nothing here reads the model (the book is
 /// produced from the publication snapshot, so rebuilding does not depend on
 /// mutable working data).
 /// </remarks>
@@ -39,7 +39,7 @@ public static class BookPdf
     /// <summary>The book in blocks, set into a file at the given path.</summary>
     /// <returns>The path written, or null when the file could not be written.</returns>
     /// <remarks>
-    /// Null rather than a throw: the file is an extra output (SPEC 21.4),
+    /// Null rather than a throw: the file is an extra output,
     /// and the working set and the cache's manifest must still be written
     /// when it is not, because rebuilding later restores exactly what is
     /// missing. <see cref="IOException"/> covers a held file as well as a

@@ -40,11 +40,11 @@ public static class ConnectionFinder
                 // A journey thread may have no matching life row; then it has no published
                 // description and no start year to fall back on.
                 var node = life.Threads.FirstOrDefault(r => r.Id == t.Id);
-                var find = new List<string>();
+                var notes = new List<string>();
                 // Descriptions are flattened and clipped to 300 characters so one long description
                 // cannot crowd the rest of the input.
-                if (node?.Description is { Length: > 0 } published) find.Add(Clip(published, 300));
-                find.AddRange(life.Links
+                if (node?.Description is { Length: > 0 } published) notes.Add(Clip(published, 300));
+                notes.AddRange(life.Links
                     .Where(l => l.Status == "accepted" && l.FromKind == "artifact" && l.ToKind == "thread"
                         && l.ToId == t.Id && l.Kind == "in")
                     .Select(l => gathered.GetValueOrDefault(l.FromId))
@@ -62,7 +62,7 @@ public static class ConnectionFinder
                     life.Links.Where(l => l.Status == "accepted" && l.FromKind == "place" && l.ToKind == "thread"
                             && l.ToId == t.Id && l.Kind == "in")
                         .Select(l => places.GetValueOrDefault(l.FromId)).OfType<string>().Distinct().Take(8).ToList(),
-                    find);
+                    notes);
             })
             .ToList();
         // Only the threads that survived the cap of 150 count; a link or decline touching a

@@ -105,14 +105,14 @@ public static class JourneyEvidence
     private static List<EvidenceMine> Mine(
         IReadOnlyList<LegacyClaim> claims) =>
         claims.Where(c => c.Mine && c.Review != "accepted")
-            .Select(c => (c.At, new EvidenceMine(c.Id, true,
+            .Select(c => (c.At, Mine: new EvidenceMine(c.Id, true,
                 ClaimWords.YourClaim(c.Type, c.Text, c.At.ToLocalTime(), c.Review),
                 c.DecisionNote, CanTakeBack: c.Review == "open")))
             .Concat(claims.SelectMany(c => (c.Citations ?? Array.Empty<LegacyCitation>())
                 .Where(x => x.Mine && x.Review != "accepted")
-                .Select(x => (x.At, new EvidenceMine(x.Id, false,
+                .Select(x => (x.At, Mine: new EvidenceMine(x.Id, false,
                     ClaimWords.YourCitation(x.Title, c.Text,
                         x.At.ToLocalTime(), x.Review),
                     x.DecisionNote, CanTakeBack: x.Review == "open")))))
-            .OrderByDescending(p => p.At).Select(p => p.Item2).ToList();
+            .OrderByDescending(p => p.At).Select(p => p.Mine).ToList();
 }

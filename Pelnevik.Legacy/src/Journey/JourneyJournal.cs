@@ -22,15 +22,15 @@ public static class JourneyJournal
 
         List<JournalPage> pages = [];
 
-        int heldBack;
+        int read;
         if (r == null)
         {
             // Only sources already carrying a reading count as read, so with three of five read
             // the page reports three against five.
-            heldBack = care.Sources.Count(s => s.Reading is not null);
+            read = care.Sources.Count(s => s.Reading is not null);
             pages.Add(new JournalPage([
                 new JournalBlock("Still underway", null, Array.Empty<JournalLine>(), false, false,
-                    JournalRules.StillReading(heldBack, care.Sources.Count))]));
+                    JournalRules.StillReading(read, care.Sources.Count))]));
         }
         else
         {

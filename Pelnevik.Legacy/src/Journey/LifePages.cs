@@ -160,7 +160,7 @@ public static class LifePages
             a.Url, false, a.IsLinked,
             a.IsLinked ? a.Health : null,
             a.IsLinked ? ArtifactHealth.Status(a.Health, a.Provider, a.VerifiedAt, a.RestoredAt) : null,
-            a.RestoredAt is { } rc ? ArtifactHealth.Provenance(rc) : null)).ToList();
+            a.RestoredAt is { } restoredAt ? ArtifactHealth.Provenance(restoredAt) : null)).ToList();
 
     public static string Attached(string contentType) => ArtifactKinds.Attached(contentType);
 

@@ -36,7 +36,7 @@ public static class LocalCharts
         if (change.Kind == "chart") return Chart(charts, log, change, me, now, counted);
 
         if (change.Expedition is not { } id
-            || charts.Journeys.FirstOrDefault(j => j.Id == id) is not { } jj)
+            || charts.Journeys.FirstOrDefault(j => j.Id == id) is not { } journey)
             return new(charts, log, false, "That journey is not here.");
 
         // Replace the journey this change touched.
@@ -53,13 +53,13 @@ public static class LocalCharts
                 var on = !e.Gone;
                 // Asking for the state it is already in succeeds without changing anything, so
                 // replaying a follow twice counts the follower once.
-                if (jj.Following == on)
+                if (journey.Following == on)
                     return new(charts, log, true, on
                         ? "You follow it now: it is in your care under Following."
                         : "You no longer follow it.");
 
                 // The follower count never drops below 0, even when the copy's count is already 0.
-                var following = Keep(jj with { Following = on, Followers = Math.Max(0, jj.Followers + (on ? 1 : -1)) });
+                var following = Keep(journey with { Following = on, Followers = Math.Max(0, journey.Followers + (on ? 1 : -1)) });
                 return new(following, log, true, on
                     ? "You follow it now: it is in your care under Following."
                     : "You no longer follow it.");
@@ -68,10 +68,10 @@ public static class LocalCharts
             case "found":
             {
                 // Only a journey that is still charted can take a Founder.
-                if (jj.State != "charted")
+                if (journey.State != "charted")
                     return new(charts, log, false, "It has a Founder already.");
 
-                return new(Keep(jj with { State = "proposed", Founder = me }), log, true,
+                return new(Keep(journey with { State = "proposed", Founder = me }), log, true,
                     "You are its Founder now. Others can contribute threads, and anyone can fund it to make it an Expedition.");
             }
 
@@ -86,12 +86,12 @@ public static class LocalCharts
                     var count = Math.Max(1, e.Count ?? 1);
                     // Supporters grows only on this browser's first lantern to the journey. A
                     // later lantern adds to MyLanterns alone.
-                    return new(Keep(jj with
+                    return new(Keep(journey with
                     {
-                        MyLanterns = jj.MyLanterns + count,
-                        Supporters = jj.MyLanterns == 0 ? jj.Supporters + 1 : jj.Supporters,
+                        MyLanterns = journey.MyLanterns + count,
+                        Supporters = journey.MyLanterns == 0 ? journey.Supporters + 1 : journey.Supporters,
                         LastLanternAt = now
-                    }), log, true, ExploreRules.Supported(jj.Title, count));
+                    }), log, true, ExploreRules.Supported(journey.Title, count));
                 }
 
                 var held = log?.Held ?? 0;
@@ -103,17 +103,17 @@ public static class LocalCharts
                 if (LanternRules.HowMany(e.Count, held) is not { } pass)
                     return new(charts, log, false, LanternRules.NotEnough(held));
 
-                var lit = jj with
+                var lit = journey with
                 {
-                    MyLanterns = jj.MyLanterns + pass,
-                    Supporters = jj.MyLanterns == 0 ? jj.Supporters + 1 : jj.Supporters,
+                    MyLanterns = journey.MyLanterns + pass,
+                    Supporters = journey.MyLanterns == 0 ? journey.Supporters + 1 : journey.Supporters,
                     LastLanternAt = now
                 };
 
                 // Only the lanterns actually passed leave the log. With no log, the journey still
                 // gains them and the log stays null.
                 return new(Keep(lit), log is null ? null : log with { Held = held - pass },
-                    true, ExploreRules.Supported(jj.Title, pass));
+                    true, ExploreRules.Supported(journey.Title, pass));
             }
 
             case "direct":
@@ -123,7 +123,7 @@ public static class LocalCharts
                     ? null
                     : e.Body.Trim()[..Math.Min(e.Body.Trim().Length, 600)].TrimEnd();
 
-                var steered = Keep(jj with
+                var steered = Keep(journey with
                 {
                     Direction = steer,
                     DirectionBy = steer is null ? null : me,
@@ -140,14 +140,14 @@ public static class LocalCharts
                 var p = e.Placement ?? new LegacyPlacementInput(null, null, null,
                     null, null, null, null);
 
-                var (placement, problem) = ExploreMap.Place(jj.World, p.Branch,
+                var (placement, problem) = ExploreMap.Place(journey.World, p.Branch,
                     p.Branch2, p.Branch3, p.Place, p.From, p.To, p.Type, now.Year);
 
                 // Place gives either a placement or a problem; a null placement comes with its
                 // problem.
                 if (placement is null) return new(charts, log, false, problem!);
 
-                var placed = Keep(jj with
+                var placed = Keep(journey with
                 {
                     Branch = placement.Branch, Branch2 = placement.Branch2,
                     Branch3 = placement.Branch3, Place = placement.Place,
@@ -155,15 +155,15 @@ public static class LocalCharts
                 });
 
                 return new(placed, log, true,
-                    PlacementWords.Sits(jj.Title, ExploreMap.Branch(placement.Branch).Name));
+                    PlacementWords.Sits(journey.Title, ExploreMap.Branch(placement.Branch).Name));
             }
 
             case "summary":
             {
-                var said = ProposeRules.About(e.Body);
-                if (said is null) return new(charts, log, false, "Write what it is into.");
+                var about = ProposeRules.About(e.Body);
+                if (about is null) return new(charts, log, false, "Write what it is into.");
 
-                return new(Keep(jj with { About = said }), log, true,
+                return new(Keep(journey with { About = about }), log, true,
                     "The summary is written.");
             }
 
@@ -172,27 +172,27 @@ public static class LocalCharts
                 if (!ContributionRules.All.Contains(e.Kind!))
                     return new(charts, log, false, "Choose how contributions work here.");
 
-                return new(Keep(jj with { ContributionModel = e.Kind }), log, true,
+                return new(Keep(journey with { ContributionModel = e.Kind }), log, true,
                     PublishingWords.ModelChosen(e.Kind!));
             }
 
             case "publish":
             {
                 // A journey is published once only, and only after it has a Founder.
-                if (jj.PublishedAt is { })
-                    return new(charts, log, false, PublishingWords.PublishedAlready(jj.Title));
+                if (journey.PublishedAt is { })
+                    return new(charts, log, false, PublishingWords.PublishedAlready(journey.Title));
 
-                if (jj.State == "charted")
-                    return new(charts, log, false, PublishingWords.NeedsFounder(jj.Title));
+                if (journey.State == "charted")
+                    return new(charts, log, false, PublishingWords.NeedsFounder(journey.Title));
 
-                return new(Keep(jj with { PublishedAt = now, Publisher = me }), log, true,
-                    PublishingWords.PublishedNow(jj.Title));
+                return new(Keep(journey with { PublishedAt = now, Publisher = me }), log, true,
+                    PublishingWords.PublishedNow(journey.Title));
             }
 
             case "end":
             case "step-down":
             {
-                var holders = jj.Holders ?? Array.Empty<LegacyHolder>();
+                var holders = journey.Holders ?? Array.Empty<LegacyHolder>();
                 if (holders.FirstOrDefault(h => h.Ref == e.Detail) is not { } h)
                     return new(charts, log, false, change.Kind == "end"
                         ? "Its Founder ends a responsibility; anyone may step down from their own."
@@ -205,7 +205,7 @@ public static class LocalCharts
                 var rest = holders.Where(x => x.Ref != h.Ref).ToList();
 
                 // Stewards is rebuilt from the holders that remain, so it always matches Holders.
-                return new(Keep(jj with
+                return new(Keep(journey with
                     { Holders = rest, Stewards = rest.Where(x => x.Role == "steward").Select(x => x.Name).ToList() }),
                     log, true, change.Kind == "end"
                         ? LeadRules.Ended(h.Name, h.Role)
@@ -220,17 +220,17 @@ public static class LocalCharts
                     return new(charts, log, false, "That journey is not here.");
 
                 // Only this journey's own Related list is checked for an existing tie.
-                if ((jj.Related ?? Array.Empty<Guid>()).Contains(otherId))
-                    return new(charts, log, false, LeadRules.RelatedAlready(jj.Title, there.Title));
+                if ((journey.Related ?? Array.Empty<Guid>()).Contains(otherId))
+                    return new(charts, log, false, LeadRules.RelatedAlready(journey.Title, there.Title));
 
                 // Anything but "at-once" only suggests the relation. It succeeds but leaves the
                 // copy unchanged.
                 if (e.Kind != "at-once")
-                    return new(charts, log, true, LeadRules.RelateSuggested(jj.Title));
+                    return new(charts, log, true, LeadRules.RelateSuggested(journey.Title));
 
                 var note = string.IsNullOrWhiteSpace(e.Body) ? null : e.Body.Trim();
 
-                var before = charts with
+                var related = charts with
                 {
                     Journeys = charts.Journeys.Select(x =>
                     {
@@ -247,14 +247,14 @@ public static class LocalCharts
                     }).ToList()
                 };
 
-                return new(before, log, true,
+                return new(related, log, true,
                     LeadRules.Related(there.Title, Worlds.Of(there.World)?.Name ?? there.World));
             }
 
             case "unrelate":
             {
                 // Either side takes the relationship away, from both.
-                if ((jj.Relations ?? Array.Empty<LegacyRelation>()).FirstOrDefault(r => r.Id == e.Relation) is not { } gone)
+                if ((journey.Relations ?? Array.Empty<LegacyRelation>()).FirstOrDefault(r => r.Id == e.Relation) is not { } gone)
                     return new(charts, log, false, "Its Founder or a Steward takes a relationship away.");
 
                 LegacyChartJourney Drop(LegacyChartJourney x, Guid from) => x with
@@ -263,13 +263,13 @@ public static class LocalCharts
                     Relations = (x.Relations ?? Array.Empty<LegacyRelation>()).Where(r => r.Id != gone.Id).ToList()
                 };
 
-                var before = charts with
+                var unrelated = charts with
                 {
                     Journeys = charts.Journeys.Select(x =>
                         x.Id == id ? Drop(x, gone.Other) : x.Id == gone.Other ? Drop(x, id) : x).ToList()
                 };
 
-                return new(before, log, true, "They are no longer related.");
+                return new(unrelated, log, true, "They are no longer related.");
             }
         }
 
@@ -279,19 +279,19 @@ public static class LocalCharts
     // Watching, or no longer watching, a suggestion on Explore.
     private static Done Watch(LegacyCharts charts, LegacyLanternLog? log, LegacyEdit e)
     {
-        if (e.Suggestion is not { } id || (charts.Suggestions ?? Array.Empty<LegacySuggestion>()).FirstOrDefault(x => x.Id == id) is not { } jj)
+        if (e.Suggestion is not { } id || (charts.Suggestions ?? Array.Empty<LegacySuggestion>()).FirstOrDefault(x => x.Id == id) is not { } suggestion)
             return new(charts, log, false, "That suggestion is not on Explore.");
 
         var on = !e.Gone;
-        if (jj.Watching == on)
-            return new(charts, log, true, on ? MapRules.StillWatching(jj.Title) : MapRules.NotWatching(jj.Title));
+        if (suggestion.Watching == on)
+            return new(charts, log, true, on ? MapRules.StillWatching(suggestion.Title) : MapRules.NotWatching(suggestion.Title));
 
-        var next = jj with { Watching = on, Watchers = Math.Max(0, jj.Watchers + (on ? 1 : -1)) };
+        var next = suggestion with { Watching = on, Watchers = Math.Max(0, suggestion.Watchers + (on ? 1 : -1)) };
 
         return new(charts with
         {
             Suggestions = charts.Suggestions.Select(x => x.Id == id ? next : x).ToList()
-        }, log, true, on ? MapRules.Watched(jj.Title) : MapRules.Unwatched(jj.Title));
+        }, log, true, on ? MapRules.Watched(suggestion.Title) : MapRules.Unwatched(suggestion.Title));
     }
 
     /// <summary>
@@ -398,7 +398,7 @@ public static class LocalCharts
 
         // A founded journey starts as proposed with me as Founder; otherwise it starts as charted
         // with no Founder.
-        var mk = new LegacyChartJourney(cid, title, ProposeRules.About(e.Body),
+        var journey = new LegacyChartJourney(cid, title, ProposeRules.About(e.Body),
             world.Key, founds ? "proposed" : "charted", null, now, null, null, now, 1,
             founds ? me : null, Array.Empty<string>(), 0, Array.Empty<string>(), 0, null, null,
             Worlds.All.Select(_ => 0).ToList(), false, 1, null, null, null, null, null,
@@ -406,7 +406,7 @@ public static class LocalCharts
 
         // A journey begun from a suggestion is remembered by it, so Explore can
         // point "Now there" at it.
-        var seeded = Begun(mk, source, charts.Suggestions, now);
+        var seeded = Begun(journey, source, charts.Suggestions, now);
 
         // The World's door count of proposed journeys grows by one. When Doors is null it stays
         // null.
@@ -443,7 +443,7 @@ public static class LocalCharts
         var place = ExploreMap.Branch(source.Branch);
         // The branch is set only on a journey that has none yet, and only when the suggestion's
         // branch is of the journey's World.
-        var jj = j.Branch is null && place?.Kind == j.World
+        var branched = j.Branch is null && place?.Kind == j.World
             ? j with { Branch = place.Key, LastMoved = now }
             : j;
 
@@ -455,7 +455,7 @@ public static class LocalCharts
             FirstStartedTitle = source.FirstStartedTitle ?? j.Title
         };
 
-        return (jj, suggestions.Select(x => x.Id == source.Id ? counted : x).ToList());
+        return (branched, suggestions.Select(x => x.Id == source.Id ? counted : x).ToList());
     }
 
     /// <summary>
@@ -473,8 +473,8 @@ public static class LocalCharts
             // When the log is not fresh, its lanterns are counted already, so each change is
             // applied as counted and the log is not drawn down a second time. A change that fails
             // leaves the charts and log as they were and the loop moves on.
-            if (Apply(charts, log, change, me, when, counted: !logFresh) is not { Ok: true } said) continue;
-            (charts, log) = (said.Charts, said.Log);
+            if (Apply(charts, log, change, me, when, counted: !logFresh) is not { Ok: true } done) continue;
+            (charts, log) = (done.Charts, done.Log);
         }
 
         return (charts, log);

@@ -74,12 +74,12 @@ public static class LocalJourney
                 }
 
                 // The purpose is kept to at most 1000 characters.
-                var reasons = b.Purpose.Trim(); var exp = new LegacyExpedition(id, title,
-                    reasons.Length > 1000 ? reasons[..1000] : reasons,
+                var purpose = b.Purpose.Trim(); var expedition = new LegacyExpedition(id, title,
+                    purpose.Length > 1000 ? purpose[..1000] : purpose,
                     world.Key, Founded, true, threads);
                 // The new expedition goes first in the list.
                 return new JourneyEdit(
-                    journey with { Expeditions = [exp, .. journey.Expeditions] }, true,
+                    journey with { Expeditions = [expedition, .. journey.Expeditions] }, true,
                     $"{title} has begun, private to you until you chart it.");
             }
 
@@ -88,7 +88,7 @@ public static class LocalJourney
                 if (change.Arrangement is not { } arrangement)
                     return No("That arrangement could not be read. Nothing changed.");
 
-                var edit = KnotOf(journey);
+                var knot = KnotOf(journey);
 
                 // The last place sent for a thread or world is the one that counts.
                 var threads = (arrangement.Threads ?? [])
@@ -100,12 +100,12 @@ public static class LocalJourney
 
                 // Threads and worlds that are not in the knot are ignored. Those not sent keep
                 // their place.
-                var placed = edit with
+                var placed = knot with
                 {
-                    Threads = edit.Threads
+                    Threads = knot.Threads
                         .Select(t => threads.TryGetValue(t.Id, out var angle) ? t with { Angle = angle } : t)
                         .ToList(),
-                    Worlds = edit.Worlds
+                    Worlds = knot.Worlds
                         .Select(w => worlds.TryGetValue(w.Id, out var place)
                             ? w with { Angle = place.Angle, Radius = place.Radius }
                             : w)
@@ -116,13 +116,13 @@ public static class LocalJourney
 
             case "unarrange":
             {
-                var edit = KnotOf(journey);
+                var knot = KnotOf(journey);
                 // The bare knot is stored with nothing placed, so the knot's contents stay as they
                 // were and only the placement is cleared.
-                var bare = edit with
+                var bare = knot with
                 {
-                    Threads = edit.Threads.Select(t => t with { Angle = null }).ToList(),
-                    Worlds = edit.Worlds.Select(w => w with { Angle = null, Radius = null }).ToList(),
+                    Threads = knot.Threads.Select(t => t with { Angle = null }).ToList(),
+                    Worlds = knot.Worlds.Select(w => w with { Angle = null, Radius = null }).ToList(),
                 };
                 return new JourneyEdit(journey with { Knot = bare }, true, "Your knot is back in its own arrangement.");
             }

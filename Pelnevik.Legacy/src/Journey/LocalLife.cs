@@ -21,10 +21,10 @@ public static class LocalLife
         var life = new Working(rows, now);
         var id = e.Thread;
         var thread = id is not null ? life.Threads.FirstOrDefault(t => t.Id == id) : null;
-        var pid = e.Person;
-        var person = pid is not null ? life.People.FirstOrDefault(p => p.Id == pid) : null;
-        var plid = e.Place;
-        var place = plid is not null ? life.Places.FirstOrDefault(p => p.Id == plid) : null;
+        var personId = e.Person;
+        var person = personId is not null ? life.People.FirstOrDefault(p => p.Id == personId) : null;
+        var placeId = e.Place;
+        var place = placeId is not null ? life.Places.FirstOrDefault(p => p.Id == placeId) : null;
         // A refusal hands back the caller's rows untouched, so nothing staged in the working copy
         // before the failure leaks out.
         LocalEdit fail(string said) => new(rows, false, said);
@@ -117,12 +117,12 @@ public static class LocalLife
                 return done(LifeNames.WorldsSaid(add, remove));
             case "person":
                 if (NameProblem(e.Name) is not null) return fail("Who is it?");
-                var said = e.Name.Trim()[..Math.Min(e.Name.Trim().Length, 120)];
+                var personName = e.Name.Trim()[..Math.Min(e.Name.Trim().Length, 120)];
                 // If a name already exists, ignoring case, nothing is added or updated, and the
                 // held row's name is reported.
-                var kept = life.People.FirstOrDefault(p => Same(p.Name, said));
+                var kept = life.People.FirstOrDefault(p => Same(p.Name, personName));
                 if (kept is null)
-                    life.People.Add(kept = new PersonRow(e.New ?? Guid.NewGuid(), said,
+                    life.People.Add(kept = new PersonRow(e.New ?? Guid.NewGuid(), personName,
                         Blank(e.Detail, 120), null, null, !e.Gone, false, now, now));
                 return done($"{kept.Name} is in your Journey.");
             case "place":
@@ -134,13 +134,13 @@ public static class LocalLife
                     var problem = PositionProblem(e.Position);
                     if (problem is not null) return fail(problem);
                 }
-                var said2 = e.Name.Trim()[..Math.Min(e.Name.Trim().Length, 160)];
-                var placed = life.Places.FirstOrDefault(p => Same(p.Name, said2));
+                var placeName = e.Name.Trim()[..Math.Min(e.Name.Trim().Length, 160)];
+                var placed = life.Places.FirstOrDefault(p => Same(p.Name, placeName));
                 if (placed is null)
                 {
                     var placeYears = Blank(e.Detail, 120);
                     var (from, to) = placeYears is null ? (null, null) : Mentions.Years(placeYears);
-                    life.Places.Add(placed = new PlaceRow(e.New ?? Guid.NewGuid(), said2,
+                    life.Places.Add(placed = new PlaceRow(e.New ?? Guid.NewGuid(), placeName,
                         null, placeYears, from, to, !e.Gone, null, null, null, null, null, now, now));
                 }
                 // An existing place keeps a position it already has. Only the position change
@@ -150,8 +150,8 @@ public static class LocalLife
                 return done($"{placed.Name} is in your Journey.");
             case "position":
                 if (place is null) return fail(NoPlace);
-                var problem2 = PositionProblem(e.Position);
-                if (problem2 is not null) return fail(problem2);
+                var positionProblem = PositionProblem(e.Position);
+                if (positionProblem is not null) return fail(positionProblem);
                 // The check above passed, so the position is not null.
                 var placedAt = e.Position!;
                 life.Replace(place, Placed(place, placedAt, now));
@@ -160,8 +160,8 @@ public static class LocalLife
             case "connect":
                 if (thread is null) return fail(NoThread);
                 // Here the id of the other thread travels in New, not in Other.
-                var oid = e.New ?? Guid.Empty;
-                var other = life.Threads.FirstOrDefault(t => t.Id == oid);
+                var otherThreadId = e.New ?? Guid.Empty;
+                var other = life.Threads.FirstOrDefault(t => t.Id == otherThreadId);
                 if (other is null || other.Id == thread.Id)
                     return fail("Which thread does it touch?");
                 life.Link("thread", thread.Id, "thread", other.Id,
@@ -171,21 +171,21 @@ public static class LocalLife
                 var nameError = NameProblem(e.Name);
                 if (nameError is not null) return fail(nameError);
                 // The first world named is used. The rest of the list is ignored.
-                var place0 = Worlds.Of(e.Worlds?.FirstOrDefault());
-                if (place0 is null) return fail("Choose one of the seven Worlds for it.");
+                var world = Worlds.Of(e.Worlds?.FirstOrDefault());
+                if (world is null) return fail("Choose one of the seven Worlds for it.");
                 var clean = LifeNames.CleanName(e.Name!);
-                var mine0 = life.Threads.FirstOrDefault(t => Same(t.Name, clean));
-                if (mine0 is null)
-                    life.Threads.Add(mine0 = new ThreadRow(e.New ?? Guid.NewGuid(), clean,
+                var named = life.Threads.FirstOrDefault(t => Same(t.Name, clean));
+                if (named is null)
+                    life.Threads.Add(named = new ThreadRow(e.New ?? Guid.NewGuid(), clean,
                         null, "active", null, true, false, null, null, null, false, now, now,
                         null, "person", null, null, null, null, null, "private", 0, null));
-                mine0 = life.Replace(mine0, mine0 with
+                named = life.Replace(named, named with
                 {
-                    BeganYear = mine0.BeganYear ?? (e.Year is >= 1000 and <= 2200 ? e.Year : null),
-                    Description = mine0.Description ?? Blank(e.Body, 1000),
+                    BeganYear = named.BeganYear ?? (e.Year is >= 1000 and <= 2200 ? e.Year : null),
+                    Description = named.Description ?? Blank(e.Body, 1000),
                 });
-                life.Link("thread", mine0.Id, "world", place0.Id, "in");
-                return done($"{mine0.Name} is a thread in {place0.Name}.");
+                life.Link("thread", named.Id, "world", world.Id, "in");
+                return done($"{named.Name} is a thread in {world.Name}.");
             case "gather-about":
                 if (person is null) return fail(NoPerson);
                 if (string.IsNullOrWhiteSpace(e.Body) && string.IsNullOrWhiteSpace(e.Title))
@@ -211,24 +211,24 @@ public static class LocalLife
                 if (person is null) return fail(NoPerson);
                 if (NameProblem(e.Name) is not null) return fail("What was their name?");
                 var cleanName = e.Name!.Trim()[..Math.Min(e.Name.Trim().Length, 120)];
-                var other0 = life.People.FirstOrDefault(p => Same(p.Name, cleanName));
-                if (other0 is null)
-                    life.People.Add(other0 = new PersonRow(e.New ?? Guid.NewGuid(), cleanName,
+                var relative = life.People.FirstOrDefault(p => Same(p.Name, cleanName));
+                if (relative is null)
+                    life.People.Add(relative = new PersonRow(e.New ?? Guid.NewGuid(), cleanName,
                         null, null, null, true, false, now, null));
-                if (other0.Id == person.Id) return fail("That is the same person.");
+                if (relative.Id == person.Id) return fail("That is the same person.");
                 // When the detail is child, the given person is the parent. For anything else, the
                 // named person is the parent.
                 var child = e.Detail == "child";
-                if (child) life.Link("person", person.Id, "person", other0.Id, "parent-of");
-                else life.Link("person", other0.Id, "person", person.Id, "parent-of");
-                return done(child ? $"{other0.Name}, after {person.Name}." : $"{other0.Name}, before {person.Name}.");
+                if (child) life.Link("person", person.Id, "person", relative.Id, "parent-of");
+                else life.Link("person", relative.Id, "person", person.Id, "parent-of");
+                return done(child ? $"{relative.Name}, after {person.Name}." : $"{relative.Name}, before {person.Name}.");
             case "tie":
                 if (person is null) return fail(NoPerson);
-                var tid2 = e.Thread ?? Guid.Empty;
-                var thread2 = life.Threads.FirstOrDefault(t => t.Id == tid2);
-                if (thread2 is null) return fail(NoThread);
-                life.Link("person", person.Id, "thread", thread2.Id, "in");
-                life.Touch(thread2);
+                var tieThreadId = e.Thread ?? Guid.Empty;
+                var tieThread = life.Threads.FirstOrDefault(t => t.Id == tieThreadId);
+                if (tieThread is null) return fail(NoThread);
+                life.Link("person", person.Id, "thread", tieThread.Id, "in");
+                life.Touch(tieThread);
                 life.Replace(person, person with { LastTouchedAt = now });
                 return done($"{person.Name} is part of it now.");
             case "holder-thread":
@@ -259,8 +259,8 @@ public static class LocalLife
             case "begin":
                 if (string.IsNullOrWhiteSpace(e.Name))
                     return fail("Give the thread a name, even a rough one.");
-                var clean2 = LifeNames.CleanName(e.Name);
-                var already = life.Threads.FirstOrDefault(t => Same(t.Name, clean2));
+                var begunName = LifeNames.CleanName(e.Name);
+                var already = life.Threads.FirstOrDefault(t => Same(t.Name, begunName));
                 if (already is not null)
                 {
                     // An existing thread is brought into the knot instead of being made twice. Its
@@ -273,10 +273,10 @@ public static class LocalLife
                         });
                     return gone(KnotRules.AlreadyYours(already.Name));
                 }
-                life.Threads.Add(new ThreadRow(e.New ?? Guid.NewGuid(), clean2, null, "active", null,
+                life.Threads.Add(new ThreadRow(e.New ?? Guid.NewGuid(), begunName, null, "active", null,
                     true, false, null, null, null, false, now, now, null, "person", null, null, null, now,
                     now, "private", 0, now));
-                return done(KnotRules.Begun(clean2));
+                return done(KnotRules.Begun(begunName));
             case "pull":
                 if (thread is null) return fail(NoThread);
                 // Returns success without changing anything, so the thread's times stay as they
@@ -323,14 +323,14 @@ public static class LocalLife
                 // sometimes names a thread they see; that is still not something
                 // it has noticed, so it becomes a seed, and Keep makes it yours.
                 if (string.IsNullOrWhiteSpace(e.Name)) return fail("Name it, even roughly.");
-                var cleanName2 = LifeNames.CleanName(e.Name);
-                var existing2 = life.Threads.FirstOrDefault(t => Same(t.Name, cleanName2));
+                var horizonName = LifeNames.CleanName(e.Name);
+                var existing = life.Threads.FirstOrDefault(t => Same(t.Name, horizonName));
                 // A name that exists already is reported as success and nothing is added.
-                if (existing2 is not null) return done($"{existing2.Name} is already yours.");
+                if (existing is not null) return done($"{existing.Name} is already yours.");
                 var beyond = e.Kind == "beyond";
-                life.Threads.Add(new ThreadRow(e.New ?? Guid.NewGuid(), cleanName2, null,
+                life.Threads.Add(new ThreadRow(e.New ?? Guid.NewGuid(), horizonName, null,
                     beyond ? "beyond-reach" : "seed", null, true, false, null, null, null, false, now, null,
-                    Pelnevik.Domain.Reflections.For(cleanName2), "person", null, null, null, null, now,
+                    Pelnevik.Domain.Reflections.For(horizonName), "person", null, null, null, null, now,
                     "private", 0, now));
                 return done(beyond ? "It is on your horizon. It does not need words yet."
                     : "It is on your horizon.");
@@ -363,8 +363,8 @@ public static class LocalLife
                 if (string.IsNullOrWhiteSpace(e.Body)) return fail("Whatever comes to mind. A word is enough.");
                 var aboutThings = thread is not null ? new[] { thread.Id } : Array.Empty<Guid>();
                 life.Gather(e with { Kind = "memory" }, aboutThings,
-                    person is not null ? (IReadOnlyList<Guid>)new[] { person.Id } : Array.Empty<Guid>(),
-                    place is not null ? (IReadOnlyList<Guid>)new[] { place.Id } : Array.Empty<Guid>());
+                    person is not null ? new[] { person.Id } : Array.Empty<Guid>(),
+                    place is not null ? new[] { place.Id } : Array.Empty<Guid>());
                 if (thread is not null)
                     life.Replace(life.Threads.First(t => t.Id == thread.Id),
                         life.Threads.First(t => t.Id == thread.Id) with { LastActivityAt = now });
@@ -460,10 +460,10 @@ public static class LocalLife
                 return done("");
             case "lesson":
                 // Something for a later person: one thing worth passing forward.
-                var text2 = LessonRules.Clean(e.Body);
-                if (text2 is null) return fail("What did it teach?");
+                var lessonText = LessonRules.Clean(e.Body);
+                if (lessonText is null) return fail("What did it teach?");
                 var lessonId = e.New ?? Guid.NewGuid();
-                life.Lessons.Add(new LessonRow(lessonId, text2, LessonRules.KindOf(e.Kind),
+                life.Lessons.Add(new LessonRow(lessonId, lessonText, LessonRules.KindOf(e.Kind),
                     "accepted", false, true, now, "private"));
                 // Repeated ids are collapsed and unknown threads are skipped.
                 foreach (var thing in (e.Threads ?? Array.Empty<Guid>()).Distinct()
@@ -563,13 +563,13 @@ public static class LocalLife
                 // shared, not a conclusion.
                 if (thread is null) return fail(NoThread);
                 // No length limit applies to the note: it is only trimmed.
-                var text3 = Blank(e.Body, int.MaxValue);
-                if (text3 is null) return fail("Write as much or as little as you like.");
+                var reflection = Blank(e.Body, int.MaxValue);
+                if (reflection is null) return fail("Write as much or as little as you like.");
                 var kind = NavigatorRules.KindOf(e.Kind);
                 var prompt = Blank(e.Title, 400)
                     ?? (Pelnevik.Domain.NavigatorRules.Questions.Concat(Pelnevik.Domain.NavigatorRules.PilotQuestions)
                         .First(q => q.Kind == kind)).Question;
-                life.Writing.Add(new WritingRow(text3, now, kind, prompt,
+                life.Writing.Add(new WritingRow(reflection, now, kind, prompt,
                     e.New ?? Guid.NewGuid(), thread.Id));
                 life.Replace(thread, thread with { LastWorkedAt = now });
                 return done("Kept.");
@@ -641,8 +641,8 @@ public static class LocalLife
             case "crossing-keep":
                 // The two overlapping threads at once: one gathered kept
                 // between them, the tie made only if there is not already one.
-                var cid = e.Other ?? Guid.Empty;
-                var crossed = life.Threads.FirstOrDefault(t => t.Id == cid);
+                var crossedId = e.Other ?? Guid.Empty;
+                var crossed = life.Threads.FirstOrDefault(t => t.Id == crossedId);
                 if (thread is null || crossed is null || crossed.Id == thread.Id)
                     return fail("Those two threads are not both in your Journey.");
                 if (string.IsNullOrWhiteSpace(e.Title) && string.IsNullOrWhiteSpace(e.Body))

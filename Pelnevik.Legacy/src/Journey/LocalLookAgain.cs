@@ -23,36 +23,36 @@ public static class LocalLookAgain
         var j = care.Journeys.FirstOrDefault(j => j.Id == id);
         if (j == null) return new Done(care, false, "That journey is not here.");
 
-        var carry = change.Edit?.LookAgain;
+        var lookAgain = change.Edit?.LookAgain;
         // A reconstruction that does not parse rejects the whole change; no source is touched.
-        if (carry == null || Reconstruction.Parse(carry.Reconstruction) == null)
+        if (lookAgain == null || Reconstruction.Parse(lookAgain.Reconstruction) == null)
             return new Done(care, false,
                 "What the Expedition read could not be kept. Ask it to look again.");
 
         // Only the first reading per source counts; later duplicates are dropped rather than
         // failing the dictionary build.
-        var made = carry.Readings.GroupBy(r => r.Source).ToDictionary(g => g.Key, g => g.First());
+        var readings = lookAgain.Readings.GroupBy(r => r.Source).ToDictionary(g => g.Key, g => g.First());
         var sources = j.Sources.Select(s =>
         {
             // A source with no reading, or whose stored hash differs from the reading's, keeps
             // what it had. A null stored hash accepts any reading.
-            if (!made.TryGetValue(s.Id, out var won) || (s.Hash != null && s.Hash != won.Hash))
+            if (!readings.TryGetValue(s.Id, out var reading) || (s.Hash != null && s.Hash != reading.Hash))
                 return s;
             // The hash is cleared once the reading is taken, so a later look-again is never
             // blocked by it.
-            return s with { Reading = won.Reading, Hash = null };
+            return s with { Reading = reading.Reading, Hash = null };
         }).ToList();
 
         var next = j with
         {
             Sources = sources,
-            Reconstruction = carry.Reconstruction,
+            Reconstruction = lookAgain.Reconstruction,
             ReconstructedAt = at,
         };
         return new Done(care with
         {
             Journeys = care.Journeys.Select(x => x.Id == id ? next : x).ToList(),
-        }, true, LookAgainRules.Read(made.Count, j.Title));
+        }, true, LookAgainRules.Read(readings.Count, j.Title));
     }
 
     /// <summary>

@@ -40,11 +40,11 @@ public static class LocalMine
             case "offer":
                 if (!JourneyRoles.CanOffer(e.Kind)) return new Done(care, false, "Choose a responsibility to take on.");
                 // One request per journey: an offer already made or a question already asked comes first.
-                var said = requests.FirstOrDefault(r => r.Journey == id);
+                var existing = requests.FirstOrDefault(r => r.Journey == id);
                 // Only one request is allowed per journey. The message depends on whether the
                 // existing one was offered or asked.
-                if (said != null)
-                    return new Done(care, false, said.Offer
+                if (existing != null)
+                    return new Done(care, false, existing.Offer
                         ? "You have offered already: its Founder or a Steward will answer."
                         : "You have been asked already: answer that first.");
                 // A blank note is stored as null, not as an empty string.
@@ -59,7 +59,7 @@ public static class LocalMine
                 if (asked is null) return new Done(care, false, "That is no longer waiting.");
                 // The asked answers; the thing being offered does not answer itself.
                 return Keep(requests.Where(r => r.Request != asked.Request).ToList(),
-                    e.Kind == "accept" ? HelpRules.Accepted(asked.Role) : "You said no. Nothing has changed.");
+                    e.Kind == "accept" ? HelpRules.Accepted(asked.Role) : "You existing no. Nothing has changed.");
             case "take-back":
                 // This refuses unless some offered request has this id. Asked requests with the
                 // same id are removed along with it.
@@ -116,14 +116,14 @@ public static class LocalMine
                 // The same artifact is not handed in again while it is waiting or kept.
                 if (e.Kind == "artifact" && suggestions.Any(s => s.Journey == id && s.Artifact == e.Item && s.Status is "open" or "accepted"))
                     return new Done(care, false, "That artifact is part of it, or waiting for review, already.");
-                var atOnce2 = e.Detail == "at-once";
+                var givenAtOnce = e.Detail == "at-once";
                 // A correction keeps its trimmed body, which is non-null after the check above. An
                 // artifact keeps the edit's title, or "" if there is none.
                 var kept = e.Kind == "correction" ? body! : (e.Title ?? ""); // an artifact's name is the journey's own (ArtifactView)
-                var s2 = new LegacyMySuggestion(id, change.Id, e.Kind, kept, e.Item, now,
-                    atOnce2 ? "accepted" : "open", null, !atOnce2);
-                return Kept(new[] { s2 }.Concat(suggestions).ToList(),
-                    atOnce2 ? (e.Kind == "correction" ? "Your correction is recorded on the journey." : HelpRules.GivenNow(kept)) : HelpRules.SuggestedTo(title));
+                var suggestion = new LegacyMySuggestion(id, change.Id, e.Kind, kept, e.Item, now,
+                    givenAtOnce ? "accepted" : "open", null, !givenAtOnce);
+                return Kept(new[] { suggestion }.Concat(suggestions).ToList(),
+                    givenAtOnce ? (e.Kind == "correction" ? "Your correction is recorded on the journey." : HelpRules.GivenNow(kept)) : HelpRules.SuggestedTo(title));
             case "withdraw-thread":
             {
                 // Take back a thread of one's own: no longer part of the journey. Out of the journey
@@ -133,20 +133,20 @@ public static class LocalMine
                     || journey.MyThreads?.Contains(withdrawn) != true)
                     return new Done(care, false, "That thread is not part of the journey.");
                 // The source's own name comes first and the edit's title is the fallback. If both
-                // are missing, name2 is null and Threads and Trail stay unchanged.
-                var name2 = journey.Sources.FirstOrDefault(x => x.ThreadId == withdrawn)?.Thread ?? e.Title?.Trim();
+                // are missing, threadName is null and Threads and Trail stay unchanged.
+                var threadName = journey.Sources.FirstOrDefault(x => x.ThreadId == withdrawn)?.Thread ?? e.Title?.Trim();
                 // The name stays while another source still carries it.
-                var find = journey.Sources.Where(x => x.ThreadId != withdrawn).Select(x => x.Thread).ToHashSet();
-                var next2 = journey with
+                var stillCarried = journey.Sources.Where(x => x.ThreadId != withdrawn).Select(x => x.Thread).ToHashSet();
+                var updated = journey with
                 {
                     MyThreads = (journey.MyThreads ?? Array.Empty<Guid>()).Where(x => x != withdrawn).ToList(),
                     Sources = journey.Sources.Where(x => x.ThreadId != withdrawn).ToList(),
-                    Threads = name2 != null && !find.Contains(name2) ? journey.Threads.Where(x => x != name2).ToList() : journey.Threads,
-                    Trail = journey.Trail is { } trail && name2 != null
-                        ? trail with { Threads = trail.Threads.Where(x => x.Thread != name2 || x.Person != journey.Me).ToList() }
+                    Threads = threadName != null && !stillCarried.Contains(threadName) ? journey.Threads.Where(x => x != threadName).ToList() : journey.Threads,
+                    Trail = journey.Trail is { } trail && threadName != null
+                        ? trail with { Threads = trail.Threads.Where(x => x.Thread != threadName || x.Person != journey.Me).ToList() }
                         : journey.Trail,
                 };
-                return new Done(care with { Journeys = care.Journeys.Select(j => j.Id != id ? j : next2).ToList() },
+                return new Done(care with { Journeys = care.Journeys.Select(j => j.Id != id ? j : updated).ToList() },
                     true, "Your thread is no longer part of the journey. What it held is no longer read here.");
             }
             case "take-back-suggestion":

@@ -178,9 +178,9 @@ public sealed class PelnevikClient
             // without them.
             if (request.RequestUri?.OriginalString == "api/legacy/sync")
             {
-                if (ChartsHeld is not null) request.Headers.Add("X-Legacy-Charts", ChartsHeld);
-                if (SharedHeld is not null) request.Headers.Add("X-Legacy-Shared", SharedHeld);
-                if (CareHeld is not null) request.Headers.Add("X-Legacy-Care", CareHeld);
+                if (ChartsHeld is not null) request.Headers.Add(LegacyCharts.Held, ChartsHeld);
+                if (SharedHeld is not null) request.Headers.Add(LegacyShared.Held, SharedHeld);
+                if (CareHeld is not null) request.Headers.Add(LegacyCare.Held, CareHeld);
             }
         }
 

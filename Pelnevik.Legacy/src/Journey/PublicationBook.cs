@@ -156,8 +156,8 @@ public static class PublicationBook
           "evidence", $"Related to the journey {r.Other}.", "A relationship", r.By, Day(r.At)));
     }
     // Only discoveries that SourceRules counts as findings are published.
-    foreach (var to in map?.Discoveries.Where(SourceRules.IsFinding) ?? Array.Empty<string>())
-      trailItems.Add(new PublicationItem($"discovery:{H(to)}", "evidence", to, "A discovery"));
+    foreach (var discovery in map?.Discoveries.Where(SourceRules.IsFinding) ?? Array.Empty<string>())
+      trailItems.Add(new PublicationItem($"discovery:{H(discovery)}", "evidence", discovery, "A discovery"));
 
     // Recovery — what a source said beyond its summary: a person named in it, and
     // where something stands rather than is.

@@ -73,15 +73,15 @@ public static class SharedAcross
         foreach (var (other, theirs) in about)
         {
             if (other == thread) continue;
-            var shared = threads[other];
-            foreach (var pid in named.SelectMany(People).Distinct().Intersect(theirs.SelectMany(People)))
-                matches.Add(new(SharedAcross.People, people[pid].Name, other, shared.Name,
-                    named.Where(a => People(a).Contains(pid)).Select(Ev).ToList(), theirs.Where(a => People(a).Contains(pid)).Select(Ev).ToList()));
+            var otherThread = threads[other];
+            foreach (var personId in named.SelectMany(People).Distinct().Intersect(theirs.SelectMany(People)))
+                matches.Add(new(SharedAcross.People, people[personId].Name, other, otherThread.Name,
+                    named.Where(a => People(a).Contains(personId)).Select(Ev).ToList(), theirs.Where(a => People(a).Contains(personId)).Select(Ev).ToList()));
             // Places missing from rows.Places are dropped, so a link to an unknown place gives no
             // match.
-            foreach (var plid in named.SelectMany(PlaceNames).Distinct().Intersect(theirs.SelectMany(PlaceNames)).Where(places.ContainsKey))
-                matches.Add(new(Places, places[plid].Name, other, shared.Name,
-                    named.Where(a => Placed(a).Contains(plid)).Select(Ev).ToList(), theirs.Where(a => Placed(a).Contains(plid)).Select(Ev).ToList()));
+            foreach (var placeId in named.SelectMany(PlaceNames).Distinct().Intersect(theirs.SelectMany(PlaceNames)).Where(places.ContainsKey))
+                matches.Add(new(Places, places[placeId].Name, other, otherThread.Name,
+                    named.Where(a => Placed(a).Contains(placeId)).Select(Ev).ToList(), theirs.Where(a => Placed(a).Contains(placeId)).Select(Ev).ToList()));
             // Every pair within Reach adds its own match, so one spot seen in many items can yield
             // many entries; the label is the first known place within Reach of this item, else
             // "The same spot".
@@ -89,20 +89,20 @@ public static class SharedAcross
                 foreach (var b in theirs.Where(HasSpot))
                     if (Metres(Facts(a)!.Latitude!.Value, Facts(a)!.Longitude!.Value, Facts(b)!.Latitude!.Value, Facts(b)!.Longitude!.Value) <= Reach)
                         matches.Add(new(Places, places.Values.FirstOrDefault(p => p.Latitude is { } x && p.Longitude is { } y
-                            && Metres(x, y, Facts(a)!.Latitude!.Value, Facts(a)!.Longitude!.Value) <= Reach)?.Name ?? "The same spot", other, shared.Name, new[] { Ev(a) }, new[] { Ev(b) }));
+                            && Metres(x, y, Facts(a)!.Latitude!.Value, Facts(a)!.Longitude!.Value) <= Reach)?.Name ?? "The same spot", other, otherThread.Name, new[] { Ev(a) }, new[] { Ev(b) }));
             // Days are compared by equality only, so both items need a Day; a null Day on the
             // other side never matches a set one.
             foreach (var a in named.Where(a => Facts(a)?.Day is not null))
                 foreach (var b in theirs.Where(b => Facts(b)?.Day == Facts(a)!.Day))
-                    matches.Add(new(Dates, Facts(a)!.Day!.Value.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture), other, shared.Name, new[] { Ev(a) }, new[] { Ev(b) }));
+                    matches.Add(new(Dates, Facts(a)!.Day!.Value.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture), other, otherThread.Name, new[] { Ev(a) }, new[] { Ev(b) }));
             // Only when the other thread sits in Groups, Events or Objects and this thread's
             // material names it; the match is labelled with the other thread's own name.
-            if (KindOf(rows, other) is (var kind, var named2) && Naming(named, shared) is { Count: > 0 } mentioning)
-                matches.Add(new(kind, shared.Name, other, shared.Name, mentioning.Select(Ev).ToList(), new[] { new SharedEvidence(shared.Name, named2) }));
+            if (KindOf(rows, other) is (var kind, var standing) && Naming(named, otherThread) is { Count: > 0 } mentioning)
+                matches.Add(new(kind, otherThread.Name, other, otherThread.Name, mentioning.Select(Ev).ToList(), new[] { new SharedEvidence(otherThread.Name, standing) }));
             // The reverse case: the other thread's material names this thread, so the evidence
             // order flips and this thread's standing comes from its own world link.
             if (Naming(theirs, threads[thread]) is { Count: > 0 } here && KindOf(rows, thread) is (var k, var n))
-                matches.Add(new(k, threads[thread].Name, other, shared.Name, new[] { new SharedEvidence(threads[thread].Name, n) }, here.Select(Ev).ToList()));
+                matches.Add(new(k, threads[thread].Name, other, otherThread.Name, new[] { new SharedEvidence(threads[thread].Name, n) }, here.Select(Ev).ToList()));
         }
         // Kind first, then the best-evidenced, then by the other thread's name.
         return matches.GroupBy(m => (m.Kind, m.Name, m.Other)).Select(g => g.First())

@@ -108,17 +108,17 @@ public static class KnotGeometry
         // Null, NaN and infinite angles are all treated as not kept, and only finite ones block
         // later placements.
         var taken = kept.Where(a => a is { } v && double.IsFinite(v)).Select(a => a!.Value).ToList();
-        var held = taken.Count > 0;
+        var anyKept = taken.Count > 0;
         var span = new List<double>(kept.Count);
         for (var i = 0; i < kept.Count; i++)
         {
-            var free = kept[i] is { } v && double.IsFinite(v);
+            var isKept = kept[i] is { } v && double.IsFinite(v);
             // Golden-angle spread from straight up (−π/2); strand 1 sits at about 0.83 rad, strand
             // 2 at about 3.23 rad before wrapping.
-            var a = free ? kept[i]!.Value : i * Golden - Math.PI / 2;
+            var a = isKept ? kept[i]!.Value : i * Golden - Math.PI / 2;
             // With no kept angles the golden spread is used as is; once any exist, each new angle
             // is also added to taken so later strands keep clear of it too.
-            if (!free && held)
+            if (!isKept && anyKept)
             {
                 a = FreeAngle(a, taken);
                 taken.Add(a);
@@ -242,8 +242,8 @@ public static class KnotGeometry
             for (double along = 0; along * NameStep <= NameMostShift && good is null; along++)
             {
                 // Zero is tried once; after that down (+) comes before up (−) at each step.
-                var plus = along == 0 ? [0.0] : new[] { along * NameStep, -along * NameStep };
-                foreach (var dy in plus)
+                var shifts = along == 0 ? [0.0] : new[] { along * NameStep, -along * NameStep };
+                foreach (var dy in shifts)
                 {
                     var touches = taken.Sum(p => p.Overlap(name.Shift(0, dy), NameGap));
                     if (touches <= 0)
@@ -340,7 +340,7 @@ public static class KnotGeometry
         IReadOnlyDictionary<Guid, double> threadAngles,
         IEnumerable<KnotBox> taken)
     {
-        var taken2 = taken.ToList();
+        var occupied = taken.ToList();
         var angles = new List<double>();
         var at = new Dictionary<Guid, KnotPoint>();
         // Rank keeps the given order for equal thread counts, since the sort is made explicit
@@ -353,7 +353,7 @@ public static class KnotGeometry
             var radius = Math.Clamp(w.Radius!.Value, WorldMin, WorldMax);
             var p = new KnotPoint(C + (radius * Math.Cos(w.Angle!.Value)), C + (radius * Math.Sin(w.Angle!.Value)));
             at[w.Id] = p;
-            taken2.Add(KnotBox.Centred(p, w.Width, WorldHeight));
+            occupied.Add(KnotBox.Centred(p, w.Width, WorldHeight));
             angles.Add(Math.Atan2(p.Y - C, p.X - C));
         }
 
@@ -384,7 +384,7 @@ public static class KnotGeometry
                     var phi = -Math.PI / 2 + (i * Math.PI / 48);
                     var p = new KnotPoint(C + (radius * Math.Cos(phi)), C + (radius * Math.Sin(phi)));
                     var box = KnotBox.Centred(p, w.Width, WorldHeight);
-                    if (taken2.Any(o => o.Hits(box, 10)))
+                    if (occupied.Any(o => o.Hits(box, 10)))
                     {
                         continue;
                     }
@@ -407,7 +407,7 @@ public static class KnotGeometry
             // direction, or straight up.
             var placed = best?.P ?? new KnotPoint(C + (600 * Math.Cos(start ?? -Math.PI / 2)), C + (600 * Math.Sin(start ?? -Math.PI / 2)));
             at[w.Id] = placed;
-            taken2.Add(KnotBox.Centred(placed, w.Width, WorldHeight));
+            occupied.Add(KnotBox.Centred(placed, w.Width, WorldHeight));
             angles.Add(Math.Atan2(placed.Y - C, placed.X - C));
         }
 
@@ -450,14 +450,12 @@ public static class KnotGeometry
         // The arc runs outside the world's dot only when it was pushed out past the world's radius
         // by more than 1.
         var far = rr > rw + 1;
-        var st = a0;
         var d0 = On(a0a);
         var d1 = On(a0a + step);
-        var r = rr;
-        var o = da > 0;
+        var clockwise = da > 0;
         var end = On(aw - (far ? step : 0));
         KnotPoint? approach = far ? On(aw) : null;
-        return new(st, d0, d1, r, o, end, approach, world, false);
+        return new(a0, d0, d1, rr, clockwise, end, approach, world, false);
     }
 
     /// <summary>How far the view must reach to keep every box inside, with a margin of 16;

@@ -11,7 +11,7 @@ namespace Pelnevik.Legacy.Linking;
 /// <remarks>
 /// Nothing here touches Dispatches' data. The result of an attempt is an
 /// event line the caller writes through the API, which is what keeps the
-/// one-writer rule (SPEC 20.3, 23): Pelnevik cannot mark a preservation as
+/// one-writer rule: Pelnevik cannot mark a preservation as
 /// done in Dispatches' store, so the statement has to come back as an event
 /// and be written as one.
 ///

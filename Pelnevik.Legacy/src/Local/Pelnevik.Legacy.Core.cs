@@ -542,7 +542,7 @@ CREATE TABLE IF NOT EXISTS calendar_days (source_id TEXT NOT NULL, id TEXT NOT N
                 days.Add(new(reader.GetString(0), reader.GetString(1), DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture),
                     DateTime.Parse(reader.GetString(3), CultureInfo.InvariantCulture), reader.GetInt32(4) == 1, reader.IsDBNull(5) ? null : reader.GetString(5)));
         // COALESCE turns the NULL that SUM gives for no rows into 0.
-        using (var cmd = Command("SELECT COALESCE(SUM(files), 0) FROM source WHERE kind = $k", ("$k", "microsoft365")))
+        using (var cmd = Command("SELECT COALESCE(SUM(files), 0) FROM source WHERE kind = $k", ("$k", LocalSourceKinds.Microsoft365)))
             return new(people, days, Convert.ToInt32(cmd.ExecuteScalar()));
     }
 
@@ -604,10 +604,10 @@ CREATE TABLE IF NOT EXISTS calendar_days (source_id TEXT NOT NULL, id TEXT NOT N
 
     public Guid Queue(Guid expeditionId, LegacyNewRecord record)
     {
-        var change = Guid.NewGuid();
+        var changeId = Guid.NewGuid();
         Exec("INSERT INTO outbox (expedition_id, body, created_at, change_id) VALUES ($e, $b, $at, $c)",
-            ("$e", expeditionId.ToString()), ("$b", JsonSerializer.Serialize(record, Json)), ("$at", Iso(DateTimeOffset.UtcNow)), ("$c", change.ToString()));
-        return change;
+            ("$e", expeditionId.ToString()), ("$b", JsonSerializer.Serialize(record, Json)), ("$at", Iso(DateTimeOffset.UtcNow)), ("$c", changeId.ToString()));
+        return changeId;
     }
 
     public void Queue(LegacyChange change) => Exec(

@@ -182,10 +182,10 @@ public static class Captions
         {
             return $"at {exact.place.Name}";
         }
-        var county = hits.FirstOrDefault(x => x.place.Precision == "town");
-        if (county.place is not null)
+        var townHit = hits.FirstOrDefault(x => x.place.Precision == "town");
+        if (townHit.place is not null)
         {
-            return $"in {county.place.Name}";
+            return $"in {townHit.place.Name}";
         }
         if (context.Towns?.Nearest(lat, lon, 40) is { } town)
         {

@@ -93,32 +93,32 @@ public static class Moments
             byContent[alike[0].Path] = alike.Skip(1).ToList();
         }
 
-        var dated = new List<Moment>();
-        var run = copies.Where(f => f.Taken is not null).OrderBy(f => f.Taken).ThenBy(f => f.Path).ToList();
-        var undated = new List<IndexedFile>();
+        var moments = new List<Moment>();
+        var datedCopies = copies.Where(f => f.Taken is not null).OrderBy(f => f.Taken).ThenBy(f => f.Path).ToList();
+        var run = new List<IndexedFile>();
         // The trailing null closes the last run, so its moment is made inside the loop.
-        foreach (var p in run.Append<IndexedFile?>(null))
+        foreach (var p in datedCopies.Append<IndexedFile?>(null))
         {
             // Together is only reached with a non-empty run, which is what its run[^1] relies on.
-            if (p is not null && undated.Count > 0 && Together(undated, p))
+            if (p is not null && run.Count > 0 && Together(run, p))
             {
-                undated.Add(p);
+                run.Add(p);
                 continue;
             }
 
-            if (undated.Count > 0) dated.Add(Make(undated, byContent, LookOf, towns, dated: true));
+            if (run.Count > 0) moments.Add(Make(run, byContent, LookOf, towns, dated: true));
             // After a null the run is emptied; otherwise a new run starts with the photo that did
             // not fit.
-            undated = p is null ? [] : [p];
+            run = p is null ? [] : [p];
         }
 
         // Undated photos are grouped by directory instead, and a path without one falls under "".
-        dated.AddRange(copies.Where(f => f.Taken is null)
+        moments.AddRange(copies.Where(f => f.Taken is null)
             .GroupBy(f => Path.GetDirectoryName(f.Path) ?? "")
             .Select(g => Make([.. g.OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)], byContent, LookOf, towns, dated: false)));
 
         // Most recent first.
-        return dated.OrderByDescending(m => m.From ?? DateTime.MinValue).ThenBy(m => m.Title).ToList();
+        return moments.OrderByDescending(m => m.From ?? DateTime.MinValue).ThenBy(m => m.Title).ToList();
     }
 
     /// <summary>
@@ -147,7 +147,7 @@ public static class Moments
 
         // A lot of light and nothing coloured is a page: white, printed, lying
         // flat under a light.
-        if (s.Brightness > 0.72 && s.Colour < 0.12 && s.Sharpness >= 1) return "a page or a receipt";
+        if (s.Brightness > 0.72 && s.Colour < 0.12 && s.Sharpness >= PageEdges) return "a page or a receipt";
         if (s.Sharpness < Blurred) return "blurred";
         return null;
     }

@@ -213,7 +213,7 @@ public static class FileFacts
       if (e.Type != 2 || e.Count == 0 || e.Count > most) return null;
       // Values of four bytes or fewer sit inline in the entry's value field, so they are read from
       // ValueAt; longer ones are read from the offset that field holds.
-      var at = (int)(e.Count <= 4 ? e.ValueAt : (int)e.Value);
+      var at = e.Count <= 4 ? e.ValueAt : (int)e.Value;
       if (at < 0 || at + (long)e.Count > b.Length) return null;
       var text = Encoding.ASCII.GetString(b, at, (int)e.Count).TrimEnd('\0', ' ');
       return text.Length == 0 ? null : text;
@@ -224,7 +224,7 @@ public static class FileFacts
       if (e.Type != 1 || e.Count < 2 || e.Count > 4000) return null;
       // Same inline rule as Ascii, counted in bytes: a UTF-16 value of at most four bytes, two
       // characters, lives in the entry itself.
-      var at = (int)(e.Count <= 4 ? e.ValueAt : (int)e.Value);
+      var at = e.Count <= 4 ? e.ValueAt : (int)e.Value;
       if (at < 0 || at + (long)e.Count > b.Length) return null;
       // The count is in bytes, and the low bit is cleared so an odd count never leaves half a
       // character for the decoder.
