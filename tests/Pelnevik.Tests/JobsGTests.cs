@@ -385,7 +385,7 @@ public class JobsGTests
         var (town, other) = towns.Locate("Madison")!.Value;
         Assert.Equal("Madison", town.Town.Short);
         Assert.True(other);
-        Assert.False(towns.Locate("Madison, Wisconsin")!.Value.default_);
+        Assert.False(towns.Locate("Madison, Wisconsin")!.Value.Ambiguous);
         Assert.Null(towns.Locate("  "));
     }
 

@@ -44,7 +44,7 @@ public sealed partial class MainViewModel
             // Comparing both the id and the place means a changed place on the same journey also
             // drops the stale answer.
             if (now is null || now.Id != j.Id || now.Place != place) return;
-            (TownMatch town, bool default_)? found = towns.Locate(place);
+            (TownMatch town, bool Ambiguous)? found = towns.Locate(place);
             if (found is null)
             {
                 PlacementTown = null;
@@ -57,8 +57,8 @@ public sealed partial class MainViewModel
             // spaces.
             PlacementShownAt = string.Join(" ", new[]
             {
-                PlacementWords.ShownAt(found.Value.town.Town.Label, found.Value.default_),
-                found.Value.default_ && LeadModerates
+                PlacementWords.ShownAt(found.Value.town.Town.Label, found.Value.Ambiguous),
+                found.Value.Ambiguous && LeadModerates
                     ? "Write its state or country below to choose another." : null,
                 "Town names: GeoNames.",
             }.OfType<string>());

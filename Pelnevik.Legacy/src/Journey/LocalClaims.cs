@@ -7,7 +7,7 @@ namespace Pelnevik.Legacy.Journey;
 ///     The journey's claims, kept on this device and set right by it.
 ///     <para>
 ///         Until now a claim existed only once it had reached Turso, and so only on a machine with
-///         a country configured: with none it died in the outbox, and with one a traveller's currency
+///         a site configured: with none it died in the outbox, and with one a traveller's currency
 ///         and devices were not proof they were a steward. Here instead the journey's care record
 ///         takes the claim and its citation, and ticks either one, exactly as it takes a place or a
 ///         waypoint: true at once, set right when the traveller's account is known.
@@ -282,12 +282,12 @@ public static class LocalClaims
     ///     claims whose place and whose journey are not yet in the claims store.
     ///     <para>
     ///         A place and a journey travel with the claims they hold, but the journey's claims follow
-    ///         them. Until the country next comes back those claims would not find their journey, and
+    ///         them. Until the site next answers those claims would not find their journey, and
     ///         so would sit behind a failure for no better reason than that the copy was refreshed.
     ///         They are kept instead, in order, after the record is set right, as the journeys' own
     ///         claims still pending are kept (<see cref="Legacy.Editing.LegacyRecordSync.StillPending" />.)
     ///         The change is applied twice across that gap, but only as it was at the time, so the
-    ///         record ends as it would have if the country had been there all along.
+    ///         record ends as it would have if the site had been there all along.
     ///         <para>
     ///             One that is refused now (its journey is itself still kept, or this journey has a
     ///             different one at its place) fails again and keeps the change, so nothing a device

@@ -173,7 +173,7 @@ public sealed partial class Gazetteer
     /// The best-known town that the written name could mean. True is returned alongside when
     /// other towns answered to the same name too.
     /// </summary>
-    public (TownMatch town, bool default_)? Locate(string? place)
+    public (TownMatch town, bool Ambiguous)? Locate(string? place)
     {
         if (string.IsNullOrWhiteSpace(place)) return null;
         var found = Find(place, 2);
